@@ -1,0 +1,23 @@
+using System.IO.Ports;
+
+// MMC protocol related functions and variables declaration
+namespace TorleTor
+{
+    public class ClockMMC : MMC
+    {
+        /// <summary>
+        /// Returns an empty string, not null, when the raw record from the base class does not
+        /// parse.
+        /// </summary>
+        public override string GetRecord()
+        {
+            BusMMCRecord rec = GetClockMMCRecord();
+            return rec != null ? rec.ToString() : string.Empty;
+        }
+        public BusMMCRecord GetClockMMCRecord()
+        {
+            string recordString = base.GetRecord();
+            return BusMMCRecord.TryParse(recordString, out var result) ? result : null;
+        }
+    }
+}
