@@ -13,6 +13,7 @@ namespace EFConnectionTools
             try
             {
                 EntityConnectionStringBuilder entityBuilder = new EntityConnectionStringBuilder();
+                entityBuilder.ProviderConnectionString = context.Database.Connection.ConnectionString;
 
                 SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder(entityBuilder.ProviderConnectionString);
 
