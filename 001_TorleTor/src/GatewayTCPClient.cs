@@ -71,9 +71,8 @@ namespace TorleTor
         private readonly object _isConnectLock = new object();
         public event Action<int, int> FirmwarePacketProgress; // current packet, total packets, 
         /// <summary>
-        /// This class only resets and waits on this handle. Nothing here sets it, so the
-        /// acknowledgement must come from outside, after ProgramDevice_CurrntPacketIndex is
-        /// written.
+        /// Reset before each firmware packet and set by ReadProgramDeviceAcks, after it has written
+        /// ProgramDevice_CurrntPacketIndex.
         /// </summary>
         private ManualResetEvent _waitRecievedResponseHandle;
         private Command _currentCommand = Command.Default;
@@ -113,8 +112,8 @@ namespace TorleTor
         #region Initialization
 
         /// <summary>
-        /// Only the handle reference is kept. Stop and Dispose dispose the caller's handle, so the
-        /// caller must not use it afterwards.
+        /// Only the handle reference is kept. Dispose disposes the caller's handle, so the caller
+        /// must not use it afterwards.
         /// </summary>
         public GatewayTCPClient(string gatewayIp, int port, string gatewaySerial, ref ManualResetEvent manualResetEvent)
         {
@@ -178,11 +177,6 @@ namespace TorleTor
                         {
                             _clientReceiveThread.Abort();
                         }
-                    }
-                    if (_waitRecievedResponseHandle != null)
-                    {
-                        _waitRecievedResponseHandle.Dispose();
-                        _waitRecievedResponseHandle = null;
                     }
                     ErrorMessage = "Disconnected...";
                 }
@@ -316,7 +310,7 @@ namespace TorleTor
 
                     // ارسال بسته اول و انتظار پاسخ
                     _waitRecievedResponseHandle?.Reset();
-                    SendPacket(packet.ToArray());
+                    SendPacket(BytesToHdlc(packet.Skip(1).Take(packet.Count - 2)));
                     // A timeout alone does not abort the upload. The index check below decides.
                     var isResponse = _waitRecievedResponseHandle.WaitOne(5000);
 
@@ -370,7 +364,7 @@ namespace TorleTor
                         for (int attempt = 1; attempt <= maxRetries; attempt++)
                         {
                             _waitRecievedResponseHandle?.Reset();
-                            SendPacket(packet.ToArray());
+                            SendPacket(encrypted_data);
                             isResponse = _waitRecievedResponseHandle.WaitOne(80);
 
                             receivedIndex = ProgramDevice_CurrntPacketIndex;
@@ -436,6 +430,8 @@ namespace TorleTor
             {
                 _socketConnection = new TcpClient(_gatewayIp, _port);
                 _socketConnection.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                // Set before the heartbeat starts, so that its first DeviceInfo, at once, is sent.
+                _isRunning = true;
                 if (HasHeartBeat)
                 {
                     // The keep-alive goes through SendCommand. It therefore waits on _syncLock
@@ -448,7 +444,6 @@ namespace TorleTor
                     heartBeat.Start();
                 }
                 byte[] buffer = new byte[DefaultBufferSize];
-                _isRunning = true;
 
                 while (!IsCancel && _socketConnection.Connected)
                 {
@@ -465,6 +460,7 @@ namespace TorleTor
                         {
                             byte[] data = new byte[bytesRead];
                             Buffer.BlockCopy(buffer, 0, data, 0, bytesRead);
+                            ReadProgramDeviceAcks(data);
                             OnDataReceived(data);
                         }
                     }
@@ -520,6 +516,32 @@ namespace TorleTor
                 {
                     if (!ex.Message.Equals("Thread was being aborted."))
                         ErrorMessage = "Event handler error: " + ex.Message;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The gateway acknowledges each firmware packet with a ProgramDevice frame, escaped like
+        /// the commands: 7E 14 00 00 len serial F0 index(LE) CRC 7E. Its index is the one the
+        /// upload waits for (0 for the start frame).
+        /// </summary>
+        private void ReadProgramDeviceAcks(byte[] data)
+        {
+            var frame = new List<byte>();
+            for (int i = 0; i < data.Length; i++)
+            {
+                if (data[i] == 0x7D && i + 1 < data.Length)
+                    frame.Add((byte)(data[++i] ^ 0x20));
+                else if (data[i] != 0x7E)
+                    frame.Add(data[i]);
+                else
+                {
+                    if (frame.Count >= 14 && frame[0] == 0x14 && frame[9] == (byte)Command.ProgramDevice)
+                    {
+                        ProgramDevice_CurrntPacketIndex = (ushort)(frame[10] | frame[11] << 8);
+                        _waitRecievedResponseHandle?.Set();
+                    }
+                    frame.Clear();
                 }
             }
         }
@@ -590,7 +612,7 @@ namespace TorleTor
             packet.Add((byte)((crc >> 8) & 0xFF));
             packet.Add(0x7E);
 
-            return packet.ToArray();
+            return BytesToHdlc(packet.Skip(1).Take(packet.Count - 2));
         }
 
         /// <summary>

@@ -40,9 +40,14 @@ namespace TorleTor
         /// <summary>
         /// Initializes a new instance of the <see cref="UDPSocket"/> class.
         /// </summary>
-        public UDPSocket() => _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        public UDPSocket() => _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
 
         public string ErrorMessage { get; set; }
+
+        /// <summary>
+        /// Where FindDeviceIpOrUseFallback sends its discovery message: the broadcast address, or one host.
+        /// </summary>
+        public IPAddress DiscoveryAddress { get; set; } = IPAddress.Broadcast;
 
         public delegate void DataReceivedEventHandler(object sender, SocketDataReceivedEventArgs e);
         public event DataReceivedEventHandler OnDataReceived_UDP;
@@ -163,10 +168,9 @@ namespace TorleTor
                     // Subscribe to incoming data.
                     OnDataReceived_UDP += (sender, e) =>
                     {
-                        // Receive only raises the event for replies containing "found", so any
-                        // such reply counts as the device, including this machine hearing its own
-                        // broadcast.
-                        if (!string.IsNullOrWhiteSpace(e.IP))
+                        // Any reply containing "found" counts as the device, including this machine
+                        // hearing its own broadcast.
+                        if (!string.IsNullOrWhiteSpace(e.IP) && e.Data.ToLower().Contains("found"))
                         {
                             discoveredIp = e.IP;
                             waitHandle.Set();
@@ -185,8 +189,8 @@ namespace TorleTor
                     // Start listening for responses.
                     Receive();
 
-                    // Send discovery broadcast to all devices (255.255.255.255).
-                    var broadcastEp = new IPEndPoint(IPAddress.Broadcast, port);
+                    // Send discovery broadcast to all devices (255.255.255.255 unless DiscoveryAddress names one host).
+                    var broadcastEp = new IPEndPoint(DiscoveryAddress, port);
                     byte[] buffer = Encoding.ASCII.GetBytes(discoveryMessage);
                     _socket.SendTo(buffer, broadcastEp);
                 // Listening starts before the broadcast so that a fast reply is not lost.
@@ -225,10 +229,7 @@ namespace TorleTor
                         {
 
                             string Received = Encoding.ASCII.GetString(_state.buffer, 0, readBytes);
-                            // Matched without regard to case; datagrams without "found" are
-                            // dropped silently.
-                            if (Received.ToLower().Contains("found"))
-                                OnDataReceivedUdp(new SocketDataReceivedEventArgs { Data = Received, RemoteEndPointAddress = _epFrom.ToString() });
+                            OnDataReceivedUdp(new SocketDataReceivedEventArgs { Data = Received, RemoteEndPointAddress = _epFrom.ToString() });
                         }
                         // Re-armed after each datagram, so the loop stops only when a call throws,
                         // for example once the socket is disposed.

@@ -1,0 +1,11 @@
+namespace TorleTor
+{
+    /// <summary>
+    /// Bits per byte on the serial port of a Tibbo device server, sent as its number ("SBB1").
+    /// </summary>
+    public enum BitsPerByteMode
+    {
+        Bits7 = 0,
+        Bits8 = 1
+    }
+}

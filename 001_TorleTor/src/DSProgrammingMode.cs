@@ -1,0 +1,13 @@
+namespace TorleTor
+{
+    /// <summary>
+    /// Programming mode letter of a Tibbo echo reply: '*', 'S', 'U', 'T'.
+    /// </summary>
+    public enum DSProgrammingMode
+    {
+        None,
+        Serial,
+        OutOfBandUDP,
+        InbandTCPOrCommandPhaseTCP
+    }
+}

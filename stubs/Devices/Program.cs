@@ -1,0 +1,23 @@
+// Starts one device stand-in from the command line: Devices <kind> <args>...
+using System;
+using System.Linq;
+
+namespace Devices
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            var rest = args.Skip(1).ToArray();
+            switch (args.FirstOrDefault()?.ToLower())
+            {
+                case "uhf": Uhf.UhfReader.Run(rest); break;
+                case "gateway": Gateway.Gateway.Run(rest); break;
+                case "encoder": Encoder.OnlineEncoderDevice.Run(rest); break;
+                case "udppeer": UdpPeer.UdpPeer.Run(rest); break;
+                case "tibbo": Tibbo.TibboServer.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo"); break;
+            }
+        }
+    }
+}
