@@ -8,12 +8,9 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using System.Diagnostics;
-using TorleTor.ConnectionInterface;
-using TorleTor.GlobalHelper;
 using System.Data;
 using TorleTor.Exceptions;
 using MR6100Api;
-using TorleTor.BaseIO;
 
 namespace TorleTor
 {

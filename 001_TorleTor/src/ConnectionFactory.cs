@@ -1,9 +1,5 @@
 using System;
 using System.IO.Ports;
-using TorleTor.Devices;
-using TorleTor.Driver;
-using TorleTor.Utils;
-using TorleTor.Network.Contract;
 
 namespace TorleTor
 {

@@ -6,7 +6,7 @@ namespace TorleTor
     /// <summary>
     /// Base for clock devices; each member throws until a subclass overrides it.
     /// </summary>
-    public class Device : Hardware
+    public partial class Device : Hardware
     {
         public virtual DateTime GetDateTime()
         {

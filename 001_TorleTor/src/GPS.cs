@@ -1,4 +1,3 @@
-using Briraria.DataAccess;
 using System;
 using System.Diagnostics;
 using System.IO;

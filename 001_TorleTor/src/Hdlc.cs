@@ -79,6 +79,35 @@ namespace TorleTor
             return true;
         }
         
+        /// <summary>
+        /// Each frame runs from one 0x7E flag to the next. Two flags side by side close one frame and open the next, so
+        /// the second is taken as a start. Bytes before the first flag belong to no frame.
+        /// </summary>
+        public override List<List<int>> ProcessRecievedData(byte[] recievedBytesRepository, bool packetRecieveMode, out List<int> startBytes, out List<int> endBytes, out int standardLength)
+        {
+            startBytes = new List<int>();
+            endBytes = new List<int>();
+            standardLength = 0;
+            var startEndRes = new List<List<int>>();
+            for (var i = 0; i < recievedBytesRepository.Length; i++)
+            {
+                if (recievedBytesRepository[i] != 0x7E)
+                    continue;
+                if (startBytes.Count == endBytes.Count || i == startBytes[startBytes.Count - 1] + 1)
+                {
+                    if (startBytes.Count != endBytes.Count)
+                        startBytes.RemoveAt(startBytes.Count - 1);
+                    startBytes.Add(i);
+                }
+                else
+                {
+                    endBytes.Add(i);
+                    startEndRes.Add(new List<int> { startBytes.Count - 1, endBytes.Count - 1 });
+                }
+            }
+            return startEndRes;
+        }
+
         /// <summary>رمزگزاری اطلاعات</summary>
         /// <param name="data"></param>
         /// <returns></returns>

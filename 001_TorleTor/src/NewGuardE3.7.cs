@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
-using TorleTor.Utilities.Ethernet;
 using TorleTor.Utilities;
 
 namespace TorleTor

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using TorleTor.Helper;
 using static System.Threading.Thread;
 using System.IO.Ports;
 

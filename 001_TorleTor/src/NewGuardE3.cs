@@ -6,7 +6,6 @@ using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using TorleTor.Repository;
 using System.IO.Ports;
 using System.IO;
 

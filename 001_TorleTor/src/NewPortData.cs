@@ -13,7 +13,7 @@ namespace TorleTor
         /// or removing a connection does not wait for a device command in progress.
         /// </summary>
         private readonly object _activeConnectionsLock = new object();
-        private readonly List<NewConnection> _activeNewConnections = new List<NewConnection>();
+        private readonly List<Connection> _activeNewConnections = new List<Connection>();
         private readonly object _sendCommandLock;
         private readonly object _getResultLock;
         private readonly object _sendCommandAndGetResultLock;
@@ -80,7 +80,7 @@ namespace TorleTor
 
         public bool Initialized { get; set; }
 
-        public void AddActiveNewConnections(NewConnection connection)
+        public void AddActiveNewConnections(Connection connection)
         {
             // List<T> is not thread-safe, so every change to the list happens under this lock.
             lock (_activeConnectionsLock)
@@ -88,7 +88,7 @@ namespace TorleTor
                 _activeNewConnections.Add(connection);
             }
         }
-        public void RemoveActiveNewConnections(NewConnection connection)
+        public void RemoveActiveNewConnections(Connection connection)
         {
             lock (_activeConnectionsLock)
             {

@@ -1,7 +1,6 @@
 #region
 using TorleTor.Enum;
 
-using TorleTor.SensorCommands;
 
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using TorleTor.Helper;
 using Timer = System.Threading.Timer;
 using System.Timers;
 using System.Text;

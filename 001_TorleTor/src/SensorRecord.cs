@@ -1,5 +1,4 @@
 using System;
-using TorleTor.Protocol;
 
 namespace TorleTor
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using TorleTor.Enum;
-using TorleTor.Protocol;
 
 namespace TorleTor
 {

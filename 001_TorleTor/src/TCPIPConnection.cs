@@ -9,11 +9,12 @@ using System.Threading;
 
 namespace TorleTor
 {
-    public class NewTcpipConnection : NewConnection
+    public class TCPIPConnection : Connection
     {
         /// <summary>
-        /// SocketsList holds one socket entry per host. Every instance that connects to the same IP
-        /// shares that entry and its command locks. All access goes through SocketsListLock.
+        /// SocketsList holds one socket entry per host and port. Every instance that connects to
+        /// the same host and port shares that entry and its command locks. All access goes through
+        /// SocketsListLock.
         /// </summary>
         private static readonly object SocketsListLock = new object();
         private static readonly List<NewPortData> SocketsList = new List<NewPortData>();
@@ -21,7 +22,6 @@ namespace TorleTor
         private string _host;
         private int _port;
         private int _baudRate;
-        private System.Windows.Forms.Timer _timer;
 
         public new int Port
         {
@@ -30,6 +30,8 @@ namespace TorleTor
         }
 
         public string IP { get { return _host; } set { _host = value; } }
+        private string HostKey { get { return _host + ":" + _port; } }
+        public Socket Socket { get { return _socket; } }
         public NetworkModuleType NetworkModuleType { get; set; }
         public bool IsProtected { get; set; }
         public string Login { get; set; }
@@ -37,31 +39,24 @@ namespace TorleTor
 
         public int MaxPacketSize = 512;
         private int _retryCount = 3;
-        private StateObject state = new StateObject(); // Receive buffer.
-        /// <summary>
-        /// Static, so it is shared by all instances and all hosts.
-        /// </summary>
-        private static ManualResetEvent receiveDone = new ManualResetEvent(false);
         private static String response = String.Empty;
 
-        public NewTcpipConnection()
+        public TCPIPConnection()
         {
             ReadTimeout = 3000;
             ReadInCompleteTimeOut = 3000;
             WriteTimeout = 1000;
             _host = "127.0.0.1";
             _port = 1001;
-            CreateTimer();
         }
 
-        public NewTcpipConnection(string ip, int port, int readTimeOut, int writeTimeOut)
+        public TCPIPConnection(string ip, int port, int readTimeOut, int writeTimeOut)
         {
             ReadTimeout = readTimeOut;
             ReadInCompleteTimeOut = readTimeOut;
             WriteTimeout = writeTimeOut;
             _host = ip;
             _port = port;
-            CreateTimer();
 
             Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Create TCPIP connention with this properties in TCPIPConnection class constructor: " + Environment.NewLine + "Host Name: " + _host + Environment.NewLine +
                 "BaudRate: " + _port.ToString() + Environment.NewLine +
@@ -70,14 +65,13 @@ namespace TorleTor
                 );
         }
 
-        public NewTcpipConnection(string ip, int port, int readTimeOut, int writeTimeOut, int readInCompleteTimeout)
+        public TCPIPConnection(string ip, int port, int readTimeOut, int writeTimeOut, int readInCompleteTimeout)
         {
             ReadTimeout = readTimeOut;
             WriteTimeout = writeTimeOut;
             ReadInCompleteTimeOut = readInCompleteTimeout;
             _host = ip;
             _port = port;
-            CreateTimer();
 
             Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Create TCPIP connention with this properties in TCPIPConnection class constructor: " + Environment.NewLine + "Host Name: " + _host + Environment.NewLine +
                 "BaudRate: " + _port.ToString() + Environment.NewLine +
@@ -128,7 +122,7 @@ namespace TorleTor
         /// </summary>
         private Socket ConnectSocket()
         {
-            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
             string host = _host.Trim();
             try
             {
@@ -148,7 +142,7 @@ namespace TorleTor
                 foreach (IPAddress address in hostEntry.AddressList)
                 {
                     IPEndPoint ipe = new IPEndPoint(address, _port);
-                    Socket tempSocket = new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                    Socket tempSocket = new Socket(ipe.AddressFamily, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 
                     // A connect failure here throws instead of moving on to the next resolved
                     // address.
@@ -172,8 +166,9 @@ namespace TorleTor
             _socket.ReceiveBufferSize = ReadBufferSize;
             _socket.SendBufferSize = WriteBufferSize;
             _socket.NoDelay = true;
-            state.workSocket = _socket;
-            NewPortData newData = new NewPortData(new object(), new object(), new object(), new object(), _socket, IP, false);
+            TakeReplies(_socket);
+            Receive(new StateObject { workSocket = _socket });
+            NewPortData newData = new NewPortData(new object(), new object(), new object(), new object(), _socket, HostKey, false);
             lock (SocketsListLock)
             {
                 SocketsList.Add(newData);
@@ -182,20 +177,18 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Always drops any listed socket for this IP and opens a new one. The connection then
-        /// takes the entry's locks so all users of the host are serialized on them.
+        /// Takes the listed socket of this host and port while it is connected, else opens a new
+        /// one. The connection then takes the entry's locks so all users of the host are
+        /// serialized on them.
         /// </summary>
         private void CreateAndConnectSocket()
         {
-            NewPortData newData = GetFromActiveSocketsList(IP);
-            if (newData != null)
-                RemoveFromActiveSocketsList(IP);
-            newData = CreateNewSocket();
+            NewPortData newData = GetFromActiveSocketsList(HostKey);
             if (newData == null ||
                 !((Socket)newData.Port).Connected)
             {
                 if (newData != null)
-                    RemoveFromActiveSocketsList(IP);
+                    RemoveFromActiveSocketsList(HostKey);
                 newData = CreateNewSocket();
             }
             else
@@ -204,7 +197,7 @@ namespace TorleTor
                 _socket.SendTimeout = WriteTimeout;
                 if (!IsSocketConnected())
                 {
-                    RemoveFromActiveSocketsList(IP);
+                    RemoveFromActiveSocketsList(HostKey);
                     newData = CreateNewSocket();
                 }
             }
@@ -220,9 +213,8 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Probes the link by sending two single zero bytes. A closed connection usually shows only
-        /// on the second send, so a single probe is not enough. The peer receives these bytes as
-        /// data.
+        /// Probes the link without sending anything: a socket that polls readable with nothing to
+        /// read was closed by the peer.
         /// </summary>
         private bool IsSocketConnected()
         {
@@ -232,14 +224,7 @@ namespace TorleTor
                 if (_socket.Connected == false)
                     return false;
 
-                // This is how you can determine whether a socket is still connected.
-                
-                    byte[] tmp = new byte[1];
-                    _socket.Send(tmp);
-                    _socket.Send(tmp);
-
-                    // Connected socket.
-                    return true;
+                return !(_socket.Poll(0, SelectMode.SelectRead) && _socket.Available == 0);
 
             }
             catch
@@ -253,7 +238,8 @@ namespace TorleTor
         /// <summary>
         /// A dead or missing socket is rebuilt before use. For a protected module the login is
         /// checked and then logged out again right away. The catch-all at the end logs without
-        /// rethrowing, so other failures leave the connection silently unconnected.
+        /// rethrowing, so other failures leave the connection silently unconnected. A connected
+        /// link then opens the HDLC session when the owner's protocol is Hdlc.
         /// </summary>
         public override void Connect()
         {
@@ -263,12 +249,13 @@ namespace TorleTor
                     CreateAndConnectSocket();
                 else if (!IsSocketConnected())
                     CreateAndConnectSocket();
+                TakeReplies(_socket);
 
                 if (IsProtected)
                 {
                     if (NetworkModuleType == NetworkModuleType.Tibbo)
                     {
-                        if (!NewTibboDS.Login(this, Password))
+                        if (!TibboDS.Login(this, Password))
                         {
                             Disconnect();
                             // Thrown after Disconnect so the shared socket entry is released
@@ -276,7 +263,7 @@ namespace TorleTor
                             throw new TibboDSLoginException();
                         }
                         else
-                            NewTibboDS.Logout(this);
+                            TibboDS.Logout(this);
                     }
                 }
 
@@ -316,15 +303,17 @@ namespace TorleTor
             {
                 Logger.Log(System.Diagnostics.TraceEventType.Error, "TCPIPConnection Connection Faild ," + "Connect method:" + Environment.NewLine + ex);
             }
+            if (Connected)
+                CheckHdlcProtocolAndOpenHdlcSession();
         }
 
         /// <summary>
         /// base.Disconnect runs first. The shared socket is closed and unlisted only when this was
         /// the last active connection on it; otherwise only this instance drops its reference.
         /// </summary>
-        public override void Disconnect()
+        public override void Disconnect(bool closeHdlcSession = true)
         {
-            base.Disconnect();
+            base.Disconnect(closeHdlcSession);
 
             //-- The shared socket is closed only when the last connection using it is removed.
             if (ConnectionPortData != null)
@@ -349,6 +338,11 @@ namespace TorleTor
             get { return _socket != null && _socket.Connected; }
         }
 
+        public override string ToString()
+        {
+            return HostKey;
+        }
+
         public override int RetryCount
         {
             get
@@ -371,6 +365,7 @@ namespace TorleTor
         {
             try
             {
+                TakeReplies(_socket);
                 if (count < MaxPacketSize)
                     _socket.Send(buffer, offset, count, new SocketFlags());
                 else
@@ -598,301 +593,6 @@ namespace TorleTor
             return true;
         }
 
-        /// <summary>创建定时器
-        /// </summary>
-        private void CreateTimer()
-        {
-            state = new StateObject();
-            _timer = new System.Windows.Forms.Timer();
-            _timer.Interval = 10;
-            _timer.Tick += TimerOnTick;
-            _timer.Start();
-            _timer.Enabled = true;
-        }
-
-        /// <summary>定时器触发时接收数据
-        /// </summary>
-        /// <param name="sender">发送者</param>
-        /// <param name="eventArgs">参数</param>
-        private void TimerOnTick(object sender, EventArgs eventArgs)
-        {
-            _timer.Enabled = false; ;
-            _timer.Stop();
-
-            try
-            {
-                lock (_inRecievingLock)
-                {
-                    if (_socket == null)
-                        return;
-
-                    Receive();
-                    // receiveDone is static, so a Set from any instance, including the Set at the
-                    // end of GetResult or SendCommandAndGetHdlcResult, can release this wait.
-                    receiveDone.WaitOne();
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Log(System.Diagnostics.TraceEventType.Error, "Exception Generated in EthernetConnection class, Read method" + Environment.NewLine + ex.Message);
-            }
-            finally
-            {
-                // Restarts polling every 10 ms whether or not the receive succeeded.
-                _timer.Enabled = true;
-                _timer.Start();
-            }
-        }
-
-        /// <summary>
-        /// The count check runs outside the list lock, so the read of element 0 can race with
-        /// another consumer.
-        /// </summary>
-        private byte[] GetFirstRecievedPacket()
-        {
-            if (_recieveDataList.Count > 0)
-            {
-                var firstReceiveData = _recieveDataList[0];
-                lock (_recievedDataListLock)
-                {
-                    _recieveDataList.RemoveAt(0);
-                }
-                return firstReceiveData;
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// Returns and removes the first queued packet whose bytes at startIndex match
-        /// compareArray. A packet shorter than startIndex plus the compare length makes Array.Copy
-        /// throw.
-        /// </summary>
-        private byte[] GetSpecificRecievedPacket(int startIndex, byte[] compareArray)
-        {
-            byte[] firstReceiveData = null;
-            lock (_recievedDataListLock)
-            {
-                foreach (var recieve in _recieveDataList)
-                {
-                    var specificReceive = new byte[compareArray.Length];
-                    Array.Copy(recieve, startIndex, specificReceive, 0, compareArray.Length);
-                    var equals = true;
-
-                    for (var i = 0; i < compareArray.Length; i++)
-                    {
-                        if (compareArray[i] != specificReceive[i])
-                        {
-                            equals = false;
-                            break;
-                        }
-                    }
-
-                    if (equals)
-                    {
-                        firstReceiveData = recieve;
-                        _recieveDataList.Remove(recieve);
-                        break;
-                    }
-                }
-            }
-            return firstReceiveData;
-        }
-
-        protected override void FlushSerialPort()
-        {
-            try
-            {
-                lock (_recievedBytesRepositoryLock)
-                {
-                    _recievedBytesRepository = new byte[0];
-                }
-                lock (_recievedDataListLock)
-                {
-                    _recieveDataList.Clear();
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Log(System.Diagnostics.TraceEventType.Error, ex.Message);
-            }
-        }
-
-        /// <summary>
-        /// Serialized per host by _sendCommandLock. Each send attempt polls up to
-        /// retryCountForGetHdlcPacket times, sleeping sleepBetweenGetResult ms before each poll.
-        /// Example with the defaults: 5 polls of 100 ms plus a 500 ms pause, about 1 s per attempt.
-        /// Returns null when every attempt fails.
-        /// </summary>
-        public override string SendCommandAndGetResult(string command, bool clearRecieveDataList = false, int searchStartIndex = 0, byte[] compareArray = null, int retryCountForSend = 1, int retryCountForGetHdlcPacket = 5, int sleepBetweenGetResult = 100, bool packetRecieveMode = true)
-        {
-            lock (_sendCommandLock)
-            {
-                var currentRetry = 0;
-
-                for (var retry = 0; retry < retryCountForSend; retry++)
-                {
-                    try
-                    {
-                        if (currentRetry > 0)
-                        {
-                            Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Retry Sending");
-                            // Stale bytes from the failed attempt are cleared so they are not read
-                            // as the reply to the resend.
-                            FlushSerialPort();
-                        }
-
-                        SendCommand(command, clearRecieveDataList, true, true);
-                        currentRetry++;
-
-                        for (var getHdlcPacketRetry = 0;
-                            getHdlcPacketRetry < retryCountForGetHdlcPacket;
-                            getHdlcPacketRetry++)
-                        {
-                            Thread.Sleep(sleepBetweenGetResult);
-
-                            if (_recieveDataList.Count > 0)
-                            {
-                                var receiveData = compareArray == null
-                                    ? GetFirstRecievedPacket()
-                                    : GetSpecificRecievedPacket(searchStartIndex, compareArray);
-
-                                if (receiveData != null)
-                                {
-                                    return Encoding.Default.GetString(receiveData);
-                                }
-                            }
-                            else
-                            {
-                                lock (_recievedBytesRepositoryLock)
-                                {
-                                    if (_recievedBytesRepository.Length != 0)
-                                        ProcessRecievedData(packetRecieveMode);
-                                }
-                            }
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Log(System.Diagnostics.TraceEventType.Error, ex.Message);
-                    }
-                    Thread.Sleep(500);
-                }
-            }
-            return null;
-        }
-
-        /// <summary>设置发送命令
-        /// </summary>
-        /// <param name="command">命令</param>
-        /// <param name="clearRecieveDataList">清除接收列表</param>
-        /// <param name="encodePacket">是否按协议编码</param>
-        /// <param name="hasHeaderAndCrc">是否带头部</param>
-        public override void SendCommand(string command, bool clearRecieveDataList, bool encodePacket, bool hasHeaderAndCrc = true)
-        {
-            if (clearRecieveDataList)
-                FlushSerialPort();
-
-            // Encoded packets go through the owner's protocol. Raw strings with a header and CRC
-            // are sent as code page 1252 bytes, and those without are treated as hex text.
-            lock (_sendCommandLock)
-            {
-                var buffer = encodePacket ? Owner.Protocol.EncodePacket(command) :
-                               hasHeaderAndCrc ?
-                               Encoding.GetEncoding(1252).GetBytes(command) :
-                               StringToByteArray(command);
-                Write(buffer, 0, buffer.Length);
-            }
-        }
-
-        /// <summary>
-        /// Parses pairs of hex digits. A string of odd length gives an empty array, and a non-hex
-        /// pair throws.
-        /// </summary>
-        static private byte[] StringToByteArray(string hex)
-        {
-            var retByteList = new List<byte>();
-
-            if (hex.Length % 2 == 0)
-            {
-                for (int index = 0; index < hex.Length - 1; index += 2)
-                    retByteList.Add(Convert.ToByte(hex.Substring(index, 2), 16));
-            }
-
-            return retByteList.ToArray();
-        }
-
-        /// <summary>
-        /// Returns the raw packet as code page 1252 text. When the protocol is HDLC, buffer briefly
-        /// holds the parsed data but is then overwritten with the raw packet bytes.
-        /// </summary>
-        public override string GetResult(out byte[] buffer, bool packetRecieveMode, int retryCountForHdlcPacket = 5, int sleepBetweenGetResult = 100, int searchStartIndex = 0, byte[] compareArray = null)
-        {
-            buffer = new byte[0];
-
-            for (var i = 0; i < retryCountForHdlcPacket; i++)
-            {
-                Thread.Sleep(sleepBetweenGetResult);
-
-                if (_recieveDataList.Count > 0)
-                {
-                    var receiveData = compareArray == null ? GetFirstRecievedPacket() : GetSpecificRecievedPacket(searchStartIndex, compareArray);
-
-                    if (receiveData != null)
-                    {
-                        if (Owner.Protocol is Hdlc)
-                        {
-                            HdlcPacket result;
-                            if (TryParse(receiveData, 0, receiveData.Length, out result))
-                            {
-                                buffer = result.GetData();
-                            }
-                        }
-
-                        buffer = receiveData;
-
-                        return Encoding.GetEncoding(1252).GetString(receiveData);
-                    }
-                }
-                else if (_recievedBytesRepository.Length != 0)
-                    ProcessRecievedData(packetRecieveMode);
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// Polls before sleeping, unlike the overload above. A packet counts as a result only when
-        /// it parses and carries non-empty data; other packets are consumed and dropped.
-        /// </summary>
-        public override HdlcPacket GetResult(int test, out byte[] buffer, bool packetRecieveMode, int retryCountForHdlcPacket = 5, int sleepBetweenGetResult = 100, int searchStartIndex = 0, byte[] compareArray = null)
-        {
-            buffer = new byte[0];
-            for (var i = 0; i < retryCountForHdlcPacket; i++)
-            {
-                if (_recieveDataList.Count > 0)
-                {
-                    var receiveData = compareArray == null ? GetFirstRecievedPacket() : GetSpecificRecievedPacket(searchStartIndex, compareArray);
-
-                    if (receiveData != null)
-                    {
-                        HdlcPacket result = null;
-
-                        if (TryParse(receiveData, 0, receiveData.Length, out result))
-                            buffer = result.GetData();
-
-                        if (buffer != null && buffer.Length != 0)
-                            return result;
-                    }
-                }
-                else if (_recievedBytesRepository.Length != 0)
-                    ProcessRecievedData(packetRecieveMode);
-
-                Thread.Sleep(sleepBetweenGetResult);
-            }
-
-            receiveDone.Set();
-            return null;
-        }
-
         public override void Dispose()
         {
         }
@@ -961,7 +661,7 @@ namespace TorleTor
                         var strCrc = headerParts[4].Replace("*", string.Empty);
                         int crc = Convert.ToInt32(strCrc);
 
-                        var fileCrc = CreateCrc16(dataFile, 0, dataFile.Length);
+                        var fileCrc = HdlcPacket.CreateCrc16(dataFile, 0, dataFile.Length);
 
                         if (fileCrc == crc)
                             return true;
@@ -978,331 +678,42 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Cuts every complete frame, from one 0x7E to the next 0x7E inclusive, out of the receive
-        /// repository and queues it. Bytes after the last flag stay in the repository until more
-        /// data arrives. Example: with bytes 7E 01 7E 02 the frame 7E 01 7E is queued and 02 is
-        /// left behind.
+        /// Reads at most 512 bytes per call into the state buffer of the socket. ReceiveCallback
+        /// starts the next read, so the socket is read without pause for as long as it is open.
         /// </summary>
-        private void ProcessRecievedData(bool packetRecieveMode = true)
+        private void Receive(StateObject state)
         {
-            var flagIndex = new List<int>();
-
-            lock (_recievedBytesRepositoryLock)
-            {
-
-                int index;
-
-                for (index = 0; index < _recievedBytesRepository.Length; index++)
-                {
-                    if (_recievedBytesRepository[index] == 0x7E)
-                        flagIndex.Add(index);
-                }
-
-                while (flagIndex.Count > 1)
-                {
-                    // The frame runs from the first flag to the second flag inclusive, so its
-                    // length is the flag distance plus one. For flags at 0 and 5 the frame is 6
-                    // bytes long.
-                    var recievePacket = new byte[flagIndex[1] - flagIndex[0] + 1];
-                    Array.Copy(_recievedBytesRepository, flagIndex[0], recievePacket, 0, recievePacket.Length);
-
-                    _recieveDataList.Add(recievePacket);
-
-                    _recievebyteFlag = false;
-
-                    var firstRemnantOfRecievedPacket = new byte[0];
-
-                    if (flagIndex[0] > 0)
-                    {
-                        firstRemnantOfRecievedPacket = new byte[flagIndex[0]];
-                        Array.Copy(_recievedBytesRepository, 0, firstRemnantOfRecievedPacket, 0, firstRemnantOfRecievedPacket.Length);
-                    }
-
-
-                    var secondRemnantOfRecievedPacket = new byte[0];
-                    if (flagIndex[1] < _recievedBytesRepository.Length - 1)
-                    {
-                        secondRemnantOfRecievedPacket = new byte[_recievedBytesRepository.Length - 1 - flagIndex[1]];
-                        Array.Copy(_recievedBytesRepository, flagIndex[1] + 1, secondRemnantOfRecievedPacket, 0, secondRemnantOfRecievedPacket.Length);
-                    }
-
-
-                    // The repository is rebuilt from the bytes before the first flag and the bytes
-                    // after the second flag.
-                    _recievedBytesRepository = new byte[0];
-
-                    if (firstRemnantOfRecievedPacket.Length != 0)
-                    {
-                        // This only resizes the array to hold the leading remnant; its bytes are
-                        // not copied in here, so those positions stay zero.
-                        Array.Resize(ref _recievedBytesRepository, firstRemnantOfRecievedPacket.Length);
-                    }
-
-                    if (secondRemnantOfRecievedPacket.Length != 0)
-                    {
-                        var oldLen = _recievedBytesRepository.Length;
-                        Array.Resize(ref _recievedBytesRepository, oldLen + secondRemnantOfRecievedPacket.Length);
-                        Array.Copy(secondRemnantOfRecievedPacket, 0, _recievedBytesRepository, oldLen, secondRemnantOfRecievedPacket.Length);
-                    }
-
-
-
-                    // Both flags of the consumed frame are dropped. The remaining indices are
-                    // shifted back by the frame length so they point into the rebuilt repository.
-                    flagIndex.RemoveAt(0);
-                    flagIndex.RemoveAt(0);
-
-                    for (int i = 0; i < flagIndex.Count; i++)
-                    {
-                        flagIndex[i] = flagIndex[i] - recievePacket.Length;
-                    }
-                }
-            }
-        }
-
-
-
-        /// <summary>
-        /// The command bytes are turned into a string with the system default code page before
-        /// being sent. The first queued packet that parses is returned along with its data.
-        /// </summary>
-        public override HdlcPacket SendCommandAndGetHdlcResult(byte[] command, out byte[] data, bool clearRecieveDataList, int retryCountForSend = 1,
-            int retryCountForGetHdlcPacket = 5, int sleepBetweenGetResult = 100)
-        {
-            data = new byte[0];
-
-            lock (_sendCommandLock)
-            {
-                var currentRetry = 0;
-
-                for (var retry = 0; retry < retryCountForSend; retry++)
-                {
-                    try
-                    {
-                        if (currentRetry > 0)
-                        {
-                            Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Retry Sending");
-                            FlushSerialPort();
-                        }
-
-                        var commandStr = Encoding.Default.GetString(command);
-
-                        SendCommand(commandStr, clearRecieveDataList, true, true);
-                        currentRetry++;
-
-                        for (var getHdlcPacketRetry = 0;
-                            getHdlcPacketRetry < retryCountForGetHdlcPacket;
-                            getHdlcPacketRetry++)
-                        {
-                            Thread.Sleep(sleepBetweenGetResult);
-
-                            if (_recieveDataList.Count > 0)
-                            {
-                                var receiveData = GetFirstRecievedPacket();
-
-                                if (receiveData != null)
-                                {
-                                    HdlcPacket result;
-                                    if (TryParse(receiveData, 0, receiveData.Length, out result))
-                                    {
-                                        data = result.GetData();
-                                        return result;
-                                    }
-                                }
-                            }
-                            else
-                            {
-                                lock (_recievedBytesRepositoryLock)
-                                {
-                                    if (_recievedBytesRepository.Length != 0)
-                                        ProcessRecievedData();
-                                }
-                            }
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Log(System.Diagnostics.TraceEventType.Error, ex.Message);
-                    }
-                    Thread.Sleep(500);
-                }
-            }
-
-            receiveDone.Set();
-            return null;
-        }
-
-
-
-
-        /// <summary>
-        /// Reads at most 512 bytes per call into the shared state buffer. ReceiveCallback always
-        /// sets receiveDone, which releases the timer tick waiting on it.
-        /// </summary>
-        private void Receive()
-        {
-            try
-            {
-                _socket.BeginReceive(state.buffer, 0, 512, 0, ReceiveCallback, state);
-
-            }
-            catch (Exception)
-            {
-                throw;
-            }
-
+            state.workSocket.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, ReceiveCallback, state);
         }
 
         /// <summary>
-        /// Appends only the bytesRead bytes to the repository under its lock and marks that bytes
-        /// arrived. Framing is left to ProcessRecievedData. The log line dumps the whole 512-byte
-        /// buffer, not just the bytes read.
+        /// Hands the bytesRead bytes to the connection that sent last on the socket and reads on.
+        /// Framing is left to the readers. A closed socket ends the reads. The log line dumps the
+        /// whole 512-byte buffer, not just the bytes read.
         /// </summary>
         private void ReceiveCallback(IAsyncResult ar)
         {
+            var state = (StateObject)ar.AsyncState;
             try
             {
-                state = (StateObject)ar.AsyncState;
-
-                var bytesRead = _socket.EndReceive(ar);
+                var bytesRead = state.workSocket.EndReceive(ar);
 
                 // Data was received from the asynchronous read. 
                 if (bytesRead > 0)
                 {
-                    lock (_recievedBytesRepositoryLock)
-                    {
-                        _recievebyteFlag = true;
-                        if (_recievedBytesRepository == null)
-                            _recievedBytesRepository = new byte[0];
-
-                        Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Byte Recieved");
-                        Logger.Log(System.Diagnostics.TraceEventType.Verbose, CreatePacketLogString(state.buffer));
-                        var oldLen = _recievedBytesRepository.Length;
-                        Array.Resize(ref _recievedBytesRepository, oldLen + bytesRead);
-                        Array.Copy(state.buffer, 0, _recievedBytesRepository, oldLen, bytesRead);
-                    }
+                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Byte Recieved");
+                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, CreatePacketLogString(state.buffer));
+                    AddRecievedBytes(state.workSocket, state.buffer, bytesRead);
+                    Receive(state);
+                    return;
                 }
-            }
-            catch (Exception)
-            {
-                throw;
-            }
-            finally
-            {
-                // Set in finally so the timer thread blocked on receiveDone is released even when
-                // EndReceive throws.
-                receiveDone.Set();
-            }
-        }
-
-        /// <summary>
-        /// Turns any parse failure into false with a null result after logging it, so callers must
-        /// check the return value before using result.
-        /// </summary>
-        public static bool TryParse(byte[] buffer, int offset, int count, out HdlcPacket result)
-        {
-            try
-            {
-                result = Parse(buffer, offset, count);
-                return true;
             }
             catch (Exception ex)
             {
-                Logger.Log(System.Diagnostics.TraceEventType.Error, ex.Message);
-                result = null;
-                return false;
+                Logger.Log(System.Diagnostics.TraceEventType.Verbose, "TCPIPConnection receive ended: " + ex.Message);
             }
+            ReleasePort(state.workSocket);
         }
-
-        /// <summary>
-        /// Throws when the decoded length minus 7 differs from the packet's declared data length,
-        /// or when the CRC fails. The 7 is the frame overhead counted around the data once the
-        /// flags are removed.
-        /// </summary>
-        public static HdlcPacket Parse(byte[] buffer, int offset, int count)
-        {
-            var convertedBuffer = HdlcToBytes(buffer, offset, count);
-            var result = new HdlcPacket(convertedBuffer);
-
-            if (convertedBuffer.Length - 7 != result.DataLength)
-                throw new InvalidDataInRecordException("Invalid Packet Lenght : " + Encoding.GetEncoding(1252).GetString(buffer));
-            if (!PacketCrcIsValid(convertedBuffer))
-                throw new InvalidDataInRecordException("Invalid Packet Crc : " + Encoding.GetEncoding(1252).GetString(buffer));
-
-            return result;
-        }
-
-        /// <summary>
-        /// Strips the first and last byte (the 0x7E flags) and undoes byte stuffing: 0x7D 0x5E
-        /// becomes 0x7E and 0x7D 0x5D becomes 0x7D. Example: 7E 01 7D 5E 02 7E decodes to 01 7E 02.
-        /// An escape byte followed by any other value adds nothing to the output.
-        /// </summary>
-        private static byte[] HdlcToBytes(IList<byte> buffer, int offset, int count)
-        {
-            var list = new List<byte>();
-
-            var num = 1;
-            while (num < count - 1)
-            {
-                if (buffer[num + offset] == 125)
-                {
-                    num++;
-
-                    switch (buffer[num + offset])
-                    {
-                        case 94:
-                            list.Add(0x7E);
-                            break;
-                        case 93:
-                            list.Add(0x7D);
-                            break;
-                    }
-                }
-                else
-                    list.Add(buffer[num + offset]);
-                num++;
-            }
-
-            return list.ToArray();
-        }
-
-        /// <summary>
-        /// The last two bytes of a decoded packet hold the CRC with the low byte first. The CRC
-        /// covers every byte before them.
-        /// </summary>
-        private static bool PacketCrcIsValid(IList<byte> buffer)
-        {
-            var crc = CreateCrc16(buffer, 0, buffer.Count - 2);
-            var high = (byte)((crc >> 8) & 0xFF);
-            var low = (byte)(crc & 0xFF);
-            var indexOfCrc = buffer.Count - 2;
-            return (buffer[indexOfCrc] == low && buffer[indexOfCrc + 1] == high);
-        }
-
-        /// <summary>
-        /// CRC-16 with the reflected polynomial 0xA001 and an initial value of 0xFFFF, with no
-        /// final XOR. The loop runs from offset up to count, so count acts as an end index, not a
-        /// length. Every caller shown passes offset 0, where the two readings agree.
-        /// </summary>
-        private static ushort CreateCrc16(IList<byte> buffer, int offset, int count)
-        {
-            ushort crc = 0xFFFF;
-
-            for (var i = offset; i < count; i++)
-            {
-                crc = (ushort)(crc ^ buffer[i]);
-
-                for (var j = 0; j < 8; j++)
-                {
-                    var b = crc;
-                    crc >>= 1;
-                    if ((b & 1) != 0)
-                        crc = (ushort)(crc ^ 0xA001);
-                }
-            }
-            return crc;
-        }
-
 
         /// <summary>
         /// The year is split through its hex form into a low byte and a high byte. Example: 2024 is

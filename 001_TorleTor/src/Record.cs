@@ -1,0 +1,9 @@
+namespace TorleTor
+{
+    /// <summary>
+    /// Base of every record a device gives (clock, access-control, sensor, face records...).
+    /// </summary>
+    public class Record
+    {
+    }
+}
