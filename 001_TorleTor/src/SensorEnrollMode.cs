@@ -9,6 +9,10 @@ namespace TorleTor
         TwoTime = 0x31,
         TwoTimeWith2Request = 50,
         TwoTemplates = 0x41,
-        TwoTemplatesWith2Request = 0x42
+        TwoTemplatesWith2Request = 0x42,
+        /// <summary>
+        /// Read back before the module reports its mode (parameter 101).
+        /// </summary>
+        None = 0
     }
 }

@@ -24,14 +24,8 @@ namespace TorleTor
         public const int TemplateSize = 1664;
 
         private bool _useExtendedMode;
-        private bool _isInSendCommandAndGetResultWithUserInputTimeout;
         private string _firmwareVer;
         private int _userInputTimeout = 30;
-
-        ///<summary>
-        /// Occurs when communicating with sensor.
-        /// </summary>
-        public event ProgressChangedEventHandler ProgressChanged;
 
         /// <summary>
         /// Initialize a new instance of <see cref="SensorSilkId"/> class.
@@ -437,7 +431,7 @@ namespace TorleTor
 
         private void LoadSensorType()
         {
-            SensorType = (SensorType)ReadParameter(110);
+            SensorType = (SensorType)ReadParameter(104);
         }
 
         private void LoadVersion()
@@ -590,7 +584,7 @@ namespace TorleTor
             if (r.ScanStateZk == ScanStateZk.Success)
             {
                 _connection.GetResult(out byte[] resData);
-                var record = ZkSensorRecord.Parse(Encoding.Default.GetString(resData));
+                var record = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(resData));
                 _connection.GetResult(out byte[] data);
                 int number = Convert.ToInt32(record.Param);
                 // A user count of zero returns null, while the out list stays empty.
@@ -606,7 +600,7 @@ namespace TorleTor
                     if (receivedText != null) record = ZkSensorRecord.Parse(receivedText);
                 }
 
-                result = SensorUserZk.GetUsers(resData);
+                result = SensorUserZk.GetUsers(data);
             }
 
             return r.ConvertToSensorRecord();
@@ -2011,17 +2005,17 @@ namespace TorleTor
             string strSend = "89" + FormatID(Convert.ToInt32(userId)).Substring(0, 4) + Format(0).Substring(0, 4) + FormatID(0) + FormatFlag(0);
             _connection.SendCommand(strSend);
 
-            string receivedText = _connection.GetResult(out byte[] result, SensorPacketSize);
+            string receivedText = _connection.GetResult(out byte[] result);
             var temp = ZkSensorRecord.Parse2(receivedText);
             // The reply starts with two 13-byte records, and the payload begins at offset 26.
             var resultData1 = new byte[SensorPacketSize];
             var resultData2 = new byte[SensorPacketSize];
             Array.Copy(temp, 0, resultData1, 0, SensorPacketSize);
-            ZkSensorRecord record = ZkSensorRecord.Parse(Encoding.Default.GetString(resultData1));
+            ZkSensorRecord record = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(resultData1));
             if (record.ScanStateZk == ScanStateZk.Success)
             {
-                Array.Copy(temp, 0, resultData2, 0, SensorPacketSize);
-                ZkSensorRecord record1 = ZkSensorRecord.Parse(Encoding.Default.GetString(resultData2));
+                Array.Copy(temp, SensorPacketSize, resultData2, 0, SensorPacketSize);
+                ZkSensorRecord record1 = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(resultData2));
                 byte[] data = new byte[temp.Length - 26];
                 if (temp.Length > (26)) Array.Copy(temp, 26, data, 0, temp.Length - 26);
                 var s = _connection.GetResult(out result);
@@ -2031,6 +2025,9 @@ namespace TorleTor
                     Array.Copy(result, 0, data, data.Length - result.Length, result.Length);
                     s = _connection.GetResult(out result);
                 }
+                // The second record gives the size of one template; the payload holds them one after another.
+                for (var i = 0; record1.Size > 0 && i + record1.Size <= data.Length; i += (int)record1.Size)
+                    temlateList.Add(data.Skip(i).Take((int)record1.Size).ToArray());
             }
 
 
@@ -2096,8 +2093,14 @@ namespace TorleTor
             ZkSensorRecord zkSensorRecord = ZkSensorRecord.Parse(receivedText);
             SensorRecord sensorRecord = zkSensorRecord.ConvertToSensorRecord();
 
+            // The time follows the record: hour, minute, a spare byte and second.
             if (sensorRecord.ScanState == ScanState.Success)
-                return DateTime.MinValue;
+            {
+                _connection.GetResult(out byte[] data);
+                zkSensorRecord.ExtraData = data;
+                zkSensorRecord.CalcDateTime();
+                return zkSensorRecord.DateTime;
+            }
 
             return DateTime.MinValue;
         }
@@ -2147,19 +2150,18 @@ namespace TorleTor
             var resultData1 = new byte[SensorPacketSize];
             var resultData2 = new byte[SensorPacketSize];
             Array.Copy(temp, 0, resultData1, 0, SensorPacketSize);
-            ZkSensorRecord record = ZkSensorRecord.Parse(Encoding.Default.GetString(resultData1));
+            ZkSensorRecord record = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(resultData1));
             if (record.ScanStateZk == ScanStateZk.Success)
             {
                 // The second record holds the user count, template count and template size in its
                 // halves and Size.
                 Array.Copy(temp, SensorPacketSize, resultData2, 0, SensorPacketSize);
-                ZkSensorRecord record1 = ZkSensorRecord.Parse(Encoding.Default.GetString(resultData2));
+                ZkSensorRecord record1 = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(resultData2));
                 var numberOfUsers = record1.ParamFirstHalf;
                 var numberOfTemplates = record1.ParamSecondHalf;
                 var sizeTemplate = record1.Size;
                 byte[] data = new byte[temp.Length - 26];
                 if (temp.Length > (26)) Array.Copy(temp, 26, data, 0, temp.Length - 26);
-                result = data;
 
                 for (int i = 1; i < numberOfUsers; i++)
                 {
@@ -2171,6 +2173,7 @@ namespace TorleTor
                         s = _connection.GetResult(out result1);
                     }
                 }
+                result = data;
             }
             return record.ConvertToSensorRecord();
         }

@@ -17,7 +17,6 @@ namespace TorleTor {
         private int _userInputTimeout = 30;
         private bool _useExtendedMode;
         public bool ChangeFreeScan { get; set; }
-        private bool _isInSendCommandAndGetResultWithUserInputTimeout;
         private string _firmwareVer;
 
         #region .ctor
@@ -227,7 +226,7 @@ namespace TorleTor {
             return recParse;
         }
         public override SensorRecord DeleteByID(int id) {
-            string strUserID = Format(id);
+            string strUserID = FormatID(id);
             //Command String 
             string commandString = "16" + strUserID + "0000000000";
             //Send Command and Receive Result 
@@ -781,7 +780,7 @@ namespace TorleTor {
                         while (true) {
                             try {
                                 string recResult = _connection.GetResult(SensorPacketSize);
-                                SensorRecordEx recrecParse = SensorRecordEx.Parse(recResult);
+                                ZkSensorRecordEx recrecParse = ZkSensorRecordEx.Parse(recResult);
                                 if (IsFirstPacket && progressBar != null) {
                                     progressBar.Maximum = (int)recrecParse.NumberOfDataPackets;
                                     IsFirstPacket = false;

@@ -55,7 +55,7 @@ namespace TorleTor
     /// <summary>
     /// Determines the display mode of the fingerprint acquisition center
     /// </summary>
-    public enum ZkEnrollDisplacementMode
+    public enum EnrollDisplacementMode
     {
         /// <summary>
         /// Do not check the distance of the fingerprint displacement
@@ -116,7 +116,7 @@ namespace TorleTor
     /// <summary>
     /// Control the time delay between the pressing fingers of the sensor
     /// </summary>
-    public enum ZkFreeScanDelayMode
+    public enum FreeScanDelayMode
     {
         /// <summary>
         /// No delay interval, no registration and verification time limit
@@ -203,7 +203,7 @@ namespace TorleTor
     /// <summary>
     /// Check increment mode for regsiter and verification
     /// </summary>
-    public enum ZkFastMode
+    public enum FastMode
     {
         /// <summary>
         /// Non fast mode
@@ -244,7 +244,7 @@ namespace TorleTor
     /// <summary>
     /// Lighting condition where the sensor is place at
     /// </summary>
-    public enum ZkLighteningCondition
+    public enum LighteningCondition
     {
         /// <summary>
         /// Outdoor
@@ -260,7 +260,7 @@ namespace TorleTor
     /// <summary>
     /// Timeout period for comparing fingerprint characteristics
     /// </summary>
-    public enum ZkMatchingTimeoutMode
+    public enum MatchingTimeoutMode
     {
         /// <summary>
         /// Infinite waiting until fingerprint coming
@@ -371,7 +371,7 @@ namespace TorleTor
     /// <summary>
     /// Fingerprint capture rotation angle for the 3rd party fingerprint sensor
     /// </summary>
-    public enum ZkRotateImageMode
+    public enum RotateImageMode
     {
         /// <summary>
         /// Unrotation

@@ -12,12 +12,6 @@ namespace TorleTor
     public class ZkSensor : Sensor
     {
 
-        #region Events
-
-        public new event ProgressChangedEventHandler ProgressChanged;
-
-        #endregion
-
         #region Members
 
         private const int SensorPacketSize = 13;
@@ -33,7 +27,6 @@ namespace TorleTor
 
         private SensorEnrollModeZk _enrollMode;
         private bool _useExtendedMode;
-        private bool _isInSendCommandAndGetResultWithUserInputTimeout;
         private string _firmwareVer;
 
         #endregion
@@ -1779,7 +1772,7 @@ namespace TorleTor
 
             ZkSensorRecord record;
 
-            var result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
+            var result = SendCommandAndGetResultWithUserInputTimeout(cmdString, SensorPacketSize);
             record = ZkSensorRecord.Parse(result);
 
             if (record.ScanStateZk == ScanStateZk.Success
@@ -1805,7 +1798,7 @@ namespace TorleTor
 
                     cmdString = Convert.ToString(commandCode, 16) + userId + "0000000074";
 
-                    result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
+                    result = SendCommandAndGetResultWithUserInputTimeout(cmdString, SensorPacketSize);
                     record = ZkSensorRecord.Parse(result);
 
                     if (record.ScanStateZk == ScanStateZk.Success
@@ -1815,7 +1808,7 @@ namespace TorleTor
                         System.Threading.Thread.Sleep(1000);
 
                         SendNotification(SensorNotification.PunchSensor);
-                        result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
+                        result = SendCommandAndGetResultWithUserInputTimeout(cmdString, SensorPacketSize);
                         record = ZkSensorRecord.Parse(result);
                     }
 
@@ -1911,7 +1904,7 @@ namespace TorleTor
 
             SendNotification(SensorNotification.PunchSensor);
 
-            var result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
+            var result = SendCommandAndGetResultWithUserInputTimeout(cmdString, SensorPacketSize);
 
             var record = ZkSensorRecord.Parse(result);
             var res = record.ConvertToSensorRecord();
@@ -1927,7 +1920,7 @@ namespace TorleTor
 
             SendNotification(SensorNotification.PunchSensor);
 
-            var result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
+            var result = SendCommandAndGetResultWithUserInputTimeout(cmdString, SensorPacketSize);
 
             return ZkSensorRecord.Parse(result).ConvertToSensorRecord();
         }
@@ -2604,7 +2597,7 @@ namespace TorleTor
             {
                 byte[] resultData;
                 var resultStr2 = this._connection.GetResult(out resultData);
-                var countRecord = ZkSensorRecord.Parse(Encoding.Default.GetString(resultData));
+                var countRecord = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(resultData));
 
 
 
@@ -2659,7 +2652,7 @@ namespace TorleTor
 
 
         /// <summary>
-        /// No length is awaited. After a 500 ms pause the reply is read as an HDLC frame.
+        /// After a 500 ms pause the 13-byte reply is read.
         /// </summary>
         public override SensorRecord Disable()
         {
@@ -2669,7 +2662,7 @@ namespace TorleTor
 
             System.Threading.Thread.Sleep(500);
 
-            this._connection.GetHdlcPacket(out var cmdResult);
+            this._connection.GetResult(out var cmdResult, SensorPacketSize);
 
             return ZkSensorRecord.Parse(cmdResult).ConvertToSensorRecord();
         }
@@ -2694,7 +2687,7 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Same fixed 500 ms pause and HDLC read as Disable.
+        /// Same fixed 500 ms pause and read as Disable.
         /// </summary>
         public override SensorRecord Enable()
         {
@@ -2703,7 +2696,7 @@ namespace TorleTor
 
             System.Threading.Thread.Sleep(500);
 
-            this._connection.GetHdlcPacket(out var cmdResult);
+            this._connection.GetResult(out var cmdResult, SensorPacketSize);
 
             return ZkSensorRecord.Parse(cmdResult).ConvertToSensorRecord();
         }

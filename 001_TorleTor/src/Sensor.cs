@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace TorleTor
 {
-    public abstract class NewSensor : NewHardware
+    public abstract class Sensor : Hardware
     {
         #region Propreties :
         private const int SensorPacketSize = 13;
@@ -26,7 +26,7 @@ namespace TorleTor
 
         public int TemplateSize = 384;
         private int _userInputTimeout = 30;
-        private bool _isInSendCommandAndGetResultWithUserInputTimeout;
+        protected bool _isInSendCommandAndGetResultWithUserInputTimeout;
         private string _firmwareVer;
         #region "Protected Methods"
         protected string MakeLittleEndian(string s)
@@ -82,6 +82,33 @@ namespace TorleTor
         }
         protected abstract int ReadParameter(int id);
 
+        private int _enrollSteps = 1;
+
+        /// <summary>
+        /// Tells subscribers of ProgressChanged what the user must do now (the state is the notification).
+        /// </summary>
+        protected void SendNotification(SensorNotification notification)
+        {
+            var handler = ProgressChanged;
+            if (handler != null)
+                handler(this, new ProgressChangedEventArgs(0, notification));
+        }
+
+        protected void SetEnrollSteps(int steps)
+        {
+            _enrollSteps = steps;
+        }
+
+        /// <summary>
+        /// Reports the result of one enroll scan: the percentage done and the module's scan state.
+        /// </summary>
+        protected void SendEnrollResult(ScanState scanState, int step)
+        {
+            var handler = ProgressChanged;
+            if (handler != null)
+                handler(this, new ProgressChangedEventArgs(step * 100 / _enrollSteps, scanState));
+        }
+
         #endregion
 
         #region "Public Methods"
@@ -92,7 +119,7 @@ namespace TorleTor
             // Only forwards the cancel to the connection while a command is waiting for user
             // input; otherwise the flag alone is set.
             if (_isInSendCommandAndGetResultWithUserInputTimeout)
-                cn.CancelOperation();
+                _connection.CancelOperation();
         }
         public abstract SensorRecord CancelCommand();
         public abstract bool IsBusy();
@@ -110,8 +137,8 @@ namespace TorleTor
         public abstract SensorRecord DeleteTemplate(int id, byte[] template);
         public abstract SensorRecord DeleteAllTemplates();
         public abstract SensorRecord DeleteAllUsers();
-        public abstract List<SensorUserZk> GetUserIDList(ProgressBar progressBar);
-        public abstract List<SensorUserZk> GetUserIDList();
+        public abstract List<SensorUser> GetUserIDList(ProgressBar progressBar);
+        public abstract List<SensorUser> GetUserIDList();
         public abstract bool GetUserIdListAsync(out List<SensorUser> users);
         public abstract List<byte[]> GetUserTemplates(int id, ProgressBar progressBar);
         public abstract List<byte[]> GetUserTemplates(int id);
@@ -141,7 +168,10 @@ namespace TorleTor
         public abstract bool GetFreeScanState();
         public abstract bool SetFreeScanState(bool enable);
         public abstract SensorEnrollMode GetEnrollMode();
-        public abstract byte[] ScanImage(ProgressBar progressBar = null);
+        public virtual byte[] ScanImage(ProgressBar progressBar = null)
+        {
+            throw new NotSupportedException();
+        }
         public abstract FastMode GetFastMode();
         public abstract bool SetFastMode(FastMode fastMode);
         public abstract EnrollDisplacementMode GetEnrollDisplacementMode();
@@ -162,13 +192,40 @@ namespace TorleTor
         public abstract byte[] GetUserTemplate(int id, int templateIndex, ProgressBar progressBar);
         public abstract byte[] GetUserTemplate(int id, int templateIndex);
         public abstract ScanState SaveSystemParameters();
-        public abstract SensorRecord EnableSensor();
-        public abstract SensorRecord DisableSensor();
-        public abstract bool SetDateTime(DateTime dateTime);
-        public abstract DateTime GetDateTime();
-        public abstract SensorRecord ReadAllUsers(out List<SensorUserZk> result);
-        public abstract byte[] GetTemplateEx(int userId, int fingerIndex);
-        public abstract SensorRecord EnrollByTemplateEx(int id, byte[] template, EnrollOptions enrollOption);
+        public abstract SensorRecord Enable();
+        public abstract SensorRecord Disable();
+        public virtual bool SetDateTime(DateTime dateTime)
+        {
+            throw new NotSupportedException();
+        }
+        public virtual DateTime GetDateTime()
+        {
+            throw new NotSupportedException();
+        }
+        public virtual SensorRecord ReadAllUsers(out List<SensorUserZk> result)
+        {
+            throw new NotSupportedException();
+        }
+        public virtual byte[] GetTemplateEx(int userId, int fingerIndex)
+        {
+            throw new NotSupportedException();
+        }
+        public virtual SensorRecord EnrollByTemplateEx(int id, byte[] template, EnrollOptions enrollOption)
+        {
+            throw new NotSupportedException();
+        }
+        public virtual int GetFingerPrintIndex(int userId, byte[] template)
+        {
+            throw new NotSupportedException();
+        }
+        public virtual SensorRecord ResetConfigs()
+        {
+            throw new NotSupportedException();
+        }
+        public virtual bool UpdateFirmeWare(byte[] firmWareData, ProgressBar progressBar = null)
+        {
+            throw new NotSupportedException();
+        }
 
         #endregion
 
@@ -206,7 +263,7 @@ namespace TorleTor
 
                 // Set before decoding so the caller still receives the reported format even if
                 // pixel decoding later fails.
-                imageFormat = (ImageFormat)format;
+                imageFormat = (ImageFormat)(format + 48);
 
                 byte[] image1;
                 int imageCounter;
