@@ -16,7 +16,8 @@ namespace Devices
                 case "encoder": Encoder.OnlineEncoderDevice.Run(rest); break;
                 case "udppeer": UdpPeer.UdpPeer.Run(rest); break;
                 case "tibbo": Tibbo.TibboServer.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo"); break;
+                case "sensor": Sensor.SensorModule.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor"); break;
             }
         }
     }

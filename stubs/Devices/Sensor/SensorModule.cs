@@ -1,0 +1,361 @@
+// Stand-in for a fingerprint module (Suprema, ZK or SilkID dialect, see the subclasses): a loopback TCP server keeping
+// users with their templates (one per finger index), the module parameters, the last scanned image, firmware and a
+// clock, and answering the 13-byte frames (start, command, param, size, flag, checksum, 0x0A) and the multi-packet
+// transfers that ZkSensor, SensorSuprema and SensorSilkId send. A test puts a finger on it by setting Finger (the
+// template the finger gives); scans wait for it. Command line: Devices sensor <suprema|zk|silkid> <port>
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Devices.Sensor
+{
+    public abstract class SensorModule : IDisposable
+    {
+        public const byte Success = 0x61, ScanSuccess = 0x62, TimeOut = 0x6C, NotFound = 0x69, NotMatched = 0x6A,
+            MemFull = 0x6D, ExistId = 0x6E, Unsupported = 0x75, Canceled = 0x81, DataError = 0x82, DataOk = 0x83,
+            ExistFinger = 0x86;
+
+        /// <summary>Pause between replies that the host reads without a length, so each arrives on its own.</summary>
+        public static int Gap = 300;
+
+        private readonly TcpListener _listener;
+        private readonly List<TcpClient> _clients = new List<TcpClient>();
+        private readonly byte _startByte;
+        private readonly byte _cancelCommand;
+        private TimeSpan _clockOffset;
+
+        /// <summary>User id, then finger index, then template.</summary>
+        public readonly SortedDictionary<int, SortedDictionary<int, byte[]>> Users = new SortedDictionary<int, SortedDictionary<int, byte[]>>();
+        public readonly Dictionary<int, int> Parameters = new Dictionary<int, int>();
+        /// <summary>The template of the finger on the sensor; null while no finger is there.</summary>
+        public byte[] Finger { get; set; }
+        /// <summary>The last scanned image: 28-byte header (width, height, 0, 0, format, pixels, 0) and gray pixels.</summary>
+        public byte[] Image { get; protected set; }
+        public byte[] Firmware { get; protected set; }
+        public bool Enabled { get; protected set; } = true;
+        /// <summary>Set while a scan waits for a finger.</summary>
+        public readonly ManualResetEventSlim Waiting = new ManualResetEventSlim();
+        public int Capacity { get; set; } = 100;
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public DateTime Clock
+        {
+            get { return DateTime.Now + _clockOffset; }
+            set { _clockOffset = value - DateTime.Now; }
+        }
+
+        /// <summary>Template length this module makes from an image.</summary>
+        protected abstract int TemplateSize { get; }
+
+        protected SensorModule(byte startByte, byte cancelCommand, int port)
+        {
+            _startByte = startByte;
+            _cancelCommand = cancelCommand;
+            ResetParameters();
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        protected virtual void ResetParameters()
+        {
+            Parameters.Clear();
+            Parameters[98] = '0' + 10;      // user input timeout, seconds
+            Parameters[101] = 0x31;         // enroll mode
+            Parameters[104] = 0x33;         // sensor type: optical
+            Parameters[108] = 0x30;         // image format: gray
+            Parameters[113] = 0x34;         // baud rate: 57600
+        }
+
+        /// <summary>Values the module computes from its state; the others are stored ones.</summary>
+        protected virtual int ReadParameter(int id)
+        {
+            switch (id)
+            {
+                case 115: return TemplateCount;
+                case 116: return Capacity - TemplateCount;
+                default: return Parameters.TryGetValue(id, out var value) ? value : 0;
+            }
+        }
+
+        protected int TemplateCount => Users.Values.Sum(u => u.Count);
+
+        protected abstract void Handle(Link link, Frame frame);
+
+        private void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    var client = _listener.AcceptTcpClient();
+                    lock (_clients) _clients.Add(client);
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception) { }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            try
+            {
+                var link = new Link(client.GetStream(), _startByte);
+                Frame frame;
+                while ((frame = link.ReadFrame()) != null)
+                    lock (this) Handle(link, frame);
+            }
+            catch (Exception) { }
+            finally { client.Close(); }
+        }
+
+        // ---- users and templates ----
+
+        /// <summary>The user and finger index holding the template, or null.</summary>
+        protected Tuple<int, int> Match(byte[] template)
+        {
+            foreach (var user in Users)
+                foreach (var finger in user.Value)
+                    if (finger.Value.SequenceEqual(template))
+                        return Tuple.Create(user.Key, finger.Key);
+            return null;
+        }
+
+        /// <summary>
+        /// Enrolls a template under the option flag of the enroll command (71 add new, 79 auto id, 70 check id,
+        /// 84 check finger, 85 check finger with auto id, 92 duress, 74 continue, 00 none). Gives the status and the id.
+        /// </summary>
+        protected byte Enroll(ref int id, byte flag, byte[] template)
+        {
+            if (TemplateCount >= Capacity)
+                return MemFull;
+            if ((flag == 0x84 || flag == 0x85) && Match(template) != null)
+                return ExistFinger;
+            if (flag == 0x79 || flag == 0x85)
+                for (id = 1; Users.ContainsKey(id); id++) { }
+            if (flag == 0x71 && Users.ContainsKey(id))
+                return ExistId;
+            if (flag == 0x70 && !Users.ContainsKey(id))
+                return NotFound;
+            if (!Users.TryGetValue(id, out var fingers))
+                Users[id] = fingers = new SortedDictionary<int, byte[]>();
+            var index = 0;
+            while (fingers.ContainsKey(index)) index++;
+            fingers[index] = template;
+            return Success;
+        }
+
+        protected byte Delete(int id, int index)
+        {
+            if (!Users.TryGetValue(id, out var fingers) || !fingers.Remove(index))
+                return NotFound;
+            if (fingers.Count == 0)
+                Users.Remove(id);
+            return Success;
+        }
+
+        /// <summary>Every template of the user, in finger order; empty for an unknown user.</summary>
+        protected List<byte[]> Templates(int id)
+        {
+            return Users.TryGetValue(id, out var fingers) ? fingers.Values.ToList() : new List<byte[]>();
+        }
+
+        // ---- scans and images ----
+
+        /// <summary>
+        /// Waits for a finger (or the module's timeout) and takes its image. On a cancel command the scan ends with
+        /// Canceled and the cancel with Success; on timeout the scan ends with Time_Out. Then null is returned.
+        /// </summary>
+        protected byte[] Scan(Link link, Frame frame)
+        {
+            var deadline = DateTime.Now.AddSeconds(ReadParameter(98) - '0');
+            Waiting.Set();
+            try
+            {
+                while (Finger == null)
+                {
+                    if (link.DataAvailable)
+                    {
+                        var other = link.ReadFrame();
+                        if (other != null && other.Command == _cancelCommand)
+                        {
+                            link.Reply(frame, Canceled);
+                            link.Reply(other, Success);
+                            return null;
+                        }
+                        link.Next = other;
+                        Thread.Sleep(10);
+                    }
+                    if (DateTime.Now > deadline)
+                    {
+                        link.Reply(frame, TimeOut);
+                        return null;
+                    }
+                    Thread.Sleep(10);
+                }
+            }
+            finally { Waiting.Reset(); }
+            var template = Finger;
+            Image = ImageOf(template);
+            return template;
+        }
+
+        /// <summary>The gray image a finger gives: 96 x 96 pixels repeating the bytes of its template.</summary>
+        public static byte[] ImageOf(byte[] template)
+        {
+            const int width = 96, height = 96;
+            var image = new byte[28 + width * height];
+            foreach (var field in new[] { Tuple.Create(0, width), Tuple.Create(4, height), Tuple.Create(20, width * height) })
+                BitConverter.GetBytes(field.Item2).CopyTo(image, field.Item1);
+            for (var i = 0; i < width * height; i++)
+                image[28 + i] = template[i % template.Length];
+            return image;
+        }
+
+        /// <summary>The template of an image: its first TemplateSize pixels.</summary>
+        protected byte[] TemplateOf(byte[] image)
+        {
+            var template = new byte[TemplateSize];
+            Array.Copy(image, 28, template, 0, Math.Min(TemplateSize, image.Length - 28));
+            return template;
+        }
+
+        /// <summary>The 28-byte user record of the ZK modules: id, template count and a bit per finger index.</summary>
+        protected byte[] UserRecord(int id)
+        {
+            var record = new byte[28];
+            BitConverter.GetBytes((ushort)id).CopyTo(record, 0);
+            var fingers = Users[id];
+            record[3] = (byte)fingers.Count;
+            BitConverter.GetBytes((ushort)fingers.Keys.Sum(index => 1 << index)).CopyTo(record, 4);
+            return record;
+        }
+
+        public static uint Sum(byte[] data, int offset, int count)
+        {
+            uint sum = 0;
+            for (var i = offset; i < offset + count; i++)
+                sum += data[i];
+            return sum;
+        }
+
+        /// <summary>Data followed by the little-endian 32-bit byte sum.</summary>
+        public static byte[] WithSum(byte[] data)
+        {
+            return data.Concat(BitConverter.GetBytes(Sum(data, 0, data.Length))).ToArray();
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            lock (_clients) { _clients.ForEach(c => c.Close()); _clients.Clear(); }
+        }
+
+        public static void Run(string[] args)
+        {
+            var port = args.Length > 1 ? int.Parse(args[1]) : 0;
+            SensorModule module;
+            switch (args.FirstOrDefault()?.ToLower())
+            {
+                case "suprema": module = new SupremaModule(port); break;
+                case "zk": module = new ZkModule(port); break;
+                default: module = new SilkIdModule(port); break;
+            }
+            Console.WriteLine(module.GetType().Name + " on 127.0.0.1:" + module.Port);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        /// <summary>One received frame: command, param, size and flag.</summary>
+        public class Frame
+        {
+            public byte Command;
+            public uint Param;
+            public uint Size;
+            public byte Flag;
+            public int ParamLow => (int)(Param & 0xFFFF);
+            public int ParamHigh => (int)(Param >> 16);
+        }
+
+        /// <summary>The byte stream to one host.</summary>
+        public class Link
+        {
+            private readonly NetworkStream _stream;
+            private readonly byte _startByte;
+
+            public Link(NetworkStream stream, byte startByte)
+            {
+                _stream = stream;
+                _startByte = startByte;
+            }
+
+            /// <summary>A frame read too early, handed out again by ReadFrame.</summary>
+            public Frame Next;
+
+            public bool DataAvailable => Next != null || _stream.DataAvailable;
+
+            /// <summary>The next frame, skipping bytes until a start byte; null when the host has gone.</summary>
+            public Frame ReadFrame()
+            {
+                var next = Next;
+                Next = null;
+                if (next != null) return next;
+                int b;
+                while ((b = _stream.ReadByte()) != _startByte)
+                    if (b < 0) return null;
+                var rest = Read(12);
+                return new Frame
+                {
+                    Command = rest[0],
+                    Param = BitConverter.ToUInt32(rest, 1),
+                    Size = BitConverter.ToUInt32(rest, 5),
+                    Flag = rest[9]
+                };
+            }
+
+            public byte[] Read(int count)
+            {
+                var data = new byte[count];
+                for (int read = 0, n; read < count; read += n)
+                    if ((n = _stream.Read(data, read, count - read)) == 0)
+                        throw new System.IO.EndOfStreamException();
+                return data;
+            }
+
+            /// <summary>Whether the next frame accepts a packet of the command (flag 83); any other frame is kept.</summary>
+            public bool Accepted(byte command)
+            {
+                var frame = ReadFrame();
+                if (frame != null && frame.Command == command && frame.Flag == DataOk) return true;
+                Next = frame;
+                return false;
+            }
+
+            public byte[] Packet(byte command, uint param, uint size, byte flag)
+            {
+                var packet = new byte[13];
+                packet[0] = _startByte;
+                packet[1] = command;
+                BitConverter.GetBytes(param).CopyTo(packet, 2);
+                BitConverter.GetBytes(size).CopyTo(packet, 6);
+                packet[10] = flag;
+                packet[11] = (byte)Sum(packet, 0, 11);
+                packet[12] = 0x0A;
+                return packet;
+            }
+
+            public void Send(params byte[][] parts)
+            {
+                var all = parts.SelectMany(p => p).ToArray();
+                _stream.Write(all, 0, all.Length);
+            }
+
+            public void Reply(Frame frame, byte status, uint param = 0, uint size = 0)
+            {
+                Send(Packet(frame.Command, param, size, status));
+            }
+        }
+    }
+}
