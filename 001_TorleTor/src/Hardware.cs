@@ -57,6 +57,11 @@ namespace TorleTor
                 case ProtocolType.Fuge:
                     Protocol = new FugeProtocol();
                     break;
+                case ProtocolType.Suprema:
+                case ProtocolType.Zk:
+                case ProtocolType.SilkId:
+                    Protocol = new ProtocolSensor(protocolType);
+                    break;
                 default:
                     Protocol = new Protocol();
                     break;

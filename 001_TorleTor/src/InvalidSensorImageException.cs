@@ -10,5 +10,9 @@ namespace TorleTor
         public InvalidSensorImageException(string message) : base(message)
         {
         }
+
+        public InvalidSensorImageException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace TorleTor
 {
     /// <summary>
@@ -5,5 +7,7 @@ namespace TorleTor
     /// </summary>
     public class Record
     {
+        public int ID { get; set; }
+        public DateTime DateTime { get; set; }
     }
 }
