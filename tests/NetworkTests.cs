@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Devices.Gateway;
+using Devices.Uhf;
 using Devices.UdpPeer;
 using TorleTor;
 using Xunit;
@@ -107,6 +108,53 @@ namespace Tests
 
                 Assert.False(client.UpdateGatewayFirmware(FirmwareFile(data, "1")));
                 Assert.Equal("Invalid firmware data.", client.ErrorMessage);
+            }
+        }
+
+        private static BlockingCollection<string> Records(UHFControler uhf)
+        {
+            var records = new BlockingCollection<string>();
+            uhf.GetRecordRaised += (s, e) => { if (e.RecordData != null) records.Add(e.RecordData.Data); };
+            return records;
+        }
+
+        // J57: connect, the firmware version, tags of the field arrive as their 8 middle characters, disconnect.
+        [Fact]
+        public void UhfReaderTagsArriveThroughGetRecordRaised()
+        {
+            using (var reader = new UhfReader())
+            using (var uhf = new UHFControler("127.0.0.1", reader.Port))
+            {
+                var records = Records(uhf);
+                Assert.True(uhf.Connect(), uhf.ErrorMessage);
+                Assert.Equal("UHF LongRangeReader Ver: 01.02", uhf.GetDeviceInfo());
+                reader.AddTag("000000000000000000000000");
+                reader.AddTag("11223344556677889900AABB");
+                reader.AddTag("40401A2B3C4D404000000001");
+                Assert.True(uhf.Start());
+                Assert.Equal("1A2B3C4D", Take(records));
+                Assert.True(uhf.Disconnect());
+                Assert.True(uhf.IsConnected, uhf.ErrorMessage);
+            }
+        }
+
+        // J57: after a Disconnect and a new Connect, a broken link is connected again by the reconnect timer.
+        [Fact]
+        public void UhfReaderReconnectsAfterTheLinkBreaks()
+        {
+            using (var reader = new UhfReader())
+            using (var uhf = new UHFControler("127.0.0.1", reader.Port))
+            {
+                var records = Records(uhf);
+                Assert.True(uhf.Connect());
+                uhf.Disconnect();
+                Assert.True(uhf.Connect());
+                reader.AddTag("4040CAFE0001404000000002");
+                uhf.Start();
+                Assert.Equal("CAFE0001", Take(records));
+                reader.DropLinks();
+                reader.AddTag("4040CAFE0002404000000002");
+                WaitFor(() => records.Contains("CAFE0002"));
             }
         }
 

@@ -63,6 +63,7 @@ namespace TorleTor
                 Stop();
                 this._continue = false;
                 _disConnected = true;
+                _connected = false;
                 int status = _api.TcpCloseConnect();
                 return (status == MR6100Api.MR6100Api.SUCCESS_RETURN);
             }
@@ -100,9 +101,8 @@ namespace TorleTor
                 this._status = _api.TcpConnectReader(_deviceIp, _devicePort);
                 if (this._status != MR6100Api.MR6100Api.SUCCESS_RETURN)
                     throw new Exception("اتصال به ریدر دستگاه ، با خطا مواجه شده است");
-                // _connected is never reset, so after a disconnect GetDeviceInfo does not connect
-                // again.
                 this._connected = true; // now device is connected
+                this._disConnected = false;
                 return true;
             }
             catch (Exception ex)
