@@ -576,7 +576,7 @@ namespace TorleTor
                     tibboDS.EthernetToSerialBufferOverflowState = DSOverflowState.OverflowDetected;
                     break;
                 default:
-                    tibboDS.DataConnectionStatus = DSDataConnectionStatus.Closed;
+                    tibboDS.EthernetToSerialBufferOverflowState = DSOverflowState.NoOverflow;
                     break;
             }
             switch (commaSeparatedValues[3][1])
@@ -588,7 +588,7 @@ namespace TorleTor
                     tibboDS.SerialToEthernetBufferOverflowState = DSOverflowState.OverflowDetected;
                     break;
                 default:
-                    tibboDS.DataConnectionStatus = DSDataConnectionStatus.Closed;
+                    tibboDS.SerialToEthernetBufferOverflowState = DSOverflowState.NoOverflow;
                     break;
             }
 
