@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Devices.Encoder;
 using Devices.Gateway;
 using Devices.Uhf;
 using Devices.UdpPeer;
@@ -155,6 +156,46 @@ namespace Tests
                 reader.DropLinks();
                 reader.AddTag("4040CAFE0002404000000002");
                 WaitFor(() => records.Contains("CAFE0002"));
+            }
+        }
+
+        // J59: over TCP, with Connect alone, card reads arrive through GetRecordRaised, a read of another length is
+        // dropped without losing the link, and the heartbeat pings the device.
+        [Fact]
+        public void OnlineEncoderCardReadsArriveOverTcp()
+        {
+            using (var device = new OnlineEncoderDevice())
+            using (var encoder = new OnlineEncoder("127.0.0.1", device.Port) { HeartbeatEnabled = true })
+            {
+                var records = new BlockingCollection<string>();
+                encoder.GetRecordRaised += (s, e) => { if (e.RecordData != null) records.Add(e.RecordData.Data); };
+                Assert.True(encoder.Connect());
+                WaitFor(() => device.Clients == 1);
+                device.Send(OnlineEncoderDevice.Frame("E1234567"));
+                Assert.Equal("E1234567", Take(records));
+                device.Send(new byte[] { 0x01, 0x00, 0x12 });
+                WaitFor(() =>
+                {
+                    device.Send(OnlineEncoderDevice.Frame("E123456789"));
+                    return records.TryTake(out string card, 1000) && card == "E123456789";
+                });
+                WaitFor(() => device.Pings > 0);
+                Assert.True(encoder.Disconnect());
+            }
+        }
+
+        // J59: a device that goes away is reported through GetErrorRaised.
+        [Fact]
+        public void OnlineEncoderReportsALostDevice()
+        {
+            var device = new OnlineEncoderDevice();
+            using (var encoder = new OnlineEncoder("127.0.0.1", device.Port) { HeartbeatEnabled = true })
+            {
+                var errors = new BlockingCollection<string>();
+                encoder.GetErrorRaised += (s, e) => errors.Add(e.ErrorData.Data);
+                Assert.True(encoder.Connect());
+                device.Dispose();
+                Assert.StartsWith("قطع اتصال شبکه", Take(errors));
             }
         }
 

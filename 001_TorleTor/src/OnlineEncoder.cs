@@ -274,8 +274,8 @@ namespace TorleTor
                     // reconnects.
                     if (bytesRead == 0) throw new Exception("ارتباط قطع شد");
                     _lastReceived = DateTime.Now;
-                    // Only 15- or 17-byte reads are decoded as packets. Any other length closes
-                    // the client, and the failed read that follows triggers a reconnect.
+                    // Only 15- or 17-byte reads are decoded as packets; any other length is
+                    // dropped.
                     if (bytesRead == 15 || bytesRead == 17)
                     {
                         // Copies just the bytes received, so the shared buffer can be reused by
@@ -312,7 +312,7 @@ namespace TorleTor
                     else
                     {
                         _networkStream?.Flush();
-                        _tcpClient?.Close();
+                        _networkStream?.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, _readBuffer);
                     }
                 }
             }
@@ -384,6 +384,8 @@ namespace TorleTor
                 }
                 else
                 {
+                    // Reads and reconnects go on until Disconnect or Stop.
+                    _continue = true;
                     ConnectToServer(IPAddress.Parse(_deviceIp), _devicePort);
                     // ConnectToServer swallows its own errors and schedules a retry, so success is
                     // read from the client state instead.
