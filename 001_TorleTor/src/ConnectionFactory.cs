@@ -163,10 +163,10 @@ namespace TorleTor
             if (connection is TCPIPConnection)
             {
                 var conn = (TCPIPConnection)connection;
-                // The copy goes through the nine-argument overload, so ReadInCompleteTimeOut keeps
-                // the TCPIPConnection default rather than the source's value.
+                // The copy goes through the overload that also takes ReadInCompleteTimeOut, so it keeps
+                // the source's value.
                 var newConn = CreateTCPIPConnection(conn.IP, conn.Port, conn.WaitBeforeRead, conn.ReadTimeout,
-                                             conn.WriteTimeout,conn.IsProtected, conn.Login, conn.Password, conn.NetworkModuleType);
+                                             conn.WriteTimeout, conn.ReadInCompleteTimeOut, conn.IsProtected, conn.Login, conn.Password, conn.NetworkModuleType);
                 return newConn;
             }
             // Any other connection type gives null, so callers must check the result before use.

@@ -114,8 +114,9 @@ namespace TorleTor
             // which also clears it.
             Initialized = true;
             // Marks the port as carrying modem commands while the modem is being driven. The
-            // finally block clears it on every exit path.
+            // finally block clears it on every exit path, and puts back the caller's read timeout.
             IsInModemCommandMode = true;
+            int lReadTimoutT = ReadTimeout;
             try
             {
                 ReadTimeout = 7000;
@@ -175,7 +176,6 @@ namespace TorleTor
                 // during the dial wait is honoured.
                 IsOperationCanceled = false;
                 lResult = string.Empty;
-                int lReadTimoutT = ReadTimeout;
                 ReadTimeout = 7000;
 
                 try
@@ -206,6 +206,9 @@ namespace TorleTor
                             System.Threading.Thread.Sleep(500);
                             break;
                         }
+                        // A complete CONNECT line ends the wait too.
+                        if (lResult.Contains("CONNECT") && lResult.EndsWith("\n"))
+                            break;
                     }
                     Logger.Log(System.Diagnostics.TraceEventType.Verbose, "result C : " + lResult);
                     // The caller's read timeout is restored on both the normal and the exception
@@ -267,6 +270,7 @@ namespace TorleTor
             finally
             {
                 IsInModemCommandMode = false;
+                ReadTimeout = lReadTimoutT;
             }
         }
 

@@ -87,7 +87,7 @@ namespace TorleTor
                     _serialPort.Open();
                     _portData = new PortData(new object(), new object(), new object(), new object(), _serialPort, _serialPort.PortName, false);
                     ActiveSerialPorts.Add(_portData);
-                    new Thread(ReadPort) { IsBackground = true }.Start(_serialPort);
+                    new Thread(ReadPort) { IsBackground = true }.Start(_portData);
                 }
                 _portData.AddActiveConnections(this);
                 Initialized = _portData.Initialized;
@@ -100,24 +100,24 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// The port is closed when the last connection sharing it disconnects.
+        /// The port is closed when the last connection sharing it disconnects: its reader closes it once it is off the
+        /// list of active ports, and this waits for that.
         /// </summary>
         public override void Disconnect(bool closeHdlcSession = true)
         {
             base.Disconnect(closeHdlcSession);
             if (_portData == null)
                 return;
+            var closing = false;
             lock (ActiveSerialPortsLock)
             {
                 _portData.RemoveActiveConnections(this);
                 if (_portData.ActiveConnectionsCount == 0)
-                {
-                    ActiveSerialPorts.Remove(_portData);
-                    ReleasePort(_serialPort);
-                    _serialPort.Close();
-                }
+                    closing = ActiveSerialPorts.Remove(_portData);
                 _portData = null;
             }
+            while (closing && _serialPort.IsOpen)
+                Thread.Sleep(10);
         }
 
         protected override void Write(byte[] buffer, int offset, int count)
@@ -127,29 +127,44 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Reads the port until it is closed and hands what comes to the connection that wrote last on it. Mono never
-        /// raises DataReceived, so the port is read on this thread.
+        /// Reads the port while it is on the list of active ports and hands what comes to the connection that wrote last
+        /// on it; then closes it. Mono never raises DataReceived, so the port is read on this thread, and only this
+        /// thread closes it, so no read is under way on a closed port (whose descriptor may already serve another).
         /// </summary>
-        private static void ReadPort(object port)
+        private static void ReadPort(object portData)
         {
-            var serialPort = (SerialPort)port;
+            var data = (PortData)portData;
+            var serialPort = (SerialPort)data.Port;
             var buffer = new byte[StateObject.BufferSize];
-            while (serialPort.IsOpen)
+            try
             {
-                try
+                while (IsActive(data))
                 {
-                    var count = serialPort.Read(buffer, 0, buffer.Length);
-                    AddRecievedBytes(serialPort, buffer, count);
-                }
-                catch (TimeoutException)
-                {
-                }
-                catch (Exception ex)
-                {
-                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, "SerialConnection read ended: " + ex.Message);
-                    break;
+                    try
+                    {
+                        var count = serialPort.Read(buffer, 0, buffer.Length);
+                        AddRecievedBytes(serialPort, buffer, count);
+                    }
+                    catch (TimeoutException)
+                    {
+                    }
                 }
             }
+            catch (Exception ex)
+            {
+                Logger.Log(System.Diagnostics.TraceEventType.Verbose, "SerialConnection read ended: " + ex.Message);
+            }
+            finally
+            {
+                ReleasePort(serialPort);
+                serialPort.Close();
+            }
+        }
+
+        private static bool IsActive(PortData portData)
+        {
+            lock (ActiveSerialPortsLock)
+                return ActiveSerialPorts.Contains(portData);
         }
 
         public override string ToString()
