@@ -17,7 +17,10 @@ namespace Devices
                 case "udppeer": UdpPeer.UdpPeer.Run(rest); break;
                 case "tibbo": Tibbo.TibboServer.Run(rest); break;
                 case "sensor": Sensor.SensorModule.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor"); break;
+                case "hdlc": Hdlc.HdlcDevice.Run(rest); break;
+                case "modem": Modem.HayesModem.Run(rest); break;
+                case "tibbodata": Tibbo.TibboDataChannel.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata"); break;
             }
         }
     }
