@@ -9,10 +9,12 @@ namespace Examples
         {
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "axmssms": return AxMSSMSExample.Run(args);
                 case "efconnectiontools": return EFConnectionToolsExample.Run(args);
                 case "pictureconverter": return PictureConverterExample.Run(args);
+                case "supremabioscanner": return SupremaBioScannerExample.Run(args);
                 default:
-                    Console.WriteLine("usage: Examples.exe efconnectiontools|pictureconverter [arguments]");
+                    Console.WriteLine("usage: Examples.exe axmssms|efconnectiontools|pictureconverter|supremabioscanner [arguments]");
                     return 1;
             }
         }
