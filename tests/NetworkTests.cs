@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using Devices.Encoder;
 using Devices.Gateway;
+using Devices.Serial;
 using Devices.Uhf;
 using Devices.UdpPeer;
 using TorleTor;
@@ -196,6 +197,23 @@ namespace Tests
                 Assert.True(encoder.Connect());
                 device.Dispose();
                 Assert.StartsWith("قطع اتصال شبکه", Take(errors));
+            }
+        }
+
+        // J59, serial form: Connect opens the port, Disconnect closes it. Mono raises no DataReceived, so the reads
+        // themselves are tested over TCP.
+        [Fact]
+        public void OnlineEncoderOpensItsSerialPort()
+        {
+            using (var pty = new Pty())
+            {
+                var encoder = new OnlineEncoder(pty.PortName, false);
+                Assert.False(encoder.SerialDataReceivingActivate(true));
+                Assert.True(encoder.Connect());
+                Assert.True(encoder.SerialDataReceivingActivate(true));
+                encoder.Disconnect();
+                Assert.False(encoder.Connected);
+                Assert.False(new OnlineEncoder(pty.PortName + "0", false).Connect());
             }
         }
 
