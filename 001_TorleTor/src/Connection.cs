@@ -137,6 +137,18 @@ namespace TorleTor
         }
 
         /// <summary>
+        /// A cancel aborts the read under way once; while the modem is driven the flag stays for the modem to see.
+        /// </summary>
+        private void CheckCanceled()
+        {
+            if (!IsOperationCanceled)
+                return;
+            if (!IsInModemCommandMode)
+                IsOperationCanceled = false;
+            throw new OperationCanceledException();
+        }
+
+        /// <summary>
         /// With the Hdlc protocol, asks the device for a session (RetryCount tries) and loads its key from the reply,
         /// which must be Ack and Session, not Nack or Busy. Throws HardwareException when the device refuses or is silent.
         /// </summary>
@@ -328,8 +340,7 @@ namespace TorleTor
             var start = Environment.TickCount;
             while (true)
             {
-                if (IsOperationCanceled)
-                    throw new OperationCanceledException();
+                CheckCanceled();
                 if (_recieveDataList.Count == 0)
                     ProcessRecievedData();
                 var receiveData = GetFirstRecievedPacket();
@@ -458,8 +469,7 @@ namespace TorleTor
             var lastChange = Environment.TickCount;
             while (true)
             {
-                if (IsOperationCanceled)
-                    throw new OperationCanceledException();
+                CheckCanceled();
                 lock (_recievedBytesRepositoryLock)
                 {
                     var count = _recievedBytesRepository.Length;

@@ -32,13 +32,11 @@ namespace TorleTor
             {
                 // A null record leaves RecordData null.
                 if (record == null) return;
-                // A record is accepted when it is the first one, when it differs from the last
-                // record that has data, or when the data matches but the time differs at
-                // one-second resolution. A repeat within the same second is rejected and leaves
-                // RecordData null. If the last data was empty and the new data differs, the record
-                // is also rejected.
+                // A record is accepted when it is the first one, when its data differs from the last
+                // record's, or when the data matches but the time differs at one-second resolution.
+                // A repeat within the same second is rejected and leaves RecordData null.
                 if (_lastRecord == null ||
-                    (!string.IsNullOrEmpty(_lastRecord.Data) && _lastRecord.Data != record.Data) ||
+                    _lastRecord.Data != record.Data ||
                      (_lastRecord.Data == record.Data &&
                         !_lastRecord.DateTime.ToString(DefaultDateTimeFormat).Equals(record.DateTime.ToString(DefaultDateTimeFormat)))
                     )
