@@ -1,4 +1,8 @@
+using System;
 using System.IO.Ports;
+using Devices.Hdlc;
+using Devices.Modem;
+using Devices.Tibbo;
 using TorleTor;
 using Xunit;
 
@@ -7,6 +11,16 @@ namespace Tests
     /// <summary>J06-J08 and the HDLC link of the core, against the device stand-ins in stubs/Devices.</summary>
     public class CoreTests
     {
+        /// <summary>A device that speaks HDLC from address 1 to 2, as the clocks and access controls set it up.</summary>
+        private class HdlcTerminal : Device
+        {
+            public HdlcTerminal(Connection connection)
+            {
+                SetConnection(connection);
+                SetProtocol(ProtocolType.Hdlc, 1, 2, EncryptionMode.None);
+            }
+        }
+
         /// <summary>A link of a kind that ConnectionFactory does not know.</summary>
         private class OtherConnection : Connection
         {
@@ -14,6 +28,39 @@ namespace Tests
             public override bool Connected => false;
             public override void Connect() { }
             protected override void Write(byte[] buffer, int offset, int count) { }
+        }
+
+        private static HdlcDevice EchoDevice()
+        {
+            var device = new HdlcDevice();
+            device.On(0x03, data => new byte[] { 0xE8, 0x07, 5, 1, 8, 30, 0, 0x7E, 0x7D });
+            return device;
+        }
+
+        /// <summary>Connect opens the session, a command gets the device's data (escaped bytes included), Disconnect closes it.</summary>
+        private static void SendHdlcCommand(HdlcDevice device, Connection connection)
+        {
+            var terminal = new HdlcTerminal(connection);
+            terminal.Connect();
+            Assert.Equal(1, device.SessionRequests);
+            Assert.Equal(new byte[] { 0xE8, 0x07, 5, 1, 8, 30, 0, 0x7E, 0x7D }, connection.SendCommandAndGetHdlcResult(new byte[] { 0x03, 0x00 }));
+            terminal.Disconnect();
+            Assert.Equal(2, device.SessionRequests);
+            Assert.False(terminal.Connected);
+        }
+
+        [Fact]
+        public void HdlcCommandOverTcp()
+        {
+            using (var device = EchoDevice())
+                SendHdlcCommand(device, ConnectionFactory.CreateTCPIPConnection("127.0.0.1", device.ListenTcp(), 0, 5000, 2000));
+        }
+
+        [Fact]
+        public void HdlcCommandOverSerial()
+        {
+            using (var device = EchoDevice())
+                SendHdlcCommand(device, ConnectionFactory.CreateSerialConnection(device.OpenSerial().PortNumber, 9600, Parity.None, 5000, 2000, 0));
         }
 
         // J06: every overload keeps what it is given; copies keep the kind and the settings; another kind gives null.
@@ -44,6 +91,52 @@ namespace Tests
             Assert.Equal(new object[] { "127.0.0.1", 1001, 10, 4000, 500, 700, true, "admin", "pw" },
                          new object[] { tcpCopy.IP, tcpCopy.Port, tcpCopy.WaitBeforeRead, tcpCopy.ReadTimeout, tcpCopy.WriteTimeout, tcpCopy.ReadInCompleteTimeOut, tcpCopy.IsProtected, tcpCopy.Login, tcpCopy.Password });
             Assert.Null(ConnectionFactory.CreateConnection(new OtherConnection()));
+        }
+
+        // J07: the device's Connect dials, its data goes through the call, Disconnect hangs up.
+        [Fact]
+        public void ModemDialsCarriesAndHangsUp()
+        {
+            using (var device = EchoDevice())
+            using (var modem = new HayesModem(device))
+            {
+                var connection = ConnectionFactory.CreateModemConnection(modem.OpenSerial().PortNumber, 9600, Parity.None, 5000, 2000, 0, "5551234", false);
+                SendHdlcCommand(device, connection);
+                Assert.Equal("ATDT 5551234", modem.Dialed);
+                NetworkTests.WaitFor(() => !modem.InCall);
+                Assert.Equal(5000, connection.ReadTimeout);
+            }
+        }
+
+        [Theory]
+        [InlineData("NO CARRIER")]
+        [InlineData("BUSY")]
+        public void ModemCallThatFailsThrows(string dialResult)
+        {
+            using (var modem = new HayesModem { DialResult = dialResult })
+            {
+
+                var terminal = new HdlcTerminal(ConnectionFactory.CreateModemConnection(modem.OpenSerial().PortNumber, 9600, Parity.None, 5000, 2000, 0, "5551234", true));
+                Assert.Throws<ModemException>(() => terminal.Connect());
+                Assert.Equal("ATDP p5551234", modem.Dialed);
+                terminal.Disconnect();
+            }
+        }
+
+        // J08: a protected link logs in to the Tibbo data channel on Connect; a wrong password is refused.
+        [Fact]
+        public void TibboDataChannelLogin()
+        {
+            using (var device = EchoDevice())
+            using (var channel = new TibboDataChannel(device, "secret"))
+            {
+                var port = channel.ListenTcp();
+                SendHdlcCommand(device, ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000, true, "", "secret", NetworkModuleType.Tibbo));
+                Assert.Equal(1, channel.Logins);
+                var wrong = ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000, true, "", "other", NetworkModuleType.Tibbo);
+                Assert.Throws<TibboDSLoginException>(() => wrong.Connect());
+                Assert.False(wrong.Connected);
+            }
         }
     }
 }
