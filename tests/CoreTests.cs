@@ -21,6 +21,16 @@ namespace Tests
             }
         }
 
+        /// <summary>A clock-like device on one of the text protocols.</summary>
+        private class TextTerminal : Device
+        {
+            public TextTerminal(Connection connection, ProtocolType protocolType)
+            {
+                SetConnection(connection);
+                SetProtocol(protocolType, 5);
+            }
+        }
+
         /// <summary>A link of a kind that ConnectionFactory does not know.</summary>
         private class OtherConnection : Connection
         {
@@ -61,6 +71,29 @@ namespace Tests
         {
             using (var device = EchoDevice())
                 SendHdlcCommand(device, ConnectionFactory.CreateSerialConnection(device.OpenSerial().PortNumber, 9600, Parity.None, 5000, 2000, 0));
+        }
+
+        // The text framings through a line that echoes: RS485 packets carry address and check character and come back
+        // as their text, a damaged one gives nothing; RS232 commands end with a carriage return.
+        [Fact]
+        public void TextFramingsOverTcp()
+        {
+            using (var line = new TibboDataChannel(null))
+            {
+                var port = line.ListenTcp();
+                var rs485 = new TextTerminal(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000), ProtocolType.RS485);
+                rs485.Connect();
+                var packet = rs485.Connection.SendCommandAndGetResult("AFV?", 9);
+                Assert.Equal("\u000105AFV?", packet.Substring(0, 7));
+                Assert.Equal("AFV?", rs485.Protocol.GetPacketData(packet));
+                Assert.Equal(string.Empty, rs485.Protocol.GetPacketData(packet.Substring(0, 7) + (char)(packet[7] + 1) + "\r"));
+                rs485.Disconnect();
+
+                var rs232 = new TextTerminal(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000), ProtocolType.RS232);
+                rs232.Connect();
+                Assert.Equal("ARI?", rs232.Protocol.GetPacketData(rs232.Connection.SendCommandAndGetResult("ARI?", "\r")));
+                rs232.Disconnect();
+            }
         }
 
         // J06: every overload keeps what it is given; copies keep the kind and the settings; another kind gives null.
