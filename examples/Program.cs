@@ -12,9 +12,10 @@ namespace Examples
                 case "axmssms": return AxMSSMSExample.Run(args);
                 case "efconnectiontools": return EFConnectionToolsExample.Run(args);
                 case "pictureconverter": return PictureConverterExample.Run(args);
+                case "postopc": return PosToPcExample.Run(args);
                 case "supremabioscanner": return SupremaBioScannerExample.Run(args);
                 default:
-                    Console.WriteLine("usage: Examples.exe axmssms|efconnectiontools|pictureconverter|supremabioscanner [arguments]");
+                    Console.WriteLine("usage: Examples.exe axmssms|efconnectiontools|pictureconverter|postopc|supremabioscanner [arguments]");
                     return 1;
             }
         }

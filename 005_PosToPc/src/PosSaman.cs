@@ -305,6 +305,7 @@ namespace PosToPc
             try
             {
                 string xmlData = CreateXML();
+                complete = false;
                 // Null after a reply has been handled, so a second send on the same instance needs
                 // a new terminal.
                 if (TerminalSaman == null)
@@ -317,10 +318,10 @@ namespace PosToPc
                 TerminalSaman.ConfirmFlag = confirmFlag;
                 TerminalSaman.SetPort(port);
                 TerminalSaman.OpenPort(); //baraye nesbate port
-                TerminalSaman.SendToCOM(xmlData);//baraye ersalle datai ke amade shode
-                // Subscribed after the port is opened and the XML is sent; the handler below is
-                // where complete and returnArg get set for this transaction.
+                // Subscribed before the XML is sent, so a reply raised during the send is not lost; the
+                // handler below is where complete and returnArg get set for this transaction.
                 TerminalSaman.XMLReceived += new EventHandler<XmlReceivedEventArgs>(TerminalSaman_XMLReceived);
+                TerminalSaman.SendToCOM(xmlData);//baraye ersalle datai ke amade shode
             }
             catch (Exception ex)
             {
@@ -333,15 +334,15 @@ namespace PosToPc
         /// <summary>
         /// Runs when the terminal raises XMLReceived. The terminal is disposed and nulled here, so
         /// the next SendDataToPos call builds a fresh TTerminal through the null check below.
-        /// complete is set before returnArg, so a caller polling Complete should read returnArg
-        /// only after it turns true.
+        /// returnArg is set before complete, so a caller polling Complete reads this reply in
+        /// returnArg once it turns true.
         /// </summary>
         void TerminalSaman_XMLReceived(object sender, XmlReceivedEventArgs e)
         {
             TerminalSaman.Dispose();
             TerminalSaman = null;
-            complete = true;
             returnArg = e;
+            complete = true;
         }
     }
 }

@@ -20,7 +20,8 @@ namespace Devices
                 case "hdlc": Hdlc.HdlcDevice.Run(rest); break;
                 case "modem": Modem.HayesModem.Run(rest); break;
                 case "tibbodata": Tibbo.TibboDataChannel.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata"); break;
+                case "posterminal": PosTerminal.SamanPosTerminal.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal"); break;
             }
         }
     }
