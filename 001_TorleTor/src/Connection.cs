@@ -579,6 +579,7 @@ namespace TorleTor
         /// Serialized per host by _sendCommandLock. Each send attempt polls up to
         /// retryCountForGetHdlcPacket times, sleeping sleepBetweenGetResult ms before each poll.
         /// Example with the defaults: 5 polls of 100 ms plus a 500 ms pause, about 1 s per attempt.
+        /// Gives the reply packet as code page 1252 text; with the Hdlc protocol, the data of the frame.
         /// Returns null when every attempt fails.
         /// </summary>
         public virtual string SendCommandAndGetResult(string command, bool clearRecieveDataList = false, int searchStartIndex = 0, byte[] compareArray = null, int retryCountForSend = 1, int retryCountForGetHdlcPacket = 5, int sleepBetweenGetResult = 100, bool packetRecieveMode = true)
@@ -614,6 +615,9 @@ namespace TorleTor
                                     ? GetFirstRecievedPacket()
                                     : GetSpecificRecievedPacket(searchStartIndex, compareArray);
 
+                                HdlcPacket packet;
+                                if (receiveData != null && OwnerProtocol is Hdlc && HdlcPacket.TryParse(receiveData, 0, receiveData.Length, out packet))
+                                    receiveData = packet.GetData();
                                 if (receiveData != null)
                                 {
                                     return Encoding.GetEncoding(1252).GetString(receiveData);

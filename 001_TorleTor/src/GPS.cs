@@ -13,12 +13,15 @@ namespace TorleTor
             // Serial link at 9600 baud with no parity on the given port.
             SetConnection(ConnectionFactory.CreateSerialConnection(portNumber, 9600, Parity.None));
             SetProtocol(ProtocolType.RS232, 1);
+            _connection.Connect();
             ConstructorLog();
         }
 
         public GPS(Connection connection)
         {
             SetConnection(connection);
+            SetProtocol(ProtocolType.RS485_GPS, 1);
+            _connection.Connect();
             ConstructorLog();
         }
 
@@ -175,7 +178,7 @@ namespace TorleTor
             _connection.SendCommand("U");
             var retStr = _connection.SendCommandAndGetResult("J");
             if (retStr != null && retStr.Length >= 8 && retStr.IndexOf("ok") > -1)
-                return Convert.ToInt32( Convert.ToInt32(retStr.Substring(0,2), 16).ToString() + Convert.ToInt32(retStr.Substring(2,4), 16));
+                return Convert.ToInt32( Convert.ToInt32(retStr.Substring(0,2), 16).ToString() + Convert.ToInt32(retStr.Substring(2,4), 16).ToString("D5"));
             return -1;
         }
 

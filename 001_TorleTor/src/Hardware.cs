@@ -40,6 +40,7 @@ namespace TorleTor
             switch (protocolType)
             {
                 case ProtocolType.RS232:
+                case ProtocolType.RS485_GPS:
                     Protocol = new RS232();
                     break;
                 case ProtocolType.RS485:

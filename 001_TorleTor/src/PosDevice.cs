@@ -10,6 +10,7 @@ namespace TorleTor
         {
 			this.SetConnection(connection);
 			this.SetProtocol(ProtocolType.Hdlc, sourceAddress, destAddress, encryptionMode);
+			_connection.Connect();
             Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Create PosDevice Successfully.");
         }
 
@@ -54,7 +55,7 @@ namespace TorleTor
             // Sends 'E' followed by the 14-digit Gregorian timestamp, even though GetDateTime also
             // accepts Persian years.
             byte[] result = _connection.SendCommandAndGetHdlcResult(Encoding.GetEncoding(1252).GetBytes(string.Format("{0}{1:yyyyMMddHHmmss}", 'E', dateTime)));
-            if (Hdlc.GetResultType(result) != PosDeviceResult.Success)
+            if (GetResultType(result) != PosDeviceResult.Success)
             {
                 throw new HardwareException("Set DateTime Error");
             }
@@ -122,7 +123,7 @@ namespace TorleTor
         public override void NextRecord()
         {
             byte[] result = _connection.SendCommandAndGetHdlcResult(new byte[] { (byte)'N' });
-            if (Hdlc.GetResultType(result) != PosDeviceResult.Success)
+            if (GetResultType(result) != PosDeviceResult.Success)
             {
                 // The length test keeps an empty reply from indexing past the end when reporting
                 // the error.
@@ -134,7 +135,7 @@ namespace TorleTor
         #endregion
 
         #region Pos Device Specific Method
-        public bool SetSectorKey(byte sectorNo, MifareKeyType keyType, string key)
+        public bool SetSectorKey(byte sectorNo, MifareDeviceKeyType keyType, string key)
         {
             if (key.Length != 12)
                 throw new HardwareException("Invalid Key : Key(000000000000-FFFFFFFFFFFF)");
@@ -144,11 +145,11 @@ namespace TorleTor
             byte[] data = Encoding.GetEncoding(1252).GetBytes(string.Format("{0}{1:D2}{2}{3}", 
                 'L', 
                 sectorNo, 
-                keyType == MifareKeyType.KeyA ? 'A' : 'B',
+                keyType == MifareDeviceKeyType.KeyA ? 'A' : 'B',
                 key));
 
             byte[] result = _connection.SendCommandAndGetHdlcResult(data);
-            if (Hdlc.GetResultType(result) != PosDeviceResult.Success)
+            if (GetResultType(result) != PosDeviceResult.Success)
             {
                 throw new HardwareException("Set Sector Key Error");
             }
@@ -158,7 +159,7 @@ namespace TorleTor
         public bool ResetDeviceSaleLimit()
         {
             byte[] result = _connection.SendCommandAndGetHdlcResult(new byte[] { (byte)'P' });
-            if (Hdlc.GetResultType(result) != PosDeviceResult.Success)
+            if (GetResultType(result) != PosDeviceResult.Success)
             {
                 throw new HardwareException("Reset Device Sale Limit Error");
             }

@@ -21,7 +21,9 @@ namespace Devices
                 case "modem": Modem.HayesModem.Run(rest); break;
                 case "tibbodata": Tibbo.TibboDataChannel.Run(rest); break;
                 case "posterminal": PosTerminal.SamanPosTerminal.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal"); break;
+                case "pos": Pos.MifarePosTerminal.Run(rest); break;
+                case "gps": Gps.GpsLogger.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps"); break;
             }
         }
     }
