@@ -29,10 +29,10 @@ namespace TorleTor
         public abstract bool GetOnlyUserListAsync(out List<StFaceFingerUserInfo> stFaceUserInfoList);
 
         /// <summary>
-        /// Unlike the other members this is a plain stored flag; nothing here updates it, so it
+        /// A plain stored flag that a device may override; nothing here updates it, so it
         /// reflects only what callers last assigned.
         /// </summary>
-        public bool Connected { get; set; }
+        public virtual bool Connected { get; set; }
 
         public abstract bool DeleteAllUsers();
 

@@ -58,7 +58,8 @@ public class FaceId : Device
 		// gives null and reading IP throws.
 		string deviceInfo = DeviceInfoHeader + "\"" + (_connection as TCPIPConnection).IP + "\"" + ")";
 
-		int nResult = HwDev_Execute(deviceInfo, deviceInfo.Length, command, command.Length, ref pRecvBuf, ref pRecvLen, null);
+		// The lengths are those of the ANSI text the strings are marshalled as.
+		int nResult = HwDev_Execute(deviceInfo, Encoding.Default.GetByteCount(deviceInfo), command, Encoding.Default.GetByteCount(command), ref pRecvBuf, ref pRecvLen, null);
 		// A nonzero native result gives false with no exception. A zero result without "success"
 		// after the first character throws HardwareException.
 		if (nResult == 0)

@@ -79,7 +79,14 @@ public class FaceIdUserInfo
     /// </summary>
     public static FaceIdUserInfo Parse(string data)
     {
-        FaceIdUserInfo result = new FaceIdUserInfo();
+        return Parse(data, new FaceIdUserInfo());
+    }
+
+    /// <summary>
+    /// Reads the tokens into result, which the caller creates (a FaceIdUserInfo or a subclass).
+    /// </summary>
+    protected static T Parse<T>(string data, T result) where T : FaceIdUserInfo
+    {
 
         // The id token has to be numeric, because Convert.ToInt64 throws on anything else;
         // TryParse turns that throw into a false result.
@@ -95,8 +102,7 @@ public class FaceIdUserInfo
             result.CalculateID = Convert.ToInt32(value);
 
         value = FaceIdUtilities.ExtractTokenData(data, "authority");
-        // An unknown authority token leaves Authority at its default value. ToString always sends
-        // authority="0x0" no matter what this holds.
+        // An unknown authority token leaves Authority at its default value.
         if (value == "prvg_none")
             result.Authority = FaceIdAuthority.NoAuthority;
         else if (value == "prvg_user")
@@ -168,8 +174,7 @@ public class FaceIdUserInfo
         s.Append("name=\"" + this.UserName + "\" ");
         s.Append("calid=\"" + (this.CalculateID == -1 ? string.Empty : this.CalculateID.ToString()) + "\" ");
         s.Append("card_num=\"" + this.CardNumber + "\" ");
-        // Always sends 0x0, whatever Authority holds.
-        s.Append("authority=\"0x0\" ");
+        s.Append("authority=\"" + new[] { "prvg_none", "prvg_user", "prvg_admin", "prvg_adv_admin" }[(int)this.Authority] + "\" ");
 
         string checkmethodType = string.Empty;
         if ((this.CheckmethodType & FaceIdCheckmethodType.Card) == FaceIdCheckmethodType.Card)

@@ -499,7 +499,8 @@ namespace TorleTor
 			
 
 			string time = _records[_currentRecordIndex].Remove(0, timeIndex + 6).Substring(0, _records[_currentRecordIndex].Remove(0, timeIndex + 6).IndexOf(" "));
-			if (long.Parse(time.Split('-')[0]) <= 1395 && long.Parse(time.Split('-')[1]) <= 8 && long.Parse(time.Split('-')[2]) <= 17)
+			// A date up to 1395-08-17 is one of a terminal whose year wrapped from 1399 to 1300: it is read as 14xx.
+			if (string.CompareOrdinal(time, "1395-08-17") <= 0)
 			{
 				try
 				{
@@ -677,6 +678,7 @@ namespace TorleTor
 				case "1.007":
 					return StFaceType.StFace710N;
 				case "1.004":
+				case "1.100":
 					return StFaceType.StFace110;
 				default:
 					return StFaceType.StFace710;
@@ -841,5 +843,31 @@ namespace TorleTor
 		{
 			return false;
 		}
+
+		#region FaceDevice members this terminal has no command for
+
+		public override int EnrolledFingerPrintCount { get; set; }
+
+		public override void GetImageFromDevice(string personList, string path) { throw new NotImplementedException(); }
+
+		public override bool DeleteUserFaceTemplate(long perno, int fingerIndex) { throw new NotImplementedException(); }
+
+		public override bool UpdateFirmware(string filePath) { throw new NotImplementedException(); }
+
+		public override bool GetSerialNumber(out string serialNumber) { throw new NotImplementedException(); }
+
+		public override int GetUserGroupIndex(long userId) { throw new NotImplementedException(); }
+
+		public override bool SetUserGroupIndex(long userId, int userGroup) { throw new NotImplementedException(); }
+
+		public override List<AccessControlDayZk> GetTimeZoneInfo(int timeZoneIndex) { throw new NotImplementedException(); }
+
+		public override bool EnrollFinger(int personNo, int fingerNo) { throw new NotImplementedException(); }
+
+		public override bool EnrollFinger(long personNo, int fingerNo) { throw new NotImplementedException(); }
+
+		public override bool VerifyFinger(int personNo, int fingerNo) { throw new NotImplementedException(); }
+
+		#endregion
 	}
 }

@@ -23,7 +23,8 @@ namespace Devices
                 case "posterminal": PosTerminal.SamanPosTerminal.Run(rest); break;
                 case "pos": Pos.MifarePosTerminal.Run(rest); break;
                 case "gps": Gps.GpsLogger.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps"); break;
+                case "face": Face.FaceTerminal.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face"); break;
             }
         }
     }
