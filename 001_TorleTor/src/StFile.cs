@@ -158,7 +158,7 @@ namespace TorleTor
 						{
 							_isDumpedFromDevice = true;
 						}
-						else if (splittedLine.Length > 0 && splittedLine[0].ToLower().Contains("start delete record. buffercount"))
+						else if (splittedLine.Length > 0 && splittedLine[0].ToLower().Contains("start delete record.buffercount"))
 						{
 							_isDumpedFromDevice = false;
 						}
@@ -540,7 +540,7 @@ namespace TorleTor
 				int matches = CountOccurrences(input, splitter);
 
 				// More than four tabs selects the tab layout and more than four commas the quoted
-				// comma layout; a line with neither still returns true with an empty record.
+				// comma layout; a line with neither is no record.
 				if (matches > 4) //format: FaceData.dat
 				{
 					string[] data = Regex.Split(input, splitter);
@@ -593,6 +593,8 @@ namespace TorleTor
 						else if (data[3].Equals("3"))
 							record.IsMission = true;
 					}
+					else
+						return false;
 				}
 				record.UpdateRecTypesAndRawData(false);
 				return true;
@@ -765,9 +767,7 @@ namespace TorleTor
 					}
 				}
 
-				// For ST-Pro the Persian-style year is passed straight into a Gregorian DateTime
-				// by SetRecordDateTime.
-				record.DateTime = SetRecordDateTime(IsForR2, index, data, year);
+				record.DateTime = SetRecordDateTime(IsForR2, index, data, year, dateType);
 
 				try
 				{
@@ -842,9 +842,9 @@ namespace TorleTor
 
 		/// <summary>
 		/// A day of 0 is read as day 30 of the same month; only in month 1 does it move back to
-		/// month 12 of the previous year.
+		/// month 12 of the previous year. Unless dateType is Christian, the fields are Persian.
 		/// </summary>
-		private DateTime SetRecordDateTime(bool IsForR2, int index, string[] lines, string year)
+		private DateTime SetRecordDateTime(bool IsForR2, int index, string[] lines, string year, DateType dateType)
 		{
 			var iYear = Convert.ToInt32(year);
 			var iMonth = Convert.ToInt32(lines[index].Substring(IsForR2 ? 12 : 4, 2));
@@ -862,6 +862,8 @@ namespace TorleTor
 			var iHour = Convert.ToInt32(lines[index].Substring(IsForR2 ? 16 : 0, 2));
 			var iMinute = Convert.ToInt32(lines[index].Substring(IsForR2 ? 18 : 2, 2));
 
+			if (dateType != DateType.Christian)
+				return new PersianCalendar().ToDateTime(iYear, iMonth, iDay, iHour, iMinute, 0, 0);
 			return new DateTime(iYear, iMonth, iDay, iHour, iMinute, 0);
 		}
 
