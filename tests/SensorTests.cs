@@ -15,7 +15,7 @@ namespace Tests
             // Suprema: the param carries id 12 as decimal digits.
             var frame = new byte[] { 0x40, 0x11, 0x12, 0, 0, 0, 3, 0, 0, 0, 0x61, 0, 0x0A };
             var record = SensorRecord.Parse(Encoding.GetEncoding(1252).GetString(frame));
-            Assert.Equal(new[] { 12, 0x12, 3 }, new[] { record.ID, record.Param, record.Size });
+            Assert.Equal(new[] { 12, 0x12, 3 }, new[] { (int)record.ID, record.Param, record.Size });
             Assert.Equal(ScanState.Success, record.ScanState);
             Assert.False(SensorRecord.TryParse(new byte[5], out record));
 

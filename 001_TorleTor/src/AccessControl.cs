@@ -350,10 +350,8 @@ namespace TorleTor
                 }
                 if (recordCount > 1)
                 {
-                    // A failed parse of the second record marks the first record as bad with the
-                    // second record's text.
                     if (!AccessControlRecord.TryParse(reply.Substring(22, 19), out _secondRecord))
-                        accessControlRecord.BadRecord = reply.Substring(22, 19);
+                        _secondRecord.BadRecord = reply.Substring(22, 19);
                 }
             }
             else

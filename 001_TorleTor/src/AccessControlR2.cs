@@ -51,6 +51,7 @@ namespace TorleTor
         {
             SetConnection(connection);
             SetProtocol(ProtocolType.Hdlc, sourceAddress, destAddress, encryptionMode);
+            _connection.Connect();
 
             Logger.Log(TraceEventType.Verbose, "Create PosDevice Successfully.");
         }
@@ -411,9 +412,9 @@ namespace TorleTor
             int byteIndex = 2;
             // Sections are written in enum declaration order, day type outer and section inner.
             // Reordering either enum changes the wire layout.
-            foreach (AccessControlDayType dayType in Enum.GetValues(typeof(AccessControlDayType)))
+            foreach (AccessControlDayType dayType in System.Enum.GetValues(typeof(AccessControlDayType)))
             {
-                foreach (AccessControlDaySection daySection in Enum.GetValues(typeof(AccessControlDaySection)))
+                foreach (AccessControlDaySection daySection in System.Enum.GetValues(typeof(AccessControlDaySection)))
                 {
                     // Each section is 4 bytes: start hour, start minute, end hour, end minute.
                     // Only the low byte of each value is kept.
@@ -489,7 +490,7 @@ namespace TorleTor
             bytesToSend[1] = Hdlc.Int16ToBytes(accessControlHolidayTable.Index)[0];
 
             int byteIndex = 2;
-            foreach (AccessControlMonthType month in Enum.GetValues(typeof(AccessControlMonthType)))
+            foreach (AccessControlMonthType month in System.Enum.GetValues(typeof(AccessControlMonthType)))
             {
                 // Each day kind must fit in 2 bits. The first day of each group of four goes in
                 // the high bits. For example, kinds 1,0,2,3 pack to 0b01001011 = 75.
@@ -785,7 +786,7 @@ namespace TorleTor
 
         /// <summary>
         /// Pages through a one-byte index list until count indexes are collected. Each next request
-        /// starts from the last index received.
+        /// starts one past the last index received.
         /// </summary>
         private List<byte> LoadCustomIndexes(byte commandCode, int count)
         {
@@ -794,8 +795,6 @@ namespace TorleTor
             byte startIndex = 0;
             var bytesToSend = new byte[2];
             bytesToSend[0] = commandCode;
-            // A reply that adds nothing new keeps the count short. The loop then repeats the same
-            // request without end.
             while (indexes.Count < count)
             {
                 bytesToSend[1] = startIndex;
@@ -810,7 +809,7 @@ namespace TorleTor
                     recordStartIndex++;
                 }
 
-                startIndex = indexes[indexes.Count - 1];
+                startIndex = (byte)(indexes[indexes.Count - 1] + 1);
             }
             return indexes;
         }

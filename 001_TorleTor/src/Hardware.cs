@@ -46,6 +46,9 @@ namespace TorleTor
                 case ProtocolType.RS485:
                     Protocol = new RS485(destAddress);
                     break;
+                case ProtocolType.RS485_AccessControl:
+                    Protocol = new RS485AccessControl(destAddress);
+                    break;
                 case ProtocolType.Bio:
                     Protocol = new ProtocolBio();
                     break;

@@ -19,7 +19,7 @@ namespace TorleTor
             Address = address;
         }
 
-        private static char CheckCharacter(string text)
+        protected static char CheckCharacter(string text)
         {
             return (char)('0' + text.Sum(c => (int)c) % 64);
         }

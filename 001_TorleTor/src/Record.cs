@@ -7,7 +7,7 @@ namespace TorleTor
     /// </summary>
     public class Record
     {
-        public int ID { get; set; }
+        public long ID { get; set; }
         public DateTime DateTime { get; set; }
     }
 }

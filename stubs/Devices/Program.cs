@@ -24,7 +24,9 @@ namespace Devices
                 case "pos": Pos.MifarePosTerminal.Run(rest); break;
                 case "gps": Gps.GpsLogger.Run(rest); break;
                 case "face": Face.FaceTerminal.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face"); break;
+                case "accesscontrol": AccessControl.AccessControlDevice.Run(rest); break;
+                case "accesscontrolr2": AccessControlR2.AccessControlR2Device.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2"); break;
             }
         }
     }
