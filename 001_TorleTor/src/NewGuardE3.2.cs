@@ -209,7 +209,6 @@ namespace TorleTor
                 // so the value is scaled from it. For a duration of 20 it is floor(60000 / 30) + 5
                 // = 2005. The result is only assigned and is not read again in this method.
                 var waitTime = (int)Math.Floor(60000 * 1.0 / (GuardE3FingerDetectionDurationBySecond + 10)) + 5;
-                _retryCountConnect = 100;
                 // USB starts at 0, TCP starts at 1. The index is also the inner repeat count
                 // handed to ExecuteGuardE3ConnectionLoop, and TryReceivePacket compares it with
                 // _retryCountConnect to spot the last attempt, where it throws instead of
@@ -361,8 +360,7 @@ namespace TorleTor
                     if (IsBasedOnUSB || ( !IsBasedOnUSB && !sendCommandFlag))
                     {
                         SendCommand(command);
-                        if (IsBasedOnUSB)
-                            sendCommandFlag = true;
+                        sendCommandFlag = true;
                     }
                     if (IsBasedOnUSB)
                         Thread.Sleep(GuardE3FingerDetectionDurationBySecond);
@@ -548,6 +546,68 @@ namespace TorleTor
             {
                 IsCommandMode = false;
             }
+        }
+
+        /// <summary>
+        /// Sets the device's date and time: 0x04 and the date as DateTimeToBytesNewGuardE3 gives it; the reply is Success.
+        /// </summary>
+        public override void SetDateTime(DateTime dateTime)
+        {
+            if (IsRepeater)
+                return;
+            try
+            {
+                byte[] data;
+                SendCommandAndGetHdlcResult(new byte[] { 0x04 }.Concat(DateTimeToBytesNewGuardE3(dateTime)).ToArray(), out data, true, 1, TimeToNextCommandByMilliSecond, 100, false);
+                if (data == null || data.Length == 0)
+                    throw ExceptionHelper("SetDateTime");
+                if (data.Length != 1 || data[0] != (byte)ResponseId.Success)
+                    throw new InvalidRecordException("SetDateTime : Invalid Received Packet");
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(TraceEventType.Error, ex.Message);
+                Disconnect();
+                throw;
+            }
+            finally
+            {
+                IsCommandMode = false;
+            }
+        }
+
+        public override string GetModel()
+        {
+            ReadDevInfo();
+            return DevModel;
+        }
+
+        public override string GetFirmwareVersion()
+        {
+            ReadDevInfo();
+            return DevVersion;
+        }
+
+        /// <summary>
+        /// False while fetched events wait in the queue; otherwise fetches the next ones and tells whether the device
+        /// answered that none is left.
+        /// </summary>
+        public override bool IsEmpty()
+        {
+            if (_events.Count > 0)
+                return false;
+            HdlcGetRecord(false);
+            return _lastGetRecordIsEmptyStatus;
+        }
+
+        public override Record GetRecord()
+        {
+            return HdlcGetRecord(false);
+        }
+
+        public override void NextRecord()
+        {
+            HdlcNextRecord();
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace TorleTor
                         incrementPointer
                             ? new byte[] {(byte) CommandId.IncrementPointer}
                             : new byte[] {(byte) CommandId.GetRecord}, out responsePacket,
-                        false, 1, 5, 100, false
+                        true, 1, 5, 100, false
                     );
 
                     // An IncrementPointer reply must be exactly one byte, either Success or
@@ -161,7 +161,7 @@ namespace TorleTor
                 maxPacketIndex = 1;
 
             byte[] frame;
-            SendCommandAndGetHdlcResult(command, out frame, false, 1, 50, 100, false);
+            SendCommandAndGetHdlcResult(command, out frame, true, 1, 50, 100, false);
 
             if (frame.Length < 1)
                 throw ExceptionHelper("BulkGetEvent recieve Data ");
@@ -443,13 +443,12 @@ namespace TorleTor
                         if (frameEventCount != 0)
                         {
                             countRecords -= frameEventCount;
+                            totalRecordCount -= frameEventCount;
                             pointer += frameEventCount;
                         }
                         Thread.Sleep(100);
                     }
                 }
-                // totalRecordCount is never decreased in this method. The result is therefore true
-                // only when the device reported zero records for the range.
                 if (totalRecordCount == 0)
                     return true;
                 return false;

@@ -677,7 +677,7 @@ namespace TorleTor
         {
             if (_recieveDataList.Count == 0) return null;
 
-            var result = _recieveDataList[_recieveDataList.Count - 1];
+            var result = _recieveDataList[0];
             lock (_recieveDataListLock)
             {
                 if (!isFordump)

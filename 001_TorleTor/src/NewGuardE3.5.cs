@@ -747,7 +747,7 @@ namespace TorleTor {
             return null;
         }
 
-        private bool SendCommand(byte[] command, bool clearRecieveDataList) {
+        private bool SendCommand(byte[] command, bool clearRecieveDataList = false) {
             if (command == null || command.Length == 0)
                 return false;
 

@@ -398,7 +398,7 @@ namespace TorleTor
             return crc1;
         }
 
-        private void ConnectToServer(IPAddress addr, SocketType sockType, ProtocolType sockProtocol)
+        private void ConnectToServer(IPAddress addr, SocketType sockType, System.Net.Sockets.ProtocolType sockProtocol)
         {
             try
             {
@@ -1181,7 +1181,7 @@ namespace TorleTor
                                 }
                                 // True when any buffered event is a Record, or when _events is
                                 // null, because the comparison is != false.
-                                _isOrdinaryRecord = _events?.Any(n => GetEventTypeE2(n) == GuardE2EventType.Record) != false;
+                                _isOrdinaryRecord = _events?.Any(n => GetEventType(n) == NewGuardE3EventType.Record) != false;
                                 _lastGetRecordIsEmptyStatus = false;
 
 
@@ -1195,9 +1195,9 @@ namespace TorleTor
                             {
                                 ReadEventCount++;
 
-                                if (GetEventTypeE2(_events[0]) == GuardE2EventType.Record
-                                 || GetEventTypeE2(_events[0]) == GuardE2EventType.Impact
-                                 || GetEventTypeE2(_events[0]) == GuardE2EventType.Empty
+                                if (GetEventType(_events[0]) == NewGuardE3EventType.Record
+                                 || GetEventType(_events[0]) == NewGuardE3EventType.Impact
+                                 || GetEventType(_events[0]) == NewGuardE3EventType.Empty
                                  )
                                 {
 

@@ -163,6 +163,7 @@ namespace TorleTor
                                 default:
                                     Logger.Log(TraceEventType.Error, "BadRecord");
                                     Logger.Log(TraceEventType.Verbose, CreatePacketLogString(_events[0]));
+                                    _events.RemoveAt(0);
                                     continue;
                             }
                         }
@@ -999,6 +1000,33 @@ namespace TorleTor
                 Logger.Log(TraceEventType.Error, err.Message);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The index of the first event at or after the date (CommandId.SearchEvent), -1 when there is none.
+        /// </summary>
+        private int SearchEvent(DateTime dateTime)
+        {
+            byte[] data;
+            SendCommandAndGetHdlcResult(new[] { (byte)CommandId.SearchEvent }.Concat(DateTimeToBytesNewGuardE3(dateTime)).ToArray(), out data, true, 1, 5, TimeToNextCommandByMilliSecond, false);
+            if (data == null || data.Length == 0)
+                throw ExceptionHelper("SearchEvent");
+            if (data.Length != 2)
+                throw new InvalidRecordException("SearchEvent : Invalid Received Packet");
+            var index = Hdlc.BytesToInt32(data);
+            return index == 0xFFFF ? -1 : index;
+        }
+
+        /// <summary>
+        /// Writes a receiver frame (8E ... 8E, given in hex) as it is, without HDLC framing, to the port or the socket.
+        /// </summary>
+        private void SetConstCommandToReciever(string hexCommand)
+        {
+            var frame = ConvertHexStringToByteArray(hexCommand);
+            if (IsBasedOnUSB)
+                _serialPort?.Write(frame, 0, frame.Length);
+            else
+                WriteNetwork(frame, 0, frame.Length);
         }
 
         private byte[] ConvertHexStringToByteArray(string hexString)

@@ -185,7 +185,7 @@ namespace TorleTor
         /// </summary>
         private HdlcGaudE3Results FindEnumValue(byte valueToFind)
         {
-            var isDefine = Enum.GetNames(typeof(HdlcGaudE3Results))
+            var isDefine = System.Enum.GetNames(typeof(HdlcGaudE3Results))
         .Any(enumName => enumName.Equals(((HdlcGaudE3Results)valueToFind).ToString(), StringComparison.OrdinalIgnoreCase));
 
             if (isDefine)
@@ -208,6 +208,7 @@ namespace TorleTor
         private enum NewGuardE3EventType
         {
             Record = 0x00,  //"Record"
+            Success = Record,
             ConnectToPc = 0x01,   //"ConnectToPc"
             LowBatteryAlarm = 0x02,
             ClickWithoutValidTag = 0x03,   // "ClickWithoutValidTag"

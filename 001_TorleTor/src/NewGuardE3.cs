@@ -208,6 +208,7 @@ namespace TorleTor
         {
             ValidSerialsList = new List<ValidSerial>();
             _sourceAddress = 0x14;
+            _originalSourceAddress = _sourceAddress;
             _destinationAddress = 0x00;
             _recieveDataList = new List<byte[]>();
             _events = new List<byte[]>();
@@ -237,6 +238,7 @@ namespace TorleTor
             _continue = true;
             _timeout = timeout;
             IsBasedOnUSB = false; // must use tcp
+            HasSerialBasedPacketGaurdE3 = false; // the TCP paths send and receive frames without the guard serial
             _retryCountConnect = retryCountConnect;
             _sourceAddress = 0x14;
             if (guardId < 0)
@@ -603,7 +605,7 @@ namespace TorleTor
                 IPAddress deviceIp = IPAddress.Parse(_boardIp);
                 var endPoint = new IPEndPoint(deviceIp, _boardPort);
 
-                _clientSocket = new Socket(deviceIp.AddressFamily, SocketType.Stream, ProtocolType.Tcp)
+                _clientSocket = new Socket(deviceIp.AddressFamily, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp)
                 {
                     ReceiveTimeout = timeoutMs,
                     SendTimeout = timeoutMs

@@ -735,7 +735,7 @@ namespace TorleTor
         /// <param name="addr"></param>
         /// <param name="sockType"></param>
         /// <param name="sockProtocol"></param>
-        private void ConnectToServer(IPAddress addr, SocketType sockType, ProtocolType sockProtocol)
+        private void ConnectToServer(IPAddress addr, SocketType sockType, System.Net.Sockets.ProtocolType sockProtocol)
         {
             try
             {
@@ -766,7 +766,7 @@ namespace TorleTor
         /// <summary>
         /// کنترل حالت اتصال
         /// </summary>
-        private void Reconnect(IPAddress addr, SocketType sockType, ProtocolType sockProtocol)
+        private void Reconnect(IPAddress addr, SocketType sockType, System.Net.Sockets.ProtocolType sockProtocol)
         {
             _readyToWork = false; // تنظیم وضعیت به عدم آمادگی
             Logger.Log(TraceEventType.Warning, "Attempting to reconnect...");
@@ -814,7 +814,7 @@ namespace TorleTor
         private void RunClient()
         {
             SocketType sockType = SocketType.Stream;
-            ProtocolType sockProtocol = ProtocolType.Tcp;
+            System.Net.Sockets.ProtocolType sockProtocol = System.Net.Sockets.ProtocolType.Tcp;
             // Parse throws FormatException for a malformed address. Only SocketException is caught
             // below, so that error ends the thread.
             var addr = IPAddress.Parse(_boardIp);

@@ -26,7 +26,10 @@ namespace Devices
                 case "face": Face.FaceTerminal.Run(rest); break;
                 case "accesscontrol": AccessControl.AccessControlDevice.Run(rest); break;
                 case "accesscontrolr2": AccessControlR2.AccessControlR2Device.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2"); break;
+                case "guard": Guard.GuardDevice.Run(rest); break;
+                case "receiver": Receiver.ReceiverDongle.Run(rest); break;
+                case "gateboard": GateBoard.GateBoard.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard"); break;
             }
         }
     }

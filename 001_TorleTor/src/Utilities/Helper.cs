@@ -31,7 +31,7 @@ namespace TorleTor.Utilities
         /// <summary>
         /// Removes every white-space character, not only those at the ends. Example: "ST-GUARD E3" gives "ST-GUARDE3".
         /// </summary>
-        public static string AllTrim(string text)
+        public static string AllTrim(this string text)
         {
             return new string((text ?? string.Empty).Where(c => !char.IsWhiteSpace(c)).ToArray());
         }
