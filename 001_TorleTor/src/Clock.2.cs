@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 using System.Diagnostics;
 using System.Data;
 using TorleTor.Exceptions;
-using MR6100Api;
 
 namespace TorleTor
 {
@@ -55,7 +54,7 @@ namespace TorleTor
                                 readPointer = GetReadPointer();
                                 if (SetReadPointer(readPointer - (_lastRecordOffsetForSetPointer > 0 ? _lastRecordOffsetForSetPointer : 1)))
                                 {
-                                    Logger.LogSpecific(TraceEventType.Verbose, string.Format("Ip : {0} - Clock::SetReadPointer to : {1} - Nth : {2}\n ", ((TCPIPConnection)_connection).IP, readPointer - 1, nthTry));
+                                    Logger.LogSpecific(TraceEventType.Verbose, string.Format("Ip : {0} - Clock::SetReadPointer to : {1} - Nth : {2}\n ", _connection, readPointer - 1, nthTry));
                                     _lastRecordOffsetForSetPointer = 0;
                                     _nextRecordIsError = false;
                                     break;
@@ -70,13 +69,13 @@ namespace TorleTor
                             // HdlcNextRecord uses the false path, which throws instead of
                             // retrying.
                             _nextRecordIsError = true;
-                            Logger.LogSpecific(TraceEventType.Error, "Ip : " + ((TCPIPConnection)_connection).IP + " - Clock::SetReadPointer Error. " + set_pointerEx.ToString());
+                            Logger.LogSpecific(TraceEventType.Error, "Ip : " + _connection + " - Clock::SetReadPointer Error. " + set_pointerEx.ToString());
 
                         }
 
 
 
-                        Logger.LogSpecific(TraceEventType.Verbose, "Ip : " + ((TCPIPConnection)_connection).IP + " - Clock::HdlcGetRecord(true) return null. ");
+                        Logger.LogSpecific(TraceEventType.Verbose, "Ip : " + _connection + " - Clock::HdlcGetRecord(true) return null. ");
                         return null;
                     }
 
@@ -86,7 +85,7 @@ namespace TorleTor
 
                 var s = result.Select(b => b.ToString("X2")).ToArray();
                 string sResult = string.Join(" ", s);
-                Logger.LogSpecific(TraceEventType.Information, "HdlcGetRecord(" + (useCtrlIAndC ? "0x23" : "0x20") + ")-> Ip : " + ((TCPIPConnection)_connection).IP + " - ReadHdlcParameter bytes : " + sResult);
+                Logger.LogSpecific(TraceEventType.Information, "HdlcGetRecord(" + (useCtrlIAndC ? "0x21" : "0x20") + ")-> Ip : " + _connection + " - ReadHdlcParameter bytes : " + sResult);
 
                 if (result.Length > 1)
                 {
@@ -247,7 +246,7 @@ namespace TorleTor
                         ClockRecord r;
                         // The R2 parse flag needs "R2" after position 0 in _hdlcDevModel. A model
                         // string that starts with "R2" does not set it.
-                        if (ClockRecord.TryParseHdlc(itemSend, out r, (_hdlcDevModel.IndexOf("R2") > 0), _hdlcDevModel))
+                        if (ClockRecord.TryParseHdlc(itemSend, out r, !string.IsNullOrEmpty(_hdlcDevModel) && _hdlcDevModel.IndexOf("R2") > 0, _hdlcDevModel))
                             records.Add(r);
                         else
                         {
@@ -319,7 +318,7 @@ namespace TorleTor
                         Array.Copy(result, j, itemSend, 0, 14);
                         i++;
                         ClockRecord r;
-                        if (ClockRecord.TryParseHdlc(itemSend, out r, (_hdlcDevModel.IndexOf("R2") > 0), _hdlcDevModel))
+                        if (ClockRecord.TryParseHdlc(itemSend, out r, !string.IsNullOrEmpty(_hdlcDevModel) && _hdlcDevModel.IndexOf("R2") > 0, _hdlcDevModel))
                             records.Add(r);
                         else
                         {
@@ -418,6 +417,8 @@ namespace TorleTor
         /// </summary>
         private byte[] SetRecivedPacketBasedOnDeviceModel(byte[] packet)
         {
+            if (packet == null || packet.Length < 2)
+                return packet;
             if (_deviceModel == string.Empty)
             {
                 _deviceModel = GetModel(); 
@@ -433,10 +434,9 @@ namespace TorleTor
             {
                 if (packet.Length < 3)
                     return packet;
-                // Because the three checks are joined with &&, the packet is returned unchanged
-                // only when none of bytes 0x58, 0x59, 0x5A sit at their positions. Otherwise 3
-                // bytes are removed. For example, 58 59 5A 01 02 becomes 01 02.
-                if (packet[0] != 0x58 && packet[1] != 0x59 && packet[2] != 0x5A)
+                // Only a packet that starts with 58 59 5A loses those 3 bytes. For example,
+                // 58 59 5A 01 02 becomes 01 02.
+                if (packet[0] != 0x58 || packet[1] != 0x59 || packet[2] != 0x5A)
                     return packet;
                 var time = new byte[packet.Length - 3];
                 Array.Copy(packet, 3, time, 0, packet.Length - 3);
@@ -459,7 +459,7 @@ namespace TorleTor
 
                 if (packet.Length < 3)
                     return packet;
-                if (packet[0] != 0x58 && packet[1] != 0x59 && packet[2] != 0x5A)
+                if (packet[0] != 0x58 || packet[1] != 0x59 || packet[2] != 0x5A)
                     return packet;
                 var time = new byte[packet.Length - 3];
                 Array.Copy(packet, 3, time, 0, packet.Length - 3);
@@ -471,11 +471,9 @@ namespace TorleTor
             else
             {
                 // STZ
-                if (packet[0] != 0x58 && packet[1] != 0x59)
+                if (packet[0] != 0x58 || packet[1] != 0x59)
                     return packet;
 
-                // In this branch, packet[0] and packet[1] are read without a length check, so the
-                // caller must pass at least 2 bytes.
                 var time = new byte[packet.Length - 2];
                 Array.Copy(packet, 2, time, 0, packet.Length - 2);
                 Array.Resize(ref packet, packet.Length - 2);
@@ -1100,6 +1098,45 @@ namespace TorleTor
                 return false;
             }
         }
+
+        /// <summary>
+        /// Reads the blocks a clock sends after a 0xB7 request into data. Each HDLC frame holds one
+        /// block: its number and payload length (2 bytes each, little-endian), the payload and the
+        /// 8-bit sum of all bytes before it; a block shorter than MaxImagePacketSize is the last.
+        /// True when all blocks arrived, false when the clock has no data (a lone NoData byte), and
+        /// null with withError set when a block is missing, out of order or damaged: the caller
+        /// then asks again.
+        /// </summary>
+        private bool? GetHdlcImage(ref MemoryStream data, out bool withError)
+        {
+            withError = true;
+            data.SetLength(0);
+            for (int blockNumber = 0; ; blockNumber++)
+            {
+                var packet = _connection.GetHdlcPacket(out byte[] raw);
+                var block = packet?.GetData();
+                if (block != null && block.Length == 1 && Hdlc.GetResultType(block) == HdlcResults.NoData)
+                {
+                    withError = false;
+                    return false;
+                }
+                if (block == null || block.Length < 5)
+                    return null;
+                var length = block[2] | block[3] << 8;
+                if ((block[0] | block[1] << 8) != blockNumber || block.Length != length + 5 || !IsValidImagePacket(block, length))
+                {
+                    _connection.ClearInputBuffer(true);
+                    return null;
+                }
+                data.Write(block, 4, length);
+                if (length < MaxImagePacketSize)
+                {
+                    withError = false;
+                    return true;
+                }
+            }
+        }
+
         public bool SetDeviveVideoOutput(int state)
         {
             if (IsHdlcProtocol())

@@ -1175,9 +1175,8 @@ namespace TorleTor
         /// <returns>True/False</returns>
         public bool UpgradeDeviceByStream(UpdateType type,byte[] updateFileBytes, int maxPacketLen,out int packetCount)
         {
-            // This throws only when both conditions hold. An HDLC clock with an empty file goes on
-            // and returns false at the stream length check.
-            if (!IsHdlcProtocol() && updateFileBytes.Length == 0)
+            // Only HDLC clocks take an upgrade, and only of a file that is not empty.
+            if (!IsHdlcProtocol() || updateFileBytes.Length == 0)
                 throw new HardwareException(NotSupported);
 
             packetCount = 0;
@@ -1379,8 +1378,8 @@ namespace TorleTor
         /// <exception cref="HardwareException">NotSupported</exception>
         public bool SetFaceDetectionLCD_BuzzerOn(int duration)
         {
-            // This throws only when the protocol is not HDLC and the duration is above 9999.
-            if (!IsHdlcProtocol() && duration > 9999)
+            // Only HDLC clocks take the command, with a duration up to 9999 or 0xFFFF.
+            if (!IsHdlcProtocol() || (duration > 9999 && duration != 0xFFFF))
                 throw new HardwareException(NotSupported);
             // Only the low two bytes of the duration are sent. That is enough for 0xFFFF, which
             // means continuous, and 0, which means off.

@@ -174,9 +174,8 @@ namespace TorleTor
 
         public bool SetFaceDetectionLCD_SetDetectionTimeout(int value)
         {
-            // The range check only applies when the protocol is not HDLC, so HDLC values from 1 to
-            // 10 are never enforced here.
-            if (!IsHdlcProtocol() && (value <= 0 || value > 10))
+            // Only HDLC clocks take the command, with a timeout from 1 to 10.
+            if (!IsHdlcProtocol() || (value <= 0 || value > 10))
                 throw new HardwareException(NotSupported);
 
             HdlcParameters parameter = HdlcParameters.FaceDetectionLCD_Timeout;
@@ -192,9 +191,8 @@ namespace TorleTor
 
         public bool SetFaceDetectionLCD_SetLEDStatus(int timeout, bool IsGreen = true)
         {
-            // As with the timeout setter, the 0 to 5000 range is checked only for non-HDLC
-            // protocols.
-            if (!IsHdlcProtocol() && (timeout < 0 || timeout > 5000))
+            // As with the timeout setter: HDLC only, with a timeout from 0 to 5000.
+            if (!IsHdlcProtocol() || (timeout < 0 || timeout > 5000))
                 throw new HardwareException(NotSupported);
 
             var isBytes = IsGreen ? new byte[] { 0x01 } : new byte[] { 0x00 };

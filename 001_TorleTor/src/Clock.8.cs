@@ -5,13 +5,14 @@ using System.IO;
 using System.Globalization;
 using System.Threading;
 using System.Diagnostics;
+using BrirariaCommon;
 
 namespace TorleTor
 {
     /// <summary>
     /// Provide access to Clock Functions
     /// </summary>
-    public partial class NewClock : NewDevice
+    public partial class Clock : Device
     {
         #region Service Functions
 
@@ -45,7 +46,7 @@ namespace TorleTor
         /// </summary>
         public void GotoProgramMode()
         {
-            cn.SendCommand("APRG");
+            _connection.SendCommand("APRG");
         }
 
         /// <summary>
@@ -53,7 +54,7 @@ namespace TorleTor
         /// </summary>
         public void Reset()
         {
-            cn.SendCommand("WRST");
+            _connection.SendCommand("WRST");
         }
 
         /// <summary>
@@ -137,9 +138,9 @@ namespace TorleTor
             // characters, other non-HDLC transports 10.
             int expectedLength = Protocol is RS232 ? 6 : 10;
             var result = -1;
-            for (int i = 0; i < cn.RetryCount; i++)
+            for (int i = 0; i < _connection.RetryCount; i++)
             {
-                var resData = cn.SendCommandAndGetResult("ARI?", expectedLength);
+                var resData = _connection.SendCommandAndGetResult("ARI?", expectedLength);
                 try
                 {
                     result = Convert.ToInt32(Protocol.GetPacketData(resData));
@@ -187,7 +188,7 @@ namespace TorleTor
                 // into the real read pointer. Both steps must succeed.
                 if (SetUserReadPointer(newIndex))
                 {
-                    var resData = cn.SendCommandAndGetResult("AU2R");
+                    var resData = _connection.SendCommandAndGetResult("AU2R");
                     if (string.IsNullOrEmpty(resData)) return false;
                     if (resData.IndexOf("OK") >= 0)
                         return true;
@@ -212,8 +213,8 @@ namespace TorleTor
             {
                 // The input buffer is cleared before each attempt so that a late reply from a
                 // previous command is not parsed as this pointer.
-                cn.ClearInputBuffer(false);
-                var resData = cn.SendCommandAndGetResult("AUR?", expectedLength);
+                _connection.ClearInputBuffer(false);
+                var resData = _connection.SendCommandAndGetResult("AUR?", expectedLength);
                 if (string.IsNullOrEmpty(resData))
                 {
                     continue;
@@ -259,13 +260,13 @@ namespace TorleTor
 
                 try
                 {
-                    for (int i = 0; i < cn.RetryCount; i++)
+                    for (int i = 0; i < _connection.RetryCount; i++)
                     {
                         // The user pointer is set first and then copied with "AU2R". If the first
                         // step never acknowledges within RetryCount tries, the copy is not
                         // attempted. A null reply throws inside the loop and ends in false through
                         // the catch.
-                        var resData = cn.SendCommandAndGetResult("AUR=" + addr, "\r");
+                        var resData = _connection.SendCommandAndGetResult("AUR=" + addr, "\r");
                         if (resData.IndexOf("OK") >= 0)
                         {
                             setUserPointerOk = true;
@@ -278,9 +279,9 @@ namespace TorleTor
                         return false;
                     }
 
-                    for (int i = 0; i < cn.RetryCount; i++)
+                    for (int i = 0; i < _connection.RetryCount; i++)
                     {
-                        var resData = cn.SendCommandAndGetResult("AU2R", "\r");
+                        var resData = _connection.SendCommandAndGetResult("AU2R", "\r");
                         if (resData.IndexOf("OK") >= 0)
                         {
                             setPointerOk = true;
@@ -313,7 +314,7 @@ namespace TorleTor
             var result = -1;
             for (var i = 0; i < MaxBadRecordRetryCount; i++)
             {
-                var resData = cn.SendCommandAndGetResult("AWI?", expectedLength);
+                var resData = _connection.SendCommandAndGetResult("AWI?", expectedLength);
                 try
                 {
                     result = Convert.ToInt32(Protocol.GetPacketData(resData));
@@ -379,17 +380,17 @@ namespace TorleTor
             var byteHigh = new ByteArray(0, 0, 0);
             var byteLow = new ByteArray(0, 0, 0);
 
-            for (int tryNo = 0; tryNo < cn.RetryCount; tryNo++)
+            for (int tryNo = 0; tryNo < _connection.RetryCount; tryNo++)
             {
                 Logger.Log(TraceEventType.Verbose, "Getting Clock Record Image Try=" + tryNo);
-                if (!cn.SendCommand(cmd)) continue;
+                if (!_connection.SendCommand(cmd)) continue;
                 var reading = true;
                 hasError = false;
                 var hasPacketError = false;
                 while (reading)
                 {
                     byte[] resData;
-                    cn.GetResultWithoutDecoding(out resData, 512);
+                    _connection.GetResultWithoutDecoding(out resData, 512);
                     // Every packet must be exactly 512 bytes. The first 4 bytes are two 16-bit
                     // little-end fields: bytes 0-1 carry the packet number, used only in logging,
                     // and bytes 2-3 carry the payload length that follows.
@@ -427,7 +428,7 @@ namespace TorleTor
                     if (hasError)
                     {
                         Thread.Sleep(5000);
-                        cn.ClearInputBuffer(true);
+                        _connection.ClearInputBuffer(true);
                         break;
                     }
                     // A short packet, with a payload length below MaxImagePacketSize, marks the
@@ -493,7 +494,7 @@ namespace TorleTor
                         var result = true;
                         for (var i = 0; i < 3; i++)
                         {
-                            var resData = cn.SendCommandAndGetHdlcResult(reqData);
+                            var resData = _connection.SendCommandAndGetHdlcResult(reqData);
                             // The device acknowledges a packet by echoing its 2-byte number. Up to
                             // 3 sends are tried, and if none is echoed the whole programming run
                             // aborts with false. packetCount is never updated and stays 0.
@@ -523,7 +524,7 @@ namespace TorleTor
         /// </summary>
         public bool OpenGate()
         {
-            var resdata = cn.SendCommandAndGetResult("AOPN", "\r");
+            var resdata = _connection.SendCommandAndGetResult("AOPN", "\r");
             return true;
         }
 
@@ -552,7 +553,7 @@ namespace TorleTor
                 sb.AppendFormat("{0:D2}", sectorId);
                 sb.Append(keyType == 0 ? "A" : "B");
                 sb.Append(keyValue.PadLeft(12, '0'));
-                return cn.SendCommandAndCheckResult(sb.ToString(), "MF OK");
+                return _connection.SendCommandAndCheckResult(sb.ToString(), "MF OK");
             }
             catch (Exception)
             {
@@ -570,7 +571,7 @@ namespace TorleTor
 
             var isDone = false;
             var i = 0;
-            badRecords = null;
+            badRecords = new List<string>();
             // Reading starts one below the write pointer, which is taken as the newest stored
             // record, and walks backward toward older records.
             readP -= 1;
@@ -578,19 +579,20 @@ namespace TorleTor
             while ((!isDone) && (i < capacity))
             {
                 int count;
-                // The scan walks backward in blocks of 90 records. When fewer than 90 remain
-                // before address 0, it reads the remainder, readP + 1 records from 0. After
-                // reaching 0 it wraps to the top of the circular buffer at capacity - 91. Example:
-                // readP 50 reads 51 records from 0.
+                // The scan walks backward in blocks of 90 records, each ending at readP; readP
+                // then stands just before the block. When fewer than 90 remain before address 0,
+                // it reads the remainder, readP + 1 records from 0. After reaching 0 it wraps to
+                // the last 90 records of the circular buffer. Example: readP 50 reads 51 records
+                // from 0.
                 if ((readP - 72 - 17) >= 0)
                 {
                     count = 90;
                     readP -= count;
                 }
-                else if (readP > 0)
+                else if (readP >= 0)
                 {
                     count = readP + 1;
-                    readP -= readP;
+                    readP = -1;
                 }
                 else
                 {
@@ -601,7 +603,8 @@ namespace TorleTor
                 // capacity even when no record falls in the date range.
                 i += count;
 
-                var res = Dump(readP, count, out badRecords, false);
+                var res = Dump(readP + 1, count, out var blockBadRecords, false);
+                badRecords.AddRange(blockBadRecords);
                 foreach (var item in res)
                 {
                     if (item.DateTime >= fromDate && item.DateTime <= toDate)
@@ -619,58 +622,6 @@ namespace TorleTor
             }
 
             return filteredRecords;
-        }
-
-        private bool HdlcDump(int startAddress, int count, out List<ClockRecord> records, out List<string> badRecords)
-        {
-            if (_deviceModel == string.Empty) { _deviceModel = GetModel(); }
-            records = new List<ClockRecord>();
-            badRecords = new List<string>();
-            var req = new byte[7];
-            req[0] = 34;
-            var add = Hdlc.Int32ToBytes(startAddress);
-            var cnt = Hdlc.Int32ToBytes(count);
-            // The request is built as a command byte followed by a 3-byte start address and a
-            // 3-byte count, copying only the low 3 bytes of each Int32ToBytes result.
-            Array.Copy(add, 0, req, 1, 3);
-            Array.Copy(cnt, 0, req, 4, 3);
-
-            var data14 = new byte[14];
-
-            var i = 0;
-            var reqBuffer = Encoding.Default.GetString(req);
-            cn.SendCommand(reqBuffer, true, true, true);
-            while (i < count)
-            {
-                byte[] resData;
-                var packet = cn.GetResult(1, out resData, true, 2000, 1, 0, null);
-                if (resData == null || resData.Length == 0)
-                {
-                    // An empty or null read is fatal for the whole dump. There is no retry here.
-                    throw new InvalidRecordException(string.Empty);
-                }
-                if (resData.Length > 1)
-                {
-                    resData = SetRecivedPacketBasedOnDeviceModel(resData);
-                    // The response is treated as a run of fixed 14-byte records. i advances per
-                    // record, so the loop ends once count records have been parsed, even if the
-                    // device sent more.
-                    for (var j = 0; j < resData.Length; j += 14)
-                    {
-                        Array.Copy(resData, j, data14, 0, 14);
-                        i++;
-
-                        ClockRecord rec;
-                        if (ClockRecord.TryParseHdlc(data14, out rec, (_hdlcDevModel.IndexOf("R2", StringComparison.Ordinal) > 0), _hdlcDevModel))
-                            records.Add(rec);
-                        else
-                            badRecords.Add(Encoding.GetEncoding(1252).GetString(data14));
-                    }
-                    _lastGetRecordIsEmptyStatus = false;
-                    _lastGetRecordIsEmptyStatusTickCount = Environment.TickCount;
-                }
-            }
-            return true;
         }
 
         /// <summary>
@@ -706,7 +657,7 @@ namespace TorleTor
             if (IsHdlcProtocol())
             {
                 var powerManagementItemsActivation = GetClockNumberParameter(HdlcParameters.PowerManagement_R, (int)pItems);
-                cn.ClearInputBuffer();
+                _connection.ClearInputBuffer();
                 return powerManagementItemsActivation;
             }
             return 0;
@@ -805,18 +756,18 @@ namespace TorleTor
         public PCCheckRecord[] GetPCCheck()
         {
             List<PCCheckRecord> cards = null;
-            var t = cn.ReadTimeout;
-            var di = cn.WaitBeforeRead;
-            cn.ReadTimeout = 100;
-            cn.WaitBeforeRead = 0;
+            var t = _connection.ReadTimeout;
+            var di = _connection.WaitBeforeRead;
+            _connection.ReadTimeout = 100;
+            _connection.WaitBeforeRead = 0;
 
             // Short timeouts are used only to drain whatever is pending, combined with data a
             // previous read left in LastReadData. The original timeout and delay are restored
             // before any further device call.
-            var resdata = cn.LastReadData + cn.GetResultWithoutDecoding();
-            cn.LastReadData = string.Empty;
-            cn.ReadTimeout = t;
-            cn.WaitBeforeRead = di;
+            var resdata = _connection.LastReadData + _connection.GetResultWithoutDecoding();
+            _connection.LastReadData = string.Empty;
+            _connection.ReadTimeout = t;
+            _connection.WaitBeforeRead = di;
             // The device date and time are read when stale, because parsing the clock-in records
             // needs the clock's current date.
             if (!_isDateTimeRead || MustReadDateTime()) GetDateTime();
@@ -836,14 +787,14 @@ namespace TorleTor
             // Records already buffered on the shared connection for this address are returned
             // together with the newly parsed ones. Only the new ones are added back to that
             // buffer.
-            var totalCards = cn.PCCheckRecords != null ? cn.PCCheckRecords.GetRecords(TRTAdress) : new List<PCCheckRecord>();
+            var totalCards = _connection.PCCheckRecords != null ? _connection.PCCheckRecords.GetRecords(TRTAdress) : new List<PCCheckRecord>();
 
             if (cards != null)
             {
                 for (var i = 0; i < cards.Count; i++)
                     if (cards[i].TRTAddress == TRTAdress)
                         totalCards.Add(cards[i]);
-                if (cn.PCCheckRecords != null) cn.PCCheckRecords.AddRecords(cards, TRTAdress);
+                if (_connection.PCCheckRecords != null) _connection.PCCheckRecords.AddRecords(cards, TRTAdress);
             }
             return totalCards.ToArray();
         }
@@ -866,7 +817,7 @@ namespace TorleTor
             // RS232 clocks take only a single approve or deny letter, so the prepared text is
             // discarded for them.
             if (Protocol is RS232)
-                return cn.SendCommandAndCheckResult(isOk ? "O" : "D", "G");
+                return _connection.SendCommandAndCheckResult(isOk ? "O" : "D", "G");
             if (isOk)
             {
                 if (isReserve)
@@ -878,7 +829,7 @@ namespace TorleTor
                 allMessage = "DM" + allMessage;
 
             /*Add Command (Reserve Or PcCheck)*/
-            return cn.SendCommandAndCheckResult(allMessage, "G");
+            return _connection.SendCommandAndCheckResult(allMessage, "G");
         }
 
         /// <summary>
@@ -905,7 +856,7 @@ namespace TorleTor
             if (IsHdlcProtocol())
                 return HdlcSendAlarms(enableAlarms, alarms);
 
-            if (!cn.SendCommandAndCheckResult("ALAR", "OK"))
+            if (!_connection.SendCommandAndCheckResult("ALAR", "OK"))
                 return false;
             Logger.Log(TraceEventType.Verbose, "Successfully transport clock to 'recieved alarms mode' in SendAlarms method,Clock class");
 
@@ -916,7 +867,7 @@ namespace TorleTor
                 {
                     cmd = FormatTime(alarms.Times[i - 1]);
                     cmd = "AT" + alarms.DayOfWeek + i + "=" + cmd;
-                    if (!cn.SendCommandAndCheckResult(cmd, "OK"))
+                    if (!_connection.SendCommandAndCheckResult(cmd, "OK"))
                         return false;
                     Logger.Log(TraceEventType.Verbose, "Successfully send AlarmTime in SendAlarms method,Clock class");
                 }
@@ -925,16 +876,16 @@ namespace TorleTor
             cmd = "AD" + alarms.DayOfWeek + "=";
             if (enableAlarms) cmd += "*"; else cmd += "-";
 
-            if (!cn.SendCommandAndCheckResult(cmd, "OK")) return false;
+            if (!_connection.SendCommandAndCheckResult(cmd, "OK")) return false;
             Logger.Log(TraceEventType.Verbose, "Successfully send DayOfWeek in SendAlarms method,Clock class");
 
             cmd = "AL=" + alarms.Duration.ToString("00");
 
-            if (!cn.SendCommandAndCheckResult(cmd, "OK")) return false;
+            if (!_connection.SendCommandAndCheckResult(cmd, "OK")) return false;
             Logger.Log(TraceEventType.Verbose, "Successfully send Duration in SendAlarms method,Clock class");
 
             cmd = "AWAL";
-            if (!cn.SendCommandAndCheckResult(cmd, "OK")) return false;
+            if (!_connection.SendCommandAndCheckResult(cmd, "OK")) return false;
             Logger.Log(TraceEventType.Verbose, "Successfully finished sending alarms in SendAlarms method,Clock class");
             return true;
         }
@@ -1001,7 +952,7 @@ namespace TorleTor
             if (IsHdlcProtocol())
                 return HdlcSendEnableReaderRanges(enableReaderRanges);
 
-            if (!cn.SendCommandAndCheckResult("ARCS", "OK"))
+            if (!_connection.SendCommandAndCheckResult("ARCS", "OK"))
                 return false;
             Logger.Log(TraceEventType.Verbose, "Successfully transport clock to 'recieved EnableReaderRanges mode' in SendEnableReaderRanges method,Clock class");
             var cmd = "AR=";
@@ -1011,7 +962,7 @@ namespace TorleTor
                 cmd += FormatTime(enableReaderRanges[i - 1].BeginTime) + FormatTime(enableReaderRanges[i - 1].EndTime);
             }
 
-            if (!cn.SendCommandAndCheckResult(cmd, "OK")) return false;
+            if (!_connection.SendCommandAndCheckResult(cmd, "OK")) return false;
             Logger.Log(TraceEventType.Verbose, "Successfully finished sending EnableReaderRanges in SendEnableReaderRanges method,Clock class");
             return true;
         }
@@ -1066,7 +1017,7 @@ namespace TorleTor
             if (IsHdlcProtocol())
                 return HdlcSendInOutRanges(inOutRanges);
 
-            if (!cn.SendCommandAndCheckResult("AIOS", "OK"))
+            if (!_connection.SendCommandAndCheckResult("AIOS", "OK"))
                 return false;
 
             Logger.Log(TraceEventType.Verbose, "Successfully transport clock to 'recieved InOutRanges mode' in SendInOutRanges method,Clock class");
@@ -1076,7 +1027,7 @@ namespace TorleTor
                 if (i > 1) cmd += "-";
                 cmd += FormatTime(inOutRanges[i - 1].BeginTime) + FormatTime(inOutRanges[i - 1].EndTime);
             }
-            if (!cn.SendCommandAndCheckResult(cmd, "OK")) return false;
+            if (!_connection.SendCommandAndCheckResult(cmd, "OK")) return false;
             Logger.Log(TraceEventType.Verbose, "Successfully finished sending InOutRanges in SendInOutRanges method,Clock class");
             return true;
         }

@@ -11,514 +11,8 @@ using System.Windows.Forms;
 
 namespace TorleTor
 {
-    public partial class NewClock : NewDevice
+    public partial class Clock : Device
     {
-        #region Private Pro
-
-        #region Access Over Firmwares ≤2.65
-
-        private bool WaitForClockToBeReady()
-        {
-            bool clockIsReady = false;
-            for (int i = 0; i < cn.RetryCount; i++)
-            {
-                int startTickCount = Environment.TickCount;
-                while (true)
-                {
-                    try
-                    {
-                        DateTime now = GetDateTime();
-                        clockIsReady = true;
-                        break;
-                    }
-                    catch { }
-
-                    bool readTimeout = false;
-
-                    int endTickCount = Environment.TickCount;
-                    if (endTickCount > startTickCount)
-                        readTimeout = endTickCount - startTickCount >= cn.ReadTimeout;
-                    else if (endTickCount < startTickCount)
-                        readTimeout = ((int.MaxValue - startTickCount) + endTickCount) >= cn.ReadTimeout;
-
-                    if (readTimeout)
-                        break;
-
-                    Thread.Sleep(50);
-                }
-
-                if (clockIsReady)
-                    break;
-            }
-            return clockIsReady;
-        }
-
-        #endregion
-
-        #region Access Over Firmwares ≥2.7
-
-        private bool GetClockStateParameter(HdlcParameters parameter)
-        {
-            byte[] result = ReadHdlcParameter(parameter);
-
-            if (result.Length == 0)
-                throw new HardwareException("Unknown Clock Command");
-
-            switch (result[0])
-            {
-                case 0x00:
-                    return false;
-                case 0x01:
-                    return true;
-                default:
-                    throw new HardwareException("Unknown Clock State");
-            }
-        }
-
-        private bool SetClockStateParameter(HdlcParameters parameter, bool enable)
-        {
-            return WriteHdlcParameter(parameter, new[] { enable ? (byte)0x1 : (byte)0x0 });
-        }
-
-        private int GetClockNumberParameter(HdlcParameters parameter)
-        {
-            byte[] result = ReadHdlcParameter(parameter);
-            return Hdlc.BytesToInt32(result);
-        }
-
-        private int GetClockNumberParameter(HdlcParameters parameter, int index)
-        {
-            byte[] result = ReadHdlcParameter(parameter, index);
-            return Hdlc.BytesToInt32(result);
-        }
-
-        private bool SetClockNumberParameter(HdlcParameters parameter, int value, int len)
-        {
-            byte[] val = Hdlc.Int32ToBytes(value);
-            byte[] buffer = new byte[len];
-
-            Array.Copy(val, 0, buffer, 0, len);
-
-            return WriteHdlcParameter(parameter, buffer);
-        }
-
-        #endregion Access Over Firmwares ≥2.7
-
-        private bool ConnectDisconnectSensor(bool disconnect)
-        {
-            return ConnectDisconnectSensor(disconnect, false);
-        }
-
-        private bool ConnectDisconnectSensor(bool disconnect, bool tryToConnect)
-        {
-            if (this.Sensor == null)
-                return false;
-
-            int baudrate = disconnect ? ClockModeBaudrate : SensorModeBaudrate;
-
-            if (PcToFPM)
-            {
-                try
-                {
-                    bool sensorIsBusy = this.Sensor.IsBusy();
-                    if (disconnect)
-                        DisconnectFromSensor(baudrate);
-                    return true;
-                }
-                catch
-                {
-                    if (tryToConnect)
-                        PcToFPM = false;
-                    else
-                        return false;
-                }
-            }
-
-            if (!PcToFPM)
-            {
-                bool sensorDetectorIsPresent;
-                bool testConnection = TestConnection(false, false, out sensorDetectorIsPresent);
-                if (sensorDetectorIsPresent)
-                    return false;
-                if (!testConnection)
-                {
-                    //Change FPM from clock to pc
-                    SwitchFPMBetweenMainboardAndPC(false);
-                    testConnection = TestConnection(false, false, out sensorDetectorIsPresent);
-                }
-                if (!testConnection & tryToConnect)
-                    testConnection = FindBaudRate() != 0; //Try Find Baudrate
-
-
-                if (testConnection)
-                {
-                    _firmwareVer = 0;
-                    string firmwareVer = GetFirmwareVersion();
-                    string model = GetModel();
-
-                    if (!String.IsNullOrEmpty(firmwareVer) && firmwareVer.Length > 3)
-                        float.TryParse(firmwareVer.Substring(3, firmwareVer.Length - 3).Trim(), out _firmwareVer);
-
-                    if (_firmwareVer < 2.7 && model.IndexOf("R2") < 0)
-                        return ConnectDisconnectClockSensor265(disconnect, tryToConnect, baudrate);
-
-                    return ConnectDisconnectClockSensor270(disconnect, baudrate);
-                }
-            }
-
-            return false;
-        }
-
-        private bool SetUserReadPointer(int addr)
-        {
-            if (IsHdlcProtocol())
-                throw new HardwareException(NotSupported);
-
-
-            bool setUserPointerOk = false;
-            int badRecordRetryCount = 0;
-            while (badRecordRetryCount < this.MaxBadRecordRetryCount)
-            {
-                string response = cn.SendCommandAndGetResult("AUR=" + addr.ToString(), "\r");
-
-                if (string.IsNullOrEmpty(response))
-                    Thread.Sleep(50);
-                else if (response.IndexOf("OK") >= 0)
-                {
-                    setUserPointerOk = true;
-                    break;
-                }
-                badRecordRetryCount++;
-            }
-
-            if (!setUserPointerOk)
-            {
-                Logger.Log(TraceEventType.Error, "Clock::SetUserReadPointer Error setUserPointerOk = false");
-            }
-
-            return setUserPointerOk;
-        }
-
-        private bool SetClockSerialNumberParameter(HdlcParameters parameter, long value, int len)
-        {
-            byte[] val = Hdlc.Int64ToBytes(value);
-            byte[] buffer = new byte[len];
-
-            Array.Copy(val, 0, buffer, 0, len);
-
-            return WriteHdlcParameter(parameter, buffer);
-        }
-
-        private bool SetClockParameter(HdlcParameters parameter, long value, int len)
-        {
-            byte[] val = Hdlc.Int64ToBytes(value);
-            byte[] buffer = new byte[len];
-
-            Array.Copy(val, 0, buffer, 0, len);
-
-            return WriteHdlcParameter(parameter, buffer);
-        }
-
-        private int GetClockParameter(HdlcParameters parameter)
-        {
-            byte[] result = ReadHdlcParameter(parameter);
-            return Hdlc.BytesToInt32(result);
-        }
-
-        private int GetClockParameter(HdlcParameters parameter, int index)
-        {
-            byte[] result = ReadHdlcParameter(parameter, index);
-            return Hdlc.BytesToInt32(result);
-        }
-
-        private bool SetClockParameter(HdlcParameters parameter, int value, int len)
-        {
-            byte[] val = Hdlc.Int32ToBytes(value);
-            byte[] buffer = new byte[len];
-
-            Array.Copy(val, 0, buffer, 0, len);
-
-            return WriteHdlcParameter(parameter, buffer);
-        }
-
-        private string ReadIOModeSetting()
-        {
-            byte[] readResult = cn.SendCommandAndGetHdlcResult(new byte[] { 0x65 });
-
-            if (readResult == null || readResult.Length == 0)
-                throw new InvalidRecordException(string.Empty);
-
-            string result = Encoding.GetEncoding(1252).GetString(readResult);
-            return result.ToString();
-        }
-        #endregion
-
-        public bool SetDeviceReset(string dailyPass, bool bIsOldVersion = true)
-        {
-            if (IsHdlcProtocol())
-            {
-                if (bIsOldVersion)
-                    return SetClockParameter(HdlcParameters.ClockReset, Convert.ToInt32(dailyPass), 4);
-                else
-                    return SetClockParameter(HdlcParameters.ClockReset, Convert.ToInt64(dailyPass), 8);
-            }
-
-            throw new HardwareException(NotSupported);
-        }
-
-        public int GetLogDataCount(int nItemType)
-        {
-            if (!IsHdlcProtocol())
-                throw new HardwareException(NotSupported);
-
-            byte[] rCmd = new byte[6];
-            byte[] tmp = Hdlc.Int64ToBytes(nItemType);
-            int nItemCount = 0;
-
-            try
-            {
-                rCmd[0] = 0xB9;
-
-                Array.Copy(tmp, 0, rCmd, 1, 5);
-
-                if (!cn.Connected)
-                    cn.Connect();
-
-                cn.ClearInputBuffer(false);
-
-                for (int i = 0; i < cn.RetryCount; i++)
-                {
-                    Logger.Log(TraceEventType.Verbose, "GetLogDataCount Try=" + i);
-
-                    byte[] result = cn.SendCommandAndGetHdlcResult(rCmd);
-
-                    if (result == null || result.Length == 0)
-                        continue;
-
-                    int nshift = 0;
-                    nItemCount = 0;
-                    foreach (byte ch in result)
-                    {
-                        nItemCount |= ch << nshift;
-                        nshift += 8;
-                    }
-                }
-                return nItemCount;
-            }
-            catch (Exception)
-            {
-                return 0;
-            }
-        }
-
-        public bool GetLogData(int nItemType, out MemoryStream picdata)
-        {
-            if (!IsHdlcProtocol())
-                throw new HardwareException(NotSupported);
-
-            byte[] rCmd = new byte[6];
-            byte[] tmp = Hdlc.Int64ToBytes(nItemType);
-            bool isHdlcWithError = true;
-            picdata = new MemoryStream();
-            try
-            {
-                rCmd[0] = 0xB7;// Get log files
-
-                Array.Copy(tmp, 0, rCmd, 1, 5);
-
-                if (!cn.Connected)
-                    cn.Connect();
-
-                cn.ClearInputBuffer(false);
-
-                for (int i = 0; i < cn.RetryCount; i++)
-                {
-                    Logger.Log(TraceEventType.Verbose, "Getting GetLogData Files Try=" + i);
-
-                    if (!cn.SendCommand(rCmd))
-                        continue;
-
-                    bool? isDone = GetHdlcImage(ref picdata, out isHdlcWithError);
-
-                    if (isDone.HasValue)
-                        return isDone.Value;
-
-                    if (!isHdlcWithError)
-                        break;
-                }
-
-                Logger.Log(TraceEventType.Verbose, isHdlcWithError ? "Getting Clock Log Files Completed With Error" : "Getting Clock Log Files Completed Successfully");
-
-                return !isHdlcWithError;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
-
-        public bool SetDeviveVideoOutput(int state)
-        {
-            if (IsHdlcProtocol())
-                return SetClockParameter(HdlcParameters.VideoOutput, state);
-            throw new HardwareException(NotSupported);
-        }
-
-        public NetworkType GetNetworkType()
-        {
-            if (IsHdlcProtocol())
-            {
-                int nt = GetClockNumberParameter(HdlcParameters.NetworkType);
-                return (NetworkType)nt;
-            }
-            throw new HardwareException("Unknown SoundMessages Type");
-        }
-
-        public string GetIOModeSetting()
-        {
-            if (IsHdlcProtocol())
-                return ReadIOModeSetting();
-
-            return string.Empty;
-        }
-
-        public bool GetClockStateParam(HdlcParameters hdlcParameters)
-        {
-            return GetClockStateParameter(hdlcParameters);
-        }
-
-        public int GetTouchKeys()
-        {
-            if (IsHdlcProtocol())
-                return Hdlc.BytesToInt32(ReadHdlcParameter(HdlcParameters.TouchKey));
-
-            throw new HardwareException(NotSupported);
-        }
-
-        public int GetSensorSetting(HdlcParameters param)
-        {
-            if (IsHdlcProtocol())
-                return Hdlc.BytesToInt32(ReadHdlcParameter(param));
-            throw new HardwareException(NotSupported);
-        }
-
-        public CardType GetCardType()
-        {
-            if (IsHdlcProtocol())
-            {
-                int ct = GetClockNumberParameter(HdlcParameters.CardType);
-                return (CardType)ct;
-            }
-
-            throw new HardwareException("Unknown CardType Type");
-        }
-
-        public bool SetTouchKeys(string touchKeyCode)
-        {
-            if (IsHdlcProtocol())
-                return SetClockParameter(HdlcParameters.TouchKey, Convert.ToInt32(touchKeyCode), 4);
-            throw new HardwareException(NotSupported);
-        }
-
-        public bool GetDayLightSaving(bool isForSTVision = false)
-        {
-            if (IsHdlcProtocol())
-                return GetClockStateParam(HdlcParameters.DaylightSaving);
-
-            string dlsType = "ENABLE";
-            if (!isForSTVision)
-                dlsType = ReadParameter("RDLS");
-            return dlsType == "ENABLE";
-        }
-
-        public bool SetNetworkPort(int value)
-        {
-            if (IsHdlcProtocol())
-                return SetClockParameter(HdlcParameters.Port, value, 2);
-            throw new HardwareException(NotSupported);
-        }
-
-        public bool SetFirewallStatus(string firewallParam, bool bIsOldVersion = true)
-        {
-            if (IsHdlcProtocol())
-            {
-                if (bIsOldVersion)
-                    return SetClockParameter(HdlcParameters.FirewallStatus, Convert.ToInt32(firewallParam), 4);
-                else
-                    return SetClockParameter(HdlcParameters.FirewallStatus, Convert.ToInt64(firewallParam), 8);
-            }
-
-            throw new HardwareException(NotSupported);
-        }
-
-        public bool SetClockParameter(HdlcParameters param, int nValueIndex)
-        {
-            if(IsHdlcProtocol())
-                return SetClockParameter(param, nValueIndex, 1);
-            throw new HardwareException(NotSupported);
-        }
-
-        public bool SetDeviceSerial(long nDeviceSerialNo)
-        {
-            if (IsHdlcProtocol())
-                return SetClockSerialNumberParameter(HdlcParameters.DeviceSerialNumber, nDeviceSerialNo, 8);
-            throw new HardwareException(NotSupported);
-        }
-
-        public HdlcResults SendDataCommand(byte[] command)
-        {
-            if (!cn.Connected)
-                cn.Connect();
-
-            cn.ClearInputBuffer(false);
-
-            if (this.cn is NewTcpipConnection)
-                (this.cn as NewTcpipConnection).MaxPacketSize = Int32.MaxValue;
-            else
-                (this.cn as NewSerialConnection2).MaxPacketSize = Int32.MaxValue;
-
-            byte[] response = cn.SendCommandAndGetHdlcResult(command);
-
-            return Hdlc.GetResultType(response);
-        }
-
-        public IEnumerator<Record> GetEnumerator()
-        {
-            while (!IsEmpty())
-                yield return GetRecord();
-        }
-
-        public override bool IsEmpty()
-        {
-            if (IsHdlcProtocol())
-                return HdlcIsEmpty();
-            else
-            {
-                int bufferSize = Protocol is RS232 ? 1 : 6;
-                string response = cn.SendCommandAndGetResult("A", bufferSize);
-                cn.LastReadData += response;
-
-                response = Protocol.GetPacketData(response);
-                if (string.IsNullOrEmpty(response))
-                    throw new InvalidRecordException(response);
-
-                return response == "1";
-            }
-        }
-
-        public override void NextRecord()
-        {
-            if (IsHdlcProtocol())
-            {
-                HdlcNextRecord();
-            }
-            else
-            {
-                int bufferSize = Protocol is RS232 ? 1 : 6;
-                string response = cn.SendCommandAndGetResult("I", bufferSize);
-            }
-        }
-
         public bool SwitchFPMBetweenMainboardAndPC(bool toPc)
         {
             if (IsHdlcProtocol())
@@ -528,7 +22,7 @@ namespace TorleTor
 
             if (toPc)
             {
-                if (cn.SendCommandAndCheckResult("V", "G"))
+                if (_connection.SendCommandAndCheckResult("V", "G"))
                 {
                     _pcToFpm = true;
                     result = true;
@@ -538,7 +32,7 @@ namespace TorleTor
             {
                 if (Protocol is RS485)
                 {
-                    if (cn.SendCommandAndCheckResult("WREL", "G"))
+                    if (_connection.SendCommandAndCheckResult("WREL", "G"))
                     {
                         _pcToFpm = false;
                         result = true;
@@ -546,10 +40,10 @@ namespace TorleTor
                 }
                 else //Comap 232
                 {
-                    cn.SendCommand("G");
-                    cn.SendCommand("WREL");
+                    _connection.SendCommand("G");
+                    _connection.SendCommand("WREL");
                     Thread.Sleep(200);
-                    if (cn.SendCommandAndCheckResult("W", "G"))
+                    if (_connection.SendCommandAndCheckResult("W", "G"))
                     {
                         _pcToFpm = false;
                         result = true;
@@ -574,9 +68,9 @@ namespace TorleTor
             if (IsHdlcProtocol())
                 return HdlcGetDateTime();
 
-            string response = cn.SendCommandAndGetResult("E", 18);
-            cn.LastReadData += response;
-            if (response.StartsWith("") && RS485.IsValidPacket(response.Substring(3, response.Length - 4)))
+            string response = _connection.SendCommandAndGetResult("E", 18);
+            _connection.LastReadData += response;
+            if (response.StartsWith("\x01") && RS485.IsValidPacket(response.Substring(3, response.Length - 4)))
                 response = response.Substring(3, response.Length - 5);
             else response = string.Empty;
 
@@ -617,9 +111,9 @@ namespace TorleTor
                 return;
             }
 
-            if (!cn.SendCommandAndCheckResult("G", "!"))
+            if (!_connection.SendCommandAndCheckResult("G", "!"))
                 throw new HardwareException("Clock is not ready");
-            string response = cn.SendCommandAndGetResult("T" + dateTime.ToString("yyyyMMdd") + ((int)dateTime.DayOfWeek + 1) + dateTime.ToString("HHmm"), "G");
+            string response = _connection.SendCommandAndGetResult("T" + dateTime.ToString("yyyyMMdd") + ((int)dateTime.DayOfWeek + 1) + dateTime.ToString("HHmm"), "G");
             if (response.IndexOf('G') == -1)
                 throw new HardwareException("Set date and time failed");
         }
@@ -629,7 +123,7 @@ namespace TorleTor
             if (IsHdlcProtocol())
                 return HdlcGetFirmwareVersion();
 
-            string response = cn.SendCommandAndGetResult("AFV?", "\r");
+            string response = _connection.SendCommandAndGetResult("AFV?", "\r");
             return Protocol.GetPacketData(response);
         }
         public void PrepareSensor()
@@ -644,7 +138,7 @@ namespace TorleTor
             if (IsHdlcProtocol())
                 return HdlcGetModel();
 
-            string response = cn.SendCommandAndGetResult("X", "\r");
+            string response = _connection.SendCommandAndGetResult("X", "\r");
             if (!string.IsNullOrEmpty(response))
                 response = (response[0] == 0x01) ? response.Substring(3, response.Length - 5) : response.Substring(0, response.Length - 1);
             return response;
@@ -658,8 +152,8 @@ namespace TorleTor
             if (!_isDateTimeRead || MustReadDateTime())
                 GetDateTime();
 
-            string response = cn.SendCommandAndGetResult("C", "\r");
-            cn.LastReadData += response;
+            string response = _connection.SendCommandAndGetResult("C", "\r");
+            _connection.LastReadData += response;
 
             ClockRecord record;
             try
@@ -751,8 +245,8 @@ namespace TorleTor
             int i2 = 0;
             while (i2 < count)
             {
-                cn.ClearInputBuffer(false);
-                string record = cn.SendCommandAndGetResult("U", "\r");
+                _connection.ClearInputBuffer(false);
+                string record = _connection.SendCommandAndGetResult("U", "\r");
 
                 startAddress++;// فقط جهت محاسبه آدرس استفاده شده
 
@@ -933,8 +427,8 @@ namespace TorleTor
                 while (i2 < reverseReadCount)
                 {
 
-                    cn.ClearInputBuffer(false);
-                    string record = cn.SendCommandAndGetResult("U", "\r");
+                    _connection.ClearInputBuffer(false);
+                    string record = _connection.SendCommandAndGetResult("U", "\r");
 
 
                     startAddress++;// فقط جهت محاسبه آدرس استفاده شده
@@ -1051,7 +545,7 @@ namespace TorleTor
 
             //چک کردن ساعت برای فهمیدن اینکه آیا کلاک در حالت پیام صوتی است یا خیر
 
-            for (int i = 0; i < cn.RetryCount; i++)
+            for (int i = 0; i < _connection.RetryCount; i++)
             {
                 try
                 {
@@ -1062,9 +556,9 @@ namespace TorleTor
             }
 
             bool setUserPointerOk = false;
-            for (int i = 0; i < cn.RetryCount; i++)
+            for (int i = 0; i < _connection.RetryCount; i++)
             {
-                string response = cn.SendCommandAndGetResult("AUR=" + startAddress.ToString(), "\r");
+                string response = _connection.SendCommandAndGetResult("AUR=" + startAddress.ToString(), "\r");
                 if (response.IndexOf("OK") >= 0)
                 {
                     setUserPointerOk = true;
@@ -1077,7 +571,7 @@ namespace TorleTor
             _operationCanceled = false;
             for (int i = 0; i < count; i++)
             {
-                string record = cn.SendCommandAndGetResult("U", "\r");
+                string record = _connection.SendCommandAndGetResult("U", "\r");
                 try
                 {
                     ClockRecord item = ClockRecord.Parse(record, _lastReadDateTime, DateType);

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace TorleTor
 {
-    public partial class NewClock : NewDevice
+    public partial class Clock : Device
     {
         #region Commands
 
@@ -16,7 +16,7 @@ namespace TorleTor
                 return HdlcDump(startAddress, count, out records, out badRecords);
             records = new List<ClockRecord>();
             badRecords = new List<string>();
-            for (int retry = 0; retry < cn.RetryCount; retry++)
+            for (int retry = 0; retry < _connection.RetryCount; retry++)
             {
                 try
                 {
@@ -29,9 +29,9 @@ namespace TorleTor
 
 
             statrted = false;
-            for (int retry = 0; retry < cn.RetryCount; retry++)
+            for (int retry = 0; retry < _connection.RetryCount; retry++)
             {
-                string str = cn.SendCommandAndGetResult("AUR=" + startAddress.ToString(), "\r");
+                string str = _connection.SendCommandAndGetResult("AUR=" + startAddress.ToString(), "\r");
                 if (str.IndexOf("OK") >= 0)
                 {
                     statrted = true;
@@ -43,7 +43,7 @@ namespace TorleTor
             _operationCanceled = false;
             for (int recordNo = 0; recordNo < count; recordNo++)
             {
-                string str = cn.SendCommandAndGetResult("U", "\r");
+                string str = _connection.SendCommandAndGetResult("U", "\r");
                 try
                 {
                     ClockRecord record = ClockRecord.Parse(str, _lastReadDateTime, DateType, false);
@@ -72,7 +72,7 @@ namespace TorleTor
         {
             if (_connectionBaudRate != 0)
             {
-                cn.BaudRate = _connectionBaudRate;
+                _connection.BaudRate = _connectionBaudRate;
                 _connectionBaudRate = 0;
             }
 
@@ -96,13 +96,38 @@ namespace TorleTor
             return retVal;
         }
 
+        /// <summary>
+        /// Tests the link as TestConnection(bool, bool, bool) does. When the clock does not pass,
+        /// isLcd tells whether it still answers with its model and is an LCD clock ("LCD" in the
+        /// model): its fingerprint module cannot be handed to the PC, and its baud rate is not
+        /// searched.
+        /// </summary>
+        public bool TestConnection(bool connectModemConnection, bool disconnectModemConnection, out bool isLcd, bool hasCheckEmpty = true)
+        {
+            isLcd = false;
+            bool ok = TestConnection(connectModemConnection, false, hasCheckEmpty);
+            if (!ok)
+            {
+                try
+                {
+                    isLcd = GetModel().ToUpper().Contains("LCD");
+                }
+                catch (Exception)
+                {
+                }
+            }
+            if (disconnectModemConnection)
+                Disconnect();
+            return ok;
+        }
+
         public int FindBaudRate()
         {
             int[] baudrates = new int[] { ClockModeBaudrate, SensorModeBaudrate, 19200, 2400, 4800 };
             int i = 0;
             for (; i < baudrates.Length; i++)
             {
-                cn.BaudRate = baudrates[i];
+                _connection.BaudRate = baudrates[i];
                 int retry = 0;
                 bool isLcdClock;
                 bool ok = TestConnection(false, false, out isLcdClock);
@@ -123,7 +148,7 @@ namespace TorleTor
                         { }
 
                         retry++;
-                        if (retry == cn.RetryCount)
+                        if (retry == _connection.RetryCount)
                             break;
                     }
             }
@@ -138,7 +163,7 @@ namespace TorleTor
         {
             if (IsHdlcProtocol())
                 return Hdlc.BytesToInt32(ReadHdlcParameter(HdlcParameters.SerialNumber)).ToString();
-            string value = cn.SendCommandAndGetResult("ACFG?", "\r");
+            string value = _connection.SendCommandAndGetResult("ACFG?", "\r");
             if (!string.IsNullOrEmpty(value))
                 value = value.Substring(value[0] == 1 ? 3 : 0, 8);
             return value;
@@ -264,7 +289,7 @@ namespace TorleTor
                     Result = (WriteParameter("WBDR" + Sendnumber.ToString()) == "BAUD OK");
 
                     if (Result)
-                        cn.BaudRate = baudrate;
+                        _connection.BaudRate = baudrate;
                 }
                 return Result;
             }
@@ -459,15 +484,6 @@ namespace TorleTor
         #endregion
 
         #region Day Light Saving
-        public bool GetDayLightSaving()
-        {
-            if (IsHdlcProtocol())
-                return GetClockStateParameter(HdlcParameters.DaylightSaving);
-
-            string value = ReadParameter("RDLS");
-            return value == "ENABLE";
-        }
-
         public bool SetDayLightSaving(bool enable, bool bIsForSTVision = false)
         {
             if (IsHdlcProtocol())
@@ -1143,7 +1159,7 @@ namespace TorleTor
         public bool GetPCCheckState()
         {
             int MetodNumber = Protocol is RS232 ? 1 : 6;
-            string value = cn.SendCommandAndGetResult("S", MetodNumber);
+            string value = _connection.SendCommandAndGetResult("S", MetodNumber);
             if (string.IsNullOrEmpty(value))
                 return false;
             else if (Protocol is RS232)
@@ -1155,7 +1171,7 @@ namespace TorleTor
           
             string sendValue = enable ? "P" : "Q";
             int MetodNumber = Protocol is RS232 ? 1 : 6;
-            string value = cn.SendCommandAndGetResult(sendValue, MetodNumber);
+            string value = _connection.SendCommandAndGetResult(sendValue, MetodNumber);
             if (string.IsNullOrEmpty(value))
                 return false;
             else if (Protocol is RS232)

@@ -1,0 +1,11 @@
+using System;
+
+namespace TorleTor
+{
+    /// <summary>
+    /// Data of the clock's VerifyFingerprint events.
+    /// </summary>
+    public class VerifyFingerprintEventArgs : EventArgs
+    {
+    }
+}
