@@ -5,14 +5,13 @@ using System.IO;
 namespace TorleTor
 {
     /// <summary>
-    /// One attendance record of a clock (also the event record of the guard readers).
+    /// One attendance record of a clock (also the event record of the guard readers): the ID and
+    /// time (Record's) and what the clock tells of the punch.
     /// </summary>
     public class ClockRecord : Record
     {
         private const int HdlcRecordLength = 14;
 
-        public long ID { get; set; }
-        public DateTime DateTime { get; set; }
         public IOType IOType { get; set; }
         public bool IsLeaveOfAbsence { get; set; }
         public bool IsMission { get; set; }

@@ -8,6 +8,11 @@ namespace TorleTor
     /// </summary>
     public partial class Device : Hardware
     {
+        /// <summary>
+        /// The calendar the device keeps its dates in, as it last reported them.
+        /// </summary>
+        public DateType DateType { get; set; }
+
         public virtual DateTime GetDateTime()
         {
             throw new NotImplementedException();

@@ -19,6 +19,11 @@ namespace TorleTor
         public Protocol Protocol { get; protected set; }
 
         /// <summary>
+        /// The device's address on its line, as SetProtocol got it.
+        /// </summary>
+        public int TRTAdress { get; protected set; }
+
+        /// <summary>
         /// Keeps the connection and makes this hardware its owner, whose Protocol frames what the connection sends.
         /// </summary>
         protected void SetConnection(Connection connection)
@@ -37,6 +42,7 @@ namespace TorleTor
         /// </summary>
         protected void SetProtocol(ProtocolType protocolType, int sourceAddress, int destAddress, EncryptionMode encryptionMode)
         {
+            TRTAdress = destAddress;
             switch (protocolType)
             {
                 case ProtocolType.RS232:
