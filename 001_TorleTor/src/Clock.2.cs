@@ -1298,13 +1298,16 @@ namespace TorleTor
         #endregion
 
         /// <summary>
-        /// Yields records until IsEmpty reports true. Each step calls the device, so enumerating
-        /// blocks on I/O.
+        /// Yields records until IsEmpty reports true, moving past each one. Each step calls the
+        /// device, so enumerating blocks on I/O.
         /// </summary>
         public IEnumerator<Record> GetEnumerator()
         {
             while (!IsEmpty())
+            {
                 yield return GetRecord();
+                NextRecord();
+            }
         }
 
         public override bool IsEmpty()

@@ -29,7 +29,8 @@ namespace Devices
                 case "guard": Guard.GuardDevice.Run(rest); break;
                 case "receiver": Receiver.ReceiverDongle.Run(rest); break;
                 case "gateboard": GateBoard.GateBoard.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard"); break;
+                case "clock": Clock.ClockDevice.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard, clock"); break;
             }
         }
     }

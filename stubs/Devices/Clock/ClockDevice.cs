@@ -1,15 +1,16 @@
 // Stand-in of a time-attendance clock: keeps its time, model, firmware, serial number, parameters, messages and a record
 // memory with read, write and user pointers (some records with photos), and answers from that state the HDLC commands of
 // TorleTor's Clock (HdlcParameters and Commands are that library's own definitions) or, with TextProtocol set, its text
-// protocol over RS232 or RS485 framing. Command line: Devices clock tcp <port> [hdlc|rs232|rs485] | clock serial [...].
+// protocol over RS232 or RS485 framing. Command line: Devices clock [port | serial] [hdlc | rs232 | rs485].
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Devices.Hdlc;
 using TorleTor;
 
-namespace Devices
+namespace Devices.Clock
 {
     /// <summary>
     /// HDLC records are 14 bytes: the ID (5 bytes), the year (2 bytes), month, day, hour, minute, second, the in/out type and
@@ -22,7 +23,8 @@ namespace Devices
     {
         public enum Framing { Hdlc, RS232, RS485 }
 
-        private const byte Success = 0x00, Error = 0x01, NoData = 0x02, BatchSize = 4, PhotoBlock = 506;
+        private const byte Success = 0x00, Error = 0x01, NoData = 0x02;
+        private const int BatchSize = 4, PhotoBlock = 506;
         private static readonly Encoding Ansi = Encoding.GetEncoding(1252);
         private readonly List<Punch> _records = new List<Punch>();
         private readonly Dictionary<int, byte[]> _parameters = new Dictionary<int, byte[]>();
@@ -37,6 +39,14 @@ namespace Devices
             foreach (var command in new byte[] { 0x01, 0x02, 0x03, 0x04, 0x09, 0x20, 0x21, 0x22, 0x30, 0x4B, 0x50, 0x51, 0x65, 0xEE })
                 OnFrames(command, data => Answer(data));
             Unknown = data => Guard() ?? new[] { Error };
+        }
+
+        /// <summary>Command line: clock [port | serial] [hdlc | rs232 | rs485]; the clock holds 12 sample records.</summary>
+        public static void Run(string[] args)
+        {
+            var clock = new ClockDevice(args.Length > 1 ? (Framing)Enum.Parse(typeof(Framing), args[1], true) : Framing.Hdlc);
+            clock.AddSampleRecords(12);
+            clock.Serve("Clock (" + clock.TextProtocol + ")", args.Length > 0 ? args[0] : "0");
         }
 
         /// <summary>How the clock talks: HDLC frames (the default) or the text protocol, plain or RS485-framed.</summary>
@@ -96,6 +106,13 @@ namespace Devices
                 byte[] value;
                 return _parameters.TryGetValue(Key((byte)parameter, index), out value) || _parameters.TryGetValue((byte)parameter, out value) ? value : new byte[4];
             }
+        }
+
+        /// <summary>Sets what a parameter (or one entry of an indexed one) holds.</summary>
+        public void SetParameter(HdlcParameters parameter, byte[] value, int index = -1)
+        {
+            lock (_records)
+                _parameters[Key((byte)parameter, index)] = value;
         }
 
         public override Action<byte[]> Attach(Action<byte[]> send)
@@ -191,10 +208,12 @@ namespace Devices
                     break;
                 case 0x22:
                     var start = data[1] | data[2] << 8 | data[3] << 16;
-                    var end = Math.Min(start + (data[4] | data[5] << 8 | data[6] << 16), WritePointer);
+                    var count = data[4] | data[5] << 8 | data[6] << 16;
+                    var end = Math.Min(start + count, WritePointer);
                     for (var at = start; at < end; at += BatchSize)
                         yield return Records(at, Math.Min(BatchSize, end - at));
-                    yield return new byte[0];
+                    if (end - start < count)
+                        yield return new byte[0];
                     break;
                 case 0x30:
                     var address = data[1] | data[2] << 8 | data[3] << 16;

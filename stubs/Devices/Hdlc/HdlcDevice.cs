@@ -16,7 +16,7 @@ namespace Devices.Hdlc
         /// <summary>Bits of the control byte (data frames have none).</summary>
         public const byte Ack = 0x01, Nack = 0x02, Busy = 0x04, Session = 0x08;
 
-        private readonly Dictionary<byte, Func<byte[], byte[]>> _handlers = new Dictionary<byte, Func<byte[], byte[]>>();
+        private readonly Dictionary<byte, Func<byte[], IEnumerable<byte[]>>> _handlers = new Dictionary<byte, Func<byte[], IEnumerable<byte[]>>>();
 
         /// <summary>The key that a session request gets.</summary>
         public byte SessionKey { get; set; } = 0x5A;
@@ -33,8 +33,19 @@ namespace Devices.Hdlc
         /// </summary>
         public void On(byte command, Func<byte[], byte[]> handler)
         {
+            OnFrames(command, data => Frames(handler(data)));
+        }
+
+        /// <summary>Sets what answers a command with several data frames (a dump, a photo): one frame for each array.</summary>
+        public void OnFrames(byte command, Func<byte[], IEnumerable<byte[]>> handler)
+        {
             lock (_handlers)
                 _handlers[command] = handler;
+        }
+
+        private static IEnumerable<byte[]> Frames(byte[] reply)
+        {
+            return reply == null ? new byte[0][] : new[] { reply };
         }
 
         public override Action<byte[]> Attach(Action<byte[]> send)
@@ -112,27 +123,29 @@ namespace Devices.Hdlc
             Array.Copy(frame, 5, data, 0, length);
             var control = frame[2];
             byte replyControl = 0;
-            byte[] reply;
+            IEnumerable<byte[]> replies;
             lock (_handlers)
             {
-                Func<byte[], byte[]> handler;
+                Func<byte[], IEnumerable<byte[]>> handler;
                 if ((control & Session) != 0)
                 {
                     SessionRequests++;
                     replyControl = Ack | Session;
-                    reply = new[] { SessionKey };
+                    replies = Frames(new[] { SessionKey });
                 }
                 else if ((control & (Ack | Nack | Busy)) != 0 || length == 0)
                     return;
-                else if (_handlers.TryGetValue(data[0], out handler) || (handler = Unknown) != null)
-                    reply = handler(data);
+                else if (_handlers.TryGetValue(data[0], out handler))
+                    replies = handler(data);
+                else if (Unknown != null)
+                    replies = Frames(Unknown(data));
                 else
                 {
                     replyControl = Nack;
-                    reply = new byte[0];
+                    replies = Frames(new byte[0]);
                 }
             }
-            if (reply != null)
+            foreach (var reply in replies)
                 send(Frame(frame[1], frame[0], replyControl, reply));
         }
     }
