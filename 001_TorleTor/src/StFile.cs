@@ -79,7 +79,7 @@ namespace TorleTor
 
 		/// <summary>
 		/// The return value is always false; callers get their results only through records. The
-		/// reader stays open for the whole parse.
+		/// reader stays open for the whole parse and is closed after it.
 		/// </summary>
 		private bool TryParseStringToRecord(FileRecordType fileRecordType, string filePath, out List<ClockRecord> records, DateType dateType)
 		{
@@ -216,6 +216,7 @@ namespace TorleTor
 				default:
 					break;
 			}
+			sr.Close();
 			return false;
 		}
 
