@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -143,6 +144,90 @@ namespace Tests
                 }
                 Assert.Throws<Exception>(() => GPS.GetRecordsFromFile(file));
             }
+        }
+
+        /// <summary>Writes the lines to the file (each import rewrites the same file, so one left open fails the next).</summary>
+        private static List<ClockRecord> Import(string file, FileRecordType kind, DateType dateType, params string[] lines)
+        {
+            File.WriteAllText(file, string.Join("\r\n", lines) + "\r\n");
+            Assert.True(new StFile().GetRecordsFromFile(file, kind, out var records, dateType));
+            return records;
+        }
+
+        private static void AssertRecord(ClockRecord record, long id, DateTime time, IOType? ioType = null)
+        {
+            Assert.Equal(new object[] { id, time, ioType ?? record.IOType }, new object[] { record.ID, record.DateTime, record.IOType });
+        }
+
+        // J42: a file of each of the 12 kinds, written here, gives its records; Solar ST-Pro dates are converted; lines that
+        // are no record are skipped; deleted-log sections (after StFace's and the E512's markers) give their records.
+        [Fact]
+        public void RecordFilesOfEachKindAreImported()
+        {
+            var may1 = new DateTime(2024, 5, 1, 8, 30, 0);
+            var ordibehesht10 = new DateTime(2024, 4, 29, 8, 30, 0);
+            var file = Path.GetTempFileName();
+            try
+            {
+                var face160 = Import(file, FileRecordType.Face160, DateType.Christian, "Face log", "11111\t2024-05-01 08:30:00\t1\t2\t0\t0");
+                AssertRecord(Assert.Single(face160), 11111, may1, IOType.None);
+                Assert.True(face160[0].IsLeaveOfAbsence);
+                var face120 = Assert.Single(Import(file, FileRecordType.Face120, DateType.Solar, "\"22\",\"08:30:00\",\"1403-02-10\",\"3\",\"0\",\"0\""));
+                AssertRecord(face120, 22, ordibehesht10, IOType.None);
+                Assert.True(face120.IsMission);
+                AssertRecord(Assert.Single(Import(file, FileRecordType.Face110, DateType.Christian, "\"2024-05-01 08:30:00\",\"33\"")), 33, may1);
+                AssertRecord(Assert.Single(Import(file, FileRecordType.Face710, DateType.Solar, "\"1403/02/10 08:30:00\",\"44\"")), 44, ordibehesht10);
+
+                var shine = Assert.Single(Import(file, FileRecordType.StShine, DateType.Christian, "ST-Shine;1", "A00000055X083005013240000503"));
+                AssertRecord(shine, 55, may1, IOType.Enter);
+                Assert.Equal(new[] { true, false, true, false }, new[] { shine.FingerPrint, shine.Card, shine.IsLeaveOfAbsence, shine.IsMission });
+                AssertRecord(Assert.Single(Import(file, FileRecordType.StVision, DateType.Solar, "B00000066X083002103140300002")), 66, ordibehesht10, IOType.Exit);
+                AssertRecord(Assert.Single(Import(file, FileRecordType.StPro, DateType.Solar, "A00000077X083002103030000002")), 77, ordibehesht10, IOType.Exit);
+                var r2 = Assert.Single(Import(file, FileRecordType.StProR2, DateType.Christian, "000000008824050108300501"));
+                AssertRecord(r2, 88, may1, IOType.Enter);
+                Assert.True(r2.FingerPrint && r2.IsLeaveOfAbsence && !r2.IsMission);
+
+                var elite = (FaceIdRecord)Assert.Single(Import(file, FileRecordType.StElite, DateType.Christian, string.Format("{0:X10}{1:X8}{2:X6}C005", 99, 20240501, 83000)));
+                AssertRecord(elite, 99, may1, IOType.Exit);
+                Assert.Equal(FaceIdCheckmethodType.FingerPrint, elite.FaceIdCheckmethodType);
+
+                var face122 = Import(file, FileRecordType.StFace122, DateType.Christian, "No\tDevice\tID\tName",
+                                     "1\t1\t۱۲۳\tAli\t-\tface fp\tgoin\t-\t-\t۲۰۲۴-۰۵-۰۱ ۰۸:۳۰:۰۰",
+                                     " Start Delete Record.BufferCount = 1", "2024/05/01 08:40  Buffer Records: (124_2024-05-01 08:35:00) , ");
+                Assert.Equal(2, face122.Count);
+                AssertRecord(face122[0], 123, may1, IOType.Enter);
+                Assert.Equal(new object[] { "Ali", FaceIdCheckmethodType.Face, true }, new object[] { ((FaceIdRecord)face122[0]).UserName, ((FaceIdRecord)face122[0]).FaceIdCheckmethodType, face122[0].FingerPrint });
+                AssertRecord(face122[1], 124, may1.AddMinutes(5), IOType.None);
+
+                var e500 = Import(file, FileRecordType.EClock_E500, DateType.Christian, "No\tDevice\tID\tName", "1\t1\t200\tSara\t3\t5\t2024/05/01 08:30:00",
+                                  "2\t1\t201\tReza\t1073741824\t2024-05-01 08:30:00");
+                AssertRecord(e500[0], 200, may1, IOType.Exit);
+                Assert.True(e500[0].Card);
+                Assert.Equal(FaceIdCheckmethodType.Face, ((FaceIdRecord)e500[1]).FaceIdCheckmethodType);
+                AssertRecord(e500[1], 201, may1, IOType.None);
+                var e512 = Import(file, FileRecordType.EClock_E512, DateType.Christian, "UDiskLog", "Fill Buffer. BufferCount = 2", "(300_2024-05-01 08:30:00)(301_2024-05-01 08:31:00)");
+                Assert.Equal(new long[] { 300, 301 }, e512.ConvertAll(r => r.ID));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+            Assert.False(new StFile().GetRecordsFromFile(file, FileRecordType.StPro, out var none));
+        }
+
+        // J42: one ST-Pro line parsed alone: the R2 and Solar form converts the Persian date; the old layout (two arguments)
+        // reads E as leave; an empty line or a broken one gives null.
+        [Fact]
+        public void StProLineParsedAlone()
+        {
+            var r2 = StFile.TryParseFileRecordStPro("R2_000000008803021008300501", DateType.Solar, false);
+            AssertRecord(r2, 88, new DateTime(2024, 4, 29, 8, 30, 0), IOType.Enter);
+            Assert.Equal("R2_000000008803021008300501", r2.RawData);
+            var old = StFile.TryParseFileRecordStPro("A00000077X08300501E240503", DateType.Christian);
+            AssertRecord(old, 77, new DateTime(2024, 5, 1, 8, 30, 0));
+            Assert.True(old.IsLeaveOfAbsence);
+            Assert.Null(StFile.TryParseFileRecordStPro("", DateType.Christian, false));
+            Assert.Null(StFile.TryParseFileRecordStPro("A00000077X0830", DateType.Christian, false));
         }
 
         // J43: a landscape photo becomes a 480x640 24-bit JPEG, fitted on white (Safe) or stretched (24); a missing photo throws.
