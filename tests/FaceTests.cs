@@ -12,17 +12,18 @@ using Xunit;
 namespace Tests
 {
     /// <summary>J37, J38, J44: the face terminals through the HwDevComm stand-in, against the face terminal stand-in.</summary>
+    [Collection("kernel32 clock")]
     public class FaceTests
     {
         [StructLayout(LayoutKind.Sequential)]
-        private struct SystemTime
+        internal struct SystemTime
         {
             public ushort Year, Month, DayOfWeek, Day, Hour, Minute, Second, Milliseconds;
         }
 
         /// <summary>The time the kernel32 stand-in keeps since SetLocalTime (this machine's clock is never set).</summary>
         [DllImport("kernel32")]
-        private static extern void GetLocalTime(out SystemTime time);
+        internal static extern void GetLocalTime(out SystemTime time);
 
         private static readonly DateTime Day = new DateTime(2024, 5, 1);
 

@@ -89,7 +89,7 @@ namespace TorleTor
 
         public override StFaceType GetDeviceType()
         {
-            return StFaceType.EClock_E500;
+            return StFaceType.EClock_E512;
         }
 
         public override void Connect()

@@ -390,7 +390,7 @@ namespace TorleTor
 		/// Codes 1 to 5 map to none, enter, exit, leave and mission; any other code leaves IOType
 		/// unchanged, while absence flags are always reset first.
 		/// </summary>
-		private void SetIoType(int ioType, ref FaceIdRecord record)
+		internal void SetIoType(int ioType, ref FaceIdRecord record)
 		{
 			record.AbsenceType = 1;
 			record.IsLeaveOfAbsence = false;
@@ -423,7 +423,7 @@ namespace TorleTor
 		/// <summary>
 		/// Codes not listed leave the verification fields as they were.
 		/// </summary>
-		private void SetVerifyMode(int verifyMode, ref FaceIdRecord record)
+		internal void SetVerifyMode(int verifyMode, ref FaceIdRecord record)
 		{
 			switch (verifyMode)
 			{

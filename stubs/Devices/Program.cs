@@ -30,7 +30,8 @@ namespace Devices
                 case "receiver": Receiver.ReceiverDongle.Run(rest); break;
                 case "gateboard": GateBoard.GateBoard.Run(rest); break;
                 case "clock": Clock.ClockDevice.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard, clock"); break;
+                case "eclock": EClock.E512Terminal.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard, clock, eclock"); break;
             }
         }
     }

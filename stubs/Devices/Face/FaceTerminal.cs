@@ -85,7 +85,7 @@ namespace Devices.Face
         }
 
         /// <summary>Answers one command, e.g. GetEmployee(id="7"); Return(result="fail" ...) for what it cannot do.</summary>
-        private string Execute(string command)
+        internal string Execute(string command)
         {
             int open = command.IndexOf('(');
             var name = open < 0 ? command.Trim() : command.Substring(0, open).Trim();
