@@ -136,8 +136,9 @@ namespace TorleTor
             {
                 try
                 {
-                    if (new Ping().Send(ip, _connection.ReadTimeout).Status != IPStatus.Success)
-                        throw new HardwareException(DeviceName + ": " + ip + " does not answer a ping");
+                    using (var ping = new Ping())
+                        if (ping.Send(ip, _connection.ReadTimeout).Status != IPStatus.Success)
+                            throw new HardwareException(DeviceName + ": " + ip + " does not answer a ping");
                 }
                 catch (PingException ex)
                 {
