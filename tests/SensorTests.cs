@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Text;
+using Devices.Sensor;
 using TorleTor;
 using TorleTor.Enum;
 using Xunit;
@@ -9,6 +11,521 @@ namespace Tests
 {
     public class SensorTests
     {
+        private static Connection Link(SensorModule module)
+        {
+            return ConnectionFactory.CreateTCPIPConnection("127.0.0.1", module.ListenTcp(), 0, 1000, 1000, 10);
+        }
+
+        private static byte[] Template(byte seed, int length = 1664)
+        {
+            return Enumerable.Range(0, length).Select(i => (byte)(seed + i)).ToArray();
+        }
+
+        private static ZkSensor Zk(ZkModule module)
+        {
+            var sensor = new ZkSensor(Link(module), ProtocolType.Zk);
+            sensor.Connect();
+            return sensor;
+        }
+
+        /// <summary>A scan that no finger answers, cancelled from another thread.</summary>
+        private static void CancelWhileWaiting(Sensor sensor, SensorModule module, Func<Sensor, SensorRecord> scan)
+        {
+            var waiting = System.Threading.Tasks.Task.Run(() => scan(sensor));
+            Assert.True(module.Waiting.Wait(10000));
+            sensor.CancelOperation();
+            Assert.Throws<TorleTor.OperationCanceledException>(() =>
+            {
+                try { waiting.Wait(); }
+                catch (AggregateException e) { throw e.InnerException; }
+            });
+        }
+
+        [Fact]
+        public void ZkLinkAndModuleControl() // J45
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = Zk(module);
+                sensor.Prepare();
+                Assert.False(module.Enabled);
+                Assert.Equal(ScanState.Success, sensor.Enable().ScanState);
+                Assert.True(module.Enabled);
+                Assert.False(sensor.IsBusy());
+                sensor.Restart();
+                Assert.Equal(57600, sensor.GetBaudRate());
+                Assert.Equal(ScanState.Success, sensor.CancelCommand().ScanState);
+                CancelWhileWaiting(sensor, module, s => s.Identify());
+            }
+        }
+
+        [Fact]
+        public void ZkEnrollsByScanTemplateAndImage() // J46
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = Zk(module);
+                var prompts = 0;
+                sensor.ProgressChanged += (o, e) => prompts++;
+                module.Finger = Template(1);
+                var record = sensor.EnrollByScan(5, EnrollOptions.Add_New);
+                Assert.Equal(new[] { (int)ScanState.Success, 5 }, new[] { (int)record.ScanState, record.Param });
+                Assert.True(prompts >= 3);
+                Assert.Equal(ScanState.Exist_ID, sensor.EnrollByScan(5, EnrollOptions.Add_New).ScanState);
+                Assert.Equal(ScanState.Success, sensor.EnrollByTemplate(6, Template(2), EnrollOptions.Add_New).ScanState);
+                Assert.Equal(ScanState.Success, sensor.EnrollByTemplateEx(7, Template(3), EnrollOptions.Add_New).ScanState);
+                using (var bitmap = Sensor.ConvertToBitmap(SensorModule.ImageOf(Template(4))))
+                    Assert.Equal(8, sensor.EnrollByImage(8, EnrollOptions.Add_New, bitmap, ImageFormat.Gray).Param);
+                Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { 5, 6, 7, 8 }.Select(id => (int)module.Users[id][0][0]));
+            }
+        }
+
+        [Fact]
+        public void ZkIdentifiesAndVerifies() // J47
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = Zk(module);
+                sensor.EnrollByTemplate(3, Template(1), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(3, Template(2), EnrollOptions.Check_ID);
+                module.Finger = Template(2);
+                Assert.Equal(3, sensor.Identify().Param);
+                Assert.Equal(ScanState.Success, sensor.Verify(3).ScanState);
+                Assert.Equal(ScanState.Not_Found, sensor.Verify(4).ScanState);
+                var record = sensor.VerifybyTemplate(3, Template(2));
+                Assert.Equal(new[] { (int)ScanState.Success, 1 }, new[] { (int)record.ScanState, record.Size });
+                Assert.Equal(1, sensor.GetFingerPrintIndex(3, Template(2)));
+                Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(3, Template(9)).ScanState);
+            }
+        }
+
+        [Fact]
+        public void ZkDeletes() // J48
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = Zk(module);
+                for (byte id = 1; id <= 4; id++)
+                    sensor.EnrollByTemplate(id, Template(id), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(1, Template(9), EnrollOptions.Check_ID);
+                module.Finger = Template(2);
+                Assert.Equal(2, sensor.DeleteByScan().Param);
+                Assert.Equal(ScanState.Success, sensor.DeleteByID(3).ScanState);
+                Assert.Equal(ScanState.Not_Found, sensor.DeleteByID(3).ScanState);
+                Assert.Equal(ScanState.Success, sensor.DeleteTemplate(1, Template(9)).ScanState);
+                Assert.Equal(new[] { 0 }, module.Users[1].Keys);
+                Assert.Equal(ScanState.Success, sensor.DeleteTemplate(1, 0).ScanState);
+                Assert.Equal(new[] { 4 }, module.Users.Keys);
+                Assert.Equal(ScanState.Success, sensor.DeleteAllTemplates().ScanState);
+                Assert.Empty(module.Users[4]);
+                Assert.Equal(ScanState.Success, sensor.DeleteAllUsers().ScanState);
+                Assert.Empty(module.Users);
+                Assert.Equal(ScanStateZk.Success, sensor.DeleteDb().ScanStateZk);
+            }
+        }
+
+        [Fact]
+        public void ZkListsUsersAndCounts() // J49
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = Zk(module);
+                Assert.True(sensor.IsEmpty());
+                sensor.EnrollByTemplate(300, Template(1), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(300, Template(2), EnrollOptions.Check_ID);
+                sensor.EnrollByTemplate(5, Template(3), EnrollOptions.Add_New);
+                Assert.Equal(new[] { "5/0", "300/0", "300/1" }, sensor.GetUserIDList().Select(u => u.UserId + "/" + u.SubID));
+                Assert.Equal(new[] { 5, 300 }, sensor.GetUserIDs());
+                Assert.Equal(ScanState.Success, sensor.ReadAllUsers(out var users).ScanState);
+                Assert.Equal(new[] { "5:1", "300:2" }, users.Select(u => u.UserId + ":" + u.TemplateCount));
+                Assert.Equal(2, sensor.GetUserTemplatesCount(300));
+                Assert.Equal(new[] { 3, 97, 2 }, new[] { sensor.GetEnrolledFingerprintTemplatesCount(),
+                    sensor.GetAvailableFingerprintTemplatesCount(), sensor.GetNumberOfRegisteredUsers() });
+                Assert.False(sensor.IsEmpty());
+            }
+        }
+
+        [Fact]
+        public void ZkDownloadsTemplatesAndImages() // J50
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = Zk(module);
+                sensor.EnrollByTemplate(2, Template(1), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(2, Template(2), EnrollOptions.Check_ID);
+                Assert.Equal(Template(1), sensor.GetUserTemplates(2).Single());
+                Assert.Equal(Template(2), sensor.GetUserTemplate(2, 1));
+                Assert.Equal(Template(2), sensor.GetTemplateEx(2, 1));
+                Assert.Null(sensor.GetFingerPrintImage());
+                module.Finger = Template(3);
+                var image = sensor.ScanImage();
+                Assert.Equal(SensorModule.ImageOf(Template(3)), image);
+                Assert.Equal(image, sensor.GetFingerPrintImage());
+            }
+        }
+
+        [Fact]
+        public void ZkModuleSettings() // J51
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = Zk(module);
+                Assert.True(sensor.SetEnrollMode(SensorEnrollMode.OneTime));
+                Assert.Equal(SensorEnrollMode.OneTime, sensor.GetEnrollMode());
+                Assert.True(sensor.SetImageFormat(ImageFormat.Binary));
+                Assert.Equal(ImageFormat.Binary, sensor.GetImageFormat());
+                Assert.True(sensor.SetUserInputTimeout(5));
+                Assert.False(sensor.SetUserInputTimeout(21));
+                Assert.Equal('5', module.Parameters[98]);
+                Assert.Equal(ScanState.Success, sensor.SaveSystemParameters());
+                Assert.Equal(ScanState.Success, sensor.ResetConfigs().ScanState);
+                Assert.Equal(ImageFormat.Gray, sensor.GetImageFormat());
+            }
+        }
+
+        [Fact]
+        public void ZkSetsModuleClock() // J52
+        {
+            using (var module = new ZkModule())
+            {
+                Assert.True(Zk(module).SetDateTime(new DateTime(2025, 3, 12, 10, 20, 30)));
+                Assert.InRange((module.Clock - new DateTime(2025, 3, 12, 10, 20, 30)).TotalSeconds, 0, 60);
+            }
+        }
+
+        private static SensorSuprema Suprema(SupremaModule module)
+        {
+            var sensor = new SensorSuprema(Link(module), ProtocolType.Suprema);
+            sensor.Connect();
+            sensor.Prepare();
+            return sensor;
+        }
+
+        [Fact]
+        public void SupremaLinkAndModuleControl() // J45
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = Suprema(module);
+                Assert.Equal("SFM3000 V1.8", sensor.SensorVersion);
+                Assert.Equal(SensorType.OpticalFingerprintSensor, sensor.SensorType);
+                Assert.False(sensor.IsBusy());
+                sensor.Restart();
+                Assert.Equal(ScanState.Success, sensor.Disable().ScanState);
+                Assert.Equal(ScanState.Success, sensor.Enable().ScanState);
+                Assert.Equal(ScanState.Success, sensor.CancelCommand().ScanState);
+                CancelWhileWaiting(sensor, module, s => s.Verify(1));
+            }
+        }
+
+        [Fact]
+        public void SupremaEnrollsByScanTemplateAndImage() // J46
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = Suprema(module);
+                var steps = new System.Collections.Generic.List<int>();
+                sensor.ProgressChanged += (o, e) => { if (e.UserState is ScanState) steps.Add(e.ProgressPercentage); };
+                module.Finger = Template(1, 384);
+                var record = sensor.EnrollByScan(12, EnrollOptions.Add_New);
+                Assert.Equal(new[] { (int)ScanState.Success, 12 }, new[] { (int)record.ScanState, record.ID });
+                Assert.Equal(new[] { 50, 100 }, steps);
+                Assert.Equal(1, sensor.EnrollByScan(0, EnrollOptions.Auto_ID).ID);
+                Assert.Equal(ScanState.Success, sensor.EnrollByTemplate(20, Template(2, 384), EnrollOptions.Add_New).ScanState);
+                using (var bitmap = Sensor.ConvertToBitmap(SensorModule.ImageOf(Template(3, 384))))
+                    Assert.Equal(21, sensor.EnrollByImage(21, EnrollOptions.Add_New, bitmap, ImageFormat.Gray).ID);
+                Assert.Equal(new[] { 1, 1, 2, 3 }, new[] { 1, 12, 20, 21 }.Select(id => (int)module.Users[id][0][0]));
+            }
+        }
+
+        [Fact]
+        public void SupremaIdentifiesAndVerifies() // J47
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = Suprema(module);
+                sensor.EnrollByTemplate(15, Template(1, 384), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(15, Template(2, 384), EnrollOptions.Check_ID);
+                module.Finger = Template(2, 384);
+                Assert.Equal(15, sensor.Identify().ID);
+                Assert.Equal(ScanState.Success, sensor.Verify(15).ScanState);
+                Assert.Equal(ScanState.Not_Found, sensor.Verify(16).ScanState);
+                Assert.Equal(1, sensor.VerifybyTemplate(15, Template(2, 384)).Size);
+                Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(15, Template(9, 384)).ScanState);
+            }
+        }
+
+        [Fact]
+        public void SupremaDeletes() // J48
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = Suprema(module);
+                foreach (byte id in new byte[] { 10, 11, 12, 18 })
+                    sensor.EnrollByTemplate(id, Template(id, 384), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(10, Template(9, 384), EnrollOptions.Check_ID);
+                module.Finger = Template(11, 384);
+                Assert.Equal(11, sensor.DeleteByScan().ID);
+                Assert.Equal(ScanState.Success, sensor.DeleteByID(12).ScanState);
+                Assert.Equal(new[] { 10, 18 }, module.Users.Keys);
+                Assert.Equal(ScanState.Success, sensor.DeleteTemplate(10, Template(9, 384)).ScanState);
+                Assert.Equal(new[] { 0 }, module.Users[10].Keys);
+                Assert.Equal(ScanState.Success, sensor.DeleteTemplate(10, 0).ScanState);
+                Assert.Equal(ScanState.Success, sensor.DeleteAllTemplates().ScanState);
+                Assert.Empty(module.Users);
+            }
+        }
+
+        [Fact]
+        public void SupremaListsUsersAndCounts() // J49
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = Suprema(module);
+                Assert.True(sensor.IsEmpty());
+                sensor.EnrollByTemplate(30, Template(1, 384), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(30, Template(2, 384), EnrollOptions.Check_ID);
+                sensor.EnrollByTemplate(4, Template(3, 384), EnrollOptions.Add_New);
+                Assert.Equal(new[] { "4/0", "30/0", "30/1" }, sensor.GetUserIDList().Select(u => u.UserId + "/" + u.SubID));
+                Assert.True(sensor.GetUserIdListAsync(out var users));
+                Assert.Equal(new[] { 4, 30, 30 }, users.Select(u => u.UserId));
+                Assert.Equal(new[] { 2, 0 }, new[] { sensor.GetUserTemplatesCount(30), sensor.GetUserTemplatesCount(31) });
+                Assert.Equal(new[] { 3, 97 }, new[] { sensor.GetEnrolledFingerprintTemplatesCount(), sensor.GetAvailableFingerprintTemplatesCount() });
+                Assert.False(sensor.IsEmpty());
+            }
+        }
+
+        [Fact]
+        public void SupremaDownloadsTemplatesAndImages() // J50
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = Suprema(module);
+                sensor.EnrollByTemplate(2, Template(1, 384), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(2, Template(2, 384), EnrollOptions.Check_ID);
+                Assert.Equal(new[] { Template(1, 384), Template(2, 384) }, sensor.GetUserTemplates(2));
+                Assert.Equal(Template(2, 384), sensor.GetUserTemplate(2, 1));
+                module.Finger = Template(1, 384);
+                sensor.Identify();
+                Assert.Equal(SensorModule.ImageOf(Template(1, 384)), sensor.GetFingerPrintImage());
+            }
+        }
+
+        [Fact]
+        public void SupremaModuleSettings() // J51
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = Suprema(module);
+                Assert.True(sensor.SetFastMode(FastMode.FastMode3));
+                Assert.True(sensor.SetEnrollDisplacementMode(EnrollDisplacementMode.Above1mmAway2));
+                Assert.True(sensor.SetFreeScanDelaytMode(FreeScanDelayMode.Delay2Second));
+                Assert.True(sensor.SetMatchingTimeoutMode(MatchingTimeoutMode.For5Second));
+                Assert.True(sensor.SetRotateImage(RotateImageMode.UpsideDownImage));
+                Assert.True(sensor.SetLighteningCondition(LighteningCondition.Indoor));
+                Assert.True(sensor.SetEnrollMode(SensorEnrollMode.TwoTimeWith2Request));
+                Assert.Equal(FastMode.FastMode3, sensor.GetFastMode());
+                Assert.Equal(EnrollDisplacementMode.Above1mmAway2, sensor.GetEnrollDisplacementMode());
+                Assert.Equal(FreeScanDelayMode.Delay2Second, sensor.GetFreeScanDelayMode());
+                Assert.Equal(MatchingTimeoutMode.For5Second, sensor.GetMatchingTimeoutMode());
+                Assert.Equal(RotateImageMode.UpsideDownImage, sensor.GetRotateImageMode());
+                Assert.Equal(LighteningCondition.Indoor, sensor.GetLighteningCondition());
+                Assert.Equal(SensorEnrollMode.TwoTimeWith2Request, sensor.GetEnrollMode());
+                Assert.True(sensor.SetRotation(40));
+                Assert.Equal(0x33, module.Parameters[120]);
+                sensor.IsFreeScan = true;
+                sensor.ImageFormat = ImageFormat.Gray4Bit;
+                sensor.ApplySettings();
+                Assert.True(sensor.GetFreeScanState());
+                Assert.Equal(ImageFormat.Gray4Bit, sensor.GetImageFormat());
+                module.Finger = Template(1, 384);
+                Assert.Equal(ScanState.Success, sensor.EnrollByScan(3, EnrollOptions.Add_New).ScanState);
+            }
+        }
+
+        private static SensorSilkId SilkId(SilkIdModule module)
+        {
+            var sensor = new SensorSilkId(Link(module), ProtocolType.SilkId);
+            sensor.Connect();
+            return sensor;
+        }
+
+        [Fact]
+        public void SilkIdLinkAndModuleControl() // J45
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                Assert.Equal("V100", sensor.SensorVersion);
+                Assert.Equal(SensorType.OpticalFingerprintSensor, sensor.SensorType);
+                Assert.False(sensor.IsBusy());
+                Assert.Equal(ScanState.Success, sensor.Disable().ScanState);
+                Assert.False(module.Enabled);
+                Assert.Equal(ScanState.Success, sensor.Enable().ScanState);
+                sensor.Restart();
+                Assert.Equal(57600, sensor.GetBaudRate());
+                Assert.Equal(ScanState.Success, sensor.CancelCommand().ScanState);
+                sensor.Disconnect();
+                Assert.False(sensor.Connected);
+            }
+        }
+
+        [Fact]
+        public void SilkIdEnrollsByScanTemplateAndImage() // J46
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                module.Finger = Template(1);
+                var record = sensor.EnrollByScan(5, EnrollOptions.Add_New);
+                Assert.Equal(new[] { (int)ScanState.Success, 5 }, new[] { (int)record.ScanState, record.Param });
+                Assert.Equal(ScanState.Success, sensor.EnrollByTemplate(6, Template(2), EnrollOptions.Add_New).ScanState);
+                Assert.Equal(ScanState.Exist_Finger, sensor.EnrollByTemplate(7, Template(2), EnrollOptions.Check_Finger).ScanState);
+                using (var bitmap = new Bitmap(9, 11))
+                {
+                    bitmap.SetPixel(0, 0, Color.FromArgb(7, 7, 7));
+                    Assert.Equal(8, sensor.EnrollByImage(8, EnrollOptions.Add_New, bitmap, ImageFormat.Gray).Param);
+                }
+                Assert.Equal(new[] { 1, 2, 7 }, new[] { 5, 6, 8 }.Select(id => (int)module.Users[id][0][0]));
+            }
+        }
+
+        [Fact]
+        public void SilkIdIdentifiesAndVerifies() // J47
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                sensor.EnrollByTemplate(3, Template(1), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(3, Template(2), EnrollOptions.Check_ID);
+                module.Finger = Template(2);
+                Assert.Equal(3, sensor.Identify().Param);
+                Assert.Equal(ScanState.Success, sensor.Verify(3).ScanState);
+                Assert.Equal(ScanState.Not_Found, sensor.Verify(4).ScanState);
+                Assert.Equal(1, sensor.VerifybyTemplate(3, Template(2)).Size);
+                Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(3, Template(9)).ScanState);
+            }
+        }
+
+        [Fact]
+        public void SilkIdDeletes() // J48
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                for (byte id = 1; id <= 5; id++)
+                    sensor.EnrollByTemplate(id, Template(id), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(1, Template(9), EnrollOptions.Check_ID);
+                module.Finger = Template(2);
+                Assert.Equal(2, sensor.DeleteByScan().Param);
+                Assert.Equal(ScanState.Success, sensor.DeleteByID(3).ScanState);
+                Assert.Equal(ScanState.Success, sensor.DeleteTemplate(1, Template(9)).ScanState);
+                Assert.Equal(new[] { 0 }, module.Users[1].Keys);
+                Assert.Equal(ScanState.Success, sensor.DeleteTemplate(1, 0).ScanState);
+                Assert.Equal(ScanState.Success, sensor.DeleteAllUserTemplates(4).ScanState);
+                Assert.Equal(new[] { 5 }, module.Users.Keys);
+                Assert.Equal(ScanState.Success, sensor.DeleteAllTemplates().ScanState);
+                Assert.Empty(module.Users);
+                Assert.Equal(ScanState.Success, sensor.DeleteAllUsers().ScanState);
+                Assert.True(sensor.DeleteDatabase());
+                Assert.Equal(ScanState.Success, sensor.DeleteDb().ScanState);
+            }
+        }
+
+        [Fact]
+        public void SilkIdListsUsersAndCounts() // J49
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                Assert.True(sensor.IsEmpty());
+                sensor.EnrollByTemplate(300, Template(1), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(300, Template(2), EnrollOptions.Check_ID);
+                sensor.EnrollByTemplate(5, Template(3), EnrollOptions.Add_New);
+                Assert.Equal(ScanState.Success, sensor.ReadAllUsers(out var users).ScanState);
+                Assert.Equal(new[] { "5:1", "300:2" }, users.Select(u => u.UserId + ":" + u.TemplateCount));
+                Assert.Equal(new[] { 1, 2 }, sensor.ReadUser(300, out var data).SubIds);
+                Assert.Equal(2, sensor.GetUserTemplatesCount(300));
+                Assert.Equal(new[] { 3, 97, 2 }, new[] { sensor.GetEnrolledFingerprintTemplatesCount(),
+                    sensor.GetAvailableFingerprintTemplatesCount(), sensor.ReadUserCount() });
+                Assert.False(sensor.IsEmpty());
+                Assert.Equal(new[] { "5:1", "300:2" }, sensor.GetUserIDList().Select(u => u.UserId + ":" + u.TemplateCount));
+            }
+        }
+
+        [Fact]
+        public void SilkIdDownloadsTemplatesAndImages() // J50
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                sensor.EnrollByTemplate(2, Template(1), EnrollOptions.Add_New);
+                sensor.EnrollByTemplate(2, Template(2), EnrollOptions.Check_ID);
+                sensor.EnrollByTemplate(4, Template(3), EnrollOptions.Add_New);
+                Assert.Equal(ScanState.Success, sensor.GetUserAllTemplates(2, out var templates).ScanState);
+                Assert.Equal(new[] { Template(1), Template(2) }, templates);
+                Assert.Equal(ScanState.Success, sensor.ReadTemplateDataBase(out var dataBase).ScanState);
+                Assert.Equal(Template(1).Concat(Template(2)).Concat(Template(3)), dataBase);
+                Assert.Equal(Template(2), sensor.GetTemplateEx(2, 1));
+                Assert.Equal(Template(1), sensor.GetUserTemplate(2, 0));
+                module.Finger = Template(5);
+                Assert.Equal(SensorModule.ImageOf(Template(5)), sensor.ScanImage());
+            }
+        }
+
+        [Fact]
+        public void SilkIdModuleSettings() // J51
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                Assert.True(sensor.SetFastMode(FastMode.FastMode3));
+                Assert.True(sensor.SetEnrollDisplacementMode(EnrollDisplacementMode.Above1mmAway2));
+                Assert.True(sensor.SetFreeScanDelaytMode(FreeScanDelayMode.Delay2Second));
+                Assert.True(sensor.SetMatchingTimeoutMode(MatchingTimeoutMode.For5Second));
+                Assert.True(sensor.SetLighteningCondition(LighteningCondition.Indoor));
+                Assert.True(sensor.SetEnrollMode(SensorEnrollMode.OneTime));
+                Assert.True(sensor.SetUserInputTimeout(5));
+                Assert.Equal(ScanStateZk.Success, sensor.WriteTemplateFormat(ZkTemplateFormat.Ansi378));
+                Assert.Equal(FastMode.FastMode3, sensor.GetFastMode());
+                Assert.Equal(EnrollDisplacementMode.Above1mmAway2, sensor.GetEnrollDisplacementMode());
+                Assert.Equal(FreeScanDelayMode.Delay2Second, sensor.GetFreeScanDelayMode());
+                Assert.Equal(MatchingTimeoutMode.For5Second, sensor.GetMatchingTimeoutMode());
+                Assert.Equal(LighteningCondition.Indoor, sensor.GetLighteningCondition());
+                Assert.Equal(SensorEnrollMode.OneTime, sensor.GetEnrollMode());
+                Assert.Equal('5', sensor.ReadSID_TIMEOUT());
+                Assert.Equal(ZkTemplateFormat.Ansi378, sensor.ReadTemplateFormat());
+                Assert.Equal(ScanState.Success, sensor.SaveSystemParameters());
+            }
+        }
+
+        [Fact]
+        public void SilkIdModuleClock() // J52
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                module.Clock = new DateTime(2025, 3, 12, 10, 20, 30);
+                Assert.InRange((sensor.GetDateTime() - new DateTime(2025, 3, 12, 10, 20, 30)).TotalSeconds, 0, 60);
+                Assert.True(sensor.SetDateTime());
+            }
+        }
+
+        [Fact]
+        public void SilkIdFirmwareAndStorageFiles() // J53
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = SilkId(module);
+                var firmware = Template(7, 1200);
+                Assert.True(sensor.UpdateFirmeWare(firmware, null));
+                Assert.Equal(firmware, module.Firmware);
+                Assert.True(sensor.UploadUserStorageFile());
+                Assert.True(sensor.DownloadUserStorageFile());
+                Assert.True(sensor.DownloadTemplateStorageFile());
+            }
+        }
+
         [Fact]
         public void ModuleRepliesParseOffline() // J54
         {

@@ -84,8 +84,6 @@ namespace TorleTor
             newSensorRecord.Command = this.Command;
             newSensorRecord.Size = (int)this.Size;
             newSensorRecord.Param = (int)this.Param;
-            // Quality and Size share storage in SensorRecord, so this sets the copied Size to 0.
-            newSensorRecord.Quality = 0;
             newSensorRecord.DateTime = this.DateTime;
             // Size and Param are long here and are cast to int, so values above int.MaxValue wrap
             // around.

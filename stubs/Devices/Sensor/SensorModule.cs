@@ -1,18 +1,16 @@
-// Stand-in for a fingerprint module (Suprema, ZK or SilkID dialect, see the subclasses): a loopback TCP server keeping
-// users with their templates (one per finger index), the module parameters, the last scanned image, firmware and a
-// clock, and answering the 13-byte frames (start, command, param, size, flag, checksum, 0x0A) and the multi-packet
-// transfers that ZkSensor, SensorSuprema and SensorSilkId send. A test puts a finger on it by setting Finger (the
-// template the finger gives); scans wait for it. Command line: Devices sensor <suprema|zk|silkid> <port>
+// Stand-in for a fingerprint module (Suprema, ZK or SilkID dialect, see the subclasses), on loopback TCP or a serial
+// line: it keeps users with their templates (one per finger index), the module parameters, the last scanned image,
+// firmware and a clock, and answers the 13-byte frames (start, command, param, size, flag, checksum, 0x0A) and the
+// multi-packet transfers that ZkSensor, SensorSuprema and SensorSilkId send. A test puts a finger on it by setting Finger
+// (the template the finger gives); scans wait for it. Command line: Devices sensor <suprema|zk|silkid> <port>|serial
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 
 namespace Devices.Sensor
 {
-    public abstract class SensorModule : IDisposable
+    public abstract class SensorModule : StandIn
     {
         public const byte Success = 0x61, ScanSuccess = 0x62, TimeOut = 0x6C, NotFound = 0x69, NotMatched = 0x6A,
             MemFull = 0x6D, ExistId = 0x6E, Unsupported = 0x75, Canceled = 0x81, DataError = 0x82, DataOk = 0x83,
@@ -21,8 +19,6 @@ namespace Devices.Sensor
         /// <summary>Pause between replies that the host reads without a length, so each arrives on its own.</summary>
         public static int Gap = 300;
 
-        private readonly TcpListener _listener;
-        private readonly List<TcpClient> _clients = new List<TcpClient>();
         private readonly byte _startByte;
         private readonly byte _cancelCommand;
         private TimeSpan _clockOffset;
@@ -39,7 +35,6 @@ namespace Devices.Sensor
         /// <summary>Set while a scan waits for a finger.</summary>
         public readonly ManualResetEventSlim Waiting = new ManualResetEventSlim();
         public int Capacity { get; set; } = 100;
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
         public DateTime Clock
         {
@@ -50,14 +45,11 @@ namespace Devices.Sensor
         /// <summary>Template length this module makes from an image.</summary>
         protected abstract int TemplateSize { get; }
 
-        protected SensorModule(byte startByte, byte cancelCommand, int port)
+        protected SensorModule(byte startByte, byte cancelCommand)
         {
             _startByte = startByte;
             _cancelCommand = cancelCommand;
             ResetParameters();
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
         }
 
         protected virtual void ResetParameters()
@@ -85,31 +77,21 @@ namespace Devices.Sensor
 
         protected abstract void Handle(Link link, Frame frame);
 
-        private void Accept()
+        /// <summary>Answers the frames of one host on a thread of its own.</summary>
+        public override Action<byte[]> Attach(Action<byte[]> send)
         {
-            try
+            var link = new Link(send, _startByte);
+            new Thread(() =>
             {
-                while (true)
+                try
                 {
-                    var client = _listener.AcceptTcpClient();
-                    lock (_clients) _clients.Add(client);
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    Frame frame;
+                    while ((frame = link.ReadFrame()) != null)
+                        lock (this) Handle(link, frame);
                 }
-            }
-            catch (Exception) { }
-        }
-
-        private void Serve(TcpClient client)
-        {
-            try
-            {
-                var link = new Link(client.GetStream(), _startByte);
-                Frame frame;
-                while ((frame = link.ReadFrame()) != null)
-                    lock (this) Handle(link, frame);
-            }
-            catch (Exception) { }
-            finally { client.Close(); }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            return link.Receive;
         }
 
         // ---- users and templates ----
@@ -248,24 +230,16 @@ namespace Devices.Sensor
             return data.Concat(BitConverter.GetBytes(Sum(data, 0, data.Length))).ToArray();
         }
 
-        public void Dispose()
-        {
-            _listener.Stop();
-            lock (_clients) { _clients.ForEach(c => c.Close()); _clients.Clear(); }
-        }
-
         public static void Run(string[] args)
         {
-            var port = args.Length > 1 ? int.Parse(args[1]) : 0;
             SensorModule module;
             switch (args.FirstOrDefault()?.ToLower())
             {
-                case "suprema": module = new SupremaModule(port); break;
-                case "zk": module = new ZkModule(port); break;
-                default: module = new SilkIdModule(port); break;
+                case "suprema": module = new SupremaModule(); break;
+                case "zk": module = new ZkModule(); break;
+                default: module = new SilkIdModule(); break;
             }
-            Console.WriteLine(module.GetType().Name + " on 127.0.0.1:" + module.Port);
-            Thread.Sleep(Timeout.Infinite);
+            module.Serve(module.GetType().Name, args.Length > 1 ? args[1] : "0");
         }
 
         /// <summary>One received frame: command, param, size and flag.</summary>
@@ -279,32 +253,52 @@ namespace Devices.Sensor
             public int ParamHigh => (int)(Param >> 16);
         }
 
-        /// <summary>The byte stream to one host.</summary>
+        /// <summary>The bytes from and to one host.</summary>
         public class Link
         {
-            private readonly NetworkStream _stream;
+            private readonly Queue<byte> _input = new Queue<byte>();
+            private readonly Action<byte[]> _send;
             private readonly byte _startByte;
 
-            public Link(NetworkStream stream, byte startByte)
+            public Link(Action<byte[]> send, byte startByte)
             {
-                _stream = stream;
+                _send = send;
                 _startByte = startByte;
+            }
+
+            public void Receive(byte[] bytes)
+            {
+                lock (_input)
+                {
+                    foreach (var b in bytes) _input.Enqueue(b);
+                    Monitor.PulseAll(_input);
+                }
+            }
+
+            private byte ReadByte()
+            {
+                lock (_input)
+                {
+                    while (_input.Count == 0) Monitor.Wait(_input);
+                    return _input.Dequeue();
+                }
             }
 
             /// <summary>A frame read too early, handed out again by ReadFrame.</summary>
             public Frame Next;
 
-            public bool DataAvailable => Next != null || _stream.DataAvailable;
+            public bool DataAvailable
+            {
+                get { lock (_input) return Next != null || _input.Count > 0; }
+            }
 
-            /// <summary>The next frame, skipping bytes until a start byte; null when the host has gone.</summary>
+            /// <summary>The next frame, skipping bytes until a start byte.</summary>
             public Frame ReadFrame()
             {
                 var next = Next;
                 Next = null;
                 if (next != null) return next;
-                int b;
-                while ((b = _stream.ReadByte()) != _startByte)
-                    if (b < 0) return null;
+                while (ReadByte() != _startByte) { }
                 var rest = Read(12);
                 return new Frame
                 {
@@ -318,9 +312,8 @@ namespace Devices.Sensor
             public byte[] Read(int count)
             {
                 var data = new byte[count];
-                for (int read = 0, n; read < count; read += n)
-                    if ((n = _stream.Read(data, read, count - read)) == 0)
-                        throw new System.IO.EndOfStreamException();
+                for (var i = 0; i < count; i++)
+                    data[i] = ReadByte();
                 return data;
             }
 
@@ -348,8 +341,7 @@ namespace Devices.Sensor
 
             public void Send(params byte[][] parts)
             {
-                var all = parts.SelectMany(p => p).ToArray();
-                _stream.Write(all, 0, all.Length);
+                _send(parts.SelectMany(p => p).ToArray());
             }
 
             public void Reply(Frame frame, byte status, uint param = 0, uint size = 0)

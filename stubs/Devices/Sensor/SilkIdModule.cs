@@ -13,7 +13,7 @@ namespace Devices.Sensor
         private List<byte> _upload;
         private int _uploadId, _uploadLength;
 
-        public SilkIdModule(int port = 0) : base(0x70, 0x78, port)
+        public SilkIdModule() : base(0x70, 0x78)
         {
             Parameters[110] = 'V' << 24 | '1' << 16 | '0' << 8 | '0';   // firmware "V100"
             Parameters[81] = '0';                                         // template format: ZK
@@ -204,7 +204,7 @@ namespace Devices.Sensor
         /// </summary>
         private static void Pages(Link link, Frame f, byte[] data)
         {
-            var count = 5;
+            var count = 4;
             while (count - 4 + (count - 1) * 508 < data.Length) count++;
             var first = count - 4;
             int rest = data.Length - first, pages = count - 1, offset = first;

@@ -11,7 +11,7 @@ namespace Devices.Sensor
         private int _pendingId = -1;
         private byte _pendingFlag;
 
-        public SupremaModule(int port = 0) : base(0x40, 0x60, port)
+        public SupremaModule() : base(0x40, 0x60)
         {
             // Firmware version: series 'A', model 'A', version "1.8" (bytes 6..9 of the reply).
             Parameters[110] = 'A' | '8' << 8 | '1' << 16 | 'A' << 24;

@@ -13,7 +13,7 @@ namespace Devices.Sensor
         private int _pendingId = -1, _pendingScans;
         private byte _pendingFlag;
 
-        public ZkModule(int port = 0) : base(0x70, 0x78, port)
+        public ZkModule() : base(0x70, 0x78)
         {
         }
 
