@@ -458,7 +458,8 @@ namespace TorleTor
         /// <summary>
         /// Waits WaitBeforeRead, then takes from the received bytes: resultLength bytes (when above 0); or all, once they
         /// hold untilText (when given); or all, once they stopped growing for QuietTime. Gives what came when no byte came
-        /// for ReadTimeout (for ReadInCompleteTimeOut once the reply began). Cancelling throws OperationCanceledException.
+        /// for ReadTimeout (for ReadInCompleteTimeOut, at least QuietTime, once the reply began: the socket hands its bytes on
+        /// in pieces). Cancelling throws OperationCanceledException.
         /// </summary>
         private byte[] ReadRecievedBytes(int resultLength, string untilText)
         {
@@ -481,7 +482,7 @@ namespace TorleTor
                         take = count;
                     else if (resultLength <= 0 && until == null && count > 0 && count == lastCount && quiet >= QuietTime)
                         take = count;
-                    else if (count == lastCount && quiet >= (count == 0 || ReadInCompleteTimeOut <= 0 ? ReadTimeout : ReadInCompleteTimeOut))
+                    else if (count == lastCount && quiet >= (count == 0 || ReadInCompleteTimeOut <= 0 ? ReadTimeout : Math.Max(ReadInCompleteTimeOut, QuietTime)))
                         take = count;
                     if (take >= 0)
                     {
