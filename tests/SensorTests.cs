@@ -13,7 +13,7 @@ namespace Tests
     {
         private static Connection Link(SensorModule module)
         {
-            return ConnectionFactory.CreateTCPIPConnection("127.0.0.1", module.ListenTcp(), 0, 1000, 1000, 10);
+            return ConnectionFactory.CreateTCPIPConnection("127.0.0.1", module.ListenTcp(), 0, 2000, 1000, 10);
         }
 
         private static byte[] Template(byte seed, int length = 1664)

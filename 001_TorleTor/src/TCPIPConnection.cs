@@ -678,41 +678,41 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Reads at most 512 bytes per call into the state buffer of the socket. ReceiveCallback
-        /// starts the next read, so the socket is read without pause for as long as it is open.
+        /// Reads the socket on a thread of its own, at most 512 bytes at a time, for as long as it is open (Mono hands
+        /// socket callbacks on late, by seconds at times), and gives the bytes to the connection that sent last on the
+        /// socket. Framing is left to the readers; a receive timeout only starts the next read. The log line dumps the
+        /// whole 512-byte buffer, not just the bytes read.
         /// </summary>
         private void Receive(StateObject state)
         {
-            state.workSocket.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, ReceiveCallback, state);
-        }
-
-        /// <summary>
-        /// Hands the bytesRead bytes to the connection that sent last on the socket and reads on.
-        /// Framing is left to the readers. A closed socket ends the reads. The log line dumps the
-        /// whole 512-byte buffer, not just the bytes read.
-        /// </summary>
-        private void ReceiveCallback(IAsyncResult ar)
-        {
-            var state = (StateObject)ar.AsyncState;
-            try
+            new System.Threading.Thread(() =>
             {
-                var bytesRead = state.workSocket.EndReceive(ar);
-
-                // Data was received from the asynchronous read. 
-                if (bytesRead > 0)
+                try
                 {
-                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Byte Recieved");
-                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, CreatePacketLogString(state.buffer));
-                    AddRecievedBytes(state.workSocket, state.buffer, bytesRead);
-                    Receive(state);
-                    return;
+                    while (true)
+                    {
+                        int bytesRead;
+                        try
+                        {
+                            bytesRead = state.workSocket.Receive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None);
+                        }
+                        catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut || ex.SocketErrorCode == SocketError.WouldBlock)
+                        {
+                            continue;
+                        }
+                        if (bytesRead <= 0)
+                            break;
+                        Logger.Log(System.Diagnostics.TraceEventType.Verbose, "Byte Recieved");
+                        Logger.Log(System.Diagnostics.TraceEventType.Verbose, CreatePacketLogString(state.buffer));
+                        AddRecievedBytes(state.workSocket, state.buffer, bytesRead);
+                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                Logger.Log(System.Diagnostics.TraceEventType.Verbose, "TCPIPConnection receive ended: " + ex.Message);
-            }
-            ReleasePort(state.workSocket);
+                catch (Exception ex)
+                {
+                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, "TCPIPConnection receive ended: " + ex.Message);
+                }
+                ReleasePort(state.workSocket);
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>
