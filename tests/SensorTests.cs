@@ -228,12 +228,12 @@ namespace Tests
                 sensor.ProgressChanged += (o, e) => { if (e.UserState is ScanState) steps.Add(e.ProgressPercentage); };
                 module.Finger = Template(1, 384);
                 var record = sensor.EnrollByScan(12, EnrollOptions.Add_New);
-                Assert.Equal(new[] { (int)ScanState.Success, 12 }, new[] { (int)record.ScanState, record.ID });
+                Assert.Equal(new[] { (int)ScanState.Success, 12 }, new[] { (int)record.ScanState, (int)record.ID });
                 Assert.Equal(new[] { 50, 100 }, steps);
-                Assert.Equal(1, sensor.EnrollByScan(0, EnrollOptions.Auto_ID).ID);
+                Assert.Equal(1L, sensor.EnrollByScan(0, EnrollOptions.Auto_ID).ID);
                 Assert.Equal(ScanState.Success, sensor.EnrollByTemplate(20, Template(2, 384), EnrollOptions.Add_New).ScanState);
                 using (var bitmap = Sensor.ConvertToBitmap(SensorModule.ImageOf(Template(3, 384))))
-                    Assert.Equal(21, sensor.EnrollByImage(21, EnrollOptions.Add_New, bitmap, ImageFormat.Gray).ID);
+                    Assert.Equal(21L, sensor.EnrollByImage(21, EnrollOptions.Add_New, bitmap, ImageFormat.Gray).ID);
                 Assert.Equal(new[] { 1, 1, 2, 3 }, new[] { 1, 12, 20, 21 }.Select(id => (int)module.Users[id][0][0]));
             }
         }
@@ -247,7 +247,7 @@ namespace Tests
                 sensor.EnrollByTemplate(15, Template(1, 384), EnrollOptions.Add_New);
                 sensor.EnrollByTemplate(15, Template(2, 384), EnrollOptions.Check_ID);
                 module.Finger = Template(2, 384);
-                Assert.Equal(15, sensor.Identify().ID);
+                Assert.Equal(15L, sensor.Identify().ID);
                 Assert.Equal(ScanState.Success, sensor.Verify(15).ScanState);
                 Assert.Equal(ScanState.Not_Found, sensor.Verify(16).ScanState);
                 Assert.Equal(1, sensor.VerifybyTemplate(15, Template(2, 384)).Size);
@@ -265,7 +265,7 @@ namespace Tests
                     sensor.EnrollByTemplate(id, Template(id, 384), EnrollOptions.Add_New);
                 sensor.EnrollByTemplate(10, Template(9, 384), EnrollOptions.Check_ID);
                 module.Finger = Template(11, 384);
-                Assert.Equal(11, sensor.DeleteByScan().ID);
+                Assert.Equal(11L, sensor.DeleteByScan().ID);
                 Assert.Equal(ScanState.Success, sensor.DeleteByID(12).ScanState);
                 Assert.Equal(new[] { 10, 18 }, module.Users.Keys);
                 Assert.Equal(ScanState.Success, sensor.DeleteTemplate(10, Template(9, 384)).ScanState);
