@@ -387,6 +387,13 @@ namespace Tests
                     Assert.Equal(8, sensor.EnrollByImage(8, EnrollOptions.Add_New, bitmap, ImageFormat.Gray).Param);
                 }
                 Assert.Equal(new[] { 1, 2, 7 }, new[] { 5, 6, 8 }.Select(id => (int)module.Users[id][0][0]));
+                using (var prompt = new System.Windows.Forms.Label())
+                {
+                    prompt.CreateControl();
+                    module.Finger = Template(9);
+                    Assert.Equal(9, sensor.EnrollByScan(9, EnrollOptions.Add_New, prompt).Param);
+                    Assert.StartsWith("مرحله 2", prompt.Text);
+                }
             }
         }
 
@@ -523,6 +530,70 @@ namespace Tests
                 Assert.True(sensor.UploadUserStorageFile());
                 Assert.True(sensor.DownloadUserStorageFile());
                 Assert.True(sensor.DownloadTemplateStorageFile());
+            }
+        }
+
+        private static Connection SerialLink(SensorModule module)
+        {
+            return ConnectionFactory.CreateSerialConnection(module.OpenSerial().PortNumber, 57600, System.IO.Ports.Parity.None, 2000, 1000, 50);
+        }
+
+        [Fact]
+        public void SupremaOverSerial() // J45 baud rate, J50 serial form
+        {
+            using (var module = new SupremaModule())
+            {
+                var sensor = new SensorSuprema(SerialLink(module), ProtocolType.Suprema);
+                try
+                {
+                    sensor.Connect();
+                    sensor.EnrollByTemplate(2, Template(1, 384), EnrollOptions.Add_New);
+                    sensor.EnrollByTemplate(2, Template(2, 384), EnrollOptions.Check_ID);
+                    Assert.Equal(new[] { Template(1, 384), Template(2, 384) }, sensor.GetUserTemplates(2));
+                    Assert.Null(sensor.GetFingerPrintImage());
+                    Assert.True(sensor.SetBaudRate(38400));
+                    Assert.Equal(0x33, module.Parameters[113]);
+                    Assert.Equal(38400, sensor.Connection.BaudRate);
+                    Assert.Equal(57600, sensor.FindBaudRate());
+                }
+                finally { sensor.Disconnect(); }
+            }
+        }
+
+        [Fact]
+        public void ZkOverSerial() // J45 baud rate, J50 serial form
+        {
+            using (var module = new ZkModule())
+            {
+                var sensor = new ZkSensor(SerialLink(module), ProtocolType.Zk);
+                try
+                {
+                    sensor.Connect();
+                    sensor.EnrollByTemplate(2, Template(1), EnrollOptions.Add_New);
+                    Assert.Equal(Template(1), sensor.GetUserTemplates(2).Single());
+                    Assert.True(sensor.SetBaudRate(19200));
+                    Assert.Equal(19200, sensor.Connection.BaudRate);
+                    Assert.Equal(57600, sensor.FindBaudRate());
+                    Assert.Equal(19200, sensor.GetBaudRate());
+                }
+                finally { sensor.Disconnect(); }
+            }
+        }
+
+        [Fact]
+        public void SilkIdOverSerial() // J45 baud rate
+        {
+            using (var module = new SilkIdModule())
+            {
+                var sensor = new SensorSilkId((SerialConnection)SerialLink(module), ProtocolType.SilkId);
+                try
+                {
+                    sensor.Connect();
+                    Assert.True(sensor.SetBaudRate(115200));
+                    Assert.Equal(115200, sensor.GetBaudRate());
+                    Assert.Equal(57600, sensor.FindBaudRate());
+                }
+                finally { sensor.Disconnect(); }
             }
         }
 

@@ -75,6 +75,28 @@ namespace Devices.Sensor
 
         protected int TemplateCount => Users.Values.Sum(u => u.Count);
 
+        private bool _baudRateChanged;
+
+        /// <summary>Stores a parameter; a new baud rate (113) takes effect at the next reset.</summary>
+        protected void WriteParameter(int id, int value)
+        {
+            if (id == 113 && ReadParameter(113) != value)
+                _baudRateChanged = true;
+            Parameters[id] = value;
+        }
+
+        /// <summary>
+        /// Answers a reset with Scan_Success, except the reset that switches to a new baud rate: its answer goes out at that
+        /// rate, which a host still at the old one does not read, so it is not sent.
+        /// </summary>
+        protected void Reset(Link link, Frame frame)
+        {
+            if (_baudRateChanged)
+                _baudRateChanged = false;
+            else
+                link.Reply(frame, ScanSuccess);
+        }
+
         protected abstract void Handle(Link link, Frame frame);
 
         /// <summary>Answers the frames of one host on a thread of its own.</summary>

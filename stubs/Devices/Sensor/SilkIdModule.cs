@@ -39,7 +39,7 @@ namespace Devices.Sensor
             switch (f.Command)
             {
                 case 0x11:
-                    Parameters[f.ParamLow] = f.ParamHigh;
+                    WriteParameter(f.ParamLow, f.ParamHigh);
                     link.Reply(f, Success);
                     break;
                 case 0x12:
@@ -171,7 +171,7 @@ namespace Devices.Sensor
                     }
                     break;
                 case 0xD0:
-                    link.Reply(f, ScanSuccess);
+                    Reset(link, f);
                     break;
                 case 0xF2:
                     if (Users.ContainsKey(id)) link.Send(link.Packet(f.Command, f.Param, 28, Success), UserRecord(id));

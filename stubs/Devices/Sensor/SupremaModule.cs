@@ -29,7 +29,7 @@ namespace Devices.Sensor
             switch (f.Command)
             {
                 case 0x01:
-                    Parameters[f.Flag] = (int)f.Size;
+                    WriteParameter(f.Flag, (int)f.Size);
                     link.Reply(f, Success);
                     break;
                 case 0x02:
@@ -82,6 +82,18 @@ namespace Devices.Sensor
                     Users.Clear();
                     link.Reply(f, Success);
                     break;
+                case 0x14:
+                    // Serial form: each template behind its record, the last one Success, the others Continue.
+                    var all = Templates(id);
+                    if (all.Count == 0) link.Reply(f, NotFound, f.Param);
+                    for (var i = 0; i < all.Count; i++)
+                        link.Send(link.Packet(f.Command, f.Param, (uint)all[i].Length, i == all.Count - 1 ? Success : (byte)0x74),
+                            all[i], new byte[] { 0x0A });
+                    break;
+                case 0x20:
+                    if (Image == null) link.Reply(f, NotFound);
+                    else link.Send(link.Packet(f.Command, 0, (uint)Image.Length, Success), Image, new byte[] { 0x0A });
+                    break;
                 case 0x19:
                     if (Users.ContainsKey(id)) link.Reply(f, ExistId, f.Param, (uint)Users[id].Count);
                     else link.Reply(f, NotFound, f.Param);
@@ -108,7 +120,7 @@ namespace Devices.Sensor
                         (uint)(templates.Count << 16 | templates[0].Length));
                     break;
                 case 0xD0:
-                    link.Reply(f, ScanSuccess);
+                    Reset(link, f);
                     break;
                 default:
                     link.Reply(f, Unsupported);

@@ -32,7 +32,7 @@ namespace Devices.Sensor
             switch (f.Command)
             {
                 case 0x11:
-                    Parameters[f.Flag] = (int)f.Size;
+                    WriteParameter(f.Flag, (int)f.Size);
                     link.Reply(f, Success);
                     break;
                 case 0x12:
@@ -96,6 +96,13 @@ namespace Devices.Sensor
                     foreach (var fingers in Users.Values) fingers.Clear();
                     link.Reply(f, Success);
                     break;
+                case 0x24:
+                    // Serial form: the template of the finger index in the flag, ended by 0x0A.
+                    if (!Users.TryGetValue(id, out var userFingers) || !userFingers.TryGetValue(f.Flag, out template))
+                        link.Reply(f, NotFound, f.Param);
+                    else
+                        link.Send(link.Packet(f.Command, f.Param, (uint)template.Length, Success), template, new byte[] { 0x0A });
+                    break;
                 case 0x28:
                     link.Send(link.Packet(f.Command, (uint)Users.Count, 0, Success),
                         Users.Keys.SelectMany(BitConverter.GetBytes).ToArray(), new byte[] { 0x0A });
@@ -126,7 +133,7 @@ namespace Devices.Sensor
                     break;
                 case 0x89:
                     var fingerIndex = (int)(f.Size >> 16);
-                    if (!Users.TryGetValue(id, out var userFingers) || !userFingers.TryGetValue(fingerIndex, out template))
+                    if (!Users.TryGetValue(id, out userFingers) || !userFingers.TryGetValue(fingerIndex, out template))
                         link.Reply(f, NotFound, f.Param);
                     else
                         Transfer(link, f, template);
@@ -140,7 +147,7 @@ namespace Devices.Sensor
                     if (link.Accepted(f.Command)) link.Reply(f, Success);
                     break;
                 case 0xD0:
-                    link.Reply(f, ScanSuccess);
+                    Reset(link, f);
                     break;
                 case 0xF2:
                     if (Users.ContainsKey(id)) link.Send(link.Packet(f.Command, f.Param, 28, Success), UserRecord(id));
