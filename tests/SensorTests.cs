@@ -252,6 +252,9 @@ namespace Tests
                 Assert.Equal(ScanState.Not_Found, sensor.Verify(16).ScanState);
                 Assert.Equal(1, sensor.VerifybyTemplate(15, Template(2, 384)).Size);
                 Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(15, Template(9, 384)).ScanState);
+                Assert.True(sensor.SetUserInputTimeout(1));
+                module.Finger = null;
+                Assert.Equal(ScanState.Time_Out, sensor.Identify().ScanState);
             }
         }
 
@@ -304,7 +307,9 @@ namespace Tests
                 sensor.EnrollByTemplate(2, Template(1, 384), EnrollOptions.Add_New);
                 sensor.EnrollByTemplate(2, Template(2, 384), EnrollOptions.Check_ID);
                 Assert.Equal(new[] { Template(1, 384), Template(2, 384) }, sensor.GetUserTemplates(2));
+                module.DamageNextPacket = true;
                 Assert.Equal(Template(2, 384), sensor.GetUserTemplate(2, 1));
+                Assert.False(module.DamageNextPacket);
                 module.Finger = Template(1, 384);
                 sensor.Identify();
                 Assert.Equal(SensorModule.ImageOf(Template(1, 384)), sensor.GetFingerPrintImage());

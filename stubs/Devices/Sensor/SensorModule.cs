@@ -108,8 +108,10 @@ namespace Devices.Sensor
                 try
                 {
                     Frame frame;
+                    // An acceptance (flag 83) or refusal (82) of a packet with no transfer running is dropped.
                     while ((frame = link.ReadFrame()) != null)
-                        lock (this) Handle(link, frame);
+                        if (frame.Flag != DataOk && frame.Flag != DataError)
+                            lock (this) Handle(link, frame);
                 }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();

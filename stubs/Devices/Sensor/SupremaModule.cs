@@ -11,6 +11,9 @@ namespace Devices.Sensor
         private int _pendingId = -1;
         private byte _pendingFlag;
 
+        /// <summary>Set by a test: the next packet of a transfer goes out with one byte changed after its sum was taken.</summary>
+        public bool DamageNextPacket { get; set; }
+
         public SupremaModule() : base(0x40, 0x60)
         {
             // Firmware version: series 'A', model 'A', version "1.8" (bytes 6..9 of the reply).
@@ -177,8 +180,13 @@ namespace Devices.Sensor
             var count = (data.Length + (int)packetSize - 1) / (int)packetSize;
             for (var index = 0; index < count; index++)
             {
-                var body = data.Skip(index * (int)packetSize).Take((int)packetSize).ToArray();
-                link.Send(link.Packet(f.Command, (uint)(count | index << 16), (uint)body.Length, 0), WithSum(body));
+                var body = WithSum(data.Skip(index * (int)packetSize).Take((int)packetSize).ToArray());
+                if (DamageNextPacket)
+                {
+                    DamageNextPacket = false;
+                    body[0]++;
+                }
+                link.Send(link.Packet(f.Command, (uint)(count | index << 16), (uint)body.Length - 4, 0), body);
                 if (!link.Accepted(f.Command)) return;
             }
         }
