@@ -1,7 +1,7 @@
 // Stand-in of a time-attendance clock: keeps its time, model, firmware, serial number, parameters, messages and a record
 // memory with read, write and user pointers (some records with photos), and answers from that state the HDLC commands of
-// TorleTor's Clock (HdlcParameters and Commands are that library's own definitions) or, with TextProtocol set, its text
-// protocol over RS232 or RS485 framing. Command line: Devices clock [port | serial] [hdlc | rs232 | rs485].
+// TorleTor's Clock (HdlcParameters is that library's own definition) or, with Framing set to RS232 or RS485, its text
+// protocol in that framing. Command line: Devices clock [port | serial] [hdlc | rs232 | rs485].
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -35,7 +35,7 @@ namespace Devices.Clock
 
         public ClockDevice(Framing framing = Framing.Hdlc)
         {
-            TextProtocol = framing;
+            Framing = framing;
             foreach (var command in new byte[] { 0x01, 0x02, 0x03, 0x04, 0x09, 0x20, 0x21, 0x22, 0x30, 0x4B, 0x50, 0x51, 0x65, 0xEE })
                 OnFrames(command, data => Answer(data));
             Unknown = data => Guard() ?? new[] { Error };
@@ -46,11 +46,11 @@ namespace Devices.Clock
         {
             var clock = new ClockDevice(args.Length > 1 ? (Framing)Enum.Parse(typeof(Framing), args[1], true) : Framing.Hdlc);
             clock.AddSampleRecords(12);
-            clock.Serve("Clock (" + clock.TextProtocol + ")", args.Length > 0 ? args[0] : "0");
+            clock.Serve("Clock (" + clock.Framing + ")", args.Length > 0 ? args[0] : "0");
         }
 
         /// <summary>How the clock talks: HDLC frames (the default) or the text protocol, plain or RS485-framed.</summary>
-        public Framing TextProtocol { get; set; }
+        public Framing Framing { get; set; }
 
         /// <summary>The clock's RS485 address, also in the frame of its "E" (date) reply over RS232.</summary>
         public int Address { get; set; } = 1;
@@ -117,7 +117,7 @@ namespace Devices.Clock
 
         public override Action<byte[]> Attach(Action<byte[]> send)
         {
-            if (TextProtocol == Framing.Hdlc)
+            if (Framing == Framing.Hdlc)
                 return base.Attach(send);
             var line = new List<byte>();
             return bytes =>
@@ -131,7 +131,7 @@ namespace Devices.Clock
                     }
                     var text = Ansi.GetString(line.ToArray());
                     line.Clear();
-                    if (TextProtocol == Framing.RS485)
+                    if (Framing == Framing.RS485)
                     {
                         if (text.Length < 4 || text[0] != 0x01 || text.Substring(1, 2) != Address.ToString("D2") || text[text.Length - 1] != Check(text.Substring(3, text.Length - 4)))
                             continue;
@@ -381,7 +381,7 @@ namespace Devices.Clock
         /// <summary>A reply of the text protocol: over RS232 the text and, unless of fixed length, a CR; over RS485 framed.</summary>
         private byte[][] Text(string text, bool lineEnd = true)
         {
-            return new[] { Ansi.GetBytes(TextProtocol == Framing.RS485 ? "\x01" + Address.ToString("D2") + text + Check(text) + "\r" : text + (lineEnd ? "\r" : "")) };
+            return new[] { Ansi.GetBytes(Framing == Framing.RS485 ? "\x01" + Address.ToString("D2") + text + Check(text) + "\r" : text + (lineEnd ? "\r" : "")) };
         }
 
         /// <summary>The record at an address in the text form, or an empty reply past the last one.</summary>
