@@ -14,8 +14,9 @@ namespace Examples
                 case "pictureconverter": return PictureConverterExample.Run(args);
                 case "postopc": return PosToPcExample.Run(args);
                 case "supremabioscanner": return SupremaBioScannerExample.Run(args);
+                case "torletor": return TorleTorExample.Run(args);
                 default:
-                    Console.WriteLine("usage: Examples.exe axmssms|efconnectiontools|pictureconverter|postopc|supremabioscanner [arguments]");
+                    Console.WriteLine("usage: Examples.exe axmssms|efconnectiontools|pictureconverter|postopc|supremabioscanner|torletor [arguments]");
                     return 1;
             }
         }
