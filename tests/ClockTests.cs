@@ -33,9 +33,9 @@ namespace Tests
             Connection connection = serial
                 ? ConnectionFactory.CreateSerialConnection(device.OpenSerial().PortNumber, 9600, Parity.None, 2000, 1000, 0)
                 : ConnectionFactory.CreateTCPIPConnection("127.0.0.1", device.ListenTcp(), 0, 2000, 1000);
-            var clock = device.TextProtocol == ClockDevice.Framing.Hdlc
+            var clock = device.Framing == Framing.Hdlc
                 ? new Clock(connection, ProtocolType.Hdlc, 1, 1, EncryptionMode.None, ProtocolType.Hdlc)
-                : new Clock(connection, device.TextProtocol == ClockDevice.Framing.RS232 ? ProtocolType.RS232 : ProtocolType.RS485, device.Address, ProtocolType.Hdlc);
+                : new Clock(connection, device.Framing == Framing.RS232 ? ProtocolType.RS232 : ProtocolType.RS485, device.Address, ProtocolType.Hdlc);
             clock.Connect();
             _clocks.Add(clock);
             _devices.Add(device);
@@ -89,7 +89,7 @@ namespace Tests
         [Fact]
         public void TextClockOverSerialLine()
         {
-            var device = new ClockDevice(ClockDevice.Framing.RS232) { Model = "ST-TEXT", SerialNumber = 12345678 };
+            var device = new ClockDevice(Framing.RS232) { Model = "ST-TEXT", SerialNumber = 12345678 };
             var clock = Open(device, serial: true);
             Assert.Equal(9600, clock.FindBaudRate());
             Assert.Equal("ST-TEXT", clock.GetModel());
@@ -146,7 +146,7 @@ namespace Tests
         [Fact]
         public void TextRecordsOverRs485()
         {
-            var device = new ClockDevice(ClockDevice.Framing.RS485) { Address = 3 };
+            var device = new ClockDevice(Framing.RS485) { Address = 3 };
             device.AddRecord(777, new DateTime(2025, 5, 6, 7, 8, 0), IOType.Exit, 16);
             device.AddRecord(778, new DateTime(2025, 5, 6, 17, 9, 0), IOType.Enter, 8);
             var clock = Open(device);
@@ -163,7 +163,7 @@ namespace Tests
         public void DumpAndPointers()
         {
             var device = new ClockDevice();
-            var textDevice = new ClockDevice(ClockDevice.Framing.RS232);
+            var textDevice = new ClockDevice(Framing.RS232);
             for (var i = 0; i < 10; i++)
             {
                 device.AddRecord(100 + i, Start.AddDays(i), IOType.Enter);
@@ -195,7 +195,7 @@ namespace Tests
         public void Settings()
         {
             var device = new ClockDevice();
-            var textDevice = new ClockDevice(ClockDevice.Framing.RS232);
+            var textDevice = new ClockDevice(Framing.RS232);
             var clock = Open(device);
             Assert.True(clock.SetDayLightSaving(true));
             Assert.True(clock.GetDayLightSaving());
@@ -243,7 +243,7 @@ namespace Tests
         public void Messages()
         {
             var device = new ClockDevice();
-            var textDevice = new ClockDevice(ClockDevice.Framing.RS232);
+            var textDevice = new ClockDevice(Framing.RS232);
             var clock = Open(device);
             Assert.True(clock.SetPublicMessage("Welcome"));
             Assert.Equal("Welcome", clock.GetPublicMessage());

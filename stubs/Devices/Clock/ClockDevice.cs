@@ -12,6 +12,9 @@ using TorleTor;
 
 namespace Devices.Clock
 {
+    /// <summary>How the clock talks: HDLC frames or the text protocol, plain (RS232) or RS485-framed.</summary>
+    public enum Framing { Hdlc, RS232, RS485 }
+
     /// <summary>
     /// HDLC records are 14 bytes: the ID (5 bytes), the year (2 bytes), month, day, hour, minute, second, the in/out type and
     /// flags (1 fingerprint, 2 card, 4 camera, 8 mission, 16 leave); numbers little-endian. Text records are
@@ -21,8 +24,6 @@ namespace Devices.Clock
     /// </summary>
     public class ClockDevice : HdlcDevice
     {
-        public enum Framing { Hdlc, RS232, RS485 }
-
         private const byte Success = 0x00, Error = 0x01, NoData = 0x02;
         private const int BatchSize = 4, PhotoBlock = 506;
         private static readonly Encoding Ansi = Encoding.GetEncoding(1252);
@@ -49,7 +50,6 @@ namespace Devices.Clock
             clock.Serve("Clock (" + clock.Framing + ")", args.Length > 0 ? args[0] : "0");
         }
 
-        /// <summary>How the clock talks: HDLC frames (the default) or the text protocol, plain or RS485-framed.</summary>
         public Framing Framing { get; set; }
 
         /// <summary>The clock's RS485 address, also in the frame of its "E" (date) reply over RS232.</summary>
