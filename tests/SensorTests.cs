@@ -603,6 +603,34 @@ namespace Tests
         }
 
         [Fact]
+        public void ClockHandsItsLineToTheModule() // J19
+        {
+            using (var module = new SupremaModule())
+            using (var device = new SensorClock(module))
+            {
+                var clock = new Clock(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", device.ListenTcp(), 0, 2000, 1000, 10),
+                    ProtocolType.Hdlc, 1, 1, EncryptionMode.None, ProtocolType.Suprema);
+                try
+                {
+                    clock.Connect();
+                    Assert.True(clock.ConnectToSensor());
+                    Assert.True(device.PcToFpm);
+                    Assert.Equal("SFM3000 V1.8", clock.Sensor.SensorVersion);
+                    Assert.Equal(ScanState.Success, clock.Sensor.EnrollByTemplate(12, Template(1, 384), EnrollOptions.Add_New).ScanState);
+                    Assert.True(clock.DisconnectFromSensor());
+                    Assert.False(device.PcToFpm);
+                    Assert.Equal("ST-PRO", clock.GetModel());
+                    Assert.True(clock.SwitchFPMBetweenMainboardAndPC(true));
+                    clock.PrepareSensor();
+                    Assert.Equal(1, clock.Sensor.GetEnrolledFingerprintTemplatesCount());
+                    Assert.True(clock.SwitchFPMBetweenMainboardAndPC(false));
+                    Assert.Equal(Template(1, 384), module.Users[12][0]);
+                }
+                finally { clock.Disconnect(); }
+            }
+        }
+
+        [Fact]
         public void ModuleRepliesParseOffline() // J54
         {
             // Suprema: the param carries id 12 as decimal digits.

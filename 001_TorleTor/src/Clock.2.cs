@@ -770,6 +770,9 @@ namespace TorleTor
         {
             if (Sensor == null)
                 return false;
+            // The sensor talks over its own copy of the clock's link, which must be open too.
+            if (!Sensor.Connection.Connected)
+                Sensor.Connection.Connect();
             var baudrate = disconnect ? ClockModeBaudrate : SensorModeBaudrate;
             // Connect sensor to PC
             if (PcToFPM)

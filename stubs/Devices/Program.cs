@@ -17,6 +17,7 @@ namespace Devices
                 case "udppeer": UdpPeer.UdpPeer.Run(rest); break;
                 case "tibbo": Tibbo.TibboServer.Run(rest); break;
                 case "sensor": Sensor.SensorModule.Run(rest); break;
+                case "sensorclock": Sensor.SensorClock.Run(rest); break;
                 case "hdlc": Hdlc.HdlcDevice.Run(rest); break;
                 case "modem": Modem.HayesModem.Run(rest); break;
                 case "tibbodata": Tibbo.TibboDataChannel.Run(rest); break;
@@ -31,7 +32,7 @@ namespace Devices
                 case "gateboard": GateBoard.GateBoard.Run(rest); break;
                 case "clock": Clock.ClockDevice.Run(rest); break;
                 case "eclock": EClock.E512Terminal.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard, clock, eclock"); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, sensorclock, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard, clock, eclock"); break;
             }
         }
     }
