@@ -11,10 +11,9 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J09-J13: the Clock (joined with NewClock) against the stand-in clock in stubs/Devices/Clock.</summary>
-    public class ClockTests : IDisposable
+    /// <summary>Clocks opened on stand-in clocks (stubs/Devices/Clock) by the clock tests, and closed after each test.</summary>
+    public abstract class ClockLinks : IDisposable
     {
-        private static readonly DateTime Start = new DateTime(2025, 1, 2, 8, 0, 0);
         private readonly List<Clock> _clocks = new List<Clock>();
         private readonly List<ClockDevice> _devices = new List<ClockDevice>();
 
@@ -28,7 +27,7 @@ namespace Tests
             _devices.ForEach(device => device.Dispose());
         }
 
-        private Clock Open(ClockDevice device, bool serial = false)
+        protected Clock Open(ClockDevice device, bool serial = false)
         {
             Connection connection = serial
                 ? ConnectionFactory.CreateSerialConnection(device.OpenSerial().PortNumber, 9600, Parity.None, 2000, 1000, 0)
@@ -41,6 +40,12 @@ namespace Tests
             _devices.Add(device);
             return clock;
         }
+    }
+
+    /// <summary>J09-J13: the Clock (joined with NewClock) against the stand-in clock in stubs/Devices/Clock.</summary>
+    public class ClockTests : ClockLinks
+    {
+        private static readonly DateTime Start = new DateTime(2025, 1, 2, 8, 0, 0);
 
         private static List<ClockRecord> ReadAll(Clock clock)
         {

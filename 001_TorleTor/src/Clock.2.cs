@@ -1001,8 +1001,8 @@ namespace TorleTor
             if (!IsHdlcProtocol())
                 throw new HardwareException(NotSupported);
 
-            // Command 0xB9 followed by the low 5 bytes of the item type. The loop always runs
-            // RetryCount times, and the last non-empty reply sets the count.
+            // Command 0xB9 followed by the low 5 bytes of the item type. The first non-empty reply
+            // sets the count.
             var command = new byte[6];
             byte[] ItemType = Hdlc.Int64ToBytes(nItemType);
             int nDataCount = 0;
@@ -1034,6 +1034,7 @@ namespace TorleTor
                             nDataCount = nDataCount | (temp << nShiftCount);
                             nShiftCount += 8;
                         }
+                        break;
                     }
 
                     retries++;

@@ -64,7 +64,7 @@ namespace TorleTor
 
                 //Adding Personal Templates Number & Finger Templates
                 strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employee.Templates[0].Template1.Length)));
-                strTemp.Add(BitConverter.GetBytes(Convert.ToByte(2))[0]);
+                strTemp.Add(BitConverter.GetBytes(Convert.ToByte(employee.Templates.Count))[0]);
                 foreach (var template in employee.Templates)
                 {
                     strTemp.Add(BitConverter.GetBytes(Convert.ToByte(template.FingerIndex))[0]);
@@ -271,7 +271,7 @@ namespace TorleTor
                 else
                 {
                     int cnt = 0;
-                    byte index = 1;
+                    short index = 1;
                     while (cnt < content.Length)
                     {
                         if ((content.Length - cnt) > 240)
@@ -332,10 +332,10 @@ namespace TorleTor
             {
 
                 List<string> ValidList = new List<string>();
-                int i = 0;
+                long i = 0;
                 foreach (var item in personCards)
                 {
-                    if (int.TryParse(item, out i))
+                    if (long.TryParse(item, out i))
                     {
                         // اگر کاراکتر نامناسبی بود در رابط برگردانده می شود
                         long cardID = TorleTor.Utilities.Helper.GetNumericChars(item);
@@ -387,10 +387,10 @@ namespace TorleTor
             {
 
                 List<string> ValidList = new List<string>();
-                int i = 0;
+                long i = 0;
                 foreach (var item in personCards)
                 {
-                    if (int.TryParse(item, out i))
+                    if (long.TryParse(item, out i))
                     {
                         // اگر کاراکتر نامناسبی بود در رابط برگردانده می شود
                         long cardID = TorleTor.Utilities.Helper.GetNumericChars(item);
@@ -462,7 +462,7 @@ namespace TorleTor
                 SendFileToShineDevice(dailyPass, @"\", "ValidList.bin", res);
                 System.Threading.Thread.Sleep(200);
                 var temp = GetFile(@"\", "ValidList.bin");
-                if (currentList != null && temp.Length == res.Length)
+                if (temp != null && temp.Length == res.Length)
                     return true;
                 else
                     throw new Exception("can not validate file on device");

@@ -739,8 +739,7 @@ namespace TorleTor
                 byte[] sendData = new byte[103];
                 sendData[0] = (byte)Commands.SetTemplate;
                 Array.Copy(uidBytes, 0, sendData, 1, 4);
-                // Byte 5 is always sent as 0.
-                sendData[5] = 0;
+                sendData[5] = Hdlc.Int32ToBytes(fingerIndex)[0];
                 int startIndex = 0;
 
                 // The template must hold at least 384 bytes, or the copy throws and Error is

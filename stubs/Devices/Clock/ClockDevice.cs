@@ -22,7 +22,7 @@ namespace Devices.Clock
     /// up to 506 bytes: number and length (2 bytes each), the bytes, their 8-bit sum, in a 512-byte block sent as two
     /// 256-byte frames (HDLC) or as it is (text). The clock answers an unknown command with the result byte Error.
     /// </summary>
-    public class ClockDevice : HdlcDevice
+    public partial class ClockDevice : HdlcDevice
     {
         private const byte Success = 0x00, Error = 0x01, NoData = 0x02;
         private const int BatchSize = 4, PhotoBlock = 506;
@@ -40,6 +40,7 @@ namespace Devices.Clock
             foreach (var command in new byte[] { 0x01, 0x02, 0x03, 0x04, 0x09, 0x20, 0x21, 0x22, 0x30, 0x4B, 0x50, 0x51, 0x65, 0xEE })
                 OnFrames(command, data => Answer(data));
             Unknown = data => Guard() ?? new[] { Error };
+            AddFileAndUserCommands();
         }
 
         /// <summary>Command line: clock [port | serial] [hdlc | rs232 | rs485]; the clock holds 12 sample records.</summary>
