@@ -848,6 +848,7 @@ namespace TorleTor
             {
                 if (!IsHdlcProtocol())
                     throw new HardwareException(NotSupported);
+                notAuthorizedMessage = notAuthorizedMessage ?? string.Empty;
                 if (pcCheckResopnse == TorleTor.Enum.PcCheckResopnse.NotAuthorized && Hdlc.StringToBytes(notAuthorizedMessage).Length > 99)
                     throw new Exception("Message Lenght is big");
                 if (!_connection.Connected)
@@ -890,11 +891,11 @@ namespace TorleTor
                 tempData[3] = iArray[2];
                 tempData[2] = iArray[1];
                 tempData[1] = iArray[0];
-                var resSendCommand = _connection.SendCommandAndGetHdlcResult(tempData);
-                System.Threading.Thread.Sleep(100);
                 if (!_connection.Connected)
                     _connection.Connect();
                 _connection.ClearInputBuffer(false);
+                var resSendCommand = _connection.SendCommandAndGetHdlcResult(tempData);
+                System.Threading.Thread.Sleep(100);
                 if (resSendCommand == null || resSendCommand.Length == 0)
                     throw new InvalidRecordException(string.Empty);
                 if (resSendCommand.Length != 1)
@@ -914,7 +915,6 @@ namespace TorleTor
                 throw new HardwareException(NotSupported);
             if (!_connection.Connected)
                 _connection.Connect();
-            _connection.ClearInputBuffer(false);
             var pck = new byte[2];
             pck[0] = 59;
             pck[1] = 0xEE;

@@ -1260,6 +1260,8 @@ namespace TorleTor
                         Thread.Sleep(10);
                         dataLeng += data.Length;
                         packetNumber += 1;
+                        packetCount = packetNumber;
+                        OnProgressChanged((int)(dataLeng * 100L / reader.BaseStream.Length));
                     }
                 }
                 return true;
@@ -1342,6 +1344,7 @@ namespace TorleTor
                         // packetCount counts every packet sent so far, including the final one, so
                         // the caller sees how far a failed upload got.
                         packetCount = packet;
+                        OnProgressChanged((int)(dataLen * 100L / reader.BaseStream.Length));
                     }//while loop
                 }
 

@@ -42,10 +42,12 @@ namespace TorleTor
             _connection.ClearInputBuffer(false);
             byte[] result;
             var hdlcResult = HdlcResults.Error;
-            // The packet size is lowered to 100 for the image transfer and restored in finally,
-            // even when sending throws.
-            var serialMaxPacketSize = ((SerialConnection)_connection).MaxPacketSize;
-            ((SerialConnection)_connection).MaxPacketSize = 100;
+            // On a serial line the packet size is lowered to 100 for the image transfer and
+            // restored in finally, even when sending throws.
+            var serial = _connection as SerialConnection;
+            var serialMaxPacketSize = serial != null ? serial.MaxPacketSize : 0;
+            if (serial != null)
+                serial.MaxPacketSize = 100;
             try
             {
                 var res = _connection.SendCommand(hdlcCommand);
@@ -78,13 +80,13 @@ namespace TorleTor
             }
             catch
             {
-                // Any exception, including an invalid cast when the connection is not serial,
-                // becomes false.
+                // Any exception becomes false.
                 return false;
             }
             finally
             {
-                ((SerialConnection)_connection).MaxPacketSize = serialMaxPacketSize;
+                if (serial != null)
+                    serial.MaxPacketSize = serialMaxPacketSize;
             }
         }
 

@@ -1158,6 +1158,8 @@ namespace TorleTor
         #region PC Check State
         public bool GetPCCheckState()
         {
+            if (IsHdlcProtocol())
+                return GetHdlcPCCheckState();
             int MetodNumber = Protocol is RS232 ? 1 : 6;
             string value = _connection.SendCommandAndGetResult("S", MetodNumber);
             if (string.IsNullOrEmpty(value))
@@ -1168,6 +1170,8 @@ namespace TorleTor
         }
         public bool SetPCCheckState(bool enable)
         {
+            if (IsHdlcProtocol())
+                return SetHdlcPCCheckState(enable);
           
             string sendValue = enable ? "P" : "Q";
             int MetodNumber = Protocol is RS232 ? 1 : 6;

@@ -497,7 +497,7 @@ namespace TorleTor
                             var resData = _connection.SendCommandAndGetHdlcResult(reqData);
                             // The device acknowledges a packet by echoing its 2-byte number. Up to
                             // 3 sends are tried, and if none is echoed the whole programming run
-                            // aborts with false. packetCount is never updated and stays 0.
+                            // aborts with false.
                             if (resData[0] != packetNumber[0] || resData[1] != packetNumber[1])
                                 continue;
                             result = false;
@@ -509,6 +509,8 @@ namespace TorleTor
                         Thread.Sleep(10);
                         fileprogress += buffer.Length;
                         pkNumber++;
+                        packetCount = pkNumber;
+                        OnProgressChanged((int)(fileprogress * 100L / br.BaseStream.Length));
                     }
                 }
                 return true;
@@ -524,6 +526,8 @@ namespace TorleTor
         /// </summary>
         public bool OpenGate()
         {
+            if (IsHdlcProtocol())
+                return HdlcOpenGate();
             var resdata = _connection.SendCommandAndGetResult("AOPN", "\r");
             return true;
         }

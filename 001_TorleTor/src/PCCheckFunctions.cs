@@ -10,25 +10,23 @@ namespace TorleTor
         private const int LineLength = 16;
 
         /// <summary>
-        /// One display line: the message without surrounding blanks, cut to 16 characters.
+        /// One display line: the message without surrounding blanks, cut or padded with spaces to
+        /// 16 characters.
         /// </summary>
         public static string ReadyMessage(string message)
         {
             message = (message ?? string.Empty).Trim();
-            return message.Length > LineLength ? message.Substring(0, LineLength) : message;
+            return message.Length > LineLength ? message.Substring(0, LineLength) : message.PadRight(LineLength);
         }
 
         /// <summary>
         /// Each character as the byte of the display's code page (Windows-1256, the Persian
-        /// Windows code page), carried in a char from 0 to 255 so the text protocol sends it as is.
+        /// Windows code page), carried in the char that code page 1252, in which the text protocol
+        /// sends its commands, gives back as that byte.
         /// </summary>
         public static string WinToIran(string text)
         {
-            var bytes = Encoding.GetEncoding(1256).GetBytes(text);
-            var result = new StringBuilder(bytes.Length);
-            foreach (var b in bytes)
-                result.Append((char)b);
-            return result.ToString();
+            return Encoding.GetEncoding(1252).GetString(Encoding.GetEncoding(1256).GetBytes(text));
         }
 
         /// <summary>

@@ -39,6 +39,7 @@ namespace Devices.Clock
             Framing = framing;
             foreach (var command in new byte[] { 0x01, 0x02, 0x03, 0x04, 0x09, 0x20, 0x21, 0x22, 0x30, 0x4B, 0x50, 0x51, 0x65, 0xEE })
                 OnFrames(command, data => Answer(data));
+            OnPcCheckAndPeripherals();
             Unknown = data => Guard() ?? new[] { Error };
             AddFileAndUserCommands();
         }
@@ -118,6 +119,7 @@ namespace Devices.Clock
 
         public override Action<byte[]> Attach(Action<byte[]> send)
         {
+            _link = send;
             if (Framing == Framing.Hdlc)
                 return base.Attach(send);
             var line = new List<byte>();
@@ -328,6 +330,9 @@ namespace Devices.Clock
                         ReadPointer = UserReadPointer;
                         return Text("OK");
                 }
+                var more = AnswerPcCheckAndPeripherals(command);
+                if (more != null)
+                    return more;
                 if (command.StartsWith("T") && number.Length == 13)
                 {
                     Now = DateTime.ParseExact(number.Substring(0, 8) + number.Substring(9), "yyyyMMddHHmm", CultureInfo.InvariantCulture);
