@@ -12,9 +12,9 @@ using TorleTor.Enum;
 namespace Devices.Clock
 {
     /// <summary>
-    /// HDLC: 0x68 and Commands.W (1 enters, else leaves PC control) and 0x52 (1: fingerprint module to the PC) answer
-    /// Success; 0x3B 0xEE is a keep-alive (no reply), 0x3B code [message 0] and 0x3C id (4 bytes) are the PC's answers.
-    /// A pushed record is a 14-byte record frame, a pushed template the template and its finger number. Firmware
+    /// HDLC: 0x68 and Commands.W (1 enters, else leaves PC control) answer Success; 0x3B 0xEE is a keep-alive (no
+    /// reply), 0x3B code [message 0] and 0x3C id (4 bytes) are the PC's answers. A pushed record is a 14-byte record
+    /// frame, a pushed template the template and its finger number. Firmware
     /// packets (Commands.U, Commands.UploadFile, 0xF0) are number (2 bytes, 0xFFFF the last) and data, echoed by number.
     /// LCD: Commands.SetFaceDetectionLCD_Buzzer, _ClearScreen, _Text, 0x65 (IR LED, 2 bytes) and 0x67 (LED) get no reply;
     /// 0x72 (bitmap) answers Success, 0x66 (key) 1 when pressed. Alarm, ReaderSchedule and Displacement are written by
@@ -28,7 +28,6 @@ namespace Devices.Clock
 
         /// <summary>Whether the clock waits for the PC's control (the PC-check mode of HDLC clocks).</summary>
         public bool PcControl { get; private set; }
-        public bool FingerModuleOnPc { get; private set; }
         public int KeepAlives { get; private set; }
 
         /// <summary>The PC's answers as they came: "Authorized", "NotAuthorized message", "ID 1234", "O", "DM" ...</summary>
@@ -85,11 +84,6 @@ namespace Devices.Clock
         {
             On(0x68, data => Control(data[1] == 1));
             On((byte)Commands.W, data => Control(data[1] == 1));
-            On(0x52, data =>
-            {
-                FingerModuleOnPc = data[1] == 1;
-                return new[] { Success };
-            });
             On(0x3B, data =>
             {
                 if (data[1] == 0xEE)
