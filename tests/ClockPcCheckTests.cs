@@ -70,6 +70,8 @@ namespace Tests
             var template = Bytes(400, 7);
             device.PushPcCheckTemplate(template, 3);
             Assert.Equal(template, clock.GetPcCheckTemplate());
+            device.PushPcCheckTemplate(new byte[100], 3);
+            Assert.Null(clock.GetPcCheckTemplate());
             clock.Disconnect();
             Assert.True(clock.SendPcCheckAnswerByID(4711));
             Assert.Equal(new[] { "NotAuthorized", "NotAuthorized Not today", "Authorized", "ID 4711" }, device.PcCheckAnswers);
@@ -100,6 +102,55 @@ namespace Tests
             Assert.True(clock.SetPCCheck(true, "پاس", "کد 12"));
             Assert.Equal(new[] { "ساپ".PadLeft(16), "12 دک".PadLeft(16) }, device.Display);
             Assert.Equal("OM", device.PcCheckAnswers.Last());
+        }
+
+        // J16 with two clocks on one RS485 line: a record of the second clock that comes to the first (the last to
+        // write on the shared link) reaches the second, once.
+        [Fact]
+        public void PcCheckRecordsOfTwoClocksOnOneLine()
+        {
+            var first = new ClockDevice(Framing.RS485) { Address = 1 };
+            var second = new ClockDevice(Framing.RS485) { Address = 2 };
+            var bus = new Bus(first, second);
+            var port = bus.ListenTcp();
+            var clocks = new[] { first, second }.Select(device =>
+                new Clock(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 2000, 1000), ProtocolType.RS485, device.Address, ProtocolType.Hdlc)).ToArray();
+            _clocks.AddRange(clocks);
+            _devices.AddRange(new[] { first, second });
+            foreach (var clock in clocks)
+            {
+                clock.Connect();
+                Assert.Empty(clock.GetPCCheck());
+            }
+
+            Assert.True(clocks[0].SetPCCheckState(true));
+            second.PushPcCheckRecord(6060, Start, IOType.Enter);
+            var records = new PCCheckRecord[0];
+            for (var i = 0; i < 100 && records.Length == 0; i++)
+            {
+                Assert.Empty(clocks[0].GetPCCheck());
+                records = clocks[1].GetPCCheck();
+            }
+            Assert.Equal(new object[] { 1, 6060L, 2 }, new object[] { records.Length, records[0].ID, records[0].TRTAddress });
+            Assert.Empty(clocks[1].GetPCCheck());
+            bus.Dispose();
+        }
+
+        /// <summary>Devices on one RS485 line: each hears all that is sent and answers what is addressed to it.</summary>
+        private sealed class Bus : Devices.StandIn
+        {
+            private readonly Devices.StandIn[] _devices;
+
+            public Bus(params Devices.StandIn[] devices)
+            {
+                _devices = devices;
+            }
+
+            public override Action<byte[]> Attach(Action<byte[]> send)
+            {
+                var receivers = _devices.Select(device => device.Attach(send)).ToList();
+                return bytes => receivers.ForEach(receive => receive(bytes));
+            }
         }
 
         // J17: firmware and sensor firmware by stream, the program file; packet counts, progress, the last packet's
