@@ -213,7 +213,7 @@ namespace TorleTor
             byte[] n = Hdlc.Int32ToBytes(count);
             Array.Copy(sa, 0, command, 1, 3);
             Array.Copy(n, 0, command, 4, 3);
-            var itemSend = new byte[14];
+            var itemSend = new byte[HdlcRecordLen];
             int i = 0;
       
 
@@ -237,23 +237,22 @@ namespace TorleTor
                     result = SetRecivedPacketBasedOnDeviceModel(result);
 
                     int j = 0;
-                    // Each 14-byte slice becomes one record. Slices that fail TryParseHdlc are
-                    // kept as Windows-1252 text in badRecords, so the caller can report them.
-                    while (j < result.Length)
+                    // Each HdlcRecordLen-byte slice becomes one record (a trailing partial one is
+                    // dropped). Slices that fail to parse are kept as Windows-1252 text in
+                    // badRecords, so the caller can report them.
+                    while (j + HdlcRecordLen <= result.Length)
                     {
-                        Array.Copy(result, j, itemSend, 0, 14);
+                        Array.Copy(result, j, itemSend, 0, HdlcRecordLen);
                         i++;
                         ClockRecord r;
-                        // The R2 parse flag needs "R2" after position 0 in _hdlcDevModel. A model
-                        // string that starts with "R2" does not set it.
-                        if (ClockRecord.TryParseHdlc(itemSend, out r, !string.IsNullOrEmpty(_hdlcDevModel) && _hdlcDevModel.IndexOf("R2") > 0, _hdlcDevModel))
+                        if (TryParseHdlcRecord(itemSend, out r))
                             records.Add(r);
                         else
                         {
                             
                             badRecords.Add(Encoding.GetEncoding(1252).GetString(itemSend));
                         }
-                        j += 14;
+                        j += HdlcRecordLen;
                     }
 
                     _lastGetRecordIsEmptyStatus = false;
@@ -266,6 +265,15 @@ namespace TorleTor
             }
 
             return records;
+        }
+
+        /// <summary>
+        /// Parses one record of a dump. The R2 parse flag needs "R2" after position 0 in
+        /// _hdlcDevModel. A model string that starts with "R2" does not set it.
+        /// </summary>
+        protected virtual bool TryParseHdlcRecord(byte[] data, out ClockRecord record)
+        {
+            return ClockRecord.TryParseHdlc(data, out record, !string.IsNullOrEmpty(_hdlcDevModel) && _hdlcDevModel.IndexOf("R2") > 0, _hdlcDevModel);
         }
 
         /// <summary>
@@ -289,7 +297,7 @@ namespace TorleTor
             byte[] n = Hdlc.Int32ToBytes(count);
             Array.Copy(sa, 0, command, 1, 3);
             Array.Copy(n, 0, command, 4, 3);
-            var itemSend = new byte[14];
+            var itemSend = new byte[HdlcRecordLen];
             int i = 0;
 
 
@@ -313,19 +321,19 @@ namespace TorleTor
                     result = SetRecivedPacketBasedOnDeviceModel(result);
 
                     int j = 0;
-                    while (j < result.Length)
+                    while (j + HdlcRecordLen <= result.Length)
                     {
-                        Array.Copy(result, j, itemSend, 0, 14);
+                        Array.Copy(result, j, itemSend, 0, HdlcRecordLen);
                         i++;
                         ClockRecord r;
-                        if (ClockRecord.TryParseHdlc(itemSend, out r, !string.IsNullOrEmpty(_hdlcDevModel) && _hdlcDevModel.IndexOf("R2") > 0, _hdlcDevModel))
+                        if (TryParseHdlcRecord(itemSend, out r))
                             records.Add(r);
                         else
                         {
 
                             badRecords.Add(Encoding.GetEncoding(1252).GetString(itemSend));
                         }
-                        j += 14;
+                        j += HdlcRecordLen;
                     }
 
                     _lastGetRecordIsEmptyStatus = false;

@@ -1070,5 +1070,24 @@ namespace TorleTor
             return success;
         }
         #endregion InOutRanges
+        #region ValidCards
+
+        /// <summary>
+        /// Replaces the clock's list of valid cards, one line a card (as the clock kind formats it), over the text
+        /// protocol: AVLS opens the list, each line goes as AV=line, AWVL writes it; each answered OK.
+        /// </summary>
+        public override bool SendValidCards(List<string> validList)
+        {
+            if (IsHdlcProtocol())
+                throw new HardwareException(NotSupported);
+            if (!_connection.SendCommandAndCheckResult("AVLS", "OK"))
+                return false;
+            foreach (var line in validList)
+                if (!_connection.SendCommandAndCheckResult("AV=" + line, "OK"))
+                    return false;
+            Logger.Log(TraceEventType.Verbose, "Successfully send valid cards in SendValidCards method,Clock class");
+            return _connection.SendCommandAndCheckResult("AWVL", "OK");
+        }
+        #endregion ValidCards
     }
 }

@@ -39,16 +39,18 @@ namespace TorleTor
         /// ten-digit ID, yy, MM, dd, hh, mm, RecType1 and RecType2 before the 'X'. The century is
         /// the one of lastClockTime, the clock's time in dateType's calendar. RecType1 is "01" for
         /// leave of absence and "02" for mission; RecType2 is "02" for exit and "03" for enter
-        /// (R2: "01" for enter).
+        /// (R2: "01" for enter). A card collector (isCardCollector) keeps the serial number of the card shown, in
+        /// hexadecimal, in place of the ID: its records are cards' (Card). readPointer is the record's address in the
+        /// clock, kept in ReadPointer.
         /// </summary>
         /// <exception cref="InvalidRecordException">the reply is empty or its frame is broken</exception>
         /// <exception cref="InvalidDataInRecordException">a field of the record is not valid</exception>
-        public static ClockRecord Parse(string data, DateTime lastClockTime, DateType dateType, bool isR2 = false)
+        public static ClockRecord Parse(string data, DateTime lastClockTime, DateType dateType, bool isR2 = false, bool isCardCollector = false, int readPointer = 0)
         {
-            return Parse<ClockRecord>(data, lastClockTime, dateType, isR2);
+            return Parse<ClockRecord>(data, lastClockTime, dateType, isR2, isCardCollector, readPointer);
         }
 
-        internal static T Parse<T>(string data, DateTime lastClockTime, DateType dateType, bool isR2 = false) where T : ClockRecord, new()
+        internal static T Parse<T>(string data, DateTime lastClockTime, DateType dateType, bool isR2 = false, bool isCardCollector = false, int readPointer = 0) where T : ClockRecord, new()
         {
             if (string.IsNullOrEmpty(data))
                 throw new InvalidRecordException(data);
@@ -69,7 +71,9 @@ namespace TorleTor
             {
                 var record = new T
                 {
-                    ID = long.Parse(isR2 ? parts[0].Substring(0, 10) : parts[0].Substring(6), NumberStyles.None, CultureInfo.InvariantCulture),
+                    ID = long.Parse(isR2 ? parts[0].Substring(0, 10) : parts[0].Substring(6), isCardCollector ? NumberStyles.AllowHexSpecifier : NumberStyles.None, CultureInfo.InvariantCulture),
+                    Card = isCardCollector,
+                    ReadPointer = readPointer,
                     Sequence = text[0],
                     RecType1 = fields.Substring(at[5], 2),
                     RecType2 = fields.Substring(at[6], 2),
@@ -107,6 +111,11 @@ namespace TorleTor
         /// </summary>
         public static bool TryParseHdlc(byte[] data, out ClockRecord record, bool isR2, string model)
         {
+            return TryParseHdlc(data, out record, isR2);
+        }
+
+        internal static bool TryParseHdlc<T>(byte[] data, out T record, bool isR2) where T : ClockRecord, new()
+        {
             record = null;
             if (data == null || data.Length < HdlcRecordLength)
                 return false;
@@ -120,7 +129,7 @@ namespace TorleTor
                 return false;
             try
             {
-                record = new ClockRecord
+                record = new T
                 {
                     ID = Hdlc.BytesToInt64(data, 0, 5),
                     DateTime = Hdlc.BytesToDateTime(data, 5, 7),

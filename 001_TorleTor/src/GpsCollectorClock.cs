@@ -53,14 +53,21 @@ namespace TorleTor
             return clockRecord;
         }
 
+        protected override bool TryParseHdlcRecord(byte[] data, out ClockRecord record)
+        {
+            GpsClockRecord clockRecord;
+            bool parsed = GpsClockRecord.TryParse(data, out clockRecord);
+            record = clockRecord;
+            return parsed;
+        }
+
         #endregion
 
         #region GPS Members
 
         /// <summary>
-        /// Sends the single-byte command 49 and only checks that some reply came back; the reply
-        /// content is not read, so mifareAddress is always returned as 0 and the result is always
-        /// true.
+        /// Command 49 reads the collector's configuration: the Mifare address it reads the cards at (4 bytes,
+        /// little-endian). A one-byte reply is the clock's result code: false.
         /// </summary>
         public bool GetConfiguration(out Int32 mifareAddress)
         {
@@ -68,6 +75,9 @@ namespace TorleTor
             byte[] response = _connection.SendCommandAndGetHdlcResult(new byte[] { 49 });
             if (response == null || response.Length == 0)
                 throw new InvalidRecordException(string.Empty);
+            if (response.Length < 4)
+                return false;
+            mifareAddress = Hdlc.BytesToInt32(response, 0, 4);
             return true;
         }
 

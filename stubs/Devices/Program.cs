@@ -32,7 +32,8 @@ namespace Devices
                 case "gateboard": GateBoard.GateBoard.Run(rest); break;
                 case "clock": Clock.ClockDevice.Run(rest); break;
                 case "eclock": EClock.E512Terminal.Run(rest); break;
-                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, sensorclock, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard, clock, eclock"); break;
+                case "mmc": Mmc.MmcReader.Run(rest); break;
+                default: Console.WriteLine("Devices <kind> <args>: uhf, gateway, encoder, udppeer, tibbo, sensor, sensorclock, hdlc, modem, tibbodata, posterminal, pos, gps, face, accesscontrol, accesscontrolr2, guard, receiver, gateboard, clock, eclock, mmc"); break;
             }
         }
     }

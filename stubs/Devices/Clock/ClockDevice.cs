@@ -42,6 +42,7 @@ namespace Devices.Clock
             OnPcCheckAndPeripherals();
             Unknown = data => Guard() ?? new[] { Error };
             AddFileAndUserCommands();
+            AddKindCommands();
         }
 
         /// <summary>Command line: clock [port | serial] [hdlc | rs232 | rs485]; the clock holds 12 sample records.</summary>
@@ -295,6 +296,9 @@ namespace Devices.Clock
             lock (_records)
             {
                 var number = new string(command.Where(char.IsDigit).ToArray());
+                var kinds = AnswerKinds(command);
+                if (kinds != null)
+                    return kinds;
                 switch (command)
                 {
                     case "A":
@@ -407,7 +411,7 @@ namespace Devices.Clock
         private byte[] Records(int start, int count)
         {
             return _records.Skip(start).Take(count).SelectMany(r =>
-                BitConverter.GetBytes(r.Id).Take(5).Concat(Date(r.Time).Take(7)).Concat(new[] { (byte)r.IOType, r.Flags })).ToArray();
+                BitConverter.GetBytes(r.Id).Take(5).Concat(Date(r.Time).Take(7)).Concat(new[] { (byte)r.IOType, r.Flags }).Concat(Position(r))).ToArray();
         }
 
         /// <summary>Year (2 bytes), month, day, hour, minute, second, in the clock's calendar.</summary>
