@@ -75,6 +75,8 @@ namespace Tests
             Assert.Equal("Enjoy", device.ReserveMessage.Trim());
             Assert.True(clock.SetReservePcCheck(true, "", "", new ReserveData { AllowSelectFood = true, Dessert1Reserved = true }));
             Assert.Equal(0x47, device.ReserveCode);
+            Assert.True(clock.SetReservePcCheck(false, "No reserve", "", new ReserveData()));
+            Assert.Equal("DM", device.PcCheckAnswers.Last());
         }
 
         // J21's rules: an empty card list sends nothing; the valid-card list is a text-protocol command.
