@@ -66,6 +66,7 @@ namespace Tests
             Assert.True(clock.SendPcCheckAnswer(PcCheckResopnse.NotAuthorized));
             Assert.True(clock.SendPcCheckAnswer(PcCheckResopnse.NotAuthorized, "Not today"));
             Assert.True(clock.SendPcCheckAnswer(PcCheckResopnse.Authorized));
+            Assert.Throws<Exception>(() => clock.SendPcCheckAnswer(PcCheckResopnse.NotAuthorized, new string('x', 100)));
 
             var template = Bytes(400, 7);
             device.PushPcCheckTemplate(template, 3);
