@@ -14,17 +14,9 @@ namespace Tests
     /// J21-J25: the restaurant, GPS collector and card collector clocks against the stand-in clock, the bus MMC card
     /// reader on a serial line, and the file clock.
     /// </summary>
-    public class ClockKindsTests : IDisposable
+    public class ClockKindsTests : ClockLinks
     {
         private static readonly DateTime Start = new DateTime(2025, 1, 2, 8, 0, 0);
-        private readonly List<Clock> _clocks = new List<Clock>();
-        private readonly List<StandIn> _devices = new List<StandIn>();
-
-        public void Dispose()
-        {
-            _clocks.ForEach(clock => clock.Disconnect());
-            _devices.ForEach(device => device.Dispose());
-        }
 
         private T Open<T>(ClockDevice device, Func<Connection, T> create) where T : Clock
         {

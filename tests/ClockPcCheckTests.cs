@@ -12,31 +12,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>J16-J18 and J20: the clock's PC check, firmware upload, LCD and peripherals, alarms and ranges.</summary>
-    public class ClockPcCheckTests : IDisposable
+    public class ClockPcCheckTests : ClockLinks
     {
         private static readonly DateTime Start = new DateTime(2025, 2, 3, 8, 15, 0);
-        private readonly List<Clock> _clocks = new List<Clock>();
-        private readonly List<ClockDevice> _devices = new List<ClockDevice>();
-
-        public void Dispose()
-        {
-            _clocks.ForEach(clock => clock.Disconnect());
-            _devices.ForEach(device => device.Dispose());
-        }
-
-        private Clock Open(ClockDevice device, bool serial = false)
-        {
-            Connection connection = serial
-                ? ConnectionFactory.CreateSerialConnection(device.OpenSerial().PortNumber, 9600, Parity.None, 2000, 1000, 0)
-                : ConnectionFactory.CreateTCPIPConnection("127.0.0.1", device.ListenTcp(), 0, 2000, 1000);
-            var clock = device.Framing == Framing.Hdlc
-                ? new Clock(connection, ProtocolType.Hdlc, 1, 1, EncryptionMode.None, ProtocolType.Hdlc)
-                : new Clock(connection, device.Framing == Framing.RS232 ? ProtocolType.RS232 : ProtocolType.RS485, device.Address, ProtocolType.Hdlc);
-            clock.Connect();
-            _clocks.Add(clock);
-            _devices.Add(device);
-            return clock;
-        }
 
         private static byte[] Bytes(int count, int seed = 1)
         {

@@ -14,8 +14,8 @@ namespace Tests
     /// <summary>Clocks opened on stand-in clocks (stubs/Devices/Clock) by the clock tests, and closed after each test.</summary>
     public abstract class ClockLinks : IDisposable
     {
-        private readonly List<Clock> _clocks = new List<Clock>();
-        private readonly List<ClockDevice> _devices = new List<ClockDevice>();
+        protected readonly List<Clock> _clocks = new List<Clock>();
+        protected readonly List<Devices.StandIn> _devices = new List<Devices.StandIn>();
 
         /// <summary>
         /// Each test's links are closed after it (a serial port stays shared by name while it is open), before the
