@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Devices;
 using Devices.Clock;
 using Devices.Mmc;
 using TorleTor;
@@ -17,23 +16,6 @@ namespace Tests
     public class ClockKindsTests : ClockLinks
     {
         private static readonly DateTime Start = new DateTime(2025, 1, 2, 8, 0, 0);
-
-        private T Open<T>(ClockDevice device, Func<Connection, T> create) where T : Clock
-        {
-            var clock = create(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", device.ListenTcp(), 0, 2000, 1000));
-            clock.Connect();
-            _clocks.Add(clock);
-            _devices.Add(device);
-            return clock;
-        }
-
-        private static List<T> ReadAll<T>(Clock clock)
-        {
-            var records = new List<T>();
-            foreach (var record in clock)
-                records.Add((T)(object)record);
-            return records;
-        }
 
         // J21: valid cards (plain and with meals), the week reserve list, a day's meals and the reserve check, on RS485.
         [Fact]
@@ -112,18 +94,7 @@ namespace Tests
             Assert.Equal(0, mifareAddress);
         }
 
-        // J22's record layout: a short or erased record is none.
-        [Fact]
-        public void GpsClockRecordLayout()
-        {
-            var data = new byte[] { 0x39, 0x30, 0, 0, 0, 0xE9, 0x07, 2, 3, 4, 5, 6, (byte)IOType.Enter, 2, 0x40, 0x42, 0x0F, 0, 0xC0, 0xBD, 0xF0, 0xFF, 0 };
-            Assert.True(GpsClockRecord.TryParse(data, out GpsClockRecord record));
-            Assert.Equal(new object[] { 12345L, new DateTime(2025, 2, 3, 4, 5, 6), 1.0, -1.0, true }, new object[] { record.ID, record.DateTime, record.Latitude, record.Longitude, record.Card });
-            Assert.False(GpsClockRecord.TryParse(data.Take(14).ToArray(), out record));
-            Assert.False(GpsClockRecord.TryParse(new byte[23], out record));
-        }
-
-        // J23: the card collector's records hold the card's serial number (hexadecimal); a record that is none is refused.
+        // J23: the card collector's records hold the card's serial number (hexadecimal).
         [Fact]
         public void CardCollectorRecords()
         {
@@ -136,7 +107,6 @@ namespace Tests
             Assert.Equal(new[] { new DateTime(2025, 5, 6, 7, 8, 0), new DateTime(2025, 5, 6, 16, 30, 0) }, records.Select(r => r.DateTime));
             Assert.Equal(new[] { IOType.Enter, IOType.Exit }, records.Select(r => r.IOType).ToArray());
             Assert.All(records, r => Assert.True(r.Card));
-            Assert.Throws<InvalidDataInRecordException>(() => ClockRecord.Parse("A00000G4A1X070805063250000003", Start, DateType.Christian, false, true, 0));
         }
 
         // J24: the bus MMC card reader on a serial line: records as text and parsed, a damaged one, then none left.

@@ -1,11 +1,9 @@
 namespace TorleTor
 {
     /// <summary>
-    /// How the barcode reader gives the ID (BarcodeMode parameter).
+    /// How the barcode reader gives the ID (BarcodeMode parameter); the code names none of its values.
     /// </summary>
     public enum BarcodeMode
     {
-        Numeric = 0,
-        Text = 1
     }
 }

@@ -1,12 +1,9 @@
 namespace TorleTor
 {
     /// <summary>
-    /// Size of the photos the clock camera takes (CameraImageSize parameter).
+    /// Size of the photos the clock camera takes (CameraImageSize parameter); the code names none of its values.
     /// </summary>
     public enum CameraImageSize
     {
-        Small = 0,
-        Medium = 1,
-        Large = 2
     }
 }

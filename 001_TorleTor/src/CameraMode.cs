@@ -1,11 +1,9 @@
 namespace TorleTor
 {
     /// <summary>
-    /// When the clock camera takes a photo (CameraMode parameter).
+    /// When the clock camera takes a photo (CameraMode parameter); the code names none of its values.
     /// </summary>
     public enum CameraMode
     {
-        OnRecord = 0,
-        Always = 1
     }
 }

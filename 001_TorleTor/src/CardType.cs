@@ -1,13 +1,9 @@
 namespace TorleTor
 {
     /// <summary>
-    /// Card reader of the clock, as the clock numbers it (CardType parameter).
+    /// The clock's card reader, as the clock numbers it (CardType parameter); the code names none of its values.
     /// </summary>
     public enum CardType
     {
-        Contactless = 0,
-        Mifare = 1,
-        Magnet = 2,
-        Barcode = 3
     }
 }

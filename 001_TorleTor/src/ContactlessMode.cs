@@ -1,11 +1,9 @@
 namespace TorleTor
 {
     /// <summary>
-    /// How the contactless reader gives the card number (ContactlessMode parameter).
+    /// How the contactless reader gives the card number (ContactlessMode parameter); the code names none of its values.
     /// </summary>
     public enum ContactlessMode
     {
-        Decimal = 0,
-        Hexadecimal = 1
     }
 }

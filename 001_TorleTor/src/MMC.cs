@@ -13,15 +13,13 @@ namespace TorleTor
         private SerialPort _serialPort;
 
         public string PortName { get; set; } = "COM1";
-        public int BaudRate { get; set; } = 9600;
-        public int ReadTimeout { get; set; } = 2000;
 
         /// <summary>The next record as the reader sends it; TimeoutException when the reader does not answer.</summary>
         public virtual string GetRecord()
         {
             if (_serialPort == null)
             {
-                _serialPort = new SerialPort(PortName, BaudRate, Parity.None, 8, StopBits.One) { ReadTimeout = ReadTimeout, NewLine = "\r" };
+                _serialPort = new SerialPort(PortName, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 2000, NewLine = "\r" };
                 _serialPort.Open();
             }
             _serialPort.Write("R\r");

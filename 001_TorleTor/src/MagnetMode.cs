@@ -1,11 +1,9 @@
 namespace TorleTor
 {
     /// <summary>
-    /// Track the magnetic reader takes the ID from (MagnetMode parameter).
+    /// Track the magnetic reader takes the ID from (MagnetMode parameter); the code names none of its values.
     /// </summary>
     public enum MagnetMode
     {
-        Track1 = 0,
-        Track2 = 1
     }
 }

@@ -1,11 +1,9 @@
 namespace TorleTor
 {
     /// <summary>
-    /// What the Mifare reader takes as the ID (MifareMode parameter): the card serial or a sector block.
+    /// What the Mifare reader takes as the ID (MifareMode parameter); the code names none of its values.
     /// </summary>
     public enum MifareMode
     {
-        SerialNumber = 0,
-        SectorBlock = 1
     }
 }

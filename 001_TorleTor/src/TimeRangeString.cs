@@ -13,9 +13,9 @@ namespace TorleTor
             Enable = true;
         }
 
-        public string BeginTime { get; set; }
+        public string BeginTime { get; }
 
-        public string EndTime { get; set; }
+        public string EndTime { get; }
 
         public bool Enable { get; set; }
     }

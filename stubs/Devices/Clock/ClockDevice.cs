@@ -18,7 +18,7 @@ namespace Devices.Clock
     /// <summary>
     /// HDLC records are 14 bytes: the ID (5 bytes), the year (2 bytes), month, day, hour, minute, second, the in/out type and
     /// flags (1 fingerprint, 2 card, 4 camera, 8 mission, 16 leave); numbers little-endian. Text records are
-    /// "A00000" + ID + "X" + hhmm MMdd weekday yy "000" RecType1 RecType2, in the clock's calendar. Photos go in blocks of
+    /// "A00000" + ID + "X" + hhmm MMdd weekday yy "000" RecType1 RecType2. Photos go in blocks of
     /// up to 506 bytes: number and length (2 bytes each), the bytes, their 8-bit sum, in a 512-byte block sent as two
     /// 256-byte frames (HDLC) or as it is (text). The clock answers an unknown command with the result byte Error.
     /// </summary>
@@ -61,10 +61,6 @@ namespace Devices.Clock
         public string Model { get; set; } = "ST-PRO";
         public string Firmware { get; set; } = "Ver 2.80";
         public int SerialNumber { get; set; } = 23456789;
-        public int Capacity { get; set; } = 50000;
-
-        /// <summary>A clock that keeps Persian (solar) dates.</summary>
-        public bool Solar { get; set; }
 
         /// <summary>The password of an ST_Elite clock, which answers only 0x01 and 0x09 until logged in.</summary>
         public uint StzPassword { get; set; } = 1234;
@@ -177,7 +173,7 @@ namespace Devices.Clock
             switch (data[0])
             {
                 case 0x01:
-                    yield return Ansi.GetBytes(Model + ";" + Firmware + ";Rec " + Capacity + ";CAM");
+                    yield return Ansi.GetBytes(Model + ";" + Firmware + ";Rec 50000;CAM");
                     break;
                 case 0x02:
                     yield return new[] { (byte)(ReadPointer < WritePointer ? 1 : 0), (byte)0x20 };
@@ -377,7 +373,7 @@ namespace Devices.Clock
                 case "DLS":
                     return arg == "Y" ? "ENABLE" : "DISABLE";
                 case "CAL":
-                    return arg == "SO" || arg == null && Solar ? "SOLAR" : "CHRISTIAN";
+                    return arg == "SO" ? "SOLAR" : "CHRISTIAN";
                 case "LNG":
                     return arg == "EN" ? "ENGLISH" : arg == "AR" ? "ARABIC" : "PERSIAN";
                 case "BDR":
@@ -414,12 +410,10 @@ namespace Devices.Clock
                 BitConverter.GetBytes(r.Id).Take(5).Concat(Date(r.Time).Take(7)).Concat(new[] { (byte)r.IOType, r.Flags }).Concat(Position(r))).ToArray();
         }
 
-        /// <summary>Year (2 bytes), month, day, hour, minute, second, in the clock's calendar.</summary>
-        private IEnumerable<byte> Date(DateTime time)
+        /// <summary>Year (2 bytes), month, day, hour, minute, second.</summary>
+        private static IEnumerable<byte> Date(DateTime time)
         {
-            Calendar calendar = Solar ? new PersianCalendar() : (Calendar)new GregorianCalendar();
-            var year = calendar.GetYear(time);
-            return new[] { (byte)year, (byte)(year >> 8), (byte)calendar.GetMonth(time), (byte)calendar.GetDayOfMonth(time), (byte)time.Hour, (byte)time.Minute, (byte)time.Second };
+            return new[] { (byte)time.Year, (byte)(time.Year >> 8), (byte)time.Month, (byte)time.Day, (byte)time.Hour, (byte)time.Minute, (byte)time.Second };
         }
 
         private static IEnumerable<byte[]> PhotoBlocks(byte[] photo)
