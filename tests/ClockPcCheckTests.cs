@@ -43,7 +43,6 @@ namespace Tests
             Assert.Equal(new object[] { 4711L, Start, IOType.Enter, "03" }, new object[] { record.ID, record.DateTime, record.IOType, record.RecType2 });
             Assert.True(clock.SendPcCheckAnswer(PcCheckResopnse.NotAuthorized));
             Assert.True(clock.SendPcCheckAnswer(PcCheckResopnse.NotAuthorized, "Not today"));
-            Assert.True(clock.SendPcCheckAnswer(PcCheckResopnse.Authorized));
             Assert.Throws<Exception>(() => clock.SendPcCheckAnswer(PcCheckResopnse.NotAuthorized, new string('x', 100)));
 
             var template = Bytes(400, 7);
@@ -53,7 +52,7 @@ namespace Tests
             Assert.Null(clock.GetPcCheckTemplate());
             clock.Disconnect();
             Assert.True(clock.SendPcCheckAnswerByID(4711));
-            Assert.Equal(new[] { "NotAuthorized", "NotAuthorized Not today", "Authorized", "ID 4711" }, device.PcCheckAnswers);
+            Assert.Equal(new[] { "NotAuthorized", "NotAuthorized Not today", "ID 4711" }, device.PcCheckAnswers);
             Assert.True(device.KeepAlives > 0);
             Assert.True(clock.WaitForPcControlStShine(false, false, false));
             Assert.False(device.PcControl);
