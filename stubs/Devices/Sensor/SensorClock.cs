@@ -63,13 +63,7 @@ namespace Devices.Sensor
 
         public static new void Run(string[] args)
         {
-            SensorModule module;
-            switch (args.Length > 0 ? args[0].ToLower() : "")
-            {
-                case "suprema": module = new SupremaModule(); break;
-                case "zk": module = new ZkModule(); break;
-                default: module = new SilkIdModule(); break;
-            }
+            var module = SensorModule.Create(args.Length > 0 ? args[0] : null);
             new SensorClock(module).Serve("Clock with a " + module.GetType().Name, args.Length > 1 ? args[1] : "0");
         }
     }

@@ -17,7 +17,7 @@ namespace Devices.Sensor
             ExistFinger = 0x86;
 
         /// <summary>Pause between replies that the host reads without a length, so each arrives on its own.</summary>
-        public static int Gap = 300;
+        protected const int Gap = 300;
 
         private readonly byte _startByte;
         private readonly byte _cancelCommand;
@@ -34,7 +34,7 @@ namespace Devices.Sensor
         public bool Enabled { get; protected set; } = true;
         /// <summary>Set while a scan waits for a finger.</summary>
         public readonly ManualResetEventSlim Waiting = new ManualResetEventSlim();
-        public int Capacity { get; set; } = 100;
+        protected const int Capacity = 100;
 
         public DateTime Clock
         {
@@ -154,6 +154,41 @@ namespace Devices.Sensor
             return Success;
         }
 
+        /// <summary>The Param that carries a user id in the replies of this module.</summary>
+        protected virtual uint IdParam(int id) => (uint)id;
+
+        protected void EnrollAndReply(Link link, Frame f, int id, byte flag, byte[] template)
+        {
+            var status = Enroll(ref id, flag, template);
+            link.Reply(f, status, IdParam(id));
+        }
+
+        /// <summary>
+        /// Answers a verify of the user: Success with the finger index in Size, Not_Matched, or Not_Found for an unknown user.
+        /// </summary>
+        protected void Verify(Link link, Frame f, int id, byte[] template)
+        {
+            var match = Match(template);
+            if (!Users.ContainsKey(id)) link.Reply(f, NotFound, f.Param);
+            else if (match == null || match.Item1 != id) link.Reply(f, NotMatched, f.Param);
+            else link.Reply(f, Success, f.Param, (uint)match.Item2);
+        }
+
+        /// <summary>Answers an identify, or a delete by scan, with the user and finger index found, or Not_Found.</summary>
+        protected void Identify(Link link, Frame f, byte[] template, bool delete)
+        {
+            var match = Match(template);
+            if (match == null) { link.Reply(f, NotFound); return; }
+            if (delete) Delete(match.Item1, match.Item2);
+            link.Reply(f, Success, IdParam(match.Item1), (uint)match.Item2);
+        }
+
+        /// <summary>The template sent after a frame: Size bytes, then a 0x0A.</summary>
+        protected static byte[] ReadTemplate(Link link, Frame f)
+        {
+            return link.Read((int)f.Size + 1).Take((int)f.Size).ToArray();
+        }
+
         protected byte Delete(int id, int index)
         {
             if (!Users.TryGetValue(id, out var fingers) || !fingers.Remove(index))
@@ -256,14 +291,19 @@ namespace Devices.Sensor
 
         public static void Run(string[] args)
         {
-            SensorModule module;
-            switch (args.FirstOrDefault()?.ToLower())
-            {
-                case "suprema": module = new SupremaModule(); break;
-                case "zk": module = new ZkModule(); break;
-                default: module = new SilkIdModule(); break;
-            }
+            var module = Create(args.FirstOrDefault());
             module.Serve(module.GetType().Name, args.Length > 1 ? args[1] : "0");
+        }
+
+        /// <summary>The module of a dialect named on the command line: suprema, zk, or else silkid.</summary>
+        public static SensorModule Create(string dialect)
+        {
+            switch (dialect?.ToLower())
+            {
+                case "suprema": return new SupremaModule();
+                case "zk": return new ZkModule();
+                default: return new SilkIdModule();
+            }
         }
 
         /// <summary>One received frame: command, param, size and flag.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for a ZK SilkID fingerprint module (frames start with 0x70): the commands and transfers of SensorSilkId.
-// Parameters are read back in Param; user ids and finger indexes travel as 16-bit little-endian numbers.
+// Parameters are read back in Param; user ids and finger indexes travel as 16-bit little-endian numbers. The commands
+// that it answers as the ZK module does are left to ZkModule.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,19 +8,17 @@ using System.Threading;
 
 namespace Devices.Sensor
 {
-    public class SilkIdModule : SensorModule
+    public class SilkIdModule : ZkModule
     {
         private const int SegmentSize = 128;
         private List<byte> _upload;
         private int _uploadId, _uploadLength;
 
-        public SilkIdModule() : base(0x70, 0x78)
+        public SilkIdModule()
         {
             Parameters[110] = 'V' << 24 | '1' << 16 | '0' << 8 | '0';   // firmware "V100"
             Parameters[81] = '0';                                         // template format: ZK
         }
-
-        protected override int TemplateSize => 1664;
 
         protected override int ReadParameter(int id)
         {
@@ -35,26 +34,20 @@ namespace Devices.Sensor
         {
             var id = (int)(f.Param & 0xFFFFFF);
             byte[] template, data;
-            Tuple<int, int> match;
             switch (f.Command)
             {
                 case 0x11:
                     WriteParameter(f.ParamLow, f.ParamHigh);
                     link.Reply(f, Success);
                     break;
-                case 0x12:
                 case 0x42:
                 case 0x43:
-                case 0x78:
                 case 0xAB:
                 case 0xCC:
                     link.Reply(f, Success);
                     break;
                 case 0x13:
                     link.Reply(f, Success, (uint)ReadParameter(f.Flag));
-                    break;
-                case 0x14:
-                    link.Reply(f, Success);
                     break;
                 case 0x15:
                     // Three scans; the first two answer Scan_Success.
@@ -70,28 +63,8 @@ namespace Devices.Sensor
                     if (Sum(data, 0, data.Length - 4) != BitConverter.ToUInt32(data, data.Length - 4)) link.Reply(f, DataError);
                     else EnrollAndReply(link, f, id, f.Flag, data.Take(data.Length - 4).ToArray());
                     break;
-                case 0x18:
-                    if ((template = Scan(link, f)) == null) break;
-                    match = Match(template);
-                    if (!Users.ContainsKey(id)) link.Reply(f, NotFound, f.Param);
-                    else if (match == null || match.Item1 != id) link.Reply(f, NotMatched, f.Param);
-                    else link.Reply(f, Success, f.Param);
-                    break;
-                case 0x20:
-                    template = link.Read((int)f.Size + 1).Take((int)f.Size).ToArray();
-                    match = Match(template);
-                    if (match == null || match.Item1 != id) link.Reply(f, Users.ContainsKey(id) ? NotMatched : NotFound, f.Param);
-                    else link.Reply(f, Success, f.Param, (uint)match.Item2);
-                    break;
-                case 0x21:
-                case 0x2E:
                 case 0xFC:
-                    if ((template = Scan(link, f)) == null) break;
-                    if (f.Command == 0xFC) { link.Reply(f, Success, 0, (uint)template.Length); break; }
-                    match = Match(template);
-                    if (match == null) { link.Reply(f, NotFound); break; }
-                    if (f.Command == 0x2E) Delete(match.Item1, match.Item2);
-                    link.Reply(f, Success, (uint)match.Item1, (uint)match.Item2);
+                    if ((template = Scan(link, f)) != null) link.Reply(f, Success, 0, (uint)template.Length);
                     break;
                 case 0x26:
                     // Flag 77: one template (id, finger index); otherwise all templates of the user.
@@ -99,8 +72,6 @@ namespace Devices.Sensor
                     else link.Reply(f, Users.Remove(id) ? Success : NotFound, f.Param);
                     break;
                 case 0x27:
-                case 0xF5:
-                case 0xF8:
                     Users.Clear();
                     link.Reply(f, Success);
                     break;
@@ -170,31 +141,10 @@ namespace Devices.Sensor
                         link.Send(withTemplates[i].Values.SelectMany(t => t).ToArray());
                     }
                     break;
-                case 0xD0:
-                    Reset(link, f);
-                    break;
-                case 0xF2:
-                    if (Users.ContainsKey(id)) link.Send(link.Packet(f.Command, f.Param, 28, Success), UserRecord(id));
-                    else link.Reply(f, NotFound, f.Param);
-                    break;
-                case 0xF3:
-                    link.Reply(f, Users.Remove(id) ? Success : NotFound, f.Param);
-                    break;
-                case 0xFA:
-                case 0xFB:
-                    Enabled = f.Command == 0xFB;
-                    link.Reply(f, Success);
-                    break;
                 default:
-                    link.Reply(f, Unsupported);
+                    base.Handle(link, f);
                     break;
             }
-        }
-
-        private void EnrollAndReply(Link link, Frame f, int id, byte flag, byte[] template)
-        {
-            var status = Enroll(ref id, flag, template);
-            link.Reply(f, status, (uint)id);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace Devices.Sensor
         protected override int TemplateSize => 384;
 
         private static int FromDigits(uint value) => int.Parse(value.ToString("X"));
-        private static uint ToDigits(int id) => Convert.ToUInt32(id.ToString(), 16);
+        protected override uint IdParam(int id) => Convert.ToUInt32(id.ToString(), 16);
 
         protected override void Handle(Link link, Frame f)
         {
@@ -52,29 +52,17 @@ namespace Devices.Sensor
                     EnrollAndReply(link, f, id, f.Flag, template);
                     break;
                 case 0x07:
-                    template = link.Read((int)f.Size + 1).Take((int)f.Size).ToArray();
-                    EnrollAndReply(link, f, id, f.Flag, template);
+                    EnrollAndReply(link, f, id, f.Flag, ReadTemplate(link, f));
                     break;
                 case 0x08:
-                    if ((template = Scan(link, f)) == null) break;
-                    var match = Match(template);
-                    if (!Users.ContainsKey(id)) link.Reply(f, NotFound, f.Param);
-                    else if (match == null || match.Item1 != id) link.Reply(f, NotMatched, f.Param);
-                    else link.Reply(f, Success, f.Param, (uint)match.Item2);
+                    if ((template = Scan(link, f)) != null) Verify(link, f, id, template);
                     break;
                 case 0x10:
-                    template = link.Read((int)f.Size + 1).Take((int)f.Size).ToArray();
-                    var index = Templates(id).FindIndex(t => t.SequenceEqual(template));
-                    if (index < 0) link.Reply(f, Users.ContainsKey(id) ? NotMatched : NotFound, f.Param);
-                    else link.Reply(f, Success, f.Param, (uint)Users[id].Keys.ElementAt(index));
+                    Verify(link, f, id, ReadTemplate(link, f));
                     break;
                 case 0x11:
                 case 0x1E:
-                    if ((template = Scan(link, f)) == null) break;
-                    match = Match(template);
-                    if (match == null) { link.Reply(f, NotFound); break; }
-                    if (f.Command == 0x1E) Delete(match.Item1, match.Item2);
-                    link.Reply(f, Success, ToDigits(match.Item1), (uint)match.Item2);
+                    if ((template = Scan(link, f)) != null) Identify(link, f, template, f.Command == 0x1E);
                     break;
                 case 0x16:
                     var found = Users.ContainsKey(id);
@@ -109,7 +97,7 @@ namespace Devices.Sensor
                     break;
                 case 0x86:
                     var list = Users.SelectMany(u => u.Value.Keys.Select(sub =>
-                        BitConverter.GetBytes(ToDigits(u.Key)).Concat(new byte[] { 0, (byte)sub, 0, 0 }))).SelectMany(e => e);
+                        BitConverter.GetBytes(IdParam(u.Key)).Concat(new byte[] { 0, (byte)sub, 0, 0 }))).SelectMany(e => e);
                     Transfer(link, f, list.ToArray(), f.Size);
                     break;
                 case 0x89:
@@ -152,21 +140,15 @@ namespace Devices.Sensor
             {
                 _pendingId = id;
                 _pendingFlag = f.Flag;
-                link.Reply(f, Success, ToDigits(id));
+                link.Reply(f, Success, IdParam(id));
                 return;
             }
             if (mode == 0x31 || mode == 0x41)
             {
-                link.Reply(f, Success, ToDigits(id));
+                link.Reply(f, Success, IdParam(id));
                 if ((template = Scan(link, f)) == null) return;
             }
             EnrollAndReply(link, f, id, f.Flag, template);
-        }
-
-        private void EnrollAndReply(Link link, Frame f, int id, byte flag, byte[] template)
-        {
-            var status = Enroll(ref id, flag, template);
-            link.Reply(f, status, ToDigits(id));
         }
 
         /// <summary>

@@ -28,7 +28,6 @@ namespace Devices.Sensor
         {
             var id = (int)f.Param;
             byte[] template;
-            Tuple<int, int> match;
             switch (f.Command)
             {
                 case 0x11:
@@ -52,7 +51,7 @@ namespace Devices.Sensor
                     break;
                 case 0x17:
                 case 0x80:
-                    template = link.Read((int)f.Size + 1).Take((int)f.Size).ToArray();
+                    template = ReadTemplate(link, f);
                     EnrollAndReply(link, f, id, f.Flag, f.Command == 0x80 ? TemplateOf(template) : template);
                     break;
                 case 0x87:
@@ -69,25 +68,14 @@ namespace Devices.Sensor
                     EnrollAndReply(link, f, id, f.Flag, data.Take((int)header.Size).ToArray());
                     break;
                 case 0x18:
-                    if ((template = Scan(link, f)) == null) break;
-                    match = Match(template);
-                    if (!Users.ContainsKey(id)) link.Reply(f, NotFound, f.Param);
-                    else if (match == null || match.Item1 != id) link.Reply(f, NotMatched, f.Param);
-                    else link.Reply(f, Success, f.Param);
+                    if ((template = Scan(link, f)) != null) Verify(link, f, id, template);
                     break;
                 case 0x20:
-                    template = link.Read((int)f.Size + 1).Take((int)f.Size).ToArray();
-                    match = Match(template);
-                    if (match == null || match.Item1 != id) link.Reply(f, Users.ContainsKey(id) ? NotMatched : NotFound, f.Param);
-                    else link.Reply(f, Success, f.Param, (uint)match.Item2);
+                    Verify(link, f, id, ReadTemplate(link, f));
                     break;
                 case 0x21:
                 case 0x2E:
-                    if ((template = Scan(link, f)) == null) break;
-                    match = Match(template);
-                    if (match == null) { link.Reply(f, NotFound); break; }
-                    if (f.Command == 0x2E) Delete(match.Item1, match.Item2);
-                    link.Reply(f, Success, (uint)match.Item1, (uint)match.Item2);
+                    if ((template = Scan(link, f)) != null) Identify(link, f, template, f.Command == 0x2E);
                     break;
                 case 0x26:
                     link.Reply(f, Delete(id, (int)f.Size), f.Param);
@@ -197,12 +185,6 @@ namespace Devices.Sensor
             var pendingId = _pendingId;
             _pendingId = -1;
             EnrollAndReply(link, f, pendingId, _pendingFlag, template);
-        }
-
-        private void EnrollAndReply(Link link, Frame f, int id, byte flag, byte[] template)
-        {
-            var status = Enroll(ref id, flag, template);
-            link.Reply(f, status, (uint)id);
         }
 
         /// <summary>
