@@ -41,10 +41,9 @@ namespace Devices.Guard
         public int Unlocks { get; private set; }
         public string Finger { get; set; }
 
-        /// <summary>Finger id to name of every enrolled finger; the duress ones are in <see cref="DuressFingers"/>.</summary>
+        /// <summary>Finger id to name of every enrolled finger.</summary>
         public IReadOnlyDictionary<int, string> Fingers => _fingers;
-        public IEnumerable<int> DuressFingers => _duress;
-        public DateTime Clock => DateTime.Now + _clockOffset;
+        private DateTime Clock => DateTime.Now + _clockOffset;
 
         public GuardDevice()
         {

@@ -1,7 +1,7 @@
 // Stand-in of the guard readers' receiver dongle on a serial line (9600 8N1): frames 8E | header | 00 00 | length (2 bytes,
 // low first) | payload | CRC-16/MODBUS of the bytes between the flags (low first) | 8E, where the header is the serial
-// (4 bytes) and 0x28, or 0x14 alone. Payload 18 02 resets it, 18 00 / 18 01 set the low / high range, and 06 asks its serial,
-// answered with 6 bytes: the serial (low byte first) and their CRC.
+// (4 bytes) and 0x28, or 0x14 alone. Payload 18 02 resets it, and 06 asks its serial, answered with 6 bytes: the serial
+// (low byte first) and their CRC.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +13,6 @@ namespace Devices.Receiver
     {
         public uint Serial { get; set; } = 0x00A1B2C3;
         public int Resets { get; private set; }
-        public bool HighRange { get; private set; }
 
         public override Action<byte[]> Attach(Action<byte[]> send)
         {
@@ -45,13 +44,8 @@ namespace Devices.Receiver
             if (frame.Length < at + 4 || HdlcDevice.Crc(frame, frame.Length - 2) != (frame[frame.Length - 2] | frame[frame.Length - 1] << 8))
                 return;
             var payload = frame.Skip(at + 2).Take(frame[at] | frame[at + 1] << 8).ToArray();
-            if (payload.Length == 2 && payload[0] == 0x18)
-            {
-                if (payload[1] == 2)
-                    Resets++;
-                else
-                    HighRange = payload[1] == 1;
-            }
+            if (payload.Length == 2 && payload[0] == 0x18 && payload[1] == 2)
+                Resets++;
             else if (payload.Length == 1 && payload[0] == 0x06)
             {
                 var reply = BitConverter.GetBytes(Serial).Concat(new byte[2]).ToArray();
