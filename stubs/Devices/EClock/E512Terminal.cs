@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Devices.Hdlc;
 
 namespace Devices.EClock
@@ -30,7 +29,6 @@ namespace Devices.EClock
             public int Io = 2, Verify = 1;
         }
 
-        private static readonly Regex Token = new Regex("(\\w+)\\s*=\\s*\"([^\"]*)\"");
         private readonly Face.FaceTerminal _userTable = new Face.FaceTerminal();
         private TimeSpan _clockOffset;
 
@@ -76,7 +74,7 @@ namespace Devices.EClock
         private string Execute(string command)
         {
             var name = command.Substring(0, Math.Max(0, command.IndexOf('('))).Trim();
-            var pairs = Token.Matches(command).Cast<Match>().Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, m.Groups[2].Value)).ToList();
+            var pairs = Face.FaceTerminal.Pairs(command);
             Func<string, string> arg = key => pairs.FirstOrDefault(p => p.Key == key).Value;
             Func<string, long> number = key => long.Parse(arg(key), CultureInfo.InvariantCulture);
             var reply = new StringBuilder();
@@ -85,7 +83,7 @@ namespace Devices.EClock
             {
                 case "Connect":
                     if (number("password") != Password)
-                        return Fail("wrong password");
+                        return Face.FaceTerminal.Fail("wrong password");
                     break;
                 case "GetDeviceInfo":
                     reply.AppendFormat(" serial=\"{0}\" model=\"{1}\" firmware=\"{2}\" time=\"{3}\" users=\"{4}\" fingerprints=\"{5}\" faces=\"{6}\" records=\"{7}\"",
@@ -116,20 +114,20 @@ namespace Devices.EClock
                     return _userTable.Execute(command);
                 case "DeleteTemplate":
                     if (!Users.TryGetValue(number("id"), out user))
-                        return Fail("no such employee");
+                        return Face.FaceTerminal.Fail("no such employee");
                     // A face template is the index-th face_data, a fingerprint template the finger_N of finger N.
                     var key = arg("type") == "face" ? "face_data" : "finger_" + arg("index");
                     var templates = user.Where(p => p.Key == key).ToList();
                     var index = key == "face_data" ? (int)number("index") : 0;
                     if (index >= templates.Count)
-                        return Fail("no such template");
+                        return Face.FaceTerminal.Fail("no such template");
                     user.Remove(templates[index]);
                     break;
                 case "EnrollFinger":
                     if (!Users.TryGetValue(number("id"), out user))
-                        return Fail("no such employee");
+                        return Face.FaceTerminal.Fail("no such employee");
                     if (Finger == null)
-                        return Fail("no finger");
+                        return Face.FaceTerminal.Fail("no finger");
                     user.RemoveAll(p => p.Key == "finger_" + arg("finger"));
                     user.Add(new KeyValuePair<string, string>("finger_" + arg("finger"), Convert.ToBase64String(Finger)));
                     reply.AppendFormat(" finger=\"{0}\"", arg("finger"));
@@ -142,7 +140,7 @@ namespace Devices.EClock
                     var schedules = daily ? DailySchedules : WeeklySchedules;
                     var at = (int)number("index");
                     if (at < 1 || at > (daily ? DailyCount : WeeklyCount))
-                        return Fail("no such schedule");
+                        return Face.FaceTerminal.Fail("no such schedule");
                     if (name.StartsWith("Set"))
                         schedules[at] = Tokens(pairs.Where(p => p.Key != "index"));
                     else
@@ -152,7 +150,7 @@ namespace Devices.EClock
                     DoorOpenings.Add((int)number("delay"));
                     break;
                 default:
-                    return Fail("unknown command");
+                    return Face.FaceTerminal.Fail("unknown command");
             }
             return "Return(result=\"success\"" + reply + ")";
         }
@@ -160,11 +158,6 @@ namespace Devices.EClock
         private static string Tokens(IEnumerable<KeyValuePair<string, string>> pairs)
         {
             return string.Concat(pairs.Select(p => " " + p.Key + "=\"" + p.Value + "\""));
-        }
-
-        private static string Fail(string reason)
-        {
-            return "Return(result=\"fail\" reason=\"" + reason + "\")";
         }
     }
 }

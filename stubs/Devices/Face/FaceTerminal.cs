@@ -89,7 +89,7 @@ namespace Devices.Face
         {
             int open = command.IndexOf('(');
             var name = open < 0 ? command.Trim() : command.Substring(0, open).Trim();
-            var pairs = Token.Matches(command).Cast<Match>().Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, m.Groups[2].Value)).ToList();
+            var pairs = Pairs(command);
             Func<string, string> arg = key => pairs.FirstOrDefault(p => p.Key == key).Value;
             var reply = new StringBuilder();
             switch (name)
@@ -185,7 +185,13 @@ namespace Devices.Face
             return "Return(result=\"success\"" + reply + ")";
         }
 
-        private static string Fail(string reason)
+        /// <summary>The key="value" tokens of a command, in order.</summary>
+        internal static List<KeyValuePair<string, string>> Pairs(string command)
+        {
+            return Token.Matches(command).Cast<Match>().Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, m.Groups[2].Value)).ToList();
+        }
+
+        internal static string Fail(string reason)
         {
             return "Return(result=\"fail\" reason=\"" + reason + "\")";
         }
