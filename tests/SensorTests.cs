@@ -41,6 +41,48 @@ namespace Tests
             });
         }
 
+        /// <summary>J47 on a ZK or SilkID module: user 3 holds two fingers, the second on the sensor.</summary>
+        private static void IdentifiesAndVerifies(Sensor sensor, SensorModule module)
+        {
+            sensor.EnrollByTemplate(3, Template(1), EnrollOptions.Add_New);
+            sensor.EnrollByTemplate(3, Template(2), EnrollOptions.Check_ID);
+            module.Finger = Template(2);
+            Assert.Equal(3, sensor.Identify().Param);
+            Assert.Equal(ScanState.Success, sensor.Verify(3).ScanState);
+            Assert.Equal(ScanState.Not_Found, sensor.Verify(4).ScanState);
+            Assert.Equal(1, sensor.VerifybyTemplate(3, Template(2)).Size);
+            Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(3, Template(9)).ScanState);
+        }
+
+        /// <summary>J49 on a ZK or SilkID module: users 300 (two fingers) and 5 (one), read back with their counts.</summary>
+        private static void ListsUsersAndCounts(Sensor sensor)
+        {
+            Assert.True(sensor.IsEmpty());
+            sensor.EnrollByTemplate(300, Template(1), EnrollOptions.Add_New);
+            sensor.EnrollByTemplate(300, Template(2), EnrollOptions.Check_ID);
+            sensor.EnrollByTemplate(5, Template(3), EnrollOptions.Add_New);
+            Assert.Equal(ScanState.Success, sensor.ReadAllUsers(out var users).ScanState);
+            Assert.Equal(new[] { "5:1", "300:2" }, users.Select(u => u.UserId + ":" + u.TemplateCount));
+            Assert.Equal(new[] { 2, 3, 97 }, new[] { sensor.GetUserTemplatesCount(300), sensor.GetEnrolledFingerprintTemplatesCount(),
+                sensor.GetAvailableFingerprintTemplatesCount() });
+            Assert.False(sensor.IsEmpty());
+        }
+
+        /// <summary>J51: the settings that the Suprema and SilkID modules keep alike, each written and read back.</summary>
+        private static void KeepsSettings(Sensor sensor)
+        {
+            Assert.True(sensor.SetFastMode(FastMode.FastMode3));
+            Assert.True(sensor.SetEnrollDisplacementMode(EnrollDisplacementMode.Above1mmAway2));
+            Assert.True(sensor.SetFreeScanDelaytMode(FreeScanDelayMode.Delay2Second));
+            Assert.True(sensor.SetMatchingTimeoutMode(MatchingTimeoutMode.For5Second));
+            Assert.True(sensor.SetLighteningCondition(LighteningCondition.Indoor));
+            Assert.Equal(FastMode.FastMode3, sensor.GetFastMode());
+            Assert.Equal(EnrollDisplacementMode.Above1mmAway2, sensor.GetEnrollDisplacementMode());
+            Assert.Equal(FreeScanDelayMode.Delay2Second, sensor.GetFreeScanDelayMode());
+            Assert.Equal(MatchingTimeoutMode.For5Second, sensor.GetMatchingTimeoutMode());
+            Assert.Equal(LighteningCondition.Indoor, sensor.GetLighteningCondition());
+        }
+
         [Fact]
         public void ZkLinkAndModuleControl() // J45
         {
@@ -86,16 +128,8 @@ namespace Tests
             using (var module = new ZkModule())
             {
                 var sensor = Zk(module);
-                sensor.EnrollByTemplate(3, Template(1), EnrollOptions.Add_New);
-                sensor.EnrollByTemplate(3, Template(2), EnrollOptions.Check_ID);
-                module.Finger = Template(2);
-                Assert.Equal(3, sensor.Identify().Param);
-                Assert.Equal(ScanState.Success, sensor.Verify(3).ScanState);
-                Assert.Equal(ScanState.Not_Found, sensor.Verify(4).ScanState);
-                var record = sensor.VerifybyTemplate(3, Template(2));
-                Assert.Equal(new[] { (int)ScanState.Success, 1 }, new[] { (int)record.ScanState, record.Size });
+                IdentifiesAndVerifies(sensor, module);
                 Assert.Equal(1, sensor.GetFingerPrintIndex(3, Template(2)));
-                Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(3, Template(9)).ScanState);
             }
         }
 
@@ -130,18 +164,10 @@ namespace Tests
             using (var module = new ZkModule())
             {
                 var sensor = Zk(module);
-                Assert.True(sensor.IsEmpty());
-                sensor.EnrollByTemplate(300, Template(1), EnrollOptions.Add_New);
-                sensor.EnrollByTemplate(300, Template(2), EnrollOptions.Check_ID);
-                sensor.EnrollByTemplate(5, Template(3), EnrollOptions.Add_New);
+                ListsUsersAndCounts(sensor);
                 Assert.Equal(new[] { "5/0", "300/0", "300/1" }, sensor.GetUserIDList().Select(u => u.UserId + "/" + u.SubID));
                 Assert.Equal(new[] { 5, 300 }, sensor.GetUserIDs());
-                Assert.Equal(ScanState.Success, sensor.ReadAllUsers(out var users).ScanState);
-                Assert.Equal(new[] { "5:1", "300:2" }, users.Select(u => u.UserId + ":" + u.TemplateCount));
-                Assert.Equal(2, sensor.GetUserTemplatesCount(300));
-                Assert.Equal(new[] { 3, 97, 2 }, new[] { sensor.GetEnrolledFingerprintTemplatesCount(),
-                    sensor.GetAvailableFingerprintTemplatesCount(), sensor.GetNumberOfRegisteredUsers() });
-                Assert.False(sensor.IsEmpty());
+                Assert.Equal(2, sensor.GetNumberOfRegisteredUsers());
             }
         }
 
@@ -322,19 +348,10 @@ namespace Tests
             using (var module = new SupremaModule())
             {
                 var sensor = Suprema(module);
-                Assert.True(sensor.SetFastMode(FastMode.FastMode3));
-                Assert.True(sensor.SetEnrollDisplacementMode(EnrollDisplacementMode.Above1mmAway2));
-                Assert.True(sensor.SetFreeScanDelaytMode(FreeScanDelayMode.Delay2Second));
-                Assert.True(sensor.SetMatchingTimeoutMode(MatchingTimeoutMode.For5Second));
+                KeepsSettings(sensor);
                 Assert.True(sensor.SetRotateImage(RotateImageMode.UpsideDownImage));
-                Assert.True(sensor.SetLighteningCondition(LighteningCondition.Indoor));
                 Assert.True(sensor.SetEnrollMode(SensorEnrollMode.TwoTimeWith2Request));
-                Assert.Equal(FastMode.FastMode3, sensor.GetFastMode());
-                Assert.Equal(EnrollDisplacementMode.Above1mmAway2, sensor.GetEnrollDisplacementMode());
-                Assert.Equal(FreeScanDelayMode.Delay2Second, sensor.GetFreeScanDelayMode());
-                Assert.Equal(MatchingTimeoutMode.For5Second, sensor.GetMatchingTimeoutMode());
                 Assert.Equal(RotateImageMode.UpsideDownImage, sensor.GetRotateImageMode());
-                Assert.Equal(LighteningCondition.Indoor, sensor.GetLighteningCondition());
                 Assert.Equal(SensorEnrollMode.TwoTimeWith2Request, sensor.GetEnrollMode());
                 Assert.True(sensor.SetRotation(40));
                 Assert.Equal(0x33, module.Parameters[120]);
@@ -407,15 +424,7 @@ namespace Tests
         {
             using (var module = new SilkIdModule())
             {
-                var sensor = SilkId(module);
-                sensor.EnrollByTemplate(3, Template(1), EnrollOptions.Add_New);
-                sensor.EnrollByTemplate(3, Template(2), EnrollOptions.Check_ID);
-                module.Finger = Template(2);
-                Assert.Equal(3, sensor.Identify().Param);
-                Assert.Equal(ScanState.Success, sensor.Verify(3).ScanState);
-                Assert.Equal(ScanState.Not_Found, sensor.Verify(4).ScanState);
-                Assert.Equal(1, sensor.VerifybyTemplate(3, Template(2)).Size);
-                Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(3, Template(9)).ScanState);
+                IdentifiesAndVerifies(SilkId(module), module);
             }
         }
 
@@ -450,17 +459,9 @@ namespace Tests
             using (var module = new SilkIdModule())
             {
                 var sensor = SilkId(module);
-                Assert.True(sensor.IsEmpty());
-                sensor.EnrollByTemplate(300, Template(1), EnrollOptions.Add_New);
-                sensor.EnrollByTemplate(300, Template(2), EnrollOptions.Check_ID);
-                sensor.EnrollByTemplate(5, Template(3), EnrollOptions.Add_New);
-                Assert.Equal(ScanState.Success, sensor.ReadAllUsers(out var users).ScanState);
-                Assert.Equal(new[] { "5:1", "300:2" }, users.Select(u => u.UserId + ":" + u.TemplateCount));
+                ListsUsersAndCounts(sensor);
                 Assert.Equal(new[] { 1, 2 }, sensor.ReadUser(300, out var data).SubIds);
-                Assert.Equal(2, sensor.GetUserTemplatesCount(300));
-                Assert.Equal(new[] { 3, 97, 2 }, new[] { sensor.GetEnrolledFingerprintTemplatesCount(),
-                    sensor.GetAvailableFingerprintTemplatesCount(), sensor.ReadUserCount() });
-                Assert.False(sensor.IsEmpty());
+                Assert.Equal(2, sensor.ReadUserCount());
                 Assert.Equal(new[] { "5:1", "300:2" }, sensor.GetUserIDList().Select(u => u.UserId + ":" + u.TemplateCount));
             }
         }
@@ -491,19 +492,10 @@ namespace Tests
             using (var module = new SilkIdModule())
             {
                 var sensor = SilkId(module);
-                Assert.True(sensor.SetFastMode(FastMode.FastMode3));
-                Assert.True(sensor.SetEnrollDisplacementMode(EnrollDisplacementMode.Above1mmAway2));
-                Assert.True(sensor.SetFreeScanDelaytMode(FreeScanDelayMode.Delay2Second));
-                Assert.True(sensor.SetMatchingTimeoutMode(MatchingTimeoutMode.For5Second));
-                Assert.True(sensor.SetLighteningCondition(LighteningCondition.Indoor));
+                KeepsSettings(sensor);
                 Assert.True(sensor.SetEnrollMode(SensorEnrollMode.OneTime));
                 Assert.True(sensor.SetUserInputTimeout(5));
                 Assert.Equal(ScanStateZk.Success, sensor.WriteTemplateFormat(ZkTemplateFormat.Ansi378));
-                Assert.Equal(FastMode.FastMode3, sensor.GetFastMode());
-                Assert.Equal(EnrollDisplacementMode.Above1mmAway2, sensor.GetEnrollDisplacementMode());
-                Assert.Equal(FreeScanDelayMode.Delay2Second, sensor.GetFreeScanDelayMode());
-                Assert.Equal(MatchingTimeoutMode.For5Second, sensor.GetMatchingTimeoutMode());
-                Assert.Equal(LighteningCondition.Indoor, sensor.GetLighteningCondition());
                 Assert.Equal(SensorEnrollMode.OneTime, sensor.GetEnrollMode());
                 Assert.Equal('5', sensor.ReadSID_TIMEOUT());
                 Assert.Equal(ZkTemplateFormat.Ansi378, sensor.ReadTemplateFormat());
