@@ -7,10 +7,6 @@ namespace TorleTor
     /// </summary>
     public class InvalidSensorImageException : Exception
     {
-        public InvalidSensorImageException(string message) : base(message)
-        {
-        }
-
         public InvalidSensorImageException(string message, Exception innerException) : base(message, innerException)
         {
         }

@@ -11,30 +11,15 @@ namespace TorleTor
     /// </summary>
     public class ProtocolSensor : Protocol
     {
-        public const int PacketSize = 13;
-        public const byte EndByte = 0x0A;
-
-        public byte StartByte { get; private set; }
-
-        public ProtocolSensor(ProtocolType protocolType)
-        {
-            StartByte = GetStartByte(protocolType);
-        }
+        private const int PacketSize = 13;
+        private readonly byte _startByte;
 
         /// <summary>
         /// Suprema frames start with '@' (0x40), the ZK and SilkID ones with 'p' (0x70).
         /// </summary>
-        public static byte GetStartByte(ProtocolType protocolType)
+        public ProtocolSensor(ProtocolType protocolType)
         {
-            return protocolType == ProtocolType.Suprema ? (byte)0x40 : (byte)0x70;
-        }
-
-        public static byte GetCheckSum(byte[] packet)
-        {
-            var sum = 0;
-            for (var i = 0; i < PacketSize - 2; i++)
-                sum += packet[i];
-            return (byte)sum;
+            _startByte = protocolType == ProtocolType.Suprema ? (byte)0x40 : (byte)0x70;
         }
 
         public override byte[] EncodePacket(string command)
@@ -44,10 +29,11 @@ namespace TorleTor
                 bytes[i] = Convert.ToByte(command.Substring(i * 2, 2), 16);
             var dataLength = bytes.Length > 11 ? bytes.Length - 10 : 0;
             var packet = new byte[PacketSize + dataLength];
-            packet[0] = StartByte;
+            packet[0] = _startByte;
             Array.Copy(bytes, 0, packet, 1, Math.Min(bytes.Length, 10));
-            packet[11] = GetCheckSum(packet);
-            packet[12] = EndByte;
+            for (var i = 0; i < 11; i++)
+                packet[11] += packet[i];
+            packet[12] = 0x0A;
             Array.Copy(bytes, bytes.Length - dataLength, packet, PacketSize, dataLength);
             return packet;
         }
