@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using Devices.Encoder;
 using Devices.Gateway;
+using Devices.Hdlc;
 using Devices.Serial;
 using Devices.Uhf;
 using Devices.UdpPeer;
@@ -38,7 +39,7 @@ namespace Tests
 
         private static GatewayTCPClient StartGateway(Gateway gateway, ManualResetEvent ack, BlockingCollection<GatewayTCPClient.DataReceivedEventArgs> replies)
         {
-            var client = new GatewayTCPClient("127.0.0.1", gateway.Port, "123456", ref ack);
+            var client = new GatewayTCPClient("127.0.0.1", gateway.ListenTcp(), "123456", ref ack);
             client.DataReceived += (s, e) => replies.Add(e);
             client.Start();
             WaitFor(client.IsConnected);
@@ -92,7 +93,7 @@ namespace Tests
         public void GatewayFirmwareUploadIsAcknowledgedPacketByPacket()
         {
             var data = Enumerable.Range(0, 500).Select(i => (byte)(i + 100)).ToArray();
-            var file = FirmwareFile(data, Gateway.Crc16(data, data.Length).ToString());
+            var file = FirmwareFile(data, HdlcDevice.Crc(data, data.Length).ToString());
             var progress = new List<int>();
             using (var gateway = new Gateway())
             using (var client = StartGateway(gateway, new ManualResetEvent(false), new BlockingCollection<GatewayTCPClient.DataReceivedEventArgs>()))
@@ -125,7 +126,7 @@ namespace Tests
         public void UhfReaderTagsArriveThroughGetRecordRaised()
         {
             using (var reader = new UhfReader())
-            using (var uhf = new UHFControler("127.0.0.1", reader.Port))
+            using (var uhf = new UHFControler("127.0.0.1", reader.ListenTcp()))
             {
                 var records = Records(uhf);
                 Assert.True(uhf.Connect(), uhf.ErrorMessage);
@@ -145,7 +146,7 @@ namespace Tests
         public void UhfReaderReconnectsAfterTheLinkBreaks()
         {
             using (var reader = new UhfReader())
-            using (var uhf = new UHFControler("127.0.0.1", reader.Port))
+            using (var uhf = new UHFControler("127.0.0.1", reader.ListenTcp()))
             {
                 var records = Records(uhf);
                 Assert.True(uhf.Connect());
@@ -166,7 +167,7 @@ namespace Tests
         public void OnlineEncoderCardReadsArriveOverTcp()
         {
             using (var device = new OnlineEncoderDevice())
-            using (var encoder = new OnlineEncoder("127.0.0.1", device.Port) { HeartbeatEnabled = true })
+            using (var encoder = new OnlineEncoder("127.0.0.1", device.ListenTcp()) { HeartbeatEnabled = true })
             {
                 var records = new BlockingCollection<string>();
                 encoder.GetRecordRaised += (s, e) => { if (e.RecordData != null) records.Add(e.RecordData.Data); };
@@ -190,7 +191,7 @@ namespace Tests
         public void OnlineEncoderReportsALostDevice()
         {
             var device = new OnlineEncoderDevice();
-            using (var encoder = new OnlineEncoder("127.0.0.1", device.Port) { HeartbeatEnabled = true })
+            using (var encoder = new OnlineEncoder("127.0.0.1", device.ListenTcp()) { HeartbeatEnabled = true })
             {
                 var errors = new BlockingCollection<string>();
                 encoder.GetErrorRaised += (s, e) => errors.Add(e.ErrorData.Data);

@@ -30,7 +30,6 @@ namespace TorleTor
         private bool _hdlcSessionOpened;
 
         protected object _sendCommandLock = new object();
-        protected readonly object _inRecievingLock = new object();
         protected readonly List<byte[]> _recieveDataList = new List<byte[]>();
         protected readonly object _recievedDataListLock = new object();
         protected byte[] _recievedBytesRepository = new byte[0];

@@ -263,7 +263,7 @@ namespace TorleTor
                 {
                     Logger.Log(System.Diagnostics.TraceEventType.Error, "Initialize Modem Connection Faild in ModemConnection class:" + Environment.NewLine + "Timeout");
                     Initialized = false;
-                    // The message quotes the 7000 ms per-read timeout, not the total time waited.
+                    // The message quotes the caller's read timeout, not the time waited.
                     throw new ModemException(string.Format("Timeout!! --- ReadTimeout : {0} ", ReadTimeout));
                 }
             }

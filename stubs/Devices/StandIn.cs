@@ -17,6 +17,7 @@ namespace Devices
     public abstract class StandIn : IDisposable
     {
         private readonly List<Action> _closers = new List<Action>();
+        private readonly List<Action> _links = new List<Action>();
 
         /// <summary>Starts a conversation whose replies go to <paramref name="send"/>; returns the receiver of the peer's bytes.</summary>
         public abstract Action<byte[]> Attach(Action<byte[]> send);
@@ -32,7 +33,8 @@ namespace Devices
                 while (true)
                 {
                     var client = listener.AcceptTcpClient();
-                    AddCloser(client.Close);
+                    lock (_links)
+                        _links.Add(client.Close);
                     var stream = client.GetStream();
                     Run(() => Pump(stream.Read, Attach(Sender(stream.Write))));
                 }
@@ -42,11 +44,11 @@ namespace Devices
 
         /// <summary>
         /// Serves the device on a new serial line: the code under test opens port <see cref="Pty.PortNumber"/> (the link
-        /// COMn in <paramref name="directory"/>, by default the working directory).
+        /// COMn in the working directory).
         /// </summary>
-        public Pty OpenSerial(string directory = null)
+        public Pty OpenSerial()
         {
-            var pty = new Pty(directory);
+            var pty = new Pty();
             AddCloser(pty.Dispose);
             Run(() => Pump(pty.Read, Attach(Sender(pty.Write))));
             return pty;
@@ -72,6 +74,16 @@ namespace Devices
             Dispose();
         }
 
+        /// <summary>Breaks every open TCP link, as a device that loses its network does; it still listens.</summary>
+        public void DropLinks()
+        {
+            lock (_links)
+            {
+                _links.ForEach(close => close());
+                _links.Clear();
+            }
+        }
+
         public void Dispose()
         {
             lock (_closers)
@@ -80,6 +92,7 @@ namespace Devices
                     close();
                 _closers.Clear();
             }
+            DropLinks();
         }
 
         private void AddCloser(Action close)

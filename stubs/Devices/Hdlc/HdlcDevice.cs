@@ -19,7 +19,7 @@ namespace Devices.Hdlc
         private readonly Dictionary<byte, Func<byte[], IEnumerable<byte[]>>> _handlers = new Dictionary<byte, Func<byte[], IEnumerable<byte[]>>>();
 
         /// <summary>The key that a session request gets.</summary>
-        public byte SessionKey { get; set; } = 0x5A;
+        public const byte SessionKey = 0x5A;
 
         /// <summary>How many session requests (opening or closing) the device has answered.</summary>
         public int SessionRequests { get; private set; }

@@ -26,10 +26,10 @@ namespace Devices.Modem
         public string DialResult { get; set; } = "CONNECT 9600";
 
         /// <summary>How long a dial takes before its result code.</summary>
-        public TimeSpan DialTime { get; set; } = TimeSpan.FromSeconds(2.5);
+        private static readonly TimeSpan DialTime = TimeSpan.FromSeconds(2.5);
 
         /// <summary>The silence before "+++" that makes it an escape rather than data.</summary>
-        public TimeSpan GuardTime { get; set; } = TimeSpan.FromSeconds(0.5);
+        private static readonly TimeSpan GuardTime = TimeSpan.FromSeconds(0.5);
 
         /// <summary>The last dial command as received, e.g. "ATDT 5551234".</summary>
         public string Dialed { get; private set; }
@@ -74,7 +74,7 @@ namespace Devices.Modem
                     foreach (var b in bytes)
                     {
                         var now = DateTime.UtcNow;
-                        var quiet = now - _last >= _modem.GuardTime;
+                        var quiet = now - _last >= GuardTime;
                         _last = now;
                         if (!_online)
                             Command(b);
@@ -125,7 +125,7 @@ namespace Devices.Modem
                 else if (upper.StartsWith("ATD"))
                 {
                     _modem.Dialed = command;
-                    _dial = new Timer(_ => Answer(), null, _modem.DialTime, Timeout.InfiniteTimeSpan);
+                    _dial = new Timer(_ => Answer(), null, DialTime, Timeout.InfiniteTimeSpan);
                 }
                 else
                 {

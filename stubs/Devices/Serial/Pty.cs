@@ -1,5 +1,5 @@
-// Serial line stand-in: a pseudo-terminal whose far end is linked as COM<n> in a directory (by default the working
-// directory), so the code under test opens serial port n by that name while a stand-in device reads and writes this end.
+// Serial line stand-in: a pseudo-terminal whose far end is linked as COM<n> in the working directory, so the code under
+// test opens serial port n by that name while a stand-in device reads and writes this end.
 // Mono's SerialPort opens it once Serial/ptyshim.c is preloaded (LD_PRELOAD) into its process.
 using System;
 using System.IO;
@@ -21,7 +21,7 @@ namespace Devices.Serial
         private int _master;
         private bool _reading, _closed;
 
-        public Pty(string directory = null)
+        public Pty()
         {
             _master = posix_openpt(O_RDWR | O_NOCTTY);
             if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
@@ -35,7 +35,7 @@ namespace Devices.Serial
             tcsetattr(_master, 0, termios);
             for (var number = 100; ; number++)
             {
-                var link = Path.Combine(directory ?? Environment.CurrentDirectory, "COM" + number);
+                var link = Path.Combine(Environment.CurrentDirectory, "COM" + number);
                 if (symlink(slave, link) == 0)
                 {
                     PortNumber = number;

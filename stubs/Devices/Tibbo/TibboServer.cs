@@ -18,13 +18,13 @@ namespace Devices.Tibbo
         private readonly UdpClient _udp;
         private bool _loggedIn;
 
-        public string MAC { get; set; } = "0.36.119.80.21.42";
-        public int DataPort { get; set; } = 1001;
+        public string MAC { get; } = "0.36.119.80.21.42";
+        public int DataPort { get; } = 1001;
         /// <summary>Programming mode, error, IP address and data connection letters, after one ignored letter.</summary>
         public string Status { get; set; } = "*UEMC";
         public string Overflow { get; set; } = "**";
-        public string Owner { get; set; } = "owner";
-        public string Device { get; set; } = "device";
+        public string Owner { get; } = "owner";
+        public string Device { get; } = "device";
         /// <summary>The settings by their two-letter names; PW is the login password.</summary>
         public Dictionary<string, string> Settings { get; } = new Dictionary<string, string> { { "PW", "" }, { "BR", "5" } };
         public int Resets { get; private set; }

@@ -1,5 +1,5 @@
 // Stand-in for a device that answers UDP discovery: bound (address reused) to a loopback address and port, it answers
-// each datagram without "found" with "<name> found" to its sender.
+// each datagram without "found" with "device found" to its sender.
 // Command line: Devices udppeer <loopback address> <port>
 using System;
 using System.Net;
@@ -13,8 +13,7 @@ namespace Devices.UdpPeer
     {
         private readonly UdpClient _udp;
 
-        public string Name { get; set; } = "device";
-        public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint).Port;
+                public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint).Port;
 
         public UdpPeer(IPAddress address, int port = 0)
         {
@@ -34,7 +33,7 @@ namespace Devices.UdpPeer
                     var text = Encoding.ASCII.GetString(_udp.Receive(ref from));
                     if (!text.ToLower().Contains("found"))
                     {
-                        var reply = Encoding.ASCII.GetBytes(Name + " found");
+                        var reply = Encoding.ASCII.GetBytes("device found");
                         _udp.Send(reply, reply.Length, from);
                     }
                 }
