@@ -24,7 +24,7 @@ namespace Devices.Tibbo
         }
 
         /// <summary>The module's password (up to six characters), or null for a channel without login.</summary>
-        public string Password { get; set; }
+        public string Password { get; }
 
         /// <summary>How many logins the channel has accepted.</summary>
         public int Logins { get; private set; }
