@@ -5,7 +5,6 @@ namespace TorleTor
     /// </summary>
     public enum BitsPerByteMode
     {
-        Bits7 = 0,
         Bits8 = 1
     }
 }
