@@ -156,7 +156,7 @@ namespace Tests
             }
         }
 
-        // J08: a protected link logs in to the Tibbo data channel on Connect; a wrong password is refused.
+        // J08: a protected link logs in to the Tibbo data channel on Connect, once a socket; a wrong password is refused.
         [Fact]
         public void TibboDataChannelLogin()
         {
@@ -166,6 +166,17 @@ namespace Tests
                 var port = channel.ListenTcp();
                 SendHdlcCommand(device, ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000, true, "", "secret", NetworkModuleType.Tibbo));
                 Assert.Equal(1, channel.Logins);
+                // The login goes only over a newly opened socket: not on a second Connect, nor for a second device on the module.
+                var again = ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000, true, "", "secret", NetworkModuleType.Tibbo);
+                var second = ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000, true, "", "secret", NetworkModuleType.Tibbo);
+                var terminal = new HdlcTerminal(again);
+                terminal.Connect();
+                again.Connect();
+                second.Connect();
+                Assert.Equal(2, channel.Logins);
+                Assert.Equal(new byte[] { 0xE8, 0x07, 5, 1, 8, 30, 0, 0x7E, 0x7D }, again.SendCommandAndGetHdlcResult(new byte[] { 0x03, 0x00 }));
+                second.Disconnect();
+                terminal.Disconnect();
                 var wrong = ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000, true, "", "other", NetworkModuleType.Tibbo);
                 Assert.Throws<TibboDSLoginException>(() => wrong.Connect());
                 Assert.False(wrong.Connected);

@@ -183,6 +183,7 @@ namespace Tests
                 });
                 WaitFor(() => device.Pings > 0);
                 Assert.True(encoder.Disconnect());
+                Assert.False(encoder.Connected);
             }
         }
 

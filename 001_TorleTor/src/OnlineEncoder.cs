@@ -426,6 +426,7 @@ namespace TorleTor
                 {
                     Stop();
                     _continue = false;
+                    _connected = false;
                     return true;
                 }
             }

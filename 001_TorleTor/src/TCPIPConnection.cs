@@ -179,11 +179,12 @@ namespace TorleTor
         /// <summary>
         /// Takes the listed socket of this host and port while it is connected, else opens a new
         /// one. The connection then takes the entry's locks so all users of the host are
-        /// serialized on them.
+        /// serialized on them. Returns whether a new socket was opened.
         /// </summary>
-        private void CreateAndConnectSocket()
+        private bool CreateAndConnectSocket()
         {
             NewPortData newData = GetFromActiveSocketsList(HostKey);
+            NewPortData listed = newData;
             if (newData == null ||
                 !((Socket)newData.Port).Connected)
             {
@@ -210,6 +211,7 @@ namespace TorleTor
             SendCommandAndGetResultLock = newData.SendCommandAndGetResultLock;
             SendCommandAndGetResultExtendedLock = newData.SendCommandAndGetResultExtendedLock;
             Initialized = newData.Initialized;
+            return newData != listed;
         }
 
         /// <summary>
@@ -236,8 +238,8 @@ namespace TorleTor
 
 
         /// <summary>
-        /// A dead or missing socket is rebuilt before use. For a protected module the login is
-        /// checked and then logged out again right away. The catch-all at the end logs without
+        /// A dead or missing socket is rebuilt before use. For a protected module the login on a
+        /// newly opened socket is checked and then logged out again right away. The catch-all at the end logs without
         /// rethrowing, so other failures leave the connection silently unconnected. A connected
         /// link then opens the HDLC session when the owner's protocol is Hdlc.
         /// </summary>
@@ -245,13 +247,14 @@ namespace TorleTor
         {
             try
             {
+                bool opened = false;
                 if (_socket == null)
-                    CreateAndConnectSocket();
+                    opened = CreateAndConnectSocket();
                 else if (!IsSocketConnected())
-                    CreateAndConnectSocket();
+                    opened = CreateAndConnectSocket();
                 TakeReplies(_socket);
 
-                if (IsProtected)
+                if (IsProtected && opened)
                 {
                     if (NetworkModuleType == NetworkModuleType.Tibbo)
                     {
