@@ -39,14 +39,14 @@ namespace Tests
 
             var lunch = new RestaurantMealData { MealName = "Lunch", Food1Name = "Kabab", Food2Name = "Rice", Food3Name = "Soup", Dessert1Name = "Salad", Dessert2Name = "Yogurt", StartTime = "12:00", EndTime = "14:30" };
             var dinner = new RestaurantMealData { MealName = "Dinner", Food1Name = "Fish", Food2Name = "Pasta", Food3Name = "Stew", Dessert1Name = "Cake", Dessert2Name = "Fruit" };
-            Assert.True(clock.SendDayMealsData(new RestaurantDayMealsData { CompanyName = "Acme", DayOfWeek = DayOfWeek.Tuesday, MealsData = new[] { lunch, dinner } }));
-            Assert.Equal("Acme", device.CompanyName);
+            Assert.True(clock.SendDayMealsData(new RestaurantDayMealsData { CompanyName = "Rostam Works", DayOfWeek = DayOfWeek.Tuesday, MealsData = new[] { lunch, dinner } }));
+            Assert.Equal("Rostam Works", device.CompanyName);
             Assert.Equal(new[] { "Lunch", "Kabab", "Rice", "Soup", "Salad", "Yogurt", "1200-1430" }, device.Meals[DayOfWeek.Tuesday][0]);
             Assert.Equal(new[] { "Dinner", "Fish", "Pasta", "Stew", "Cake", "Fruit", "0000-0000" }, device.Meals[DayOfWeek.Tuesday][1]);
 
-            Assert.True(clock.SetReservePcCheck(true, "Enjoy", "", new ReserveData { ReservedFood = ReservedFood.Food3, Dessert2Reserved = true }));
+            Assert.True(clock.SetReservePcCheck(true, "Bon appetit", "", new ReserveData { ReservedFood = ReservedFood.Food3, Dessert2Reserved = true }));
             Assert.Equal(0x64, device.ReserveCode);
-            Assert.Equal("Enjoy", device.ReserveMessage.Trim());
+            Assert.Equal("Bon appetit", device.ReserveMessage.Trim());
             Assert.True(clock.SetReservePcCheck(true, "", "", new ReserveData { AllowSelectFood = true, Dessert1Reserved = true }));
             Assert.Equal(0x47, device.ReserveCode);
             Assert.True(clock.SetReservePcCheck(false, "No reserve", "", new ReserveData()));

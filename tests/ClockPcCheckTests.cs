@@ -59,7 +59,7 @@ namespace Tests
         }
 
         // J16, text protocol on an RS485 line: state and type, a pushed record, the answer on the display (Persian
-        // text in the display's code page, each message on its line, right to left).
+        // text in the display's code page, each message on its line, right to left, Latin runs left to right).
         [Fact]
         public void PcCheckOverRs485SerialLine()
         {
@@ -79,6 +79,11 @@ namespace Tests
 
             Assert.True(clock.SetPCCheck(true, "پاس", "کد 12"));
             Assert.Equal(new[] { "ساپ".PadLeft(16), "12 دک".PadLeft(16) }, device.Display);
+            // Latin words and times keep their order, on each line; Persian ی goes as the display's ي.
+            Assert.True(clock.SetPCCheck(true, "Table 4", "Bon appetit"));
+            Assert.Equal(new[] { "Table 4".PadLeft(16), "Bon appetit".PadLeft(16) }, device.Display);
+            Assert.True(clock.SetPCCheck(true, "ناهار 12:30", "خوش آمدید"));
+            Assert.Equal(new[] { "12:30 راهان".PadLeft(16), "ديدمآ شوخ".PadLeft(16) }, device.Display);
             Assert.Equal("OM", device.PcCheckAnswers.Last());
         }
 

@@ -812,12 +812,11 @@ namespace TorleTor
             message2 = PCCheckFunctions.ReadyMessage(message2);
             var allMessage = message1 + message2;
             allMessage = PCCheckFunctions.WinToIran(allMessage);
-            // The two messages form a 32-character display, padded with spaces. The halves are
-            // swapped so the last 16 characters are sent first, presumably for the display's line
-            // order. Any text beyond 32 characters lands in the first half.
+            // The two messages form a 32-character display, padded with spaces. Each 16-character
+            // line is put in the display's order on its own, so that no left-to-right run reaches
+            // from one line into the other.
             allMessage = allMessage.PadRight(32, ' ');
-            allMessage = allMessage.Substring(allMessage.Length - 16, 16) + allMessage.Substring(0, 16);
-            allMessage = PCCheckFunctions.HighLow(allMessage, false);
+            allMessage = PCCheckFunctions.HighLow(allMessage.Substring(0, 16), false) + PCCheckFunctions.HighLow(allMessage.Substring(16, 16), false);
             // RS232 clocks take only a single approve or deny letter, so the prepared text is
             // discarded for them.
             if (Protocol is RS232)

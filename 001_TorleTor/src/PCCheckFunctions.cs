@@ -22,17 +22,18 @@ namespace TorleTor
         /// <summary>
         /// Each character as the byte of the display's code page (Windows-1256, the Persian
         /// Windows code page), carried in the char that code page 1252, in which the text protocol
-        /// sends its commands, gives back as that byte.
+        /// sends its commands, gives back as that byte. Persian ی, which that code page lacks, goes
+        /// as Arabic ي, the display's byte for it.
         /// </summary>
         public static string WinToIran(string text)
         {
-            return Encoding.GetEncoding(1252).GetString(Encoding.GetEncoding(1256).GetBytes(text));
+            return Encoding.GetEncoding(1252).GetString(Encoding.GetEncoding(1256).GetBytes(text.Replace('\u06CC', '\u064A')));
         }
 
         /// <summary>
         /// The text in the order the display shows it from left to right: right-to-left text is
-        /// reversed. Runs of digits and Latin letters keep their own order unless reverseAll is
-        /// set.
+        /// reversed. Runs of digits and Latin letters, with the spaces and separators between them,
+        /// keep their own order unless reverseAll is set.
         /// </summary>
         public static string HighLow(string text, bool reverseAll)
         {
@@ -45,8 +46,9 @@ namespace TorleTor
                     if (!IsLeftToRight(chars[start]))
                         continue;
                     int end = start;
-                    while (end + 1 < chars.Length && IsLeftToRight(chars[end + 1]))
-                        end++;
+                    for (int next = start + 1; next < chars.Length && (IsLeftToRight(chars[next]) || " :,./-".IndexOf(chars[next]) >= 0); next++)
+                        if (IsLeftToRight(chars[next]))
+                            end = next;
                     System.Array.Reverse(chars, start, end - start + 1);
                     start = end;
                 }
