@@ -118,7 +118,8 @@ namespace Tests
         }
 
         // J33 over a serial line: the constructor opens the session; clock, model, firmware; events one at a time across
-        // pages; Dump from an address (a damaged event kept apart, the end of memory ends it); memory status; erase.
+        // pages; Dump from an address (no more than asked, a damaged event kept apart, the end of memory ends it); memory
+        // status; erase.
         [Fact]
         public void AccessControlR2ClockInfoAndEvents()
         {
@@ -144,7 +145,7 @@ namespace Tests
 
             device.AddEvent(Enumerable.Repeat((byte)0xFF, 16).ToArray());
             List<byte[]> bad;
-            Assert.Equal(new[] { 2L, 3, 4, 5 }, control.Dump(2, 4, out bad).Select(r => r.ID - 0x1234567800));
+            Assert.Equal(new[] { 2L, 3, 4 }, control.Dump(2, 3, out bad).Select(r => r.ID - 0x1234567800));
             Assert.Empty(bad);
             Assert.Equal(new[] { 4L, 5 }, control.Dump(4, 10, out bad).Select(r => r.ID - 0x1234567800));
             Assert.Single(bad);

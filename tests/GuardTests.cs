@@ -79,10 +79,14 @@ namespace Tests
                 AssertPatrol(records, 0, 1, 2, 3);
                 Assert.Equal(4, device.ReadIndex);
 
-                Assert.True(guard.Dump(0, 2, out var bad, out records));
-                AssertPatrol(records, 0, 1);
-                Assert.True(guard.Dump(Start, Start.AddMinutes(2), out bad, out records));
-                AssertPatrol(records, 0, 1);
+                // The impact event goes to bad and is read once; a range after the last event holds none.
+                Assert.True(guard.Dump(1, 3, out var bad, out records));
+                AssertPatrol(records, 1, 3);
+                Assert.Single(bad);
+                Assert.True(guard.Dump(Start, Start.AddMinutes(4), out bad, out records));
+                AssertPatrol(records, 0, 1, 3);
+                Assert.True(guard.Dump(Start.AddMinutes(5), Start.AddMinutes(9), out bad, out records));
+                Assert.Empty(records);
                 Assert.True(guard.DumpAsync(1, 3, out bad, out records, out var events, out var recordCount));
                 AssertPatrol(records, 1, 2, 3);
                 Assert.True(guard.DumpAsync(Start.AddMinutes(1), Start.AddMinutes(3), out bad, out records, out events));

@@ -190,10 +190,9 @@ namespace TorleTor
                     if (resultBytes.Length > 1)
                     {
                         int recordStartIndex = 0;
-                        // Replies are split into fixed 16-byte records. A length that is not a
-                        // multiple of 16 makes the last Array.Copy throw. Because a whole reply is
-                        // taken at once, index can pass count.
-                        while (recordStartIndex < resultBytes.Length)
+                        // Replies are split into fixed 16-byte records, up to count. A length that
+                        // is not a multiple of 16 makes the last Array.Copy throw.
+                        while (recordStartIndex < resultBytes.Length && index < count)
                         {
                             var recordBytes = new byte[16];
                             Array.Copy(resultBytes, recordStartIndex, recordBytes, 0, 16);

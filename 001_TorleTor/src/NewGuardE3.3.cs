@@ -255,13 +255,16 @@ namespace TorleTor
                     var countRecords = indexes[i + 1] - indexes[i];
                     while (countRecords > 0)
                     {
+                        var badBefore = badRecords.Count;
                         var result = (countRecords > MaxEventCountDump
                             ? BulkGetEvent(pointer, MaxEventCountDump, ref badRecords)
                             : BulkGetEvent(pointer, countRecords, ref badRecords));
 
-                        // An empty chunk ends this range early. The missing records are then left
-                        // in totalRecordCount, so the method returns false.
-                        if (result.Count < 1)
+                        // The events read: the records and the bad events. A chunk without any ends
+                        // this range early. The missing events are then left in totalRecordCount, so
+                        // the method returns false.
+                        var read = result.Count + badRecords.Count - badBefore;
+                        if (read < 1)
                         {
                             break;
                         }
@@ -271,13 +274,9 @@ namespace TorleTor
                             records.Add(b);
                         }
 
-                        countRecords -= result.Count;
-                        totalRecordCount -= result.Count;
-
-                        // The pointer advances by the records returned, not by the events read.
-                        // Empty or bad events inside a chunk are therefore read again in the next
-                        // request.
-                        pointer += result.Count;
+                        countRecords -= read;
+                        totalRecordCount -= read;
+                        pointer += read;
                         // ResultBufferSize is used here as a pause in milliseconds between chunks.
                         Thread.Sleep(ResultBufferSize);
                     }
@@ -315,13 +314,17 @@ namespace TorleTor
                 {
                     try
                     {
+                        var badBefore = badRecords.Count;
                         var result = (count > MaxEventCountDump
                             ? BulkGetEvent(pointer, MaxEventCountDump, ref badRecords)
                             : BulkGetEvent(pointer, count, ref badRecords));
+                        // The events read: the records and the bad events.
+                        var read = result.Count + badRecords.Count - badBefore;
 
-                        // An empty chunk is retried at the same pointer. The counter is reset only
-                        // after a non-empty chunk, so three empty results in a row stop the read.
-                        if (result.Count == 0)
+                        // A chunk without events is retried at the same pointer. The counter is
+                        // reset only after a chunk with events, so three empty results in a row
+                        // stop the read.
+                        if (read == 0)
                         {
                             retryCounter++;
                             Logger.Log(TraceEventType.Verbose, "Retry");
@@ -337,10 +340,10 @@ namespace TorleTor
                         {
                             records.Add(b);
                         }
-                        if (result.Count != 0)
+                        if (read != 0)
                         {
-                            count -= result.Count;
-                            pointer += result.Count;
+                            count -= read;
+                            pointer += read;
                             retryCounter = 0;
                         }
                         Thread.Sleep(ResultBufferSize);

@@ -935,6 +935,8 @@ namespace TorleTor
                 if (MaxPointer == 0) ReadDevInfo();
                 GetLog(0);
                 var fromIndex = SearchEvent(fromDate);
+                // A range that starts after the last event holds none.
+                if (fromIndex == -1) return 0;
                 var toIndex = SearchEvent(toDate);
                 // A missing end date counts up to the current write position.
                 if (toIndex == -1) toIndex = WriteIndex;
@@ -976,6 +978,8 @@ namespace TorleTor
                 if (MaxPointer == 0) ReadDevInfo();
                 GetLog(0);
                 var fromIndex = SearchEvent(fromDate);
+                // A range that starts after the last event holds none.
+                if (fromIndex == -1) return 0;
                 var toIndex = SearchEvent(toDate);
                 if (toIndex == -1) toIndex = WriteIndex;
 

@@ -22,7 +22,10 @@ namespace Devices
         /// <summary>Starts a conversation whose replies go to <paramref name="send"/>; returns the receiver of the peer's bytes.</summary>
         public abstract Action<byte[]> Attach(Action<byte[]> send);
 
-        /// <summary>Listens on 127.0.0.1 (port 0 takes a free port) and returns the port bound.</summary>
+        /// <summary>
+        /// Listens on 127.0.0.1 (port 0 takes a free port) and returns the port bound. A link whose peer has closed its
+        /// sending side is closed too.
+        /// </summary>
         public int ListenTcp(int port = 0)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
@@ -36,7 +39,11 @@ namespace Devices
                     lock (_links)
                         _links.Add(client.Close);
                     var stream = client.GetStream();
-                    Run(() => Pump(stream.Read, Attach(Sender(stream.Write))));
+                    Run(() =>
+                    {
+                        Pump(stream.Read, Attach(Sender(stream.Write)));
+                        client.Close();
+                    });
                 }
             });
             return ((IPEndPoint)listener.LocalEndpoint).Port;
