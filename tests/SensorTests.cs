@@ -214,8 +214,8 @@ namespace Tests
         {
             using (var module = new ZkModule())
             {
-                Assert.True(Zk(module).SetDateTime(new DateTime(2025, 3, 12, 10, 20, 30)));
-                Assert.InRange((module.Clock - new DateTime(2025, 3, 12, 10, 20, 30)).TotalSeconds, 0, 60);
+                Assert.True(Zk(module).SetDateTime(new DateTime(2005, 3, 12, 10, 20, 30)));
+                Assert.InRange((module.Clock - new DateTime(2005, 3, 12, 10, 20, 30)).TotalSeconds, 0, 60);
             }
         }
 
@@ -401,12 +401,15 @@ namespace Tests
                 module.Finger = Template(1);
                 var record = sensor.EnrollByScan(5, EnrollOptions.Add_New);
                 Assert.Equal(new[] { (int)ScanState.Success, 5 }, new[] { (int)record.ScanState, record.Param });
+                Assert.Equal(ScanState.Exist_ID, sensor.EnrollByScan(5, EnrollOptions.Add_New).ScanState);
                 Assert.Equal(ScanState.Success, sensor.EnrollByTemplate(6, Template(2), EnrollOptions.Add_New).ScanState);
                 Assert.Equal(ScanState.Exist_Finger, sensor.EnrollByTemplate(7, Template(2), EnrollOptions.Check_Finger).ScanState);
-                using (var bitmap = new Bitmap(9, 11))
+                using (var bitmap = new Bitmap(10, 11))
                 {
+                    // Two segments, the last one short: its reply is the enroll's.
                     bitmap.SetPixel(0, 0, Color.FromArgb(7, 7, 7));
                     Assert.Equal(8, sensor.EnrollByImage(8, EnrollOptions.Add_New, bitmap, ImageFormat.Gray).Param);
+                    Assert.Equal(3, sensor.GetEnrolledFingerprintTemplatesCount());
                 }
                 Assert.Equal(new[] { 1, 2, 7 }, new[] { 5, 6, 8 }.Select(id => (int)module.Users[id][0][0]));
                 using (var prompt = new System.Windows.Forms.Label())
@@ -512,6 +515,8 @@ namespace Tests
                 module.Clock = new DateTime(2025, 3, 12, 10, 20, 30);
                 Assert.InRange((sensor.GetDateTime() - new DateTime(2025, 3, 12, 10, 20, 30)).TotalSeconds, 0, 60);
                 Assert.True(sensor.SetDateTime());
+                Assert.True(sensor.SetDateTime(new DateTime(2026, 6, 1, 9, 15, 40)));
+                Assert.InRange((sensor.GetDateTime() - new DateTime(2026, 6, 1, 9, 15, 40)).TotalSeconds, 0, 60);
             }
         }
 
@@ -598,17 +603,24 @@ namespace Tests
         public void ClockHandsItsLineToTheModule() // J19
         {
             using (var module = new SupremaModule())
+                HandsItsLine(module, ProtocolType.Suprema, 384);
+            using (var module = new ZkModule())
+                HandsItsLine(module, ProtocolType.Zk, 1664);
+        }
+
+        /// <summary>J19 with a module of the kind given: connect to it, enroll, hand it back, prepare it again.</summary>
+        private static void HandsItsLine(SensorModule module, ProtocolType sensorType, int templateLength)
+        {
             using (var device = new SensorClock(module))
             {
                 var clock = new Clock(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", device.ListenTcp(), 0, 2000, 1000, 10),
-                    ProtocolType.Hdlc, 1, 1, EncryptionMode.None, ProtocolType.Suprema);
+                    ProtocolType.Hdlc, 1, 1, EncryptionMode.None, sensorType);
                 try
                 {
                     clock.Connect();
                     Assert.True(clock.ConnectToSensor());
                     Assert.True(device.PcToFpm);
-                    Assert.Equal("SFM3000 V1.8", clock.Sensor.SensorVersion);
-                    Assert.Equal(ScanState.Success, clock.Sensor.EnrollByTemplate(12, Template(1, 384), EnrollOptions.Add_New).ScanState);
+                    Assert.Equal(ScanState.Success, clock.Sensor.EnrollByTemplate(12, Template(1, templateLength), EnrollOptions.Add_New).ScanState);
                     Assert.True(clock.DisconnectFromSensor());
                     Assert.False(device.PcToFpm);
                     Assert.Equal("ST-PRO", clock.GetModel());
@@ -616,7 +628,7 @@ namespace Tests
                     clock.PrepareSensor();
                     Assert.Equal(1, clock.Sensor.GetEnrolledFingerprintTemplatesCount());
                     Assert.True(clock.SwitchFPMBetweenMainboardAndPC(false));
-                    Assert.Equal(Template(1, 384), module.Users[12][0]);
+                    Assert.Equal(Template(1, templateLength), module.Users[12][0]);
                 }
                 finally { clock.Disconnect(); }
             }

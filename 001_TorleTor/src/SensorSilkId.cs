@@ -1250,7 +1250,22 @@ namespace TorleTor
         /// <seealso cref="GetDateTime()"/>
         public override bool SetDateTime(DateTime dateTime)
         {
-            throw new NotSupportedException();
+            int command = 0x4A;
+            // The date is packed as day, month, two-digit year and a zero byte, read back as a
+            // 32-bit int for formatting. The time uses second, minute, hour and a zero byte in the
+            // same way, sent as six hex digits (hour, minute, second) and zeros, 16 characters.
+            byte[] tmpDate = { (byte)dateTime.Day, (byte)dateTime.Month, (byte)(dateTime.Year - 2000), 0 };
+            byte[] tmpTime = { (byte)dateTime.Second, (byte)dateTime.Minute, (byte)dateTime.Hour, 0 };
+            string cmd = BitConverter.ToInt32(tmpTime, 0).ToString("x6") + FormatID(0) + FormatID(0) + FormatID(0);
+            string cmd1 = Convert.ToString(command, 16) + FormatSize(BitConverter.ToInt32(tmpDate, 0)) + FormatID(8) + FormatFlag(0);
+            var result = this._connection.SendCommandAndGetResult(cmd1 + cmd.Substring(0, 16), true, 0, null, 2, 5, 100, true);
+            if (String.IsNullOrEmpty(result))
+                return false;
+            ZkSensorRecord zkres = ZkSensorRecord.Parse(result);
+            SensorRecord sr = zkres.ConvertToSensorRecord();
+            if (sr.ScanState == ScanState.Success)
+                return true;
+            return false;
         }
 
         /// <summary>
@@ -1540,9 +1555,6 @@ namespace TorleTor
                     break;
             }
 
-            // The flag sent is always "00", whatever option was mapped above.
-            enrollMode = "00";
-
             int command = (int)CommandType.EnrollByScan;
             // The ID takes 6 hex characters: the low 16 bits little-endian in 4, then bits 16–23
             // in 2. For example, 70000 = 0x11170 gives (70000<<16)>>16 = 0x1170, which is "7011",
@@ -1636,8 +1648,6 @@ namespace TorleTor
                     enrollMode = "00";
                     break;
             }
-
-            enrollMode = "00";
 
             int command = (int)CommandType.EnrollByScan;
             string unit = Convert.ToString(command, 16)
@@ -1757,13 +1767,10 @@ namespace TorleTor
                 }
                 else // Otherwise copy the remainder of the image data
                 {
-                    // The final segment is sent without reading its reply. The record returned is
-                    // the one from the segment before it.
                     Array.Copy(imageData, remainedByteCount, data, 0, imageData.Length - remainedByteCount);
                     data = CalculateCheckSumAndAttachToArray(data);
                     _connection.SendData(data);
                     remainedByteCount = imageData.Length;
-                    break;
                 }
 
                 // Gets Result

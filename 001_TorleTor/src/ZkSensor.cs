@@ -1495,11 +1495,11 @@ namespace TorleTor
 
         /// <summary>
         /// Layout is year - 2000, month and day (2 digits each), "00", hour, minute and second (2
-        /// digits each), then "00". The year part is not padded.
+        /// digits each), then "00".
         /// </summary>
         private string FormatDateTime(DateTime dateTime)
         {
-            var year = (dateTime.Year - 2000).ToString();
+            var year = (dateTime.Year - 2000).ToString("00");
 
             var month = dateTime.Month.ToString();
 
@@ -2549,9 +2549,11 @@ namespace TorleTor
             return this.ReadParameter(0x7a);
         }
 
+        /// <summary>
+        /// A ZK module has no settings that this writes.
+        /// </summary>
         public override void ApplySettings()
         {
-            throw new NotSupportedException();
         }
 
         public override byte[] GetUserTemplate(int id, int templateIndex)

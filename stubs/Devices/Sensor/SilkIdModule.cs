@@ -76,7 +76,11 @@ namespace Devices.Sensor
                     link.Reply(f, Success);
                     break;
                 case 0x4A:
-                    link.Read((int)f.Size);
+                    // Date in Param (year - 2000, month, day); then hour, minute and second, when the frame brings them.
+                    data = link.Read((int)f.Size);
+                    var date = BitConverter.GetBytes(f.Param);
+                    if (data.Length >= 3)
+                        Clock = new DateTime(2000 + date[0], date[1], date[2], data[0], data[1], data[2]);
                     link.Reply(f, Success);
                     break;
                 case 0x4B:
