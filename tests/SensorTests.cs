@@ -603,13 +603,13 @@ namespace Tests
         public void ClockHandsItsLineToTheModule() // J19
         {
             using (var module = new SupremaModule())
-                HandsItsLine(module, ProtocolType.Suprema, 384);
+                HandsItsLine(module, ProtocolType.Suprema, "SFM3000 V1.8", 384);
             using (var module = new ZkModule())
-                HandsItsLine(module, ProtocolType.Zk, 1664);
+                HandsItsLine(module, ProtocolType.Zk, null, 1664);
         }
 
-        /// <summary>J19 with a module of the kind given: connect to it, enroll, hand it back, prepare it again.</summary>
-        private static void HandsItsLine(SensorModule module, ProtocolType sensorType, int templateLength)
+        /// <summary>J19 with a module of the kind given (and the version it reports): connect to it, enroll, hand it back, prepare it again.</summary>
+        private static void HandsItsLine(SensorModule module, ProtocolType sensorType, string version, int templateLength)
         {
             using (var device = new SensorClock(module))
             {
@@ -620,6 +620,7 @@ namespace Tests
                     clock.Connect();
                     Assert.True(clock.ConnectToSensor());
                     Assert.True(device.PcToFpm);
+                    Assert.Equal(version, clock.Sensor.SensorVersion);
                     Assert.Equal(ScanState.Success, clock.Sensor.EnrollByTemplate(12, Template(1, templateLength), EnrollOptions.Add_New).ScanState);
                     Assert.True(clock.DisconnectFromSensor());
                     Assert.False(device.PcToFpm);

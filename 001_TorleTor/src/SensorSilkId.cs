@@ -1250,7 +1250,7 @@ namespace TorleTor
         /// <seealso cref="GetDateTime()"/>
         public override bool SetDateTime(DateTime dateTime)
         {
-            int command = 0x4A;
+            const int command = (int)CommandType.SetDateTime;
             // The date is packed as day, month, two-digit year and a zero byte, read back as a
             // 32-bit int for formatting. The time uses second, minute, hour and a zero byte in the
             // same way, sent as six hex digits (hour, minute, second) and zeros, 16 characters.
