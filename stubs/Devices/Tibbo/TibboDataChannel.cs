@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Devices.Hdlc;
 
 namespace Devices.Tibbo
 {
@@ -29,10 +28,10 @@ namespace Devices.Tibbo
         /// <summary>How many logins the channel has accepted.</summary>
         public int Logins { get; private set; }
 
-        /// <summary>Command line: tibbodata [port [password]], with an HDLC device behind it.</summary>
+        /// <summary>Command line: tibbodata [port [password]], with a clock (an HDLC device) behind it.</summary>
         public static void Run(string[] args)
         {
-            new TibboDataChannel(new HdlcDevice(), args.Length > 1 ? args[1] : null).Serve("Tibbo data channel", args.Length > 0 ? args[0] : "0");
+            new TibboDataChannel(new Clock.ClockDevice(), args.Length > 1 ? args[1] : null).Serve("Tibbo data channel", args.Length > 0 ? args[0] : "0");
         }
 
         public override Action<byte[]> Attach(Action<byte[]> send)
