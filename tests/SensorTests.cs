@@ -514,9 +514,11 @@ namespace Tests
                 var sensor = SilkId(module);
                 module.Clock = new DateTime(2025, 3, 12, 10, 20, 30);
                 Assert.InRange((sensor.GetDateTime() - new DateTime(2025, 3, 12, 10, 20, 30)).TotalSeconds, 0, 60);
+                var now = DateTime.Now;
                 Assert.True(sensor.SetDateTime());
-                Assert.True(sensor.SetDateTime(new DateTime(2026, 6, 1, 9, 15, 40)));
-                Assert.InRange((sensor.GetDateTime() - new DateTime(2026, 6, 1, 9, 15, 40)).TotalSeconds, 0, 60);
+                Assert.InRange((sensor.GetDateTime() - now).TotalSeconds, -2, 60);
+                Assert.True(sensor.SetDateTime(new DateTime(2005, 3, 4, 5, 6, 7)));
+                Assert.InRange((sensor.GetDateTime() - new DateTime(2005, 3, 4, 5, 6, 7)).TotalSeconds, 0, 60);
             }
         }
 

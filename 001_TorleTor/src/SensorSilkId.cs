@@ -313,8 +313,8 @@ namespace TorleTor
             if (hexnumber > maxno)
                 throw new ArgumentException("Template Id Is Greater Than FFFF");
 
-            // Unlike FormatID, 5 to 8 hex digits are only padded on the right and not
-            // byte-swapped.
+            // Unlike FormatID, 5 to 8 hex digits are not byte-swapped: they are filled to whole
+            // bytes and padded on the right.
             if (hexNo.Length == 1)
             {
                 hexNo = "0" + hexNo + "00";
@@ -332,6 +332,10 @@ namespace TorleTor
             {
                 string temp = hexNo;
                 hexNo = temp.Substring(2, 2) + temp.Substring(0, 2);
+            }
+            else if (hexNo.Length % 2 == 1)
+            {
+                hexNo = "0" + hexNo;
             }
 
             if (hexNo.Length < 8)
@@ -2118,17 +2122,7 @@ namespace TorleTor
         /// <returns>Returns whether the operation was successful or not.</returns>
         public bool SetDateTime()
         {
-            const int command = (int)CommandType.SetDateTime;
-            string unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-            string receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
-
-            ZkSensorRecord zkSensorRecord = ZkSensorRecord.Parse(receivedText);
-            SensorRecord sensorRecord = zkSensorRecord.ConvertToSensorRecord();
-
-            if (sensorRecord.ScanState == ScanState.Success)
-                return true;
-
-            return false;
+            return SetDateTime(DateTime.Now);
         }
 
         /// <summary>
