@@ -199,6 +199,17 @@ namespace Tests
             Assert.True(textClock.SetReadPointer(9));
             Assert.Equal(9, textClock.GetReadPointer());
             Assert.Equal(new long[] { 109 }, ReadAll<ClockRecord>(textClock).Select(r => r.ID));
+
+            // A range at the top of memory: the scan wraps and reads no address twice, address 0 included.
+            for (var i = 10; i < 19; i++)
+            {
+                device.AddRecord(100 + i, Start.AddDays(i), IOType.Enter);
+                textDevice.AddRecord(100 + i, Start.AddDays(i), IOType.Enter);
+            }
+            range = clock.Dump(100, Start.AddDays(16), Start.AddDays(18), out bad);
+            Assert.Equal(new long[] { 116, 117, 118 }, range.Select(r => r.ID).OrderBy(id => id));
+            range = textClock.Dump(19, Start.AddDays(-1), Start.AddDays(2), out bad);
+            Assert.Equal(new long[] { 100, 101, 102 }, range.Select(r => r.ID).OrderBy(id => id));
         }
 
         // J12: settings written and read back over HDLC, raw data commands, and the text protocol's settings.
@@ -212,8 +223,10 @@ namespace Tests
             Assert.True(clock.GetDayLightSaving());
             Assert.True(clock.SetNetworkPort(5005));
             Assert.Equal(5005, clock.GetNetworkPort());
-            Assert.True(clock.SetIpAddress("192.168.10.20"));
-            Assert.Equal("192.168.10.20", clock.GetIpAddress());
+            Assert.True(clock.SetIpAddress("172.16.140.150"));
+            Assert.Equal("172.16.140.150", clock.GetIpAddress());
+            Assert.True(clock.SetSubnet("255.255.128.0"));
+            Assert.Equal("255.255.128.0", clock.GetSubnet());
             Assert.True(clock.SetTouchKeys("3"));
             Assert.Equal(3, clock.GetTouchKeys());
             Assert.True(clock.SetBaudRate(19200));

@@ -388,10 +388,6 @@ namespace TorleTor
                 int reverseReadCount;
                 if (userPointer - 17 >= 0)
                 {
-                    setUserPointerOk = SetUserReadPointer(userPointer - 17);
-                    if (!setUserPointerOk)
-                        throw new HardwareException("Error in Setting User Read Pointer");
-
                     startAddress = userPointer - 17;
 
                     reverseReadCount = 18;
@@ -399,27 +395,30 @@ namespace TorleTor
 
 
                 }
-                else if (userPointer > 0)
+                else if (userPointer >= 0)
                 {
                     //Read First Record
-                    setUserPointerOk = SetUserReadPointer(0);
-                    if (!setUserPointerOk)
-                        throw new HardwareException("Error in Setting User Read Pointer");
                     startAddress = 0;
                     reverseReadCount = userPointer + 1;
 
-                    userPointer = userPointer - userPointer;
+                    userPointer = -1;
                 }
                 else
                 {
-                    setUserPointerOk = SetUserReadPointer(capacity - 18);
-                    if (!setUserPointerOk)
-                        throw new HardwareException("Error in Setting User Read Pointer");
                     startAddress = capacity - 18;
                     reverseReadCount = 18;
                     userPointer = capacity - reverseReadCount - 1;
 
                 }
+                // After the wrap the scan walks down to the write pointer: one pass reads each address once.
+                if (allReadRecords + reverseReadCount > capacity)
+                {
+                    startAddress += allReadRecords + reverseReadCount - capacity;
+                    reverseReadCount = capacity - allReadRecords;
+                }
+                setUserPointerOk = SetUserReadPointer(startAddress);
+                if (!setUserPointerOk)
+                    throw new HardwareException("Error in Setting User Read Pointer");
 
                 allReadRecords += reverseReadCount;
                 _operationCanceled = false;

@@ -586,8 +586,8 @@ namespace TorleTor
                 // The scan walks backward in blocks of 90 records, each ending at readP; readP
                 // then stands just before the block. When fewer than 90 remain before address 0,
                 // it reads the remainder, readP + 1 records from 0. After reaching 0 it wraps to
-                // the last 90 records of the circular buffer. Example: readP 50 reads 51 records
-                // from 0.
+                // the last 90 records of the circular buffer and walks down to the write pointer,
+                // so one scan reads each address once. Example: readP 50 reads 51 records from 0.
                 if ((readP - 72 - 17) >= 0)
                 {
                     count = 90;
@@ -603,8 +603,13 @@ namespace TorleTor
                     count = 90;
                     readP = capacity - count - 1;
                 }
-                // i counts records requested, so the scan stops after about one full pass of
-                // capacity even when no record falls in the date range.
+                // i counts records requested, so the scan stops after one full pass of capacity
+                // even when no record falls in the date range: the last block is cut at its bottom.
+                if (i + count > capacity)
+                {
+                    readP += i + count - capacity;
+                    count = capacity - i;
+                }
                 i += count;
 
                 var res = Dump(readP + 1, count, out var blockBadRecords, false);

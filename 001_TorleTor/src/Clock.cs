@@ -331,8 +331,8 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Reverse of ConvertIpToHdlcNumber. Each of the first four chars is cast to a byte, so
-        /// only its low 8 bits count. Extra chars are ignored.
+        /// Reverse of ConvertIpToHdlcNumber. The chars go back to bytes through code page 1252, the
+        /// one the callers read them with, and the first four bytes are the octets. Extra chars are ignored.
         /// </summary>
         private static string ConvertHdlcNumberToIp(string number)
         {
@@ -342,11 +342,12 @@ namespace TorleTor
                 throw new ArgumentException("Invalid IP format");
             try
             {
+                byte[] octets = Encoding.GetEncoding(1252).GetBytes(number);
                 return string.Format("{0}.{1}.{2}.{3}"
-                    , Hdlc.BytesToInt32(new[] { (byte)number[0] })
-                    , Hdlc.BytesToInt32(new[] { (byte)number[1] })
-                    , Hdlc.BytesToInt32(new[] { (byte)number[2] })
-                    , Hdlc.BytesToInt32(new[] { (byte)number[3] })
+                    , Hdlc.BytesToInt32(new[] { octets[0] })
+                    , Hdlc.BytesToInt32(new[] { octets[1] })
+                    , Hdlc.BytesToInt32(new[] { octets[2] })
+                    , Hdlc.BytesToInt32(new[] { octets[3] })
                     );
             }
             catch (Exception ex)
