@@ -140,6 +140,39 @@ namespace Tests
             var image = new MemoryStream();
             Assert.True(clock.GetRecordImage(0, image));
             Assert.Equal(photo, image.ToArray());
+
+            // A photo block that fails its checksum is asked for again: the image holds the retry's bytes only.
+            var tries = 0;
+            device.OnFrames(0x30, data =>
+            {
+                var block = new byte[512];
+                block[2] = 3;
+                new byte[] { 9, 8, 7 }.CopyTo(block, 4);
+                block[7] = (byte)(3 + 9 + 8 + 7 + (tries++ == 0 ? 1 : 0));
+                return new[] { block.Take(256).ToArray(), block.Skip(256).ToArray() };
+            });
+            Assert.True(clock.GetRecordImage(5, image));
+            Assert.Equal(new byte[] { 9, 8, 7 }, image.ToArray());
+
+            // A block that fails its checksum on every try gives no image.
+            device.OnFrames(0x30, data =>
+            {
+                var block = new byte[512];
+                block[2] = 1;
+                block[4] = 5;
+                return new[] { block.Take(256).ToArray(), block.Skip(256).ToArray() };
+            });
+            Assert.False(clock.GetRecordImage(5, new MemoryStream()));
+
+            // ST_SHINE photos come by command 50 in numbered packets; a bad reply is asked for again, the rest still count.
+            var shine = new ClockDevice { Model = "ST_SHINE" };
+            var bad = true;
+            shine.On(50, data => data[1] == 83 ? new byte[] { 83, data[2], data[3], data[4], 184, 3, 0, 0 }
+                : data[5] == 1 && bad && !(bad = false) ? new byte[] { 1 }
+                : data.Skip(1).Take(7).Concat(Enumerable.Repeat(data[5], 10)).ToArray());
+            image = new MemoryStream();
+            Assert.True(Open(shine).GetRecordImage(0, image));
+            Assert.Equal(Enumerable.Range(0, 30).Select(i => (byte)(i / 10)), image.ToArray());
         }
 
         // J10 over a serial line (HDLC): the record reads log the link without casting it to TCP.

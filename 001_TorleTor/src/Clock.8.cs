@@ -386,6 +386,7 @@ namespace TorleTor
                 if (!_connection.SendCommand(cmd)) continue;
                 var reading = true;
                 hasError = false;
+                data.SetLength(0);
                 var hasPacketError = false;
                 while (reading)
                 {
@@ -402,8 +403,7 @@ namespace TorleTor
                         byteLow.HighByte = resData[3];
                         // Validity is checked against the payload length in bytes 2-3, and the
                         // payload is written to the stream before the check. So a bad packet's
-                        // bytes still land in data, and a retry appends after them unless the
-                        // caller resets the stream.
+                        // bytes still land in data until the next try drops them.
                         var fileErr = !IsValidImagePacket(resData, byteLow.Int16Value);
                         data.Write(resData, 4, byteLow.Int16Value);
                         if (fileErr)
@@ -438,12 +438,12 @@ namespace TorleTor
                         reading = false;
                 }
                 // A retry happens on a framing error or on a packet validity error. The return
-                // value reflects only framing errors, so a transfer whose packets failed
-                // validation on every try still returns true.
+                // value reflects the last try, so a validity error there also gives false.
                 if (!hasError && !hasPacketError)
                 {
                     break;
                 }
+                if (hasPacketError) hasError = true;
             }
             if(hasError)
                 Logger.Log(TraceEventType.Error, "Getting Clock Record Image Completed With Error");

@@ -379,6 +379,7 @@ namespace TorleTor
             Array.Copy(readPointerBytes, 0, cmd, 1, 3);
 
             var tmpBuff = new byte[512];
+            var imageStart = data.Position;
             int trying;
             for (trying = 0; trying < _connection.RetryCount; trying++)
             {
@@ -388,6 +389,7 @@ namespace TorleTor
                     continue;
                 bool imageNotCompleted = true;
                 errorInRead = false;
+                data.SetLength(imageStart);
 
                 bool errorForCurrentTry = false;
                 while (imageNotCompleted)
@@ -471,6 +473,7 @@ namespace TorleTor
 
                 if (!errorInRead && !errorForCurrentTry)
                     break;
+                if (errorForCurrentTry) errorInRead = true;
             }
             Logger.Log(TraceEventType.Verbose, (errorInRead ? "Getting Clock Record Image Completed With Error" : "Getting Clock Record Image Completed Successfully"));
             return !errorInRead;
@@ -580,6 +583,7 @@ namespace TorleTor
                                 && tempData1[5] == packetNo[1]
                                 && tempData1[6] == packetNo[2])
                             {
+                                errorInRead = false;
                                 var packet = new byte[ePacketSize];
                                 Array.Copy(tempData1, 7, packet, 0, tempData1.Length - 7);
                                 data.Write(packet, 0, tempData1.Length - 7);
@@ -856,19 +860,18 @@ namespace TorleTor
 
         /// <summary>
         /// True once at least MustReadDateTimeTickCount (30000 ms) has passed since
-        /// _lastReadDateTimeTickCount, measured with Environment.TickCount. When the tick count has
-        /// wrapped below the stored value, the gap is counted as (int.MaxValue - last) + now. For
-        /// example, last = int.MaxValue - 10000 and now = 25000 gives 35000, which is true. Equal
-        /// ticks give false.
+        /// _lastReadDateTimeTickCount, measured with Environment.TickCount. The gap is taken as an
+        /// unsigned difference, so it stays right when the tick count wraps past int.MaxValue to
+        /// int.MinValue. Equal ticks give false.
         /// </summary>
         private bool MustReadDateTime()
         {
             var res = false;
             var tickCount = Environment.TickCount;
             if (tickCount > _lastReadDateTimeTickCount)
-                res = (tickCount - _lastReadDateTimeTickCount) >= MustReadDateTimeTickCount;
+                res = unchecked((uint)(tickCount - _lastReadDateTimeTickCount)) >= MustReadDateTimeTickCount;
             else if (tickCount < _lastReadDateTimeTickCount)
-                res = ((int.MaxValue - _lastReadDateTimeTickCount) + tickCount) >= MustReadDateTimeTickCount;
+                res = unchecked((uint)(tickCount - _lastReadDateTimeTickCount)) >= MustReadDateTimeTickCount;
             return res;
         }
 
