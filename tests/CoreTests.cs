@@ -93,6 +93,14 @@ namespace Tests
                 rs232.Connect();
                 Assert.Equal("ARI?", rs232.Protocol.GetPacketData(rs232.Connection.SendCommandAndGetResult("ARI?", "\r")));
                 rs232.Disconnect();
+
+                // Fuge packets ("lcb", 4 bytes, 8-bit sum) have no end marker: a lone one comes back whole.
+                var fuge = new TextTerminal(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000), ProtocolType.Fuge);
+                fuge.Connect();
+                fuge.Connection.SendCommand("01020304", true, true);
+                fuge.Connection.GetResult(out byte[] reply, true);
+                Assert.Equal(new byte[] { (byte)'l', (byte)'c', (byte)'b', 1, 2, 3, 4, 207 }, reply);
+                fuge.Disconnect();
             }
         }
 

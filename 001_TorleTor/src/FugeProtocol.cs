@@ -150,15 +150,18 @@ namespace TorleTor
 
             #region find startBytes and endBytes   
 
-            // A start is recorded only when starts and ends are balanced. Any other 'l' counts as
-            // an end, and the recorded end index is the byte before that 'l'.
+            // Every 'l' is recorded as a start. An 'l' that follows an open start also closes it,
+            // with the recorded end index being the byte before that 'l'; the last open start
+            // ends at the final byte of the buffer.
             for (int i = 0; i < recievedBytesRepository.Length; i++)
             {
-                if (recievedBytesRepository[i] == start && startBytes.Count == endBytes.Count)
-                    startBytes.Add(i);
-                else if (recievedBytesRepository[i] == end)
+                if (recievedBytesRepository[i] == end && startBytes.Count > endBytes.Count)
                     endBytes.Add(i - 1);
+                if (recievedBytesRepository[i] == start)
+                    startBytes.Add(i);
             }
+            if (startBytes.Count > endBytes.Count)
+                endBytes.Add(recievedBytesRepository.Length - 1);
             #endregion
 
             for (int i = 0; i < startBytes.Count; i++)
