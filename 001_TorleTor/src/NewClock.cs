@@ -237,7 +237,7 @@ namespace TorleTor
         /// <summary>
         /// Reads one record image over HDLC; the image arrives as a series of 512-byte frames, each
         /// sent by the clock as two 256-byte HDLC packets. Each frame's payload is appended to
-        /// data, so on a retry the stream can already hold bytes from the failed attempt.
+        /// data; each retry first drops the bytes written by the failed attempt.
         /// </summary>
         private bool GetHdlcRecordImage(int readPointer, MemoryStream data)
         {
@@ -251,11 +251,13 @@ namespace TorleTor
             hdlcPacket[0] = 0x30;
             Array.Copy(packetNumberBytes, 0, hdlcPacket, 1, 3);
             var imageBuffer = new byte[512];
+            long imageStart = data.Position;
             // Each retry resends the request and restarts frame assembly; the loop stops early
             // only when every frame arrived and passed its checksum.
             for (int retry = 0; retry < cn.RetryCount; retry++)
             {
                 bool firstPacket = false;
+                data.SetLength(imageStart);
 
                 Logger.Log(TraceEventType.Verbose,"Getting Clock Record Image Try=" + retry);
 
@@ -338,14 +340,14 @@ namespace TorleTor
                 {
                     break;
                 }
+                if (isImageNotOk) errorInRead = true;
             }
             if (errorInRead)
                 Logger.Log(TraceEventType.Verbose,"Getting Clock Record Image Completed With Error");
             else
                 Logger.Log(TraceEventType.Verbose,"Getting Clock Record Image Completed Successfully");
 
-            // True only when the final attempt had no framing error; a checksum failure on the
-            // last retry still returns true.
+            // True only when the final attempt had no framing error and no checksum failure.
             return !errorInRead;
         }
 
@@ -427,6 +429,7 @@ namespace TorleTor
                     Array.Copy(packetNumber, 0, hdlcPacket, 5, 3);
                     try
                     {
+                        errorInRead = false;
                         cn.SendCommand(hdlcPacket);
                         string result = cn.GetResult(out imageBuffer);
                         // A data reply is 7 header bytes (command, image number, packet number)
@@ -685,9 +688,9 @@ namespace TorleTor
             bool val = false;
             int now = Environment.TickCount;
             if (now > _lastReadDateTimeTickCount)
-                val = now - _lastReadDateTimeTickCount >= MustReadDateTimeTickCount;
+                val = unchecked((uint)(now - _lastReadDateTimeTickCount)) >= MustReadDateTimeTickCount;
             else if (now < _lastReadDateTimeTickCount)
-                val = int.MaxValue - _lastReadDateTimeTickCount + now >= MustReadDateTimeTickCount;
+                val = unchecked((uint)(now - _lastReadDateTimeTickCount)) >= MustReadDateTimeTickCount;
             return val;
         }
 
