@@ -87,8 +87,8 @@ namespace TorleTor
             {
                 var tcpip = (NewTcpipConnection) connection;
                 // The copy carries the timeouts, read delay, login settings and module type
-                // through the nine-argument overload.
-                return CreateTCPIPConnection(tcpip.IP, tcpip.Port, tcpip.WaitBeforeRead, tcpip.ReadTimeout, tcpip.WriteTimeout, tcpip.IsProtected, tcpip.Login, tcpip.Password, tcpip.NetworkModuleType);
+                // through the ten-argument overload.
+                return CreateTCPIPConnection(tcpip.IP, tcpip.Port, tcpip.WaitBeforeRead, tcpip.ReadTimeout, tcpip.WriteTimeout, tcpip.ReadInCompleteTimeOut, tcpip.IsProtected, tcpip.Login, tcpip.Password, tcpip.NetworkModuleType);
             }
             return null;
         }
