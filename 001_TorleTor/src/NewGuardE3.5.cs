@@ -554,7 +554,7 @@ namespace TorleTor {
             else {
                 var isPass = false;
                 // Command 0x64 changes how the reply data is decoded.
-                if (command[0] == 0x64) isPass = true;
+                if (command != null && command.Length > 0 && command[0] == 0x64) isPass = true;
                 data = new byte[0];
                 int sendAttempt = 0;
                 // Serial-based devices wait 2.5 s per attempt in firmware update mode, otherwise
