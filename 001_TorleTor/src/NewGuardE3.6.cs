@@ -46,7 +46,7 @@ namespace TorleTor
                     Logger.Log(TraceEventType.Information, $"Send buffer: {string.Join(" ", commandBytes)}");
 
                     // Wait for the response
-                    if (sent > 0 && WaitForResult(timeoutSecond))
+                    if (sent > 0 && WaitForResult())
                     {
                         if (RecvBuffer != null && RecvBuffer.Length > 0)
                         {
@@ -109,7 +109,7 @@ namespace TorleTor
                     ClearRecieveBuffer();
                     int sent = ClientSocket?.Send(commandBytes) ?? 0;
 
-                    if (sent > 0 && WaitForResult(timeoutSecond))
+                    if (sent > 0 && WaitForResult())
                     {
                         if (RecvBuffer != null && RecvBuffer.Length > 0)
                         {
@@ -309,6 +309,8 @@ namespace TorleTor
                 System.Threading.Thread.Sleep(timeoutSecond);
             }
             stopWatch.Stop();
+            if (!IsEmptyBuffer(RecvBuffer))
+                return true;
             ErrorMessage = "The device does not respond... Check network";
             return false;
         }
