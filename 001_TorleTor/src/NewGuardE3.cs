@@ -428,8 +428,8 @@ namespace TorleTor
                         else
                         {
                             Logger.Log(TraceEventType.Warning, "WriteNetworkChunks: socket send returned 0, retrying...");
-                            // Only sends that return zero use up the retry budget; the fourth
-                            // zero-byte send gives up.
+                            // Zero-byte sends and send timeouts share the retry budget; the
+                            // fourth such failure gives up.
                             if (++retryCount > 3)
                                 return false;
 
@@ -438,11 +438,14 @@ namespace TorleTor
                     }
                     catch (SocketException ex)
                     {
-                        // WouldBlock and TimedOut retry with no limit and do not count toward
-                        // retryCount, so a stalled peer can keep this loop spinning.
+                        // WouldBlock and TimedOut retry, counting toward retryCount, so a
+                        // stalled peer cannot keep this loop spinning.
                         if (ex.SocketErrorCode == SocketError.WouldBlock ||
                             ex.SocketErrorCode == SocketError.TimedOut)
                         {
+                            if (++retryCount > 3)
+                                return false;
+
                             // try again later
                             Thread.Sleep(10);
                             continue;
