@@ -215,6 +215,9 @@ namespace Tests
                 Assert.False(client.TriggerBuzzerTone(11));
                 NetworkTests.WaitFor(() => board.BuzzerVolumes.Contains(3));
                 Assert.Single(board.BuzzerVolumes);
+                client.Disconnect();
+                Assert.True(client.PrepareBoard());
+                Assert.True(client.GetBoardStatus());
             }
         }
     }

@@ -102,6 +102,7 @@ namespace TorleTor
                     _readThread = null;
                 }
 
+                _continue = true;
                 _readThread = new System.Threading.Thread(RunClient);
                 _readThread.Start();
 
@@ -124,8 +125,9 @@ namespace TorleTor
         /// <returns></returns>
         public bool Disconnect()
         {
-            // The flags are cleared first so the read loop and WaitToPrepare stop. Only the send
-            // side is shut down, and the reference is then dropped so later calls see no socket.
+            // The flags are cleared first so the read loop and WaitToPrepare stop. The send side
+            // is shut down and the socket closed, which ends a blocked Receive, and the reference
+            // is then dropped so later calls see no socket.
             try
             {
                 _readyToWork = false;
@@ -137,10 +139,11 @@ namespace TorleTor
                     {
                         ClientSocket.Shutdown(SocketShutdown.Send);
                     }
+                    ClientSocket.Close();
                     ClientSocket = null;
                 }
 
-                if (_readThread != null)
+                if (_readThread != null && _readThread != Thread.CurrentThread)
                 {
                     _continue = false;
 
@@ -215,9 +218,13 @@ namespace TorleTor
                             {
                                 // Copied before clearing, so event handlers get their own array
                                 // that a later receive cannot overwrite.
-                                var result = new byte[RecvBuffer.Length];
-                                Array.Copy(RecvBuffer, 0, result, 0, RecvBuffer.Length);
-                                ClearRecieveBuffer();
+                                byte[] result;
+                                lock (_commandResultLock)
+                                {
+                                    result = new byte[RecvBuffer.Length];
+                                    Array.Copy(RecvBuffer, 0, result, 0, RecvBuffer.Length);
+                                    ClearRecieveBuffer();
+                                }
 
                                 ErrorMessage = string.Empty;
                                 Logger.Log(TraceEventType.Information, "GetBoardStatus()-> Result buffer : " + string.Join(" ", result));
@@ -455,9 +462,13 @@ namespace TorleTor
                                 // The whole 500-byte buffer is copied, not only the received
                                 // length. Trailing zeros from the clear come along, and the buffer
                                 // is cleared again so the next command starts empty.
-                                var result = new byte[RecvBuffer.Length];
-                                Array.Copy(RecvBuffer, result, RecvBuffer.Length);
-                                ClearRecieveBuffer();
+                                byte[] result;
+                                lock (_commandResultLock)
+                                {
+                                    result = new byte[RecvBuffer.Length];
+                                    Array.Copy(RecvBuffer, result, RecvBuffer.Length);
+                                    ClearRecieveBuffer();
+                                }
 
                                 Logger.Log(TraceEventType.Information, $"CommandType: {commandType} -> Result buffer: {string.Join(" ", result)}");
                                 DataReceivedTcp?.Invoke(this, new RecordEvent.PacketEventArgs(new RecordEvent.InstantPacket { Data = result }));
@@ -845,22 +856,25 @@ namespace TorleTor
                 {
                     _readyToWork = true;
 
-                    // Receive blocks and writes from index 0 of the shared 500-byte buffer. A
+                    // Receive blocks on a local buffer, and the bytes are then copied from index 0
+                    // of the shared 500-byte buffer. A
                     // result of 0 means the board closed the connection, so the socket is closed
                     // and the loop ends. _recievedLen is not read by the command methods.
                     while (_continue && _readyToWork)
                     {
-                        // Receive runs under _commandResultLock, not _commandLock, so a command
-                        // can clear or copy RecvBuffer while a reply is arriving.
+                        // Receive runs outside _commandResultLock; only the copy into RecvBuffer
+                        // holds it, so a command cannot clear or copy RecvBuffer mid-write.
+                        var chunk = new byte[ResultBufferSize];
+                        _recievedLen = ClientSocket?.Receive(chunk) ?? 0;
+                        if (_recievedLen == 0)
+                        {
+                            ClientSocket?.Close();
+                            ClientSocket?.Dispose();
+                            break;
+                        }
                         lock (_commandResultLock)
                         {
-                            _recievedLen = ClientSocket?.Receive(RecvBuffer) ?? 0;
-                            if (_recievedLen == 0)
-                            {
-                                ClientSocket?.Close();
-                                ClientSocket?.Dispose();
-                                break;
-                            }
+                            Array.Copy(chunk, 0, RecvBuffer, 0, _recievedLen);
                         }
                         Thread.Sleep(10);
                     }
@@ -875,6 +889,12 @@ namespace TorleTor
                 string message = e.Message;
                 Logger.Log(TraceEventType.Error, message);
                 ErrorMessage = message;
+                Disconnect();
+            }
+            catch (ObjectDisposedException e)
+            {
+                ErrorMessage = e.Message;
+                Logger.Log(TraceEventType.Error, e.Message);
                 Disconnect();
             }
             finally
@@ -893,8 +913,11 @@ namespace TorleTor
         {
             // The array is kept and zeroed rather than replaced, because the read thread receives
             // into the same instance.
-            if (RecvBuffer?.Length > 0)
-                Array.Clear(RecvBuffer, 0, RecvBuffer.Length);
+            lock (_commandResultLock)
+            {
+                if (RecvBuffer?.Length > 0)
+                    Array.Clear(RecvBuffer, 0, RecvBuffer.Length);
+            }
         }
         #endregion [ Private Methods ]
     }
