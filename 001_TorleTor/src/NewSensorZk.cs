@@ -319,12 +319,14 @@ namespace TorleTor
                         catch (Exception emsg)
                         {
                             // A failure while reading packets counts toward retryCount. Below that
-                            // limit, execution falls through and returns the partly filled buffer;
-                            // it does not restart the transfer.
+                            // limit, the input buffer is cleared and the whole transfer is
+                            // restarted.
                             failCount++;
                             if (failCount >= retryCount)
 
                                 throw new InvalidDataInRecordException("");
+                            cn.ClearInputBuffer();
+                            continue;
                         }
                         return resultData;
                     }
@@ -464,6 +466,9 @@ namespace TorleTor
                             failCount++;
                             if (failCount >= retryCount)
                                 throw new InvalidDataInRecordException("");
+                            sendCommand = System.Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
+                            cn.ClearInputBuffer();
+                            continue;
                         }
                         return resultData;
                     }
@@ -748,7 +753,7 @@ namespace TorleTor
 
         /// <summary>
         /// Fixed-length template reads. Each reply is read as 1677 bytes and one template is parsed
-        /// from it. When HelperForTwoPartFields is above 2, indexes 1..count-1 are requested with
+        /// from it. When HelperForTwoPartFields is above 1, indexes 1..count-1 are requested with
         /// flag 1 and appended to the list.
         /// </summary>
         private List<byte[]> SendCommandAndGetResultExtendedJustForTemplate(string command, int maxPacketSize, int flag, ProgressBar progressBar, bool CalculateDataSizeInExMode, out int ExModePacketSize)
@@ -782,9 +787,8 @@ namespace TorleTor
                         resultData = ZkSensorRecord.ParseTemplate(result);
                         resultDatas.Add(resultData);
 
-                        // With a value of 2 or less only the first template is returned, even if
-                        // the value is exactly 2.
-                        if (record.HelperForTwoPartFields > 2)
+                        // With a value of 1 or less only the first template is returned.
+                        if (record.HelperForTwoPartFields > 1)
                         {
                             flag = 1;
                             for (int i = 1; i < record.HelperForTwoPartFields; i++)
@@ -1049,7 +1053,7 @@ namespace TorleTor
                     {
                         for (int j = 0; j < bitmap.Height; j++)
                         {
-                            for (int i = 0; i < bitmap.Width / 8; i += 8)
+                            for (int i = 0; i + 8 <= bitmap.Width; i += 8)
                             {
                                 byte num3 = 0;
                                 for (int k = 0; k < 8; k++)
