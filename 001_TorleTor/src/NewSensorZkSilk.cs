@@ -1561,8 +1561,9 @@ namespace TorleTor
                     data = this.CalculateCheckSumAndAttachToArray(data);
                     this._connection.SendData(data, true);
                     sentBytes = imageData.Length;
-                    // After the last, partial packet the loop ends without reading a reply, so sr
-                    // still holds the result from the previous packet.
+                    // After the last, partial packet its reply is read and the loop ends.
+                    result = this._connection.GetResult(out extra, true, 40, 100);
+                    sr = ZkSensorRecord.Parse(result).ConvertToSensorRecord();
                     break;
                 }
 
@@ -1742,7 +1743,7 @@ namespace TorleTor
                     {
                         // Each received packet is acknowledged with "83", but only once some data
                         // has accumulated.
-                        cmd = Convert.ToString(command, 16) + FormatID(Convert.ToInt32(packetNo)) + Format(i) + FormatID(0) + "83";
+                        cmd = Convert.ToString(command, 16) + FormatID(Convert.ToInt32(packetNo)).Substring(0, 4) + Format(i).Substring(0, 4) + FormatID(0) + "83";
                         result = this._connection.SendCommandAndGetResult(cmd, true, 1, new byte[] { command }, 1, 10, 500, true);
                     }
                 }
@@ -1807,7 +1808,7 @@ namespace TorleTor
                                 }
                                 Array.Copy(extra, 0, currentByte, currentByte.Length - extra.Length, extra.Length);
                                 if (currentByte.Length > SR.Param)
-                                    Array.Resize(ref extra, (int)SR.Param);
+                                    Array.Resize(ref currentByte, (int)SR.Param);
                                 temlateList[index] = currentByte;
                             }
                             else
@@ -1861,16 +1862,18 @@ namespace TorleTor
                     }
 
                     byte[] data = new byte[SR.Param];
+                    int written = 0;
                     result = this._connection.GetResult(out extra, false, 5, 100);
                     while (!String.IsNullOrEmpty(result))
                     {
                         if (extra.Length > 13)
                         {
-                            // Each payload chunk is cut or padded to Param bytes before it is
-                            // stored under its sub-ID. A second chunk for the same sub-ID would
-                            // throw on Add.
-                            Array.Resize(ref extra, (int)SR.Param);
-                            temlateList.Add(subId, extra);
+                            // Each payload chunk is appended to a Param-byte buffer stored under
+                            // its sub-ID. Bytes past Param are dropped.
+                            int count = Math.Min(extra.Length, data.Length - written);
+                            Array.Copy(extra, 0, data, written, count);
+                            written += count;
+                            temlateList[subId] = data;
                         }
 
                         result = this._connection.GetResult(out extra, false, 5, 100);
@@ -1921,14 +1924,17 @@ namespace TorleTor
                         continue;
 
                     byte[] data = new byte[SR.Param];
+                    int written = 0;
                     result = this._connection.GetResult(out extra, false, 5, 100);
                     while (!String.IsNullOrEmpty(result))
                     {
 
                         if (extra.Length > 13)
                         {
-                            Array.Resize(ref extra, (int)SR.Param);
-                            temlateList.Add(index, extra);
+                            int count = Math.Min(extra.Length, data.Length - written);
+                            Array.Copy(extra, 0, data, written, count);
+                            written += count;
+                            temlateList[index] = data;
                         }
 
 
@@ -2058,7 +2064,6 @@ namespace TorleTor
         /// <returns>True if successfully setted, otherwise false.</returns>
         public override bool SetDateTime(DateTime dateTime)
         {
-            int flag = 0;
             int command = 0x4A;
             // The date is packed as day, month, two-digit year and a zero byte, read back as a
             // 32-bit int for formatting. The time uses second, minute, hour and a zero byte in the
@@ -2066,9 +2071,9 @@ namespace TorleTor
             byte[] tmpDate = { (byte)dateTime.Day, (byte)dateTime.Month, (byte)(dateTime.Year - 2000), 0 };
             byte[] tmpTime = { (byte)dateTime.Second, (byte)dateTime.Minute, (byte)dateTime.Hour, 0 };
             string cmd = FormatSize(BitConverter.ToInt32(tmpTime, 0)) + FormatID(0) + FormatID(0) + FormatID(0);
-            // A leading zero is added when the formatted time starts with a hex letter. The time
+            // A leading zero is added when the hour leaves the time one hex digit short. The time
             // part is then cut to 16 characters.
-            if (!int.TryParse(cmd[0].ToString(), out flag))
+            if (Convert.ToString(BitConverter.ToInt32(tmpTime, 0), 16).Length == 5)
                 cmd = "0" + cmd;
             string cmd1 = Convert.ToString(command, 16) + FormatSize(BitConverter.ToInt32(tmpDate, 0)) + FormatID(8) + FormatFlag(0);
             var result = this._connection.SendCommandAndGetResult(cmd1 + cmd.Substring(0, 16), true, 0, null, 2, 5, 100, true);
@@ -2137,6 +2142,7 @@ namespace TorleTor
                         rrr = this._connection.GetResult(out extra, false, 5, 100);
                     }
                 }
+                result = temp;
             }
             return SR_RLOG_DATA1.ConvertToSensorRecord();
         }
@@ -2390,11 +2396,9 @@ namespace TorleTor
                                 if (this._operationCanceled)
                                     throw new OperationCanceledException();
 
-                                // The last four bytes of extraSub are not copied, but
-                                // totalReadBytes still advances by the full extraSub length. The
-                                // destination offset therefore moves four bytes further per packet
-                                // than the bytes actually written.
-                                Array.Copy(extraSub, 0, data, totalReadBytes, extraSub.Length - 4);
+                                // All of extraSub, already without its checksum, is copied, and
+                                // totalReadBytes advances by the same length.
+                                Array.Copy(extraSub, 0, data, totalReadBytes, extraSub.Length);
                                 totalReadBytes += extraSub.Length;
                                 extraSub = new byte[0];
                                 // Once the announced packet count is reached, a closing "61"
@@ -2554,12 +2558,12 @@ namespace TorleTor
                                 if (answer == "82")
                                     throw new InvalidRecordException(string.Empty);
 
-                                // dataCount advances by the full packet length, including the four
-                                // trailing bytes. The next packet therefore starts four bytes past
-                                // the end of the previous payload.
+                                // dataCount advances by the payload length without the four
+                                // trailing bytes, so the next packet starts right after the
+                                // previous payload.
                                 Array.Copy(extraSub, 0, data, dataCount, extraSub.Length - 4);
 
-                                dataCount += extraSub.Length;
+                                dataCount += extraSub.Length - 4;
                                 extraSub = new byte[0];
                                 if (progressBar != null)
                                     progressBar.Value = cureentPackage;
