@@ -52,6 +52,10 @@ namespace Tests
                 Assert.InRange(sale.DateTime - time, TimeSpan.Zero, TimeSpan.FromMinutes(5));
                 pos.NextRecord();
                 Assert.True(pos.IsEmpty());
+
+                terminal.CardUid = 0x9A2B3C4D;
+                Assert.Equal(PosDeviceResult.Success, pos.GetCardUId(out uid));
+                Assert.Equal(0x9A2B3C4D, uid);
                 pos.Disconnect();
             }
         }
@@ -82,6 +86,8 @@ namespace Tests
             Assert.True(PosDeviceRecord.TryParse("000000071403010108300000001500", out var record));
             Assert.Equal(new DateTime(2024, 3, 20, 8, 30, 0), record.DateTime);
             Assert.False(PosDeviceRecord.TryParse("000000071403130108300000001500", out record));
+            Assert.True(PosDeviceRecord.TryParse("9A2B3C4D2024050108300000001500", out record));
+            Assert.Equal(0x9A2B3C4D, record.ID);
         }
 
         // J41 over a serial line: tag and delay set and read back, cards logged while started (not the tag), records read

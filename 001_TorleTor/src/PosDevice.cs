@@ -193,7 +193,7 @@ namespace TorleTor
             byte[] result = _connection.SendCommandAndGetHdlcResult(new byte[] { (byte)'Y' });
             PosDeviceResult resultType = GetResultType(result);
             if (resultType == PosDeviceResult.Success)
-                uid = HexToInt32(result, 1, 4);
+                uid = (uint)HexToInt32(result, 1, 4);
             return resultType;
         }
 
@@ -205,7 +205,7 @@ namespace TorleTor
             // This is parsed exactly like the card identifier: four bytes after the status, read
             // as hex.
             if (resultType == PosDeviceResult.Success)
-                uid = HexToInt32(result, 1, 4);
+                uid = (uint)HexToInt32(result, 1, 4);
             return resultType;
         }
 

@@ -31,7 +31,7 @@ namespace TorleTor
             {
                 var dateTime = calendar.ToDateTime(year, (int)(stamp / 100000000 % 100), (int)(stamp / 1000000 % 100),
                                                    (int)(stamp / 10000 % 100), (int)(stamp / 100 % 100), (int)(stamp % 100), 0);
-                record = new PosDeviceRecord { ID = uid, DateTime = dateTime, Amount = amount };
+                record = new PosDeviceRecord { ID = (uint)uid, DateTime = dateTime, Amount = amount };
                 return true;
             }
             catch (ArgumentOutOfRangeException)
