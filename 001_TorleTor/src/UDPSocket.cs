@@ -145,7 +145,14 @@ namespace TorleTor
                 _socket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, ar =>
                 {
                     State so = (State)ar.AsyncState;
-                    int bytes = _socket.EndSend(ar);
+                    try
+                    {
+                        int bytes = _socket.EndSend(ar);
+                    }
+                    catch (Exception sendEx)
+                    {
+                        ErrorMessage = "Send(" + text + ") -> error : " + sendEx.Message;
+                    }
                 }, _state);
             }
             catch (Exception ex)
@@ -231,13 +238,24 @@ namespace TorleTor
                             string Received = Encoding.ASCII.GetString(_state.buffer, 0, readBytes);
                             OnDataReceivedUdp(new SocketDataReceivedEventArgs { Data = Received, RemoteEndPointAddress = _epFrom.ToString() });
                         }
-                        // Re-armed after each datagram, so the loop stops only when a call throws,
-                        // for example once the socket is disposed.
+                        // Re-armed after each datagram, so the loop stops only when a call throws
+                        // with anything other than a connection reset, for example once the socket is disposed.
                         _socket.BeginReceiveFrom(_state.buffer, 0, bufSize, SocketFlags.None, ref _epFrom, _receiveCallback, null);
                     }
                     catch (Exception ex)
                     {
                         ErrorMessage = "Receive callback error: " + ex.Message;
+                        if ((ex as SocketException)?.SocketErrorCode == SocketError.ConnectionReset || (ex as SocketException)?.SocketErrorCode == SocketError.ConnectionRefused)
+                        {
+                            try
+                            {
+                                _socket.BeginReceiveFrom(_state.buffer, 0, bufSize, SocketFlags.None, ref _epFrom, _receiveCallback, null);
+                            }
+                            catch (Exception rearmEx)
+                            {
+                                ErrorMessage = "Receive callback error: " + rearmEx.Message;
+                            }
+                        }
                     }
                 };
 
