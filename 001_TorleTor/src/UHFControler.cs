@@ -16,6 +16,7 @@ namespace TorleTor
         private int _devicePort;
         public event EventHandler<RecordEvent.RecordEventArgs> GetRecordRaised;
         private readonly object _uhfAccessLock = new object();
+        private readonly object _apiLock = new object();
         private MR6100Api.MR6100Api _api = null;
 
         private byte[,] _tagData = null;
@@ -114,28 +115,31 @@ namespace TorleTor
 
         public string GetDeviceInfo()
         {
-            // Connect failures are not checked here; a failing firmware read still yields an empty
-            // string.
-            if (!this._connected)
-                this.Connect();
-            string deviceInfo = string.Empty;
-            try
+            lock (this._apiLock)
             {
-                Byte e = 0, f = 0;
+                // Connect failures are not checked here; a failing firmware read still yields an empty
+                // string.
+                if (!this._connected)
+                    this.Connect();
+                string deviceInfo = string.Empty;
+                try
+                {
+                    Byte e = 0, f = 0;
 
-                int status = 0;
-                status = _api.GetFirmwareVersion(255, ref e, ref f);
-                if (status != MR6100Api.MR6100Api.SUCCESS_RETURN)
-                    throw new Exception("اتصال به دستگاه، با خطا مواجه شده است");
+                    int status = 0;
+                    status = _api.GetFirmwareVersion(255, ref e, ref f);
+                    if (status != MR6100Api.MR6100Api.SUCCESS_RETURN)
+                        throw new Exception("اتصال به دستگاه، با خطا مواجه شده است");
 
-                FirmwareVersion = string.Format(@"Ver: {0:d2}.{1:d2}", e, f);
-                deviceInfo = "UHF LongRangeReader " + FirmwareVersion;
+                    FirmwareVersion = string.Format(@"Ver: {0:d2}.{1:d2}", e, f);
+                    deviceInfo = "UHF LongRangeReader " + FirmwareVersion;
+                }
+                catch (Exception ex)
+                {
+                    ErrorMessage = ex.Message + " - Inner exception : " + ((ex.InnerException != null) ? ex.InnerException.Message : "-");
+                }
+                return deviceInfo;
             }
-            catch (Exception ex)
-            {
-                ErrorMessage = ex.Message + " - Inner exception : " + ((ex.InnerException != null) ? ex.InnerException.Message : "-");
-            }
-            return deviceInfo;
         }
 
         public void Dispose()
@@ -189,7 +193,7 @@ namespace TorleTor
                 return;
 
             // Shares the lock with the tag poll so a reconnect never runs during an identify call.
-            lock (this._uhfAccessLock)
+            lock (this._apiLock)
             {
                 // Reconnects only after a command failure and only when Disconnect has not been
                 // called; Connect(true) also gives up unless PortType is 1.
@@ -200,11 +204,13 @@ namespace TorleTor
 
         private void OnTimedGetRecordEvent(object sender, ElapsedEventArgs e)
         {
-            // A 10 ms timer can fire again before the previous poll ends; the lock makes those
-            // calls wait instead of overlapping on _tagData.
+            // A 10 ms timer can fire again before the previous poll ends; a call that finds the
+            // lock held returns and leaves the poll to a later tick instead of overlapping on _tagData.
             if (!this._continue)
                 return;
-            lock (this._uhfAccessLock)
+            if (!Monitor.TryEnter(this._uhfAccessLock))
+                return;
+            try
             {
                 Byte f = 0;
 
@@ -212,7 +218,8 @@ namespace TorleTor
 
                 // A result other than success, e.g. ERR_SCMND_FAIL, is kept in _status, which the
                 // 3 s reconnect timer reads to decide whether to reconnect.
-                this._status = _api.EpcMultiTagIdentify(255, ref _tagData, ref tagCount, ref f);
+                lock (this._apiLock)
+                    this._status = _api.EpcMultiTagIdentify(255, ref _tagData, ref tagCount, ref f);
                 if (this._status == MR6100Api.MR6100Api.SUCCESS_RETURN)
                 {
                     string count = string.Empty;
@@ -251,12 +258,16 @@ namespace TorleTor
                                 DateTime = DateTime.Now
                             };
                             // Handlers run on a timer pool thread while _uhfAccessLock is held, so
-                            // a slow handler delays the next poll and the reconnect check.
+                            // a slow handler delays the next poll.
                             GetRecordRaised?.Invoke(this, new RecordEvent.RecordEventArgs(rec));
                         }
                         i++;
                     }
                 }
+            }
+            finally
+            {
+                Monitor.Exit(this._uhfAccessLock);
             }
         }
 
