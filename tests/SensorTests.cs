@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Text;
@@ -110,6 +111,9 @@ namespace Tests
                 var prompts = 0;
                 sensor.ProgressChanged += (o, e) => prompts++;
                 module.Finger = Template(1);
+                Assert.True(sensor.SetEnrollMode(SensorEnrollMode.OneTime));
+                Assert.Equal(ScanState.Success, sensor.EnrollByScan(9, EnrollOptions.Add_New).ScanState);
+                Assert.True(sensor.SetEnrollMode(SensorEnrollMode.TwoTime));
                 var record = sensor.EnrollByScan(5, EnrollOptions.Add_New);
                 Assert.Equal(new[] { (int)ScanState.Success, 5 }, new[] { (int)record.ScanState, record.Param });
                 Assert.True(prompts >= 3);
@@ -182,6 +186,8 @@ namespace Tests
                 Assert.Equal(Template(1), sensor.GetUserTemplates(2).Single());
                 Assert.Equal(Template(2), sensor.GetUserTemplate(2, 1));
                 Assert.Equal(Template(2), sensor.GetTemplateEx(2, 1));
+                module.Users[4] = new SortedDictionary<int, byte[]> { [0] = Template(4, 5000) };
+                Assert.Equal(Template(4, 5000), sensor.GetUserTemplate(4, 0));
                 Assert.Null(sensor.GetFingerPrintImage());
                 module.Finger = Template(3);
                 var image = sensor.ScanImage();

@@ -330,11 +330,14 @@ namespace TorleTor
                             catch (Exception ex)
                             {
                                 // A non-cancel failure mid-transfer counts as one retry. Below the
-                                // limit, control leaves the catch and returns the bytes gathered
-                                // so far.
+                                // limit, stale input is flushed and the whole transfer is
+                                // requested again.
                                 i++;
                                 if (i >= retryCount)
                                     throw new InvalidDataInRecordException("");
+                                cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
+                                this._connection.ClearInputBuffer();
+                                continue;
                             }
 
                             return templateData;
@@ -642,6 +645,7 @@ namespace TorleTor
             maxPacketSize = 4096;
             if (retryCount == 0) retryCount = RetryCount;
 
+            string firstCommandString = commandString;
             int i = 0;
             bool firstTime = true;
             this._operationCanceled = false;
@@ -757,11 +761,14 @@ namespace TorleTor
                                 i++;
                                 if (i >= retryCount)
                                     throw new InvalidDataInRecordException("");
+                                commandString = firstCommandString;
+                                this._connection.ClearInputBuffer();
+                                continue;
                             }
 
                             // The 4 extra bytes reserved for the checksum are dropped. Only the
                             // announced Size is returned.
-                            byte[] temp = new byte[record.Size];
+                            byte[] temp = new byte[templateData.Length - 4];
                             Array.Copy(templateData, 0, temp, 0, temp.Length);
                             return temp;
                         }
@@ -1722,8 +1729,8 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// The enroll mode is read from the module once and cached. A change made later with
-        /// SetEnrollMode is not seen by this instance.
+        /// The enroll mode is read from the module and cached. SetEnrollMode clears the cache so
+        /// the next enrolment reads it again.
         /// </summary>
         public override SensorRecord EnrollByScan(int id, EnrollOptions enrollOption)
         {
@@ -2460,6 +2467,7 @@ namespace TorleTor
 
         public override bool SetEnrollMode(SensorEnrollMode enrollMode)
         {
+            _enrollMode = SensorEnrollModeZk.UnKnown;
             return this.WriteParameter(101, (int)enrollMode) == ScanStateZk.Success;
         }
 
