@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Devices.Sensor;
 using TorleTor;
 using TorleTor.Enum;
@@ -655,7 +657,10 @@ namespace Tests
 
             // ZK: date in the param, time in the data after the frame; ZK's own codes convert.
             var zk = ZkSensorRecord.Parse(new byte[] { 0x70, 0x4B, 25, 3, 12, 0, 4, 0, 0, 0, 0x61, 0, 0x0A, 10, 20, 0, 30 });
-            zk.CalcDateTime();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try { zk.CalcDateTime(); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(new DateTime(2025, 3, 12, 10, 20, 30), zk.DateTime);
             Assert.Equal(new long[] { 25 | 3 << 8 | 12 << 16, 25 | 3 << 8, 12 }, new[] { zk.Param, zk.ParamFirstHalf, zk.ParamSecondHalf });
             zk.ScanStateZk = ScanStateZk.Time_Out;

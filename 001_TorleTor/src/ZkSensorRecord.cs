@@ -114,9 +114,9 @@ namespace TorleTor
                         byte[] dates = BitConverter.GetBytes(Param);
                         try
                         {
-                            // DateTime.Parse uses the current culture, so reading the parts as
-                            // year/month/day depends on the machine's date settings.
-                            this.DateTime = DateTime.Parse(string.Format("{0}/{1}/{2} {3}:{4}:{5}", 2000 + dates[0], dates[1], dates[2], h, m, s));
+                            // The parts are passed straight to the constructor as year, month and
+                            // day, so the machine's date settings do not affect them.
+                            this.DateTime = new DateTime(2000 + dates[0], dates[1], dates[2], h, m, s);
                         }
                         catch
                         {
