@@ -2001,7 +2001,7 @@ namespace TorleTor
                     if (data.Length != 0)
                     {
                         // Check To Not Repeat
-                        strSend = Convert.ToString(command, 16) + FormatID(Convert.ToInt32(number)) + Format(i) + FormatID(0) + "83";
+                        strSend = Convert.ToString(command, 16) + FormatID(Convert.ToInt32(number)).Substring(0, 4) + Format(i).Substring(0, 4) + FormatID(0) + "83";
                         receivedText = _connection.SendCommandAndGetResult(strSend);
                     }
                 }
@@ -2999,15 +2999,17 @@ namespace TorleTor
                     ZkSensorRecord record1 = ZkSensorRecord.Parse(receivedText);
                     if (record1 == null || record1.Size == 0) continue;
                     byte[] templateByte = new byte[record.Param];
+                    int written = 0;
                     var s = _connection.GetResult(out  result);
                     while (!string.IsNullOrEmpty(s))
                     {
                         if (result.Length > SensorPacketSize)
                         {
-                            Array.Resize(ref result,(int) record.Param);
-                            // Templates are keyed by finger index, so a second long chunk for the
-                            // same finger makes Add throw.
-                            temlateList.Add(i, result);
+                            // Each long chunk is appended to the finger's Param-byte template.
+                            int count = Math.Min(result.Length, templateByte.Length - written);
+                            Array.Copy(result, 0, templateByte, written, count);
+                            written += count;
+                            temlateList[i] = templateByte;
                         }
                         s = _connection.GetResult(out result);
                         Thread.Sleep(DefaultUserInputTimeout);
