@@ -1,7 +1,7 @@
 namespace TorleTor
 {
     /// <summary>
-    /// Fingerprint module of the Fuge clocks. The clock waits longer for it (Clock.4), but no module of this
+    /// Fingerprint module of the Fuge clocks. The clock waits longer for it (Clock.StShineUsers.cs), but no module of this
     /// kind is implemented here.
     /// </summary>
     public abstract class FugeSensor : Sensor
