@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J31-J36: the RS485 access controller and the R2 access controller (HDLC) against their stand-ins.</summary>
+    /// <summary>The RS485 access controller and the R2 access controller (HDLC) against their stand-ins.</summary>
     public class AccessControlTests : IDisposable
     {
         private readonly List<Connection> _connections = new List<Connection>();
@@ -50,7 +50,7 @@ namespace Tests
             return DateTime.MinValue.AddHours(hour).AddMinutes(minute);
         }
 
-        // J31 over a serial line: a key with its window written and read back, one by ID alone, passwords (an unknown key
+        // Over a serial line: a key with its window written and read back, one by ID alone, passwords (an unknown key
         // refused), a deleted slot read back empty, all keys deleted.
         [Fact]
         public void AccessControlKeys()
@@ -77,7 +77,7 @@ namespace Tests
             Assert.Throws<UnknownError>(() => control.ChangePassword(555, 1));
         }
 
-        // J32: status bits and clock; records one at a time (a damaged second record of a reply marked on itself), the rest
+        // Status bits and clock; records one at a time (a damaged second record of a reply marked on itself), the rest
         // through StartDumping and NewRecordRecieved; after SetAddress only the new address answers.
         [Fact]
         public void AccessControlSetupAndRecords()
@@ -117,7 +117,7 @@ namespace Tests
             Assert.Equal(0, new AccessControl(connection, 7).GetStatus().RecordCount);
         }
 
-        // J33 over a serial line: the constructor opens the session; clock, model, firmware; events one at a time across
+        // Over a serial line: the constructor opens the session; clock, model, firmware; events one at a time across
         // pages; Dump from an address (no more than asked, a damaged event kept apart, the end of memory ends it); memory
         // status; erase.
         [Fact]
@@ -159,7 +159,7 @@ namespace Tests
             Assert.Equal(0, used);
         }
 
-        // J34: users created and read back by code and by index, listed over two pages, deleted both ways (a missing user
+        // Users created and read back by code and by index, listed over two pages, deleted both ways (a missing user
         // gives null, deleting it again is refused), memory status, all deleted.
         [Fact]
         public void AccessControlR2Users()
@@ -191,7 +191,7 @@ namespace Tests
             Assert.Empty(control.GetUsersList());
         }
 
-        // J35: a time zone and a holiday table created and read back section by section and day by day, lists over two
+        // A time zone and a holiday table created and read back section by section and day by day, lists over two
         // pages without repeats, memory status, deleted one by one (then missing) and all.
         [Fact]
         public void AccessControlR2TimeZonesAndHolidayTables()
@@ -241,7 +241,7 @@ namespace Tests
             Assert.Empty(control.GetHolidayTablesList());
         }
 
-        // J36: daylight saving, address, baud rate (rounded up to a rate the controller has) and calendar type written and
+        // Daylight saving, address, baud rate (rounded up to a rate the controller has) and calendar type written and
         // read back; codes that the controller should not hold are refused.
         [Fact]
         public void AccessControlR2Parameters()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J14 (files, log data, the Shine valid-card list) and J15 (people and fingerprint templates) on the clock.</summary>
+    /// <summary>Files, log data and the Shine valid-card list, people and fingerprint templates on the clock.</summary>
     public class ClockFilesTests : ClockLinks
     {
         private static byte[] Bytes(int count, int seed)
@@ -23,7 +23,7 @@ namespace Tests
             return person;
         }
 
-        // J14: the monthly log and record files (the latter named in the solar calendar), a missing file, and the
+        // The monthly log and record files (the latter named in the solar calendar), a missing file, and the
         // log data of an item type with its count.
         [Fact]
         public void FilesAndLogData()
@@ -47,7 +47,7 @@ namespace Tests
             Assert.False(clock.GetLogData(4, out data));
         }
 
-        // J14: the Shine valid-card list sent (cards past int.MaxValue too), read back, added to and taken from; a file
+        // The Shine valid-card list sent (cards past int.MaxValue too), read back, added to and taken from; a file
         // sent without the daily password is refused.
         [Fact]
         public void ShineValidCards()
@@ -68,7 +68,7 @@ namespace Tests
             Assert.Equal((61 + 1) * 5, device.Files[@"\ValidList.bin"].Length);
         }
 
-        // J15: a whole person with photo, templates and their images; its section; the rules that refuse one.
+        // A whole person with photo, templates and their images; its section; the rules that refuse one.
         [Fact]
         public void FullPersonItem()
         {
@@ -94,7 +94,7 @@ namespace Tests
             Assert.Throws<HardwareException>(() => Open(new ClockDevice(Framing.RS232)).AddFullPersonItem(section, Person(503, 1), false, false));
         }
 
-        // J15 over a serial line: a whole person, then its file read back.
+        // Over a serial line: a whole person, then its file read back.
         [Fact]
         public void FullPersonItemOverSerialLine()
         {
@@ -106,7 +106,7 @@ namespace Tests
             Assert.Equal(Bytes(300, 5), clock.GetDeviceLogFiles(new DateTime(2025, 2, 1), out _));
         }
 
-        // J15: ST-Shine users and templates: add, update, read, counts and list pages, templates by finger, enroll by
+        // ST-Shine users and templates: add, update, read, counts and list pages, templates by finger, enroll by
         // scan, delete; erasing all records takes the fixed password.
         [Fact]
         public void ShineUsersAndTemplates()

@@ -10,14 +10,14 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// J21-J25: the restaurant, GPS collector and card collector clocks against the stand-in clock, the bus MMC card
+    /// The restaurant, GPS collector and card collector clocks against the stand-in clock, the bus MMC card
     /// reader on a serial line, and the file clock.
     /// </summary>
     public class ClockKindsTests : ClockLinks
     {
         private static readonly DateTime Start = new DateTime(2025, 1, 2, 8, 0, 0);
 
-        // J21: valid cards (plain and with meals), the week reserve list, a day's meals and the reserve check, on RS485.
+        // Valid cards (plain and with meals), the week reserve list, a day's meals and the reserve check, on RS485.
         [Fact]
         public void RestaurantListsMealsAndReserveCheck()
         {
@@ -53,7 +53,7 @@ namespace Tests
             Assert.Equal("DM", device.PcCheckAnswers.Last());
         }
 
-        // J21's rules: an empty card list sends nothing; the valid-card list is a text-protocol command.
+        // The restaurant clock's rules: an empty card list sends nothing; the valid-card list is a text-protocol command.
         [Fact]
         public void ValidCardsRules()
         {
@@ -66,7 +66,7 @@ namespace Tests
             Assert.Throws<HardwareException>(() => hdlcClock.SendValidCards(new List<string> { "42" }));
         }
 
-        // J22: 23-byte records one at a time and dumped, with their positions, and the configuration.
+        // 23-byte records one at a time and dumped, with their positions, and the configuration.
         [Fact]
         public void GpsCollectorRecordsAndConfiguration()
         {
@@ -94,7 +94,7 @@ namespace Tests
             Assert.Equal(0, mifareAddress);
         }
 
-        // J23: the card collector's records hold the card's serial number (hexadecimal).
+        // The card collector's records hold the card's serial number (hexadecimal).
         [Fact]
         public void CardCollectorRecords()
         {
@@ -109,7 +109,7 @@ namespace Tests
             Assert.All(records, r => Assert.True(r.Card));
         }
 
-        // J24: the bus MMC card reader on a serial line: records as text and parsed, a damaged one, then none left.
+        // The bus MMC card reader on a serial line: records as text and parsed, a damaged one, then none left.
         [Fact]
         public void BusMmcReaderRecords()
         {
@@ -128,7 +128,7 @@ namespace Tests
             }
         }
 
-        // J25: records from a text file, a bad line among them, and the file closed.
+        // Records from a text file, a bad line among them, and the file closed.
         [Fact]
         public void FileClockRecords()
         {

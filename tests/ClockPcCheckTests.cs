@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J16-J18 and J20: the clock's PC check, firmware upload, LCD and peripherals, alarms and ranges.</summary>
+    /// <summary>The clock's PC check, firmware upload, LCD and peripherals, alarms and ranges.</summary>
     public class ClockPcCheckTests : ClockLinks
     {
         private static readonly DateTime Start = new DateTime(2025, 2, 3, 8, 15, 0);
@@ -21,7 +21,7 @@ namespace Tests
             return Enumerable.Range(0, count).Select(i => (byte)(i * seed + i / 256)).ToArray();
         }
 
-        // J16 over HDLC: the clock pushes a record and a template, the PC answers; a record that came before the
+        // PC check over HDLC: the clock pushes a record and a template, the PC answers; a record that came before the
         // keep-alive is not dropped; an answer by ID connects first.
         [Fact]
         public void PcCheckOverHdlc()
@@ -58,7 +58,7 @@ namespace Tests
             Assert.False(device.PcControl);
         }
 
-        // J16, text protocol on an RS485 line: state and type, a pushed record, the answer on the display (Persian
+        // PC check, text protocol on an RS485 line: state and type, a pushed record, the answer on the display (Persian
         // text in the display's code page, each message on its line, right to left, Latin runs left to right).
         [Fact]
         public void PcCheckOverRs485SerialLine()
@@ -87,7 +87,7 @@ namespace Tests
             Assert.Equal("OM", device.PcCheckAnswers.Last());
         }
 
-        // J16 with two clocks on one RS485 line: a record of the second clock that comes to the first (the last to
+        // PC check with two clocks on one RS485 line: a record of the second clock that comes to the first (the last to
         // write on the shared link) reaches the second, once.
         [Fact]
         public void PcCheckRecordsOfTwoClocksOnOneLine()
@@ -136,7 +136,7 @@ namespace Tests
             }
         }
 
-        // J17: firmware and sensor firmware by stream, the program file; packet counts, progress, the last packet's
+        // Firmware and sensor firmware by stream, the program file; packet counts, progress, the last packet's
         // number; a packet the clock does not acknowledge ends the upload.
         [Fact]
         public void FirmwareUpload()
@@ -179,7 +179,7 @@ namespace Tests
             Assert.Equal(program, device.Uploads[(byte)Commands.U]);
         }
 
-        // J18: buzzer, screen, text, IR LED, LED, key, bitmap (over TCP too) and the detection timeout; values out of
+        // Buzzer, screen, text, IR LED, LED, key, bitmap (over TCP too) and the detection timeout; values out of
         // range are refused.
         [Fact]
         public void FaceDetectionLcd()
@@ -206,7 +206,7 @@ namespace Tests
             Assert.Throws<HardwareException>(() => clock.SetFaceDetectionLCD_SetDetectionTimeout(11));
         }
 
-        // J20 over HDLC: alarms (day 7 is sent as 0, a bad time as 00:00), reader and in/out ranges (a range without
+        // Over HDLC: alarms (day 7 is sent as 0, a bad time as 00:00), reader and in/out ranges (a range without
         // an end is sent empty and disabled), the gate and the daily-pass actions (enable adds 1, new firmware 8 bytes).
         [Fact]
         public void AlarmsRangesAndActionsOverHdlc()
@@ -243,8 +243,8 @@ namespace Tests
             Assert.Throws<HardwareException>(() => clock.WriteMiferKey(5, 1, "FF"));
         }
 
-        // J16, J17 and J20 on an RS232 text clock: PC-check state and answer, alarms, ranges, gate, Mifare key, program
-        // mode and reset; the HDLC-only jobs refuse it.
+        // On an RS232 text clock: PC-check state and answer, alarms, ranges, gate, Mifare key, program
+        // mode and reset; the HDLC-only commands refuse it.
         [Fact]
         public void TextClockPcCheckAlarmsAndActions()
         {

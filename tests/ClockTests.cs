@@ -56,12 +56,12 @@ namespace Tests
         }
     }
 
-    /// <summary>J09-J13: the Clock (joined with NewClock) against the stand-in clock in stubs/Devices/Clock.</summary>
+    /// <summary>The Clock (joined with NewClock) against the stand-in clock in stubs/Devices/Clock.</summary>
     public class ClockTests : ClockLinks
     {
         private static readonly DateTime Start = new DateTime(2025, 1, 2, 8, 0, 0);
 
-        // J09: identity, serial, time and the link test over HDLC.
+        // Identity, serial, time and the link test over HDLC.
         [Fact]
         public void IdentityAndTime()
         {
@@ -76,7 +76,7 @@ namespace Tests
             Assert.True(clock.TestConnection(false, false));
         }
 
-        // J09: an ST_Elite clock answers only after the Stz login; the password changes only with the old one.
+        // An ST_Elite clock answers only after the Stz login; the password changes only with the old one.
         [Fact]
         public void StzLoginLogoutAndPassword()
         {
@@ -96,7 +96,7 @@ namespace Tests
             Assert.Empty(clock.Dump(0, 5, out List<string> bad));
         }
 
-        // J09 over a serial line, text protocol: baud rate, identity and time (the date reply comes framed).
+        // Over a serial line, text protocol: baud rate, identity and time (the date reply comes framed).
         [Fact]
         public void TextClockOverSerialLine()
         {
@@ -113,7 +113,7 @@ namespace Tests
             Assert.True(clock.TestConnection(false, false));
         }
 
-        // J10: records one at a time in batches, each with its photo; ID 0x5901 must not lose bytes to the
+        // Records one at a time in batches, each with its photo; ID 0x5901 must not lose bytes to the
         // model-prefix stripper.
         [Fact]
         public void RecordsOneAtATimeWithPhotos()
@@ -175,7 +175,7 @@ namespace Tests
             Assert.Equal(Enumerable.Range(0, 30).Select(i => (byte)(i / 10)), image.ToArray());
         }
 
-        // J10 over a serial line (HDLC): the record reads log the link without casting it to TCP.
+        // Over a serial line (HDLC): the record reads log the link without casting it to TCP.
         [Fact]
         public void RecordsOverSerialLine()
         {
@@ -186,7 +186,7 @@ namespace Tests
             Assert.Equal(new long[] { 2001, 2002 }, ReadAll<ClockRecord>(clock).Select(r => r.ID));
         }
 
-        // J10, text protocol on an RS485 bus: records with their in/out type, mission and leave.
+        // Text protocol on an RS485 bus: records with their in/out type, mission and leave.
         [Fact]
         public void TextRecordsOverRs485()
         {
@@ -202,7 +202,7 @@ namespace Tests
             Assert.Equal(2, clock.GetReadPointer());
         }
 
-        // J11: dumps by address and by date range, and the pointers, over HDLC and the text protocol.
+        // Dumps by address and by date range, and the pointers, over HDLC and the text protocol.
         [Fact]
         public void DumpAndPointers()
         {
@@ -245,7 +245,7 @@ namespace Tests
             Assert.Equal(new long[] { 100, 101, 102 }, range.Select(r => r.ID).OrderBy(id => id));
         }
 
-        // J12: settings written and read back over HDLC, raw data commands, and the text protocol's settings.
+        // Settings written and read back over HDLC, raw data commands, and the text protocol's settings.
         [Fact]
         public void Settings()
         {
@@ -295,7 +295,7 @@ namespace Tests
             Assert.Throws<HardwareException>(() => textClock.GetTouchKeys());
         }
 
-        // J13: the public message and a user's message.
+        // The public message and a user's message.
         [Fact]
         public void Messages()
         {

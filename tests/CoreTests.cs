@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J06-J08 and the HDLC link of the core, against the device stand-ins in stubs/Devices.</summary>
+    /// <summary>Connections, the modem, the Tibbo data channel and the HDLC link of the core, against the device stand-ins in stubs/Devices.</summary>
     public class CoreTests
     {
         /// <summary>A device that speaks HDLC from address 1 to 2, as the clocks and access controls set it up.</summary>
@@ -104,7 +104,7 @@ namespace Tests
             }
         }
 
-        // J06: every overload keeps what it is given; copies keep the kind and the settings; another kind gives null.
+        // Every overload keeps what it is given; copies keep the kind and the settings; another kind gives null.
         [Fact]
         public void ConnectionFactoryBuildsAndCopies()
         {
@@ -134,7 +134,7 @@ namespace Tests
             Assert.Null(ConnectionFactory.CreateConnection(new OtherConnection()));
         }
 
-        // J07: the device's Connect dials, its data goes through the call, Disconnect hangs up.
+        // The device's Connect dials, its data goes through the call, Disconnect hangs up.
         [Fact]
         public void ModemDialsCarriesAndHangsUp()
         {
@@ -164,7 +164,7 @@ namespace Tests
             }
         }
 
-        // J08: a protected link logs in to the Tibbo data channel on Connect, once a socket; a wrong password is refused.
+        // A protected link logs in to the Tibbo data channel on Connect, once a socket; a wrong password is refused.
         [Fact]
         public void TibboDataChannelLogin()
         {

@@ -11,8 +11,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// J39: EClocks_E512 and EClock_E512 refuse the stand-in E512 terminal (its serial is not approved); the EClock jobs
-    /// behind that check run through EClock itself. J44 on a FaceFingerDevice (EClock).
+    /// EClocks_E512 and EClock_E512 refuse the stand-in E512 terminal (its serial is not approved); the EClock commands
+    /// behind that check run through EClock itself. SetAutoDateTime on a FaceFingerDevice (EClock).
     /// </summary>
     [Collection("kernel32 clock")]
     public class EClockTests

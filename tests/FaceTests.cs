@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J37, J38, J44: the face terminals through the HwDevComm stand-in, against the face terminal stand-in.</summary>
+    /// <summary>The face terminals through the HwDevComm stand-in, against the face terminal stand-in.</summary>
     [Collection("kernel32 clock")]
     public class FaceTests
     {

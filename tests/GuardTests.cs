@@ -10,7 +10,7 @@ using Record = TorleTor.Record;
 
 namespace Tests
 {
-    /// <summary>J26-J30: the guard-tour reader NewGuardE3 over TCP, its receiver dongle on a serial line, and the gate board.</summary>
+    /// <summary>The guard-tour reader NewGuardE3 over TCP, its receiver dongle on a serial line, and the gate board.</summary>
     public class GuardTests
     {
         private static NewGuardE3 Connect(GuardDevice device)
@@ -63,7 +63,7 @@ namespace Tests
             }
         }
 
-        // J27: the events one at a time, then the dumps by index and by date, each event's tag, finger and time.
+        // The events one at a time, then the dumps by index and by date, each event's tag, finger and time.
         [Fact]
         public void PatrolEventsOneAtATimeAndDumped()
         {
@@ -101,7 +101,7 @@ namespace Tests
             }
         }
 
-        // J28: enroll a finger and a duress one, identify, the duress map, the deletes and what each refusal says.
+        // Enroll a finger and a duress one, identify, the duress map, the deletes and what each refusal says.
         [Fact]
         public void FingerprintsEnrolledFoundAndDeleted()
         {
@@ -143,7 +143,7 @@ namespace Tests
             Assert.Equal(guard.GetMessage(HdlcGaudE3Results.UnDefinedError), guard.GetMessage((HdlcGaudE3Results)0x40));
         }
 
-        // J29: the receiver reset in both forms on its serial line, and the health checks of the receiver and the guard.
+        // The receiver reset in both forms on its serial line, and the health checks of the receiver and the guard.
         [Fact]
         public void ReceiverResetAndHealthChecks()
         {
@@ -164,7 +164,7 @@ namespace Tests
             }
         }
 
-        // J26: session, device info, log, clock, serials, address, battery, tag and range status, unlock, pointers.
+        // Session, device info, log, clock, serials, address, battery, tag and range status, unlock, pointers.
         [Fact]
         public void SessionInformationStatusClockAndPointers()
         {
@@ -199,7 +199,7 @@ namespace Tests
                 Assert.False(guard.Connected);
             }
         }
-        // J30: the gate board opens a gate, sounds its buzzer (volumes 1 to 10 only) and reports its status.
+        // The gate board opens a gate, sounds its buzzer (volumes 1 to 10 only) and reports its status.
         [Fact]
         public void GateBoardOpensGateBuzzesAndReports()
         {

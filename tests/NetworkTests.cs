@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J55-J60: the network helpers against their stand-ins in stubs/Devices.</summary>
+    /// <summary>The network helpers against their stand-ins in stubs/Devices.</summary>
     public class NetworkTests
     {
         internal static void WaitFor(Func<bool> condition)
@@ -46,7 +46,7 @@ namespace Tests
             return client;
         }
 
-        // J58: the heartbeat's DeviceInfo at once, then each command kind escaped and answered through DataReceived.
+        // The heartbeat's DeviceInfo at once, then each command kind escaped and answered through DataReceived.
         [Fact]
         public void GatewaySessionSendsEachCommandKind()
         {
@@ -88,7 +88,7 @@ namespace Tests
             return header.Concat(data).ToArray();
         }
 
-        // J58: firmware upload, each packet acknowledged by the gateway, again after Stop and Start; a bad file is refused.
+        // Firmware upload, each packet acknowledged by the gateway, again after Stop and Start; a bad file is refused.
         [Fact]
         public void GatewayFirmwareUploadIsAcknowledgedPacketByPacket()
         {
@@ -121,7 +121,7 @@ namespace Tests
             return records;
         }
 
-        // J57: connect, the firmware version, tags of the field arrive as their 8 middle characters, disconnect.
+        // Connect, the firmware version, tags of the field arrive as their 8 middle characters, disconnect.
         [Fact]
         public void UhfReaderTagsArriveThroughGetRecordRaised()
         {
@@ -141,7 +141,7 @@ namespace Tests
             }
         }
 
-        // J57: after a Disconnect and a new Connect, a broken link is connected again by the reconnect timer.
+        // After a Disconnect and a new Connect, a broken link is connected again by the reconnect timer.
         [Fact]
         public void UhfReaderReconnectsAfterTheLinkBreaks()
         {
@@ -161,7 +161,7 @@ namespace Tests
             }
         }
 
-        // J59: over TCP, with Connect alone, card reads arrive through GetRecordRaised, a read of another length is
+        // Over TCP, with Connect alone, card reads arrive through GetRecordRaised, a read of another length is
         // dropped without losing the link, and the heartbeat pings the device.
         [Fact]
         public void OnlineEncoderCardReadsArriveOverTcp()
@@ -187,7 +187,7 @@ namespace Tests
             }
         }
 
-        // J59: a device that goes away is reported through GetErrorRaised.
+        // A device that goes away is reported through GetErrorRaised.
         [Fact]
         public void OnlineEncoderReportsALostDevice()
         {
@@ -202,7 +202,7 @@ namespace Tests
             }
         }
 
-        // J59, serial form: Connect opens the port, Disconnect closes it. Mono raises no DataReceived, so the reads
+        // The encoder's serial form: Connect opens the port, Disconnect closes it. Mono raises no DataReceived, so the reads
         // themselves are tested over TCP.
         [Fact]
         public void OnlineEncoderOpensItsSerialPort()
@@ -225,7 +225,7 @@ namespace Tests
                 return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
         }
 
-        // J60: discovery finds the peer that answers "found"; with none (only its own message heard), the fallback.
+        // Discovery finds the peer that answers "found"; with none (only its own message heard), the fallback.
         [Fact]
         public void FindDeviceIpFindsThePeerOrFallsBack()
         {
@@ -237,7 +237,7 @@ namespace Tests
                 Assert.Equal("127.0.0.9", socket.FindDeviceIpOrUseFallback("127.0.0.9", FreeUdpPort(), "where are you", 300));
         }
 
-        // J60: a client's messages reach the server's OnDataReceived_UDP with the sender's address.
+        // A client's messages reach the server's OnDataReceived_UDP with the sender's address.
         [Fact]
         public void UdpServerReceivesClientMessages()
         {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J40-J43: the POS terminal and the GPS card logger against their stand-ins, record files and photos.</summary>
+    /// <summary>The POS terminal and the GPS card logger against their stand-ins, record files and photos.</summary>
     public class PosTests
     {
         private static PosDevice OpenPos(MifarePosTerminal terminal)
@@ -19,7 +19,7 @@ namespace Tests
             return new PosDevice(ConnectionFactory.CreateTCPIPConnection("127.0.0.1", terminal.ListenTcp(), 0, 5000, 2000));
         }
 
-        // J40: time, terminal info, firmware, a sale from a card whose sector needs its key, the sale record dumped, sale info.
+        // Time, terminal info, firmware, a sale from a card whose sector needs its key, the sale record dumped, sale info.
         [Fact]
         public void PosTerminalSellsFromCardAndDumpsTheSale()
         {
@@ -90,7 +90,7 @@ namespace Tests
             Assert.Equal(0x9A2B3C4D, record.ID);
         }
 
-        // J41 over a serial line: tag and delay set and read back, cards logged while started (not the tag), records read
+        // The GPS card logger over a serial line: tag and delay set and read back, cards logged while started (not the tag), records read
         // 6 a call with the pointer moved on, nothing once all are read; a delay over 255 s is refused.
         [Fact]
         public void GpsLoggerOverSerial()
@@ -123,7 +123,7 @@ namespace Tests
             }
         }
 
-        // J41 on any link (GPS(Connection), here TCP): records read and saved to a file come back from the file; a missing
+        // The GPS card logger on any link (GPS(Connection), here TCP): records read and saved to a file come back from the file; a missing
         // file throws.
         [Fact]
         public void GpsLoggerOverTcpAndRecordFile()
@@ -165,7 +165,7 @@ namespace Tests
             Assert.Equal(new object[] { id, time, ioType ?? record.IOType }, new object[] { record.ID, record.DateTime, record.IOType });
         }
 
-        // J42: a file of each of the 12 kinds, written here, gives its records; Solar ST-Pro dates are converted; lines that
+        // A file of each of the 12 kinds, written here, gives its records; Solar ST-Pro dates are converted; lines that
         // are no record are skipped; deleted-log sections (after StFace's and the E512's markers) give their records.
         [Fact]
         public void RecordFilesOfEachKindAreImported()
@@ -221,7 +221,7 @@ namespace Tests
             Assert.False(new StFile().GetRecordsFromFile(file, FileRecordType.StPro, out var none));
         }
 
-        // J42: one ST-Pro line parsed alone: the R2 and Solar form converts the Persian date; the old layout (two arguments)
+        // One ST-Pro line parsed alone: the R2 and Solar form converts the Persian date; the old layout (two arguments)
         // reads E as leave; an empty line or a broken one gives null.
         [Fact]
         public void StProLineParsedAlone()
@@ -236,7 +236,7 @@ namespace Tests
             Assert.Null(StFile.TryParseFileRecordStPro("A00000077X0830", DateType.Christian, false));
         }
 
-        // J43: a landscape photo becomes a 480x640 24-bit JPEG, fitted on white (Safe) or stretched (24); a missing photo throws.
+        // A landscape photo becomes a 480x640 24-bit JPEG, fitted on white (Safe) or stretched (24); a missing photo throws.
         [Fact]
         public void PhotoBecomesJpeg480x640()
         {

@@ -44,7 +44,7 @@ namespace Tests
             });
         }
 
-        /// <summary>J47 on a ZK or SilkID module: user 3 holds two fingers, the second on the sensor.</summary>
+        /// <summary>On a ZK or SilkID module: user 3 holds two fingers, the second on the sensor.</summary>
         private static void IdentifiesAndVerifies(Sensor sensor, SensorModule module)
         {
             sensor.EnrollByTemplate(3, Template(1), EnrollOptions.Add_New);
@@ -57,7 +57,7 @@ namespace Tests
             Assert.Equal(ScanState.Not_Matched, sensor.VerifybyTemplate(3, Template(9)).ScanState);
         }
 
-        /// <summary>J49 on a ZK or SilkID module: users 300 (two fingers) and 5 (one), read back with their counts.</summary>
+        /// <summary>On a ZK or SilkID module: users 300 (two fingers) and 5 (one), read back with their counts.</summary>
         private static void ListsUsersAndCounts(Sensor sensor)
         {
             Assert.True(sensor.IsEmpty());
@@ -71,7 +71,7 @@ namespace Tests
             Assert.False(sensor.IsEmpty());
         }
 
-        /// <summary>J51: the settings that the Suprema and SilkID modules keep alike, each written and read back.</summary>
+        /// <summary>The settings that the Suprema and SilkID modules keep alike, each written and read back.</summary>
         private static void KeepsSettings(Sensor sensor)
         {
             Assert.True(sensor.SetFastMode(FastMode.FastMode3));
@@ -87,7 +87,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkLinkAndModuleControl() // J45
+        public void ZkLinkAndModuleControl()
         {
             using (var module = new ZkModule())
             {
@@ -105,7 +105,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkEnrollsByScanTemplateAndImage() // J46
+        public void ZkEnrollsByScanTemplateAndImage()
         {
             using (var module = new ZkModule())
             {
@@ -129,7 +129,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkIdentifiesAndVerifies() // J47
+        public void ZkIdentifiesAndVerifies()
         {
             using (var module = new ZkModule())
             {
@@ -140,7 +140,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkDeletes() // J48
+        public void ZkDeletes()
         {
             using (var module = new ZkModule())
             {
@@ -165,7 +165,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkListsUsersAndCounts() // J49
+        public void ZkListsUsersAndCounts()
         {
             using (var module = new ZkModule())
             {
@@ -178,7 +178,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkDownloadsTemplatesAndImages() // J50
+        public void ZkDownloadsTemplatesAndImages()
         {
             using (var module = new ZkModule())
             {
@@ -199,7 +199,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkModuleSettings() // J51
+        public void ZkModuleSettings()
         {
             using (var module = new ZkModule())
             {
@@ -218,7 +218,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkSetsModuleClock() // J52
+        public void ZkSetsModuleClock()
         {
             using (var module = new ZkModule())
             {
@@ -236,7 +236,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaLinkAndModuleControl() // J45
+        public void SupremaLinkAndModuleControl()
         {
             using (var module = new SupremaModule())
             {
@@ -253,7 +253,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaEnrollsByScanTemplateAndImage() // J46
+        public void SupremaEnrollsByScanTemplateAndImage()
         {
             using (var module = new SupremaModule())
             {
@@ -273,7 +273,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaIdentifiesAndVerifies() // J47
+        public void SupremaIdentifiesAndVerifies()
         {
             using (var module = new SupremaModule())
             {
@@ -293,7 +293,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaDeletes() // J48
+        public void SupremaDeletes()
         {
             using (var module = new SupremaModule())
             {
@@ -314,7 +314,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaListsUsersAndCounts() // J49
+        public void SupremaListsUsersAndCounts()
         {
             using (var module = new SupremaModule())
             {
@@ -333,7 +333,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaDownloadsTemplatesAndImages() // J50
+        public void SupremaDownloadsTemplatesAndImages()
         {
             using (var module = new SupremaModule())
             {
@@ -351,7 +351,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaModuleSettings() // J51
+        public void SupremaModuleSettings()
         {
             using (var module = new SupremaModule())
             {
@@ -381,7 +381,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdLinkAndModuleControl() // J45
+        public void SilkIdLinkAndModuleControl()
         {
             using (var module = new SilkIdModule())
             {
@@ -401,7 +401,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdEnrollsByScanTemplateAndImage() // J46
+        public void SilkIdEnrollsByScanTemplateAndImage()
         {
             using (var module = new SilkIdModule())
             {
@@ -431,7 +431,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdIdentifiesAndVerifies() // J47
+        public void SilkIdIdentifiesAndVerifies()
         {
             using (var module = new SilkIdModule())
             {
@@ -440,7 +440,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdDeletes() // J48
+        public void SilkIdDeletes()
         {
             using (var module = new SilkIdModule())
             {
@@ -465,7 +465,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdListsUsersAndCounts() // J49
+        public void SilkIdListsUsersAndCounts()
         {
             using (var module = new SilkIdModule())
             {
@@ -478,7 +478,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdDownloadsTemplatesAndImages() // J50
+        public void SilkIdDownloadsTemplatesAndImages()
         {
             using (var module = new SilkIdModule())
             {
@@ -498,7 +498,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdModuleSettings() // J51
+        public void SilkIdModuleSettings()
         {
             using (var module = new SilkIdModule())
             {
@@ -515,7 +515,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdModuleClock() // J52
+        public void SilkIdModuleClock()
         {
             using (var module = new SilkIdModule())
             {
@@ -531,7 +531,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdFirmwareAndStorageFiles() // J53
+        public void SilkIdFirmwareAndStorageFiles()
         {
             using (var module = new SilkIdModule())
             {
@@ -551,7 +551,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SupremaOverSerial() // J45 baud rate, J50 serial form
+        public void SupremaOverSerial()
         {
             using (var module = new SupremaModule())
             {
@@ -573,7 +573,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ZkOverSerial() // J45 baud rate, J50 serial form
+        public void ZkOverSerial()
         {
             using (var module = new ZkModule())
             {
@@ -593,7 +593,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SilkIdOverSerial() // J45 baud rate
+        public void SilkIdOverSerial()
         {
             using (var module = new SilkIdModule())
             {
@@ -610,7 +610,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ClockHandsItsLineToTheModule() // J19
+        public void ClockHandsItsLineToTheModule()
         {
             using (var module = new SupremaModule())
                 HandsItsLine(module, ProtocolType.Suprema, "SFM3000 V1.8", 384);
@@ -618,7 +618,7 @@ namespace Tests
                 HandsItsLine(module, ProtocolType.Zk, null, 1664);
         }
 
-        /// <summary>J19 with a module of the kind given (and the version it reports): connect to it, enroll, hand it back, prepare it again.</summary>
+        /// <summary>The module handed between clock and PC, with a module of the kind given (and the version it reports): connect to it, enroll, hand it back, prepare it again.</summary>
         private static void HandsItsLine(SensorModule module, ProtocolType sensorType, string version, int templateLength)
         {
             using (var device = new SensorClock(module))
@@ -646,7 +646,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ModuleRepliesParseOffline() // J54
+        public void ModuleRepliesParseOffline()
         {
             // Suprema: the param carries id 12 as decimal digits.
             var frame = new byte[] { 0x40, 0x11, 0x12, 0, 0, 0, 3, 0, 0, 0, 0x61, 0, 0x0A };
@@ -683,7 +683,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ImageBytesConvertToBitmap() // J50
+        public void ImageBytesConvertToBitmap()
         {
             var image = new byte[30];
             image[0] = 2; image[4] = 1; image[20] = 2;

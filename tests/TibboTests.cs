@@ -8,12 +8,12 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// J55-J56: Tibbo device servers over UDP 32767, against the stand-in, which listens on a loopback address of its own
+    /// Tibbo device servers over UDP 32767, against the stand-in, which listens on a loopback address of its own
     /// so that parallel runs never share the fixed port.
     /// </summary>
     public class TibboTests
     {
-        // J55: the stand-in is found by its echo reply, and its state read.
+        // The stand-in is found by its echo reply, and its state read.
         [Fact]
         public void TibboServerIsFoundAndItsStateRead()
         {
@@ -38,7 +38,7 @@ namespace Tests
             }
         }
 
-        // J55: an unknown letter gives the first state of its own field only; a short reply does not parse.
+        // An unknown letter gives the first state of its own field only; a short reply does not parse.
         [Fact]
         public void TibboEchoReplyLettersParse()
         {
@@ -52,7 +52,7 @@ namespace Tests
             Assert.Null(none);
         }
 
-        // J56: login (wrong, then right), every setting, the baud rate read back, logout, reset.
+        // Login (wrong, then right), every setting, the baud rate read back, logout, reset.
         [Fact]
         public void TibboServerIsConfigured()
         {
