@@ -495,10 +495,10 @@ namespace TorleTor
                 // the high bits. For example, kinds 1,0,2,3 pack to 0b01001011 = 75.
                 for (int day = 0; day < 32; day += 4)
                 {
-                    var packedDays = (byte)((byte)(int)accessControlHolidayTable[month][(byte)day] << 6);
-                    packedDays |= (byte)((byte)(int)accessControlHolidayTable[month][(byte)(day + 1)] << 4);
-                    packedDays |= (byte)((byte)(int)accessControlHolidayTable[month][(byte)(day + 2)] << 2);
-                    packedDays |= (byte)(int)accessControlHolidayTable[month][(byte)(day + 3)];
+                    var packedDays = (byte)((byte)accessControlHolidayTable[month][day] << 6);
+                    packedDays |= (byte)((byte)accessControlHolidayTable[month][day + 1] << 4);
+                    packedDays |= (byte)((byte)accessControlHolidayTable[month][day + 2] << 2);
+                    packedDays |= (byte)accessControlHolidayTable[month][day + 3];
                     bytesToSend[byteIndex] = Hdlc.Int16ToBytes(packedDays)[0];
                     byteIndex++;
                 }
