@@ -296,12 +296,12 @@ namespace TorleTor
             string day = dateTime.Day.ToString("00");
             // Weekday digit runs 1 for Saturday through 7 for Friday, matching
             // ConvertToPersianDayOfWeek.
-            string DayOfWeek = ConvertToPersianDayOfWeek(dateTime.DayOfWeek).ToString();
+            string dayOfWeek = ConvertToPersianDayOfWeek(dateTime.DayOfWeek).ToString();
             string hour = dateTime.Hour.ToString("00");
             string minute = dateTime.Minute.ToString("00");
 
             var reply = this._connection.SendCommandAndGetResult
-                ("F" + month + day + DayOfWeek + hour + minute, 6);
+                ("F" + month + day + dayOfWeek + hour + minute, 6);
             CheckIsValidRecord(reply);
         }
 
