@@ -91,11 +91,11 @@ public class FaceId : Device
     {
         List<FaceIdRecord> records = new List<FaceIdRecord>();
         
-        string starTime = "start_time=\"" + startDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "\" ";
+        string startTime = "start_time=\"" + startDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "\" ";
         string endTime = "end_time=\"" + endDateTime.ToString("yyyy-MM-dd HH:mm:ss") + "\"";
 
         string result;
-		if (SendCommandAndGetResult("GetRecord(" + starTime + endTime + ")", out result))
+		if (SendCommandAndGetResult("GetRecord(" + startTime + endTime + ")", out result))
 		{
 			int index = result.IndexOf(RecordSeparator, 0);
 
@@ -185,10 +185,8 @@ public class FaceId : Device
     /// </summary>
     public override string GetSerial()
     {
-        string deviceInfo = GetDeviceInfo();
-
         // dev_id carries the serial number in this device's reply.
-        return FaceIdUtilities.ExtractTokenData(deviceInfo, "dev_id"); //dev_id has return to be a serial number.
+        return FaceIdUtilities.ExtractTokenData(GetDeviceInfo(), "dev_id");
     }
 
     /// <summary>
