@@ -106,8 +106,7 @@ namespace TorleTor
             buff[2] = (int)'b';
             Array.Copy(command, 0, buff, 3, command.Length);
 
-            var crc = CalcCrc(buff);
-            buff[command.Length + 3] = crc;
+            buff[command.Length + 3] = CalcCrc(buff);
             // The hex text has no separators, so the output uses the same format
             // ConvertHexStringToByteArray reads.
             return BitConverter.ToString(buff).Replace("-", string.Empty);
