@@ -165,9 +165,8 @@ namespace TorleTor
                 var conn = (TCPIPConnection)connection;
                 // The copy goes through the overload that also takes ReadInCompleteTimeOut, so it keeps
                 // the source's value.
-                var newConn = CreateTCPIPConnection(conn.IP, conn.Port, conn.WaitBeforeRead, conn.ReadTimeout,
+                return CreateTCPIPConnection(conn.IP, conn.Port, conn.WaitBeforeRead, conn.ReadTimeout,
                                              conn.WriteTimeout, conn.ReadInCompleteTimeOut, conn.IsProtected, conn.Login, conn.Password, conn.NetworkModuleType);
-                return newConn;
             }
             // Any other connection type gives null, so callers must check the result before use.
             return null;
