@@ -16,8 +16,7 @@ namespace TorleTor
         }
         public BusMMCRecord GetClockMMCRecord()
         {
-            string recordString = base.GetRecord();
-            return BusMMCRecord.TryParse(recordString, out var result) ? result : null;
+            return BusMMCRecord.TryParse(base.GetRecord(), out var result) ? result : null;
         }
     }
 }
