@@ -36,7 +36,7 @@ namespace EFConnectionTools
 
                 if(!string.IsNullOrEmpty(password))
                 {
-                    sqlBuilder.Password = password;                ;
+                    sqlBuilder.Password = password;
                 }
 
                 // Integrated security is set only when both user name and password are empty, so
