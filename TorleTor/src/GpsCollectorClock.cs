@@ -36,7 +36,7 @@ namespace TorleTor
             get
             {
                 // Each record from this device is 23 bytes long.
-                return 23;
+                return GpsClockRecord.Length;
             }
         }
 
