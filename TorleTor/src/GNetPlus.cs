@@ -109,8 +109,7 @@ namespace TorleTor
             if (buffer[1] != SourceAddress)
                 return false;
 
-            var tmpCRC = calcCRC16(buffer, 1, buffer.Length - 2);
-            byte[] crc = BitConverter.GetBytes(tmpCRC);
+            byte[] crc = BitConverter.GetBytes(calcCRC16(buffer, 1, buffer.Length - 2));
 
             // On the wire the CRC is high byte first: crc[1] is the high byte and crc[0] the low
             // byte on little-endian machines.
@@ -137,8 +136,7 @@ namespace TorleTor
             if (buffer[1] != SourceAddress)
                 return false;
 
-            var tmpCRC = calcCRC16(buffer, 1, buffer.Length - 2);
-            byte[] crc = BitConverter.GetBytes(tmpCRC);
+            byte[] crc = BitConverter.GetBytes(calcCRC16(buffer, 1, buffer.Length - 2));
             //order is important, first lower byte then upper byte
           
             if ((buffer[buffer.Length - 2] != crc[1]) || (buffer[buffer.Length - 1] != crc[0]))
@@ -163,7 +161,7 @@ namespace TorleTor
             // on the final single character.
             var res = new byte[command.Length / 2 + 4];
 
-            res[0] = 1;
+            res[0] = SOH;
             res[1] = this.DestinationAddress;
             for (int i = 0; i < command.Length; i = i + 2)
                 res[i / 2 + 2] = Convert.ToByte(command.Substring(i, 2), 16);
@@ -184,15 +182,15 @@ namespace TorleTor
             if (packet == null || packet.Length == 0)
                 throw new ArgumentNullException();
 
-            if (packet[0] == 0x06)
+            if (packet[0] == (byte)GNetPlusResults.Ack)
                 return GNetPlusResults.Ack;
 
-            if (packet[0] == 18)
+            if (packet[0] == (byte)GNetPlusResults.Event)
                 return GNetPlusResults.Event;
 
             // Any first byte other than ACK, Event or NAK, or a NAK that is not exactly 3 bytes,
             // is rejected. The message is the array's type name, not its contents.
-            if (packet[0] != 0x15 || packet.Length != 3)
+            if (packet[0] != (byte)GNetPlusResults.NAck || packet.Length != 3)
                 throw new InvalidRecordException(packet.ToString());
 
             // For a NAK, the third byte holds the status code.
