@@ -354,8 +354,7 @@ namespace TorleTor
 
         public static string BytesToString(byte[] data)
         {
-            var str = System.Text.Encoding.UTF8.GetString(data);
-            return str;
+            return System.Text.Encoding.UTF8.GetString(data);
         }
         public static byte[] StringToBytes(string str)
         {
