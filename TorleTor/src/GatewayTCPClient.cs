@@ -203,9 +203,9 @@ namespace TorleTor
                     Socket s = _socketConnection.Client;
                     // Poll waits 1000 microseconds. A socket that is readable but has no bytes
                     // available means the peer has closed the link.
-                    bool part1 = s.Poll(1000, SelectMode.SelectRead);
-                    bool part2 = (s.Available == 0);
-                    if (part1 && part2)
+                    bool readable = s.Poll(1000, SelectMode.SelectRead);
+                    bool noBytesAvailable = (s.Available == 0);
+                    if (readable && noBytesAvailable)
                         return false;
                     return true;
                 }
@@ -295,11 +295,11 @@ namespace TorleTor
                     // counted.
                     packet.AddRange(BitConverter.GetBytes((ushort)(serialBytes.Length + 1 + 2 + 2 + 4 + 2)));
                     packet.AddRange(serialBytes);
-                    packet.Add(0xF0);
+                    packet.Add((byte)Command.ProgramDevice);
                     // Index 0 marks the start frame. Data frames carry indices 1..totalPackets.
                     packet.AddRange(BitConverter.GetBytes((ushort)0x0000));
                     packet.AddRange(BitConverter.GetBytes((ushort)totalPackets));
-                    packet.AddRange(BitConverter.GetBytes((int)totalDataSize));
+                    packet.AddRange(BitConverter.GetBytes(totalDataSize));
                     packet.AddRange(BitConverter.GetBytes((ushort)crcInFile));
                     // The CRC covers everything after the leading 0x7E and is appended low byte
                     // first.
@@ -312,7 +312,7 @@ namespace TorleTor
                     _waitRecievedResponseHandle?.Reset();
                     SendPacket(BytesToHdlc(packet.Skip(1).Take(packet.Count - 2)));
                     // A timeout alone does not abort the upload. The index check below decides.
-                    var isResponse = _waitRecievedResponseHandle.WaitOne(5000);
+                    _waitRecievedResponseHandle.WaitOne(5000);
 
                     // گزارش پیشرفت برای بسته اول
                     FirmwarePacketProgress?.Invoke(1, totalPackets);
@@ -326,11 +326,8 @@ namespace TorleTor
                     }
 
                     // ارسال بسته‌های داده (با شروع از 1)
-                    ushort currentPacket = 0x00;
                     for (ushort Current_packet_index = 0; Current_packet_index < totalPackets; Current_packet_index++)
                     {
-                        currentPacket = Current_packet_index;
-
                         // For example, with 1000 data bytes, loop index 2 gives startIdx 900 and a
                         // chunk size of 100.
                         int startIdx = Current_packet_index * 450;
@@ -341,10 +338,9 @@ namespace TorleTor
                         packet.AddRange(HexStringToBytes(ConstCommandStr));
                         packet.Add(0x00);
                         // For a full chunk this is 4 + 1 + 2 + 2 + 450 = 459.
-                        int l = serialBytes.Length + 1 + 2 + 2 + currentPacketSize;
-                        packet.AddRange(BitConverter.GetBytes((ushort)l));
+                        packet.AddRange(BitConverter.GetBytes((ushort)(serialBytes.Length + 1 + 2 + 2 + currentPacketSize)));
                         packet.AddRange(serialBytes);
-                        packet.Add(0xF0);
+                        packet.Add((byte)Command.ProgramDevice);
                         // The wire index is one-based, matching the acknowledgement expected
                         // below.
                         packet.AddRange(BitConverter.GetBytes((ushort)(Current_packet_index + 1)));
@@ -354,8 +350,8 @@ namespace TorleTor
                         packet.Add((byte)(crc16 & 0xFF));
                         packet.Add((byte)((crc16 >> 8) & 0xFF));
                         packet.Add(0x7E);
-                        byte[] null_header = packet.Skip(1).Take(packet.Count - 2).ToArray();
-                        byte[] encrypted_data = BytesToHdlc(null_header);
+                        byte[] frameBody = packet.Skip(1).Take(packet.Count - 2).ToArray();
+                        byte[] hdlcFrame = BytesToHdlc(frameBody);
                         const int maxRetries = 3;
                         bool success = false;
 
@@ -364,8 +360,8 @@ namespace TorleTor
                         for (int attempt = 1; attempt <= maxRetries; attempt++)
                         {
                             _waitRecievedResponseHandle?.Reset();
-                            SendPacket(encrypted_data);
-                            isResponse = _waitRecievedResponseHandle.WaitOne(80);
+                            SendPacket(hdlcFrame);
+                            _waitRecievedResponseHandle.WaitOne(80);
 
                             receivedIndex = ProgramDevice_CurrntPacketIndex;
 
@@ -572,7 +568,7 @@ namespace TorleTor
             _currentCommand = command;
             _currentCommandParam = parameters;
             ErrorMessage = string.Empty;
-            byte paramByte = (byte)(parameters == CommandParameters.None ? CommandParameters.None : parameters);
+            byte paramByte = (byte)parameters;
             // The serial is parsed as UInt32 here but as Int32 in the firmware upload. Both
             // produce 4 little-endian bytes.
             var serialBytes = BitConverter.GetBytes(Convert.ToUInt32(_gatewaySerial));
