@@ -116,7 +116,7 @@ namespace TorleTor
             // Marks the port as carrying modem commands while the modem is being driven. The
             // finally block clears it on every exit path, and puts back the caller's read timeout.
             IsInModemCommandMode = true;
-            int lReadTimoutT = ReadTimeout;
+            int savedReadTimeout = ReadTimeout;
             try
             {
                 ReadTimeout = 7000;
@@ -213,13 +213,13 @@ namespace TorleTor
                     Logger.Log(System.Diagnostics.TraceEventType.Verbose, "result C : " + lResult);
                     // The caller's read timeout is restored on both the normal and the exception
                     // path.
-                    ReadTimeout = lReadTimoutT;
+                    ReadTimeout = savedReadTimeout;
                 }
-                catch (Exception El)
+                catch (Exception ex)
                 {
-                    ReadTimeout = lReadTimoutT;
+                    ReadTimeout = savedReadTimeout;
                     Initialized = false;
-                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, "result D : " + lResult + " Exception : " + El.Message);
+                    Logger.Log(System.Diagnostics.TraceEventType.Verbose, "result D : " + lResult + " Exception : " + ex.Message);
                 }
 
                 // Cancellation is checked before the reply text, so a cancel reports "Operation
@@ -270,7 +270,7 @@ namespace TorleTor
             finally
             {
                 IsInModemCommandMode = false;
-                ReadTimeout = lReadTimoutT;
+                ReadTimeout = savedReadTimeout;
             }
         }
 
@@ -311,7 +311,7 @@ namespace TorleTor
 
                 IsOperationCanceled = false;
                 var lResult = string.Empty;
-                var lReadTimoutT = ReadTimeout;
+                var savedReadTimeout = ReadTimeout;
                 ReadTimeout = 1000;
                 try
                 {
@@ -329,11 +329,11 @@ namespace TorleTor
                         if (lResult.IndexOf("\r\n") >= 0)
                             break;
                     }
-                    ReadTimeout = lReadTimoutT;
+                    ReadTimeout = savedReadTimeout;
                 }
                 catch
                 {
-                    ReadTimeout = lReadTimoutT;
+                    ReadTimeout = savedReadTimeout;
                     Initialized = false;
                 }
 
