@@ -440,7 +440,6 @@ namespace TorleTor
 
         private void SerialPortOnErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
-            var errorCode = e;
             if (_serialPort != null)
             {
                 // Removing before adding keeps the handler attached exactly once.
@@ -495,15 +494,14 @@ namespace TorleTor
                 lockTaken = Monitor.TryEnter(_recieveDataListLock, LockTimeout);
                 if (lockTaken)
                 {
-                    // ReSharper disable once LocalVariableHidesMember
-                    var _readBuffer = new byte[_serialPort.BytesToRead];
-                    _serialPort.Read(_readBuffer, 0, _readBuffer.Length);
+                    var received = new byte[_serialPort.BytesToRead];
+                    _serialPort.Read(received, 0, received.Length);
                     // Reads of any length other than 15 bytes are discarded without logging.
-                    if (_readBuffer.Length != 15) return;
+                    if (received.Length != 15) return;
                     var gNetPlus = new GNetPlus(0, 0X1);
-                    if (gNetPlus.DecodePacketOnlineEnCoder(ref _readBuffer))
+                    if (gNetPlus.DecodePacketOnlineEnCoder(ref received))
                     {
-                        var result = System.Text.Encoding.ASCII.GetString(_readBuffer);
+                        var result = System.Text.Encoding.ASCII.GetString(received);
                         result = result.TrimEnd(new[] { '\0' });
                         if (!String.IsNullOrEmpty(result))
                             GetRecordRaised?.Invoke(this,
