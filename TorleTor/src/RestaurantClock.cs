@@ -87,14 +87,14 @@ namespace TorleTor
             StringBuilder line = new StringBuilder(40); // default length
 
             line.Append(reserveData.CardNo.PadLeft(8, '0'));
-            int x = 0;
-            x |= (reserveData.HasMeal1Access) ? 1 : 0;
-            x |= (reserveData.HasMeal2Access) ? 2 : 0;
-            x |= (reserveData.HasMeal3Access) ? 4 : 0;
-            x |= (reserveData.HasMeal4Access) ? 8 : 0;
-            x |= (reserveData.HasMeal5Access) ? 16 : 0;
+            int mask = 0;
+            mask |= (reserveData.HasMeal1Access) ? 1 : 0;
+            mask |= (reserveData.HasMeal2Access) ? 2 : 0;
+            mask |= (reserveData.HasMeal3Access) ? 4 : 0;
+            mask |= (reserveData.HasMeal4Access) ? 8 : 0;
+            mask |= (reserveData.HasMeal5Access) ? 16 : 0;
             // Meal access bits are 1 to 16 for meals 1 to 5, so Meal1 plus Meal3 gives 05.
-            line.Append(string.Format("{0:X2}", x).ToUpper());
+            line.Append(string.Format("{0:X2}", mask).ToUpper());
             // MaxRepeatCount above 255 would give more than two digits and shift the rest of the
             // record.
             line.Append(string.Format("{0:X2}", reserveData.MaxRepeatCount).ToUpper());
@@ -102,27 +102,27 @@ namespace TorleTor
             for (int i = 0; i < 7; i++)
             {
                 DayOfWeek dayOfWeek = GetDayOfWeek(i);
-                x = 0;
+                mask = 0;
                 // Per-meal byte: 0x80 limit repeat, 0x40 allow reserve, 0x20 dessert 2, 0x10
                 // dessert 1, low bits food 1, 2 or 3; Food2 with dessert 1 gives 12.
-                x |= reserveData[dayOfWeek].Meal1.LimitCardRepeat ? 0x0080 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal1.AllowReserve ? 0x0040 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal1.Dessert2Reserved ? 0x0020 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal1.Dessert1Reserved ? 0x0010 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal1.ReservedFood == ReservedFood.Food3 ? 0x0004 : 0;
-                x |= reserveData[dayOfWeek].Meal1.ReservedFood == ReservedFood.Food2 ? 0x0002 : 0;
-                x |= reserveData[dayOfWeek].Meal1.ReservedFood == ReservedFood.Food1 ? 0x0001 : 0;
-                line.Append(string.Format("{0:X2}", x).ToUpper());
+                mask |= reserveData[dayOfWeek].Meal1.LimitCardRepeat ? 0x0080 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal1.AllowReserve ? 0x0040 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal1.Dessert2Reserved ? 0x0020 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal1.Dessert1Reserved ? 0x0010 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal1.ReservedFood == ReservedFood.Food3 ? 0x0004 : 0;
+                mask |= reserveData[dayOfWeek].Meal1.ReservedFood == ReservedFood.Food2 ? 0x0002 : 0;
+                mask |= reserveData[dayOfWeek].Meal1.ReservedFood == ReservedFood.Food1 ? 0x0001 : 0;
+                line.Append(string.Format("{0:X2}", mask).ToUpper());
 
-                x = 0;
-                x |= reserveData[dayOfWeek].Meal2.LimitCardRepeat ? 0x0080 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal2.AllowReserve ? 0x0040 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal2.Dessert2Reserved ? 0x0020 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal2.Dessert1Reserved ? 0x0010 : 0x0000;
-                x |= reserveData[dayOfWeek].Meal2.ReservedFood == ReservedFood.Food3 ? 0x0004 : 0;
-                x |= reserveData[dayOfWeek].Meal2.ReservedFood == ReservedFood.Food2 ? 0x0002 : 0;
-                x |= reserveData[dayOfWeek].Meal2.ReservedFood == ReservedFood.Food1 ? 0x0001 : 0;
-                line.Append(string.Format("{0:X2}", x).ToUpper());
+                mask = 0;
+                mask |= reserveData[dayOfWeek].Meal2.LimitCardRepeat ? 0x0080 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal2.AllowReserve ? 0x0040 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal2.Dessert2Reserved ? 0x0020 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal2.Dessert1Reserved ? 0x0010 : 0x0000;
+                mask |= reserveData[dayOfWeek].Meal2.ReservedFood == ReservedFood.Food3 ? 0x0004 : 0;
+                mask |= reserveData[dayOfWeek].Meal2.ReservedFood == ReservedFood.Food2 ? 0x0002 : 0;
+                mask |= reserveData[dayOfWeek].Meal2.ReservedFood == ReservedFood.Food1 ? 0x0001 : 0;
+                line.Append(string.Format("{0:X2}", mask).ToUpper());
             }
 
             return line.ToString();
@@ -138,11 +138,11 @@ namespace TorleTor
             if (validList.Count == 0)
                 return true;
 
-            var databaseList = new List<RestaurantValidList>();
+            var validCards = new List<RestaurantValidList>();
             foreach (var strCardNo in validList) 
-                databaseList.Add(new RestaurantValidList(strCardNo));
+                validCards.Add(new RestaurantValidList(strCardNo));
 
-            return SendValidCards(databaseList);
+            return SendValidCards(validCards);
         }
 
         public bool SendValidCards(List<RestaurantValidList> validList)
@@ -155,16 +155,16 @@ namespace TorleTor
             var list = new List<string>(validList.Count);
             foreach (var personRestaurant in validList)
             {
-                int x = 0;
-                x |= (personRestaurant.HasMeal1Access) ? 1 : 0;
-                x |= (personRestaurant.HasMeal2Access) ? 2 : 0;
-                x |= (personRestaurant.HasMeal3Access) ? 4 : 0;
-                x |= (personRestaurant.HasMeal4Access) ? 8 : 0;
-                x |= (personRestaurant.HasMeal5Access) ? 16 : 0;
+                int mealAccessMask = 0;
+                mealAccessMask |= (personRestaurant.HasMeal1Access) ? 1 : 0;
+                mealAccessMask |= (personRestaurant.HasMeal2Access) ? 2 : 0;
+                mealAccessMask |= (personRestaurant.HasMeal3Access) ? 4 : 0;
+                mealAccessMask |= (personRestaurant.HasMeal4Access) ? 8 : 0;
+                mealAccessMask |= (personRestaurant.HasMeal5Access) ? 16 : 0;
 
                 // Each entry is the 8-digit card number followed by the two-hex-digit meal access
                 // mask.
-                list.Add(personRestaurant.CardNo.PadLeft(8, '0') + string.Format("{0:X2}", x).ToUpper());
+                list.Add(personRestaurant.CardNo.PadLeft(8, '0') + string.Format("{0:X2}", mealAccessMask).ToUpper());
             }
 
             return base.SendValidCards(list);
@@ -177,8 +177,7 @@ namespace TorleTor
                 return false;
 
             Logger.Log(TraceEventType.Verbose, "Successfully transport clock to 'recieving Day Meals Data' in SendDayMealsData method,RestaurantClock class");
-            string t = "RF:" + PrepareString(restaurantDayMealsData.CompanyName, 29);
-            if (!_connection.SendCommandAndCheckResult(t, "OK"))
+            if (!_connection.SendCommandAndCheckResult("RF:" + PrepareString(restaurantDayMealsData.CompanyName, 29), "OK"))
                 return false;
 
             Logger.Log(TraceEventType.Verbose, "Successfully Send CompanyName in SendDayMealsData method,RestaurantClock class");
