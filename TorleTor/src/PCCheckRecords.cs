@@ -29,7 +29,7 @@ namespace TorleTor
         /// </summary>
         public List<PCCheckRecord> GetRecords(int trtAddress)
         {
-            var returnAray = new List<PCCheckRecord>();
+            var result = new List<PCCheckRecord>();
             // Walking backwards keeps RemoveAt from shifting records not yet visited, so the
             // result comes out in reverse storage order.
             lock (_recordsLock)
@@ -37,7 +37,7 @@ namespace TorleTor
                     if (_records[i].TRTAddress == trtAddress)
                     {
                         // Add record to return array.
-                        returnAray.Add(_records[i]);
+                        result.Add(_records[i]);
 
                         // Remove record from storage
                         _records.RemoveAt(i);
@@ -45,7 +45,7 @@ namespace TorleTor
 
             // Records are removed as they are returned, so each one is handed out at most once; an
             // unknown address yields an empty list.
-            return returnAray;
+            return result;
         }
     }
 }
