@@ -290,10 +290,10 @@ namespace PosToPc
             totalFeeNode.InnerText = TotalFee.Replace(",", string.Empty).Trim();
             rootNode.AppendChild(totalFeeNode);
 
-            XmlElement submitChangesNode = doc.CreateElement("PrgVer");
+            XmlElement prgVerNode = doc.CreateElement("PrgVer");
             // Sends this assembly's version to the terminal as PrgVer.
-            submitChangesNode.InnerText = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            rootNode.AppendChild(submitChangesNode);
+            prgVerNode.InnerText = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            rootNode.AppendChild(prgVerNode);
 
             return doc.OuterXml;
         }
