@@ -1014,7 +1014,7 @@ namespace TorleTor
                 if (dataPayload == null || dataPayload.Length != 2)
                     throw ExceptionHelper("*** EnrollByScan  -> No response Or Invalid packet lenght ***");
                 //EnrolledId is out put for Enroll , valid for Success only
-                if (dataPayload[0] == 0x01)
+                if (dataPayload[0] == (byte)HdlcGaudE3Results.Success)
                     enrolledId = Convert.ToInt32(dataPayload[1]);
                 return FindEnumValue(dataPayload[0]);
             }
