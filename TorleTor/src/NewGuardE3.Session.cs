@@ -166,9 +166,7 @@ namespace TorleTor
                 return false;
             // Poll returns true for a readable socket. If it is readable but has 0 bytes
             // available, the peer has closed the connection.
-            var connected = !(socket.Poll(1, SelectMode.SelectRead) && socket.Available == 0);
-            // Connection is closed...
-            return connected;
+            return !(socket.Poll(1, SelectMode.SelectRead) && socket.Available == 0);
         }
 
         /// <summary>
@@ -205,10 +203,6 @@ namespace TorleTor
                         Hdlc.GetSessionRequestPacket(Convert.ToByte(IsOnlineDumping ? _sourceAddress : _originalSourceAddress),Convert.ToByte(_guardId), EncryptionMode.None, _guardSerial, _guardId)
                             : Hdlc.GetSessionRequestPacket(Convert.ToByte(IsOnlineDumping ? _sourceAddress : _originalSourceAddress), Convert.ToByte(_destinationAddress), EncryptionMode.None);
                 var executeLoop = false;
-                // Each pass sleeps for GuardE3FingerDetectionDurationBySecond in the GuardE3 loop,
-                // so the value is scaled from it. For a duration of 20 it is floor(60000 / 30) + 5
-                // = 2005. The result is only assigned and is not read again in this method.
-                var waitTime = (int)Math.Floor(60000 * 1.0 / (GuardE3FingerDetectionDurationBySecond + 10)) + 5;
                 // USB starts at 0, TCP starts at 1. The index is also the inner repeat count
                 // handed to ExecuteGuardE3ConnectionLoop, and TryReceivePacket compares it with
                 // _retryCountConnect to spot the last attempt, where it throws instead of
