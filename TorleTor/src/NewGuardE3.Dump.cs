@@ -190,8 +190,7 @@ namespace TorleTor
                         if (eventType == NewGuardE3EventType.Record)
                         {
                             // Fixed to GuardE3
-                            var recordBytes = eventBytes;
-                            result.Add(ProccessRecordData(recordBytes));
+                            result.Add(ProccessRecordData(eventBytes));
                         }
                         else if (eventType != NewGuardE3EventType.Empty)
                             badRecords.Add(eventBytes);
@@ -435,8 +434,7 @@ namespace TorleTor
                             if (eventType == NewGuardE3EventType.Record)
                             {
                                 // Fixed to GuardE3
-                                var recordBytes = eventBytes;
-                                records.Add(ProccessRecordData(recordBytes));
+                                records.Add(ProccessRecordData(eventBytes));
                             }
                             else if (eventType != NewGuardE3EventType.Empty)
                                 badRecords.Add(eventBytes);
@@ -509,7 +507,6 @@ namespace TorleTor
                     count = MaxPointer - startIndex;
 
                 var startReadIndex = startIndex;
-                var countRead = count;
                 byte[] frame = new byte[0];
 
                 while (count > 0)
@@ -548,8 +545,7 @@ namespace TorleTor
                             eventType == NewGuardE3EventType.Impact)
                         {
                             // Fixed to GuardE3.
-                            var recordBytes = eventBytes;
-                            records.Add(ProccessRecordData(recordBytes));
+                            records.Add(ProccessRecordData(eventBytes));
 
                             countReadedRecords = countReadedRecords + 1;
                         }
@@ -626,7 +622,6 @@ namespace TorleTor
                     count = MaxPointer - startIndex;
 
                 var startReadIndex = startIndex;
-                var countRead = count;
 
                 while (count > 0)
                 {
@@ -661,8 +656,7 @@ namespace TorleTor
                             eventType == NewGuardE3EventType.Impact)
                         {
                             // Fixed to GuardE3.
-                            var recordBytes = eventBytes;
-                            records.Add(ProccessRecordData(recordBytes));
+                            records.Add(ProccessRecordData(eventBytes));
 
                             countReadedRecords = countReadedRecords + 1;
                         }
@@ -757,8 +751,7 @@ namespace TorleTor
 
                         if (GetEventType(eventBytes) == NewGuardE3EventType.Record)
                         {
-                            var recordBytes = eventBytes;
-                            records.Add(ProccessRecordDataE2(recordBytes));
+                            records.Add(ProccessRecordDataE2(eventBytes));
 
                             countReadedRecords = countReadedRecords + 1;
                         }
@@ -817,7 +810,6 @@ namespace TorleTor
                     count = MaxPointer - startIndex;
 
                 var startReadIndex = startIndex;
-                var countRead = count;
 
                 while (count >0)
                 {
@@ -850,8 +842,7 @@ namespace TorleTor
                         if (eventType == NewGuardE3EventType.Record)
                         {
                             // Fixed to GuardE3.
-                            var recordBytes = eventBytes;
-                            records.Add(ProccessRecordData(recordBytes));
+                            records.Add(ProccessRecordData(eventBytes));
 
                             countReadedRecords = countReadedRecords + 1;
                         }
@@ -1080,13 +1071,11 @@ namespace TorleTor
                 {
                     resultList.Add(Convert.ToByte(item, 16));
                 }
-                catch (FormatException e)
+                catch (FormatException)
                 {
-                    var message = e.Message;
                 }
             }
-            var result = resultList.ToArray();
-            return result;
+            return resultList.ToArray();
         }
 
         private void Log(string text)
