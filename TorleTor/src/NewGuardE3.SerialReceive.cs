@@ -172,24 +172,24 @@ namespace TorleTor
                 var length = IsBasedOnUSB ? _serialPort.BytesToRead : RecvBuffer.Length;
                 if (length > 0)
                 {
-                    var bytes3 = new byte[length];
+                    var received = new byte[length];
                     if (IsBasedOnUSB)
-                        _serialPort.Read(bytes3, 0, bytes3.Length);
+                        _serialPort.Read(received, 0, received.Length);
                     else
                     
-                        Buffer.BlockCopy(RecvBuffer, 0, bytes3, 0, RecvBuffer.Length);
+                        Buffer.BlockCopy(RecvBuffer, 0, received, 0, RecvBuffer.Length);
 
-                    Logger.Log(TraceEventType.Verbose, "Byte Recieved: " + CreatePacketLogString(bytes3));
-                    AppendToStorage(bytes3);
+                    Logger.Log(TraceEventType.Verbose, "Byte Recieved: " + CreatePacketLogString(received));
+                    AppendToStorage(received);
 
-                    var list1 = SplitBytes(_recievedBytesStorage, 0x7E);
-                    if (list1 == null)
+                    var frames = SplitBytes(_recievedBytesStorage, 0x7E);
+                    if (frames == null)
                     {
                         Log("1_1_ProcessSerialData");
                         return;
                     }
 
-                    foreach (var item in list1)
+                    foreach (var item in frames)
                     {
                         var packetBytes = HdlcPacket.HdlcToBytes(item, 0, item.Length);
 
@@ -260,7 +260,6 @@ namespace TorleTor
             }
             catch (Exception ex)
             {
-                var f = ex.Message;
                 Logger.Log(System.Diagnostics.TraceEventType.Error, "ProcessSerialData()->" + Environment.NewLine + ex.Message);
             }
         }
@@ -289,14 +288,14 @@ namespace TorleTor
                     Logger.Log(TraceEventType.Verbose, "Byte Recieved: " + CreatePacketLogString(bytes));
                     AppendToStorage(bytes);
 
-                    var list1 = SplitBytes(_recievedBytesStorage, 0x7E);
-                    if (list1 == null)
+                    var frames = SplitBytes(_recievedBytesStorage, 0x7E);
+                    if (frames == null)
                     {
                         Log("1_1_ProcessSerialData");
                         return;
                     }
 
-                    foreach (var item in list1)
+                    foreach (var item in frames)
                     {
                         var packetBytes = HdlcPacket.HdlcToBytes(item, 0, item.Length);
 
@@ -359,7 +358,6 @@ namespace TorleTor
             }
             catch (Exception ex)
             {
-                var f = ex.Message;
                 Logger.Log(System.Diagnostics.TraceEventType.Error, "ProcessSerialData()->" + Environment.NewLine + ex.Message);
             }
         }
@@ -435,8 +433,8 @@ namespace TorleTor
                     _recievedBytesStorage = new byte[cleanedData.Length];
                     Array.Copy(cleanedData, _recievedBytesStorage, cleanedData.Length);
 
-                    var list1 = SplitBytes(_recievedBytesStorage, 0x7E);
-                    if (list1 == null || list1.Count == 0)
+                    var frames = SplitBytes(_recievedBytesStorage, 0x7E);
+                    if (frames == null || frames.Count == 0)
                     {
                         // The CRC bytes taken from this read are cleared when no frame could be
                         // split out, so they do not carry over to a later read.
@@ -446,7 +444,7 @@ namespace TorleTor
                         return;
                     }
 
-                    foreach (var item in list1)
+                    foreach (var item in frames)
                     {
                         var packetBytes = HdlcPacket.HdlcToBytes(item, 0, item.Length);
 
@@ -520,7 +518,6 @@ namespace TorleTor
             }
             catch (Exception ex)
             {
-                var f = ex.Message;
                 Logger.Log(TraceEventType.Error, "ProcessSerialData()->" + Environment.NewLine + ex.Message);
             }
         }
@@ -559,7 +556,6 @@ namespace TorleTor
             }
             catch (Exception exception)
             {
-                var ee = exception.Message;
                 Logger.Log(TraceEventType.Error, "AppendToStorage()->" + Environment.NewLine + exception.Message);
             }
         }
@@ -580,8 +576,7 @@ namespace TorleTor
                 if (System.IO.File.Exists(packetFileName))
                 {
                     var hexString = System.IO.File.ReadAllText(packetFileName); //در این فایل بسته های دانلود آنلاین هست
-                    var hexDataBytes = ParseHexData(hexString);
-                    _recievedBytesStorage = hexDataBytes;
+                    _recievedBytesStorage = ParseHexData(hexString);
                 }
             }
             else
@@ -589,8 +584,7 @@ namespace TorleTor
                 if (System.IO.File.Exists(packetCFileName))
                 {
                     var hexString = System.IO.File.ReadAllText(packetCFileName); //در این فایل بسته کامند هست
-                    var hexDataBytes = ParseHexData(hexString);
-                    _recievedBytesStorage = hexDataBytes;
+                    _recievedBytesStorage = ParseHexData(hexString);
                 }
             }
         }
@@ -641,11 +635,11 @@ namespace TorleTor
                 }
                 if (list.Count > 1)
                 {
-                    var i1 = list[0];
-                    var i2 = list[1];
-                    var cuontLength = i2 - i1 + 1;
-                    var bytes = new byte[cuontLength];
-                    Buffer.BlockCopy(_recievedBytesStorage, i1, bytes, 0, cuontLength);
+                    var frameStart = list[0];
+                    var frameEnd = list[1];
+                    var frameLength = frameEnd - frameStart + 1;
+                    var bytes = new byte[frameLength];
+                    Buffer.BlockCopy(_recievedBytesStorage, frameStart, bytes, 0, frameLength);
 
                     // A frame is kept only in command mode and only when it has more than 3 bytes.
                     // In every other case storage is zeroed, its length stays the same, and false
@@ -662,9 +656,8 @@ namespace TorleTor
                 Array.Clear(_recievedBytesStorage, 0, _recievedBytesStorage.Length);
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var f = e.Message;
             }
 
             return false;
@@ -702,15 +695,15 @@ namespace TorleTor
                     {
                         var bytes = new byte[compareArray.Length];
                         Array.Copy(recieved, startIndex, bytes, 0, bytes.Length);
-                        var flag = true;
+                        var matches = true;
                         for (var i = 0; i < bytes.Length; i++)
                         {
                             if (compareArray[i] == bytes[i]) continue;
 
-                            flag = false;
+                            matches = false;
                             break;
                         }
-                        if (!flag) continue;
+                        if (!matches) continue;
 
                         result = recieved;
                         _recieveDataList.Remove(recieved);
