@@ -276,7 +276,7 @@ namespace TorleTor {
 
                     // ===== Pull response from internal receive list =====
                     if (_recieveDataList.Count > 0) {
-                        byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 && command[0] == 0x20);
+                        byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 && command[0] == (byte)CommandId.GetRecord);
                         if (rawPacket != null) {
                             HdlcPacket parsedPacket;
                             if (TryParse(rawPacket, 0, rawPacket.Length, out parsedPacket)) {
@@ -300,8 +300,7 @@ namespace TorleTor {
 
                     if (attempt < retryCountForSend - 1) {
                         // insert between-attempt wait for folks to receive properly
-                        int between = IsOnlineDumping ? sleepBetweenGetResult : ResultBufferSize;
-                        Thread.Sleep(between);
+                        Thread.Sleep(IsOnlineDumping ? sleepBetweenGetResult : ResultBufferSize);
                     }
                 }
                 catch (Exception ex) {
@@ -336,7 +335,7 @@ namespace TorleTor {
             }
             else {
                 // fallback to the original logic for serial/fake devices
-                if (command != null && command.Length > 0 && command[0] == 0x22) {
+                if (command != null && command.Length > 0 && command[0] == (byte)CommandId.BulkGetEvent) {
                     return SendCommandAndGetHdlcResultOld(command, out data, clearRecieveDataList, retryCountForSend, retryCountForGetHdlcPacket, sleepBetweenGetResult, sendOnce);
                 }
                 int timeoutMs = IsInUpdateFirmwareMode ? 2000 : 15000;
@@ -371,7 +370,7 @@ namespace TorleTor {
                             _responseReceivedEvent?.WaitOne(timeoutMs);
 
                         if (_recieveDataList.Count > 0) {
-                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 && command[0] == 0x20);
+                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 && command[0] == (byte)CommandId.GetRecord);
                             if (rawPacket != null) {
                                 HdlcPacket parsedPacket;
                                 if (TryParse(rawPacket, 0, rawPacket.Length, out parsedPacket)) {
@@ -500,7 +499,7 @@ namespace TorleTor {
                     if (_recieveDataList.Count > 0) {
                         // With sendOnce, no wait happens at all. Only data that is already in the
                         // list is parsed.
-                        byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == 0x20 : false);
+                        byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == (byte)CommandId.GetRecord : false);
                         if (rawPacket != null) {
                             HdlcPacket parsedPacket;
                             if (TryParse(rawPacket, 0, rawPacket.Length, out parsedPacket)) {
@@ -578,7 +577,7 @@ namespace TorleTor {
                         if (!sendOnce && sendAttempt > 0 && !IsCanceled) _responseReceivedEvent?.WaitOne(timeoutMs);
 
                         if (_recieveDataList.Count > 0) {
-                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == 0x20 : false);
+                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == (byte)CommandId.GetRecord : false);
                             HdlcPacket packet;
                             if (rawPacket != null && TryParse(rawPacket, 0, rawPacket.Length, out packet)) {
                                 packet.IsRepeater = IsRepeater;
@@ -591,7 +590,7 @@ namespace TorleTor {
                                 }
                                 // Online dump replies to 0x20 are decoded with the guard serial,
                                 // guard id and receiver serial, and they update _packetGuardId.
-                                if (command[0] == 0x20 && IsOnlineDumping) {
+                                if (command[0] == (byte)CommandId.GetRecord && IsOnlineDumping) {
                                     var out4Bytes = new byte[4];
                                     data = packet.GetData(_guardSerial, _guardId, RecieverSerial, out out4Bytes);
                                     _packetGuardId = packet.PacketGuardId;
@@ -600,13 +599,13 @@ namespace TorleTor {
                                 else {
                                     // Commands 0x23 and 0x24 during online dumping decode with the
                                     // receiver serial instead of the guard serial.
-                                    var id = (command[0] == 0x23 || command[0] == 0x24) && IsOnlineDumping ?
+                                    var serial = (command[0] == 0x23 || command[0] == 0x24) && IsOnlineDumping ?
                                                   RecieverSerial : _guardSerial;
                                     // Command 0x13 sets the guard id from its second byte before
                                     // the reply is decoded, so the new id is already in use here.
                                     if (command != null && command.Length > 2 && command[0] == 0x13)
                                         _guardId = command[1];
-                                    data = packet.GetData(id, _guardId, isPass);
+                                    data = packet.GetData(serial, _guardId, isPass);
 
 
                                 }
@@ -672,7 +671,7 @@ namespace TorleTor {
                     // empty list costs only 1 ms before the next read.
                     for (int k = 0; k < retryCountForGetHdlcPacket; k++) {
                         if (_recieveDataList.Count > 0) {
-                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == 0x20 : false);
+                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == (byte)CommandId.GetRecord : false);
                             HdlcPacket packet;
                             if (rawPacket != null && TryParse(rawPacket, 0, rawPacket.Length, out packet)) {
                                 if (!HasSerialBasedPacketGaurdE3)
@@ -699,7 +698,7 @@ namespace TorleTor {
         /// During GuardE3 online dumping, command 0x20 is not sent. Its data arrives unrequested,
         /// so only received data is read.
         /// </summary>
-        private bool ShouldSkipSendCommand(byte[] command) => IsGuardE3 && IsOnlineDumping && command[0] == 0x20;
+        private bool ShouldSkipSendCommand(byte[] command) => IsGuardE3 && IsOnlineDumping && command[0] == (byte)CommandId.GetRecord;
 
         private HdlcPacket SendCommandAndGetHdlcResultMain(byte[] command, out byte[] data,
             bool clearRecieveDataList, int retryCountForSend = 1,
@@ -715,7 +714,7 @@ namespace TorleTor {
 
                     // Same rule as ShouldSkipSendCommand: GuardE3 online dump command 0x20 is
                     // never sent here, only awaited.
-                    if (!IsGuardE3 || !IsOnlineDumping || command[0] != 0x20) {
+                    if (!IsGuardE3 || !IsOnlineDumping || command[0] != (byte)CommandId.GetRecord) {
                         SendCommand(command, clearRecieveDataList);
                         sendAttempt++;
                     }
@@ -727,7 +726,7 @@ namespace TorleTor {
                     for (int k = 0; k < retryCountForGetHdlcPacket; k++) {
                         Thread.Sleep(sleepBetweenGetResult);
                         if (_recieveDataList.Count > 0) {
-                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == 0x20 : false);
+                            byte[] rawPacket = GetFirstRecievedPacket(IsGuardE3 ? command[0] == (byte)CommandId.GetRecord : false);
                             HdlcPacket packet;
                             if (rawPacket != null && TryParse(rawPacket, 0, rawPacket.Length, out packet)) {
                                 data = packet.GetData(_guardSerial, (byte)_destinationAddress, false);
@@ -845,8 +844,8 @@ namespace TorleTor {
                 // On GuardE3 models only the lowest bit of byte 4 counts. For example, 0x05
                 // becomes "00000101", its last character is '1', and the event is Record. So these
                 // models can only yield Impact or Record.
-                string out4Bytes = Convert.ToString(input[4], 2).PadLeft(8, '0');
-                value = Convert.ToByte(out4Bytes[7].ToString());
+                string bits = Convert.ToString(input[4], 2).PadLeft(8, '0');
+                value = Convert.ToByte(bits[7].ToString());
             }
             switch (isGuarde3 ? value : input[4]) {
                 case 0x00:
@@ -925,14 +924,14 @@ namespace TorleTor {
                 // The first 256 bytes are a text header and the rest is the payload that the
                 // checksum covers. For example, a 1280-byte file gives a 1024-byte payload.
                 byte[] dataFile = new byte[inputFile.Length - 256];
-                Byte[] tmpByte = new byte[256];
-                Array.Copy(inputFile, tmpByte, 256);
+                Byte[] header = new byte[256];
+                Array.Copy(inputFile, header, 256);
                 Array.Copy(inputFile, 256, dataFile, 0, inputFile.Length - 256);
 
                 // The header is decoded as Windows-1252 and split on '-'. Field 0 must be the
                 // expected tag, field 3 the model name (case-insensitive) and field 4 the checksum
                 // written in decimal.
-                string[] values = System.Text.Encoding.GetEncoding(1252).GetString(tmpByte).Split('-');
+                string[] values = System.Text.Encoding.GetEncoding(1252).GetString(header).Split('-');
 
                 if (values[0].Equals("Dorvinex"))
                 {
@@ -942,11 +941,11 @@ namespace TorleTor {
                         // fewer than five fields, or a non-numeric checksum, throws, which
                         // disconnects and rethrows instead of returning false.
                         string crc = values[4].Replace("*", string.Empty).Replace(" ", string.Empty);
-                        int cc = Convert.ToInt32(crc);
+                        int crcInHeader = Convert.ToInt32(crc);
                         // The file is valid only when the CRC-16 of the payload equals the header
                         // value exactly.
-                        ushort cd = CreateCrc16(dataFile, 0, dataFile.Length);
-                        if (cd == cc)
+                        ushort crcOfData = CreateCrc16(dataFile, 0, dataFile.Length);
+                        if (crcOfData == crcInHeader)
                             return true;
                     }
                 }
@@ -975,20 +974,20 @@ namespace TorleTor {
                 // payload is handed back. dataFile is always assigned before anything can throw,
                 // so callers get an empty array on a short file.
                 dataFile = new byte[inputFile.Length - 256];
-                Byte[] tmpByte = new byte[256];
-                Array.Copy(inputFile, tmpByte, 256);
+                Byte[] header = new byte[256];
+                Array.Copy(inputFile, header, 256);
                 Array.Copy(inputFile, 256, dataFile, 0, inputFile.Length - 256);
 
-                string[] values = System.Text.Encoding.GetEncoding(1252).GetString(tmpByte).Split('-');
+                string[] values = System.Text.Encoding.GetEncoding(1252).GetString(header).Split('-');
 
                 if (values[0].Equals("Dorvinex"))
                 {
                     if ((values[3].ToUpper().Equals("REPEATER") || values[3].ToUpper().Equals("NEWGUARDE3") || values[3].ToUpper().Equals("GUARDE3") || values[3].ToUpper().Equals("GUARDE2") || values[3].ToUpper().Equals("GATEWAY")))
                     {
                         string crc = values[4].Replace("*", string.Empty).Replace(" ", string.Empty);
-                        int cc = Convert.ToInt32(crc);
-                        ushort cd = CreateCrc16(dataFile, 0, dataFile.Length);
-                        if (cd == cc)
+                        int crcInHeader = Convert.ToInt32(crc);
+                        ushort crcOfData = CreateCrc16(dataFile, 0, dataFile.Length);
+                        if (crcOfData == crcInHeader)
                             return true;
                     }
                 }
