@@ -292,7 +292,7 @@ namespace TorleTor
         /// wait is the larger of _timeout and ReadTimeout. For example, _timeout 500 with
         /// ReadTimeout 3000 waits up to 3000 ms.
         /// </summary>
-        private bool WaitForResult(int timeoutSecond = ((int)(ResultBufferSize / 10)))
+        private bool WaitForResult(int timeoutSecond = ResultBufferSize / 10)
         {
             var stopWatch = new Stopwatch();
             stopWatch.Start();
@@ -378,26 +378,26 @@ namespace TorleTor
             highByte = string.Empty;
             lowByte = string.Empty;
 
-            ushort crc1 = 0xFFFF;
+            ushort crc = 0xFFFF;
 
             for (var index = offset; index < count; index++)
             {
-                crc1 ^= buffer[index];
+                crc ^= buffer[index];
                 for (var i = 0; i < 8; i++)
                 {
-                    var flag = crc1;
-                    crc1 >>= 1;
+                    var flag = crc;
+                    crc >>= 1;
                     if ((flag & 1) != 0)
-                        crc1 ^= 0xA001;
+                        crc ^= 0xA001;
 
                 }
             }
             // PadLeft keeps single-digit values two characters wide; for example 0x0A becomes
             // "0A".
-            lowByte = ((crc1 >> 8) & 0xFF).ToString("X").PadLeft(2, '0');
-            highByte = (crc1 & 0xFF).ToString("X").PadLeft(2, '0');
+            lowByte = ((crc >> 8) & 0xFF).ToString("X").PadLeft(2, '0');
+            highByte = (crc & 0xFF).ToString("X").PadLeft(2, '0');
 
-            return crc1;
+            return crc;
         }
 
         private void ConnectToServer(IPAddress addr, SocketType sockType, System.Net.Sockets.ProtocolType sockProtocol)
@@ -489,7 +489,7 @@ namespace TorleTor
             byte[] serialNumberBytes = BitConverter.GetBytes(Convert.ToUInt32(RecieverSerial));
 
             // Dužina paketa: 1 (tip) + 4 (serial) + 1 (sequence)
-            int serialLength = 1 + serialNumberBytes.Length + 1;
+            int payloadLength = 1 + serialNumberBytes.Length + 1;
 
             // BitConverter writes the serial in machine byte order, which is little-endian on
             // Windows x86/x64, so serial 1 is sent as 01 00 00 00.
@@ -503,8 +503,8 @@ namespace TorleTor
             packet.Add(0x00);
 
             // Dužina paketa na 2B little-endian
-            packet.Add((byte)(serialLength & 0xFF));
-            packet.Add((byte)((serialLength >> 8) & 0xFF));
+            packet.Add((byte)(payloadLength & 0xFF));
+            packet.Add((byte)((payloadLength >> 8) & 0xFF));
 
             // Payload
             packet.AddRange(serialNumberBytes);         // 4B serijske
@@ -595,12 +595,12 @@ namespace TorleTor
             if (!HasHeartBeat || IsCanceled || !_readyToWork || _clientSocket == null || !_clientSocket.Connected)
                 return;
 
-            var lr = _lastReceiveUtc;
-            if (lr != DateTime.MinValue)
+            var lastReceive = _lastReceiveUtc;
+            if (lastReceive != DateTime.MinValue)
             {
                 // The msSince >= 0 check ignores the skip when the clock has moved backwards since
                 // the last receive.
-                var msSince = (int)(DateTime.UtcNow - lr).TotalMilliseconds;
+                var msSince = (int)(DateTime.UtcNow - lastReceive).TotalMilliseconds;
                 if (msSince >= 0 && msSince < _skipHeartbeatIfRecentMs)
                 {
                     Logger.Log(TraceEventType.Verbose, $"KeepAlive skipped: last receive {msSince}ms ago.");
@@ -883,16 +883,16 @@ namespace TorleTor
         {
             if (input.Length < 8) return GuardE2EventType.Invalid;
 
-            byte facialDataFlag = 0;
+            byte lowBit = 0;
             if (Helper.AllTrim(DevModel.ToLower()).Contains("guarde3"))
             {
                 var eventByte = Convert.ToString(input[4], 2).PadLeft(8, '0');
                 // Character 7 of the padded binary string is the least significant bit; for
                 // example 0x0B gives "00001011" and flag 1.
-                facialDataFlag = Convert.ToByte(eventByte[7].ToString());
+                lowBit = Convert.ToByte(eventByte[7].ToString());
             }
 
-            switch (Helper.AllTrim(DevModel.ToLower()).Contains("guarde3") ? facialDataFlag : input[4])
+            switch (Helper.AllTrim(DevModel.ToLower()).Contains("guarde3") ? lowBit : input[4])
             {
                 case (byte)GuardE2EventType.Impact:
                     return GuardE2EventType.Impact;
@@ -975,7 +975,7 @@ namespace TorleTor
                     {
                         Logger.Log(TraceEventType.Verbose, "IncrementPointer");
 
-                        SendCommandAndGetHdlcResultE2(new byte[] { 0x23 }, out r, true, 5, 20, 100);
+                        SendCommandAndGetHdlcResultE2(new byte[] { (byte)CommandId.IncrementPointer }, out r, true, 5, 20, 100);
                         if (r == null || r.Length == 0)
                         {
                             throw ExceptionHelper("IncrementPointer");
@@ -993,7 +993,7 @@ namespace TorleTor
                     else
                     {
                         Logger.Log(TraceEventType.Verbose, "Get Record");
-                        SendCommandAndGetHdlcResultE2(new byte[] { 0x20 }, out r, true, 5, 20, 100);
+                        SendCommandAndGetHdlcResultE2(new byte[] { (byte)CommandId.GetRecord }, out r, true, 5, 20, 100);
                         if (r == null)
                         {
                             throw ExceptionHelper("Get Record");
@@ -1010,13 +1010,13 @@ namespace TorleTor
                     {
                         for (var i = 0; i < r.Length; i += HdlcRecordLen)
                         {
-                            var j = new byte[HdlcRecordLen];
-                            Array.Copy(r, i, j, 0, HdlcRecordLen);
-                            _events.Add(j);
+                            var eventBytes = new byte[HdlcRecordLen];
+                            Array.Copy(r, i, eventBytes, 0, HdlcRecordLen);
+                            _events.Add(eventBytes);
                         }
                         _lastGetRecordIsEmptyStatus = false;
                     }
-                    else if (r.Length == 1 && r[0] == 0x2)
+                    else if (r.Length == 1 && r[0] == (byte)NewGuardE3Response.EmptyStatus)
                         _lastGetRecordIsEmptyStatus = true;
                 }
 
@@ -1042,10 +1042,7 @@ namespace TorleTor
                             continue;
                         }
 
-                        var recordData = _events[0];
-                        var record = ProccessRecordDataE2(recordData);
-
-                        return record;
+                        return ProccessRecordDataE2(_events[0]);
                     }
                 }
                 return null;
@@ -1112,7 +1109,7 @@ namespace TorleTor
                                             // added to _events.
                                             if (!NextRecordWithNoCommandToDevice)
                                             {
-                                                SendCommandAndGetHdlcResult(new byte[] { 0x23 }, out r, true
+                                                SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.IncrementPointer }, out r, true
                                                , retryCountForSend: 1,
                                                retryCountForGetHdlcPacket: 20,
                                                sleepBetweenGetResult: 30);
@@ -1121,7 +1118,7 @@ namespace TorleTor
                                         }
                                         else
                                         {
-                                            SendCommandAndGetHdlcResult(new byte[] { 0x23 }, out r, true
+                                            SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.IncrementPointer }, out r, true
                                                 , retryCountForSend: 1,
                                                retryCountForGetHdlcPacket: 5,
                                                sleepBetweenGetResult: 20);
@@ -1150,14 +1147,14 @@ namespace TorleTor
 
                                 if (IsGuardE3) //E3
                                 {
-                                    SendCommandAndGetHdlcResult(new byte[] { 0x20 }, out r, true
+                                    SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.GetRecord }, out r, true
                                                     , retryCountForSend: 1,
                                                        retryCountForGetHdlcPacket: 20,
                                                        sleepBetweenGetResult: 30);
                                 }
                                 else
                                 {
-                                    SendCommandAndGetHdlcResult(new byte[] { 0x20 }, out r, true
+                                    SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.GetRecord }, out r, true
                                                     , retryCountForSend: 1,
                                                        retryCountForGetHdlcPacket: 5,
                                                        sleepBetweenGetResult: 20);
@@ -1174,11 +1171,11 @@ namespace TorleTor
                                 // record instead of throwing. Only 8-byte chunks are kept.
                                 for (int i = 0; i + HdlcRecordLen <= r.Length; i += HdlcRecordLen)
                                 {
-                                    var j = new byte[HdlcRecordLen];
-                                    Buffer.BlockCopy(r, i, j, 0, HdlcRecordLen);
-                                    if (j.Length == 8)
+                                    var eventBytes = new byte[HdlcRecordLen];
+                                    Buffer.BlockCopy(r, i, eventBytes, 0, HdlcRecordLen);
+                                    if (eventBytes.Length == 8)
                                     {
-                                        _events.Add(j);
+                                        _events.Add(eventBytes);
                                     }
                                 }
                                 // True when any buffered event is a Record, or when _events is
@@ -1188,7 +1185,7 @@ namespace TorleTor
 
 
                             }
-                            else if (r != null && r.Length == 1 && r[0] == 0x2 || !IsOnlineDumping && ReadEventCount >= UnReadEventCount)
+                            else if (r != null && r.Length == 1 && r[0] == (byte)NewGuardE3Response.EmptyStatus || !IsOnlineDumping && ReadEventCount >= UnReadEventCount)
                                 _lastGetRecordIsEmptyStatus = true;
                         }
                         if (_events?.Count > 0 && !incrementPointer)
