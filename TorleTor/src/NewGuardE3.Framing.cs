@@ -47,10 +47,10 @@ namespace TorleTor
                                     // During online dumping 0x24 is sent instead of 0x23.
                                     // EncodePacket addresses both of these to the destination
                                     // rather than the guard id.
-                                    byte response = (byte)(IsOnlineDumping ? 0x24 : 0x23);
+                                    byte command = (byte)(IsOnlineDumping ? 0x24 : 0x23);
 
                                     if (IsOnlineDumping) SetConstCommandToReciever(DUMP_RESPONSE_PRECOMMAND);
-                                    SendCommandAndGetHdlcResult(new[] { response }, out bytes,true, 1, 5, 30);
+                                    SendCommandAndGetHdlcResult(new[] { command }, out bytes,true, 1, 5, 30);
                                     // After one acknowledgement round the next advance takes the
                                     // ordinary 0x23 path until a fetch sets _isOrdinaryRecord
                                     // again.
@@ -64,13 +64,13 @@ namespace TorleTor
                                         {
 
                                             if (IsOnlineDumping) SetConstCommandToReciever(DUMP_RESPONSE_PRECOMMAND);
-                                            SendCommandAndGetHdlcResult(new byte[] { 0x23 }, out bytes,true, 1, 20, 30);
+                                            SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.IncrementPointer }, out bytes,true, 1, 20, 30);
                                         }
 
                                     }
                                     else
                                     {
-                                        SendCommandAndGetHdlcResult(new byte[] { 0x23 }, out bytes,true, 1, 5, 20);
+                                        SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.IncrementPointer }, out bytes,true, 1, 5, 20);
                                         if (bytes == null || bytes.Length == 0)
                                         {
                                             throw ExceptionHelper("IncrementPointer");
@@ -93,11 +93,11 @@ namespace TorleTor
                             {
                                 // Without a valid receiver serial nothing is sent and bytes stays
                                 // null, so the empty-status check below decides the outcome.
-                                if (IsRecieverSerialValid) SendCommandAndGetHdlcResult(new byte[] { 0x20 }, out bytes,true, 1, 20, 30);
+                                if (IsRecieverSerialValid) SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.GetRecord }, out bytes,true, 1, 20, 30);
                             }
                             else
                             {
-                                SendCommandAndGetHdlcResult(new byte[] { 0x20 }, out bytes,true, 1, 5, 20);
+                                SendCommandAndGetHdlcResult(new byte[] { (byte)CommandId.GetRecord }, out bytes,true, 1, 5, 20);
                                 if (bytes == null || bytes.Length == 0)
                                 {
                                     throw ExceptionHelper("Get Record");
@@ -127,7 +127,7 @@ namespace TorleTor
                             _isOrdinaryRecord = _events?.Any(n => GetEventType(n) == NewGuardE3EventType.Record) ?? true;
                             _lastGetRecordIsEmptyStatus = false;
                         }
-                        else if ((bytes != null && bytes.Length == 1 && bytes[0] == 2) || (!IsOnlineDumping && ReadEventCount >= UnReadEventCount))
+                        else if ((bytes != null && bytes.Length == 1 && bytes[0] == (byte)NewGuardE3Response.EmptyStatus) || (!IsOnlineDumping && ReadEventCount >= UnReadEventCount))
                         {
                             _lastGetRecordIsEmptyStatus = true;
                         }
@@ -267,8 +267,7 @@ namespace TorleTor
                 // پکت و ارسال توسط کدینگ خام ارسال شده
                 if (command.Length > 0 && command[0] == 0x7e && command[command.Length - 1] == 0x7e) return command;
 
-                var packetBytes = command;
-                var hdlcPacket = new HdlcPacket(packetBytes, Convert.ToByte(IsOnlineDumping ? _sourceAddress : _originalSourceAddress), Convert.ToByte(_destinationAddress));
+                var hdlcPacket = new HdlcPacket(command, Convert.ToByte(IsOnlineDumping ? _sourceAddress : _originalSourceAddress), Convert.ToByte(_destinationAddress));
                 return hdlcPacket.GetHdlcBytes();
             }
             catch (Exception err)
@@ -289,16 +288,15 @@ namespace TorleTor
                 // پکت و ارسال توسط کدینگ خام ارسال شده
                 if (command.Length > 0 && command[0] == 0x7e && command[command.Length - 1] == 0x7e) return command;
 
-                var packetBytes = command;
                 // 0x23 and 0x24 go to the destination address with the receiver serial during
                 // online dumping. Every other command goes to the guard id with the guard serial.
-                var isSentToGuard = command[0] == 0x23 || command[0] == 0x24;
-                var hdlcPacket = new HdlcPacket(packetBytes, Convert.ToByte(IsOnlineDumping ? _sourceAddress : _originalSourceAddress), Convert.ToByte(isSentToGuard ? _destinationAddress : _guardId));
+                var isSentToReceiver = command[0] == 0x23 || command[0] == 0x24;
+                var hdlcPacket = new HdlcPacket(command, Convert.ToByte(IsOnlineDumping ? _sourceAddress : _originalSourceAddress), Convert.ToByte(isSentToReceiver ? _destinationAddress : _guardId));
                 hdlcPacket.IsRepeater = IsRepeater;
 
-                var guardSerial = isSentToGuard && IsOnlineDumping ? RecieverSerial : _guardSerial;
+                var serial = isSentToReceiver && IsOnlineDumping ? RecieverSerial : _guardSerial;
 
-                return hdlcPacket.GetHdlcBytes(guardSerial, _guardId, IsOnlineDumping);
+                return hdlcPacket.GetHdlcBytes(serial, _guardId, IsOnlineDumping);
             }
             catch (Exception err)
             {
@@ -319,9 +317,9 @@ namespace TorleTor
                     // its length, and nothing is queued.
                     if (_recievedBytesStorage == null || _recievedBytesStorage.Length == 0) return;
 
-                    var guardE3BytesStorageCount = 0;
-                    foreach (var n in _recievedBytesStorage) { if (n == 0x7e) guardE3BytesStorageCount++; }
-                    if (guardE3BytesStorageCount <= 1)
+                    var flagCount = 0;
+                    foreach (var n in _recievedBytesStorage) { if (n == 0x7e) flagCount++; }
+                    if (flagCount <= 1)
                     {
                         Array.Clear(_recievedBytesStorage, 0, _recievedBytesStorage.Length);
                         return;
@@ -399,9 +397,9 @@ namespace TorleTor
                 {
                     if (_recievedBytesStorage == null || _recievedBytesStorage.Length == 0) return;
 
-                    var guardE3BytesStorageCount = 0;
-                    foreach (var n in _recievedBytesStorage) { if (n == 0x7e) guardE3BytesStorageCount++; }
-                    if (guardE3BytesStorageCount <= 1)
+                    var flagCount = 0;
+                    foreach (var n in _recievedBytesStorage) { if (n == 0x7e) flagCount++; }
+                    if (flagCount <= 1)
                     {
                         Array.Clear(_recievedBytesStorage, 0, _recievedBytesStorage.Length);
                         return;
@@ -463,8 +461,8 @@ namespace TorleTor
 
                     // The flag count uses LINQ here and a loop in the other two splitters. The
                     // rule is the same.
-                    var guardE3BytesStorageCount = _recievedBytesStorage.Count(n => n == 0x7e);
-                    if (guardE3BytesStorageCount <= 1)
+                    var flagCount = _recievedBytesStorage.Count(n => n == 0x7e);
+                    if (flagCount <= 1)
                     {
                         Array.Clear(_recievedBytesStorage, 0, _recievedBytesStorage.Length);
                         return;
@@ -1088,7 +1086,6 @@ namespace TorleTor
             var crc = CreateCrc16(buffer, 0, buffer.Count - 2);
             crcHigh = (byte)((crc >> 8) & 0xFF);
             crcLow = (byte)((crc) & 0xFF);
-            var count = buffer.Count - 2;
             return true;
         }
 
