@@ -61,9 +61,8 @@ namespace TorleTor
         {
             // The four bytes are read big-endian as seconds since the Unix epoch. For 00 00 00 3C
             // that is 60 seconds, so 1970-01-01 00:01:00 UTC.
-            var second = long.Parse(BytesToNumber(sencondsBytes), NumberStyles.HexNumber);
-            var result = FromUnixTime(Convert.ToInt64(second));
-            return result;
+            var seconds = long.Parse(BytesToNumber(sencondsBytes), NumberStyles.HexNumber);
+            return FromUnixTime(seconds);
         }
         /// <summary>
         /// Builds the hex text with data[0] leftmost. The array needs at least four bytes, and any
@@ -91,34 +90,34 @@ namespace TorleTor
         /// </summary>
         private long ConvertTo3_5Digit(byte[] input)
         {
-            var input1 = input[0].ToString("X");
-            if (input1.Length<2) input1 = "0" + input1;
-            var inputsecond = input1;
-            input1 = input[1].ToString("X");
-            if (input1.Length < 2) input1 = "0" + input1;
-            var inputSecondSecond = input1;
-            input1 = input[2].ToString("X");
-            if (input1.Length < 2) input1 = "0" + input1;
-            inputSecondSecond += input1;
+            var hex = input[0].ToString("X");
+            if (hex.Length<2) hex = "0" + hex;
+            var headHex = hex;
+            hex = input[1].ToString("X");
+            if (hex.Length < 2) hex = "0" + hex;
+            var tailHex = hex;
+            hex = input[2].ToString("X");
+            if (hex.Length < 2) hex = "0" + hex;
+            tailHex += hex;
 
-            var inputsecond1 = HexToBinary(inputsecond[0].ToString());
-            inputsecond1 = ReverseString(inputsecond1);
-            var inputsecond2= HexToBinary(inputsecond[1].ToString());
-            inputsecond2 = ReverseString(inputsecond2);
-            var inputsecondSecond1 = HexToBinary(inputSecondSecond[0].ToString());
-            inputsecondSecond1 = ReverseString(inputsecondSecond1);
-            var inputsecondSecond2 = HexToBinary(inputSecondSecond[1].ToString());
-            inputsecondSecond2 = ReverseString(inputsecondSecond2);
-            var inputsecondSecond3 = HexToBinary(inputSecondSecond[2].ToString());
-            inputsecondSecond3 = ReverseString(inputsecondSecond3);
-            var inputsecondSecond4 = HexToBinary(inputSecondSecond[3].ToString());
-            inputsecondSecond4 = ReverseString(inputsecondSecond4);
+            var headBits1 = HexToBinary(headHex[0].ToString());
+            headBits1 = ReverseString(headBits1);
+            var headBits2= HexToBinary(headHex[1].ToString());
+            headBits2 = ReverseString(headBits2);
+            var tailBits1 = HexToBinary(tailHex[0].ToString());
+            tailBits1 = ReverseString(tailBits1);
+            var tailBits2 = HexToBinary(tailHex[1].ToString());
+            tailBits2 = ReverseString(tailBits2);
+            var tailBits3 = HexToBinary(tailHex[2].ToString());
+            tailBits3 = ReverseString(tailBits3);
+            var tailBits4 = HexToBinary(tailHex[3].ToString());
+            tailBits4 = ReverseString(tailBits4);
 
 
             // The tail is zero-padded to five digits. A 16-bit tail can reach 65535, so the
             // leading number and the tail stay apart when the digits are joined.
-            var digit1 = Convert.ToInt32(inputsecond1 + inputsecond2, 2).ToString();
-            var digit2 = Convert.ToInt32(inputsecondSecond1 + inputsecondSecond2 + inputsecondSecond3 + inputsecondSecond4, 2).ToString().PadLeft(5,'0');
+            var digit1 = Convert.ToInt32(headBits1 + headBits2, 2).ToString();
+            var digit2 = Convert.ToInt32(tailBits1 + tailBits2 + tailBits3 + tailBits4, 2).ToString().PadLeft(5,'0');
             return Convert.ToInt64(digit1 + digit2);
         }
         /// <summary>
