@@ -291,7 +291,7 @@ namespace TorleTor
 
                     byte[] commandByteBuffer = StringToByteArray(commandStringBuffer);
 
-                    var datasectionCRC16Byte = CreateCrc16IntoHighAndLowByte(commandByteBuffer, 0, commandByteBuffer.Length, out commandHighByte, out commandLowByte);
+                    CreateCrc16IntoHighAndLowByte(commandByteBuffer, 0, commandByteBuffer.Length, out commandHighByte, out commandLowByte);
 
                     // Build the final command buffer
                     byte[] commandBuffer = StringToByteArray("02" + commandStringBuffer + commandHighByte + commandLowByte + "03");
@@ -350,7 +350,7 @@ namespace TorleTor
 
                     byte[] commandByteBuffer = StringToByteArray(commandStringBuffer);
 
-                    var datasectionCRC16Byte = CreateCrc16IntoHighAndLowByte(commandByteBuffer, 0, commandByteBuffer.Length, out commandHighByte, out commandLowByte);
+                    CreateCrc16IntoHighAndLowByte(commandByteBuffer, 0, commandByteBuffer.Length, out commandHighByte, out commandLowByte);
 
                     byte[] commandBuffer = StringToByteArray("02" + commandStringBuffer + commandHighByte + commandLowByte + "03");
 
@@ -718,27 +718,27 @@ namespace TorleTor
             highByte = string.Empty;
             lowByte = string.Empty;
 
-            ushort Value = 0xFFFF;
+            ushort crc = 0xFFFF;
 
             for (int i = offset; i < count; ++i)
             {
-                Value = (ushort)(Value ^ (ushort)buffer[i]);
+                crc ^= buffer[i];
                 for (int j = 0; j < 8; ++j)
                 {
-                    ushort num = Value;
-                    Value = (ushort)((uint)Value >> 1);
-                    if (((int)num & 1) != 0)
-                        Value = (ushort)((uint)Value ^ 40961U);
+                    ushort previous = crc;
+                    crc >>= 1;
+                    if ((previous & 1) != 0)
+                        crc ^= 0xA001;
                 }
             }
 
             // The low byte of the CRC is returned in highByte and the high byte in lowByte.
             // Callers append highByte first, so the CRC goes out least significant byte first.
             // Both are two hex digits, for example 0x0A gives "0A".
-            lowByte = (((Value >> 8) & 0xFF)).ToString("X").PadLeft(2, '0');
-            highByte = (((Value >> 0) & 0xFF)).ToString("X").PadLeft(2, '0');
+            lowByte = ((crc >> 8) & 0xFF).ToString("X").PadLeft(2, '0');
+            highByte = (crc & 0xFF).ToString("X").PadLeft(2, '0');
 
-            return Value;
+            return crc;
         }
         /// <summary>
         /// برقراری یک کانکشن با برد
