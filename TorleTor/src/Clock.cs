@@ -487,19 +487,19 @@ namespace TorleTor
         {
             byte[] cmd;
             const int ePacketSize = 184;
-            int imageSize = 0; //image length
-            // read info and get image size
-            byte readInfoCommand;
+            int packetCount = 0; //packets in the image
+            // read info and get the packet count
+            byte subCommand;
 
             var readPointerBytes = Hdlc.Int32ToBytes(readPointer);
 
             for (int i = 0; i < _connection.RetryCount; i++)
             {
-                imageSize = 0;
+                packetCount = 0;
                 cmd = new byte[6];
                 cmd[0] = 50;
-                readInfoCommand = 83;
-                cmd[1] = readInfoCommand;
+                subCommand = 83;
+                cmd[1] = subCommand;
                 Array.Copy(readPointerBytes, 0, cmd, 2, 3);
                 var pktPacketSize = Hdlc.Int32ToBytes(ePacketSize);
                 // Only the first byte of the encoded packet size (184) is sent. The reply must
@@ -511,24 +511,24 @@ namespace TorleTor
                 try
                 {
                     _connection.SendCommand(cmd);
-                    var result = _connection.GetResult(out byte[] tempData);
-                    if (tempData != null)
+                    var result = _connection.GetResult(out byte[] infoReply);
+                    if (infoReply != null)
                     {
                         // A valid info reply echoes the sub-command, the three pointer bytes and
                         // the packet size. Bytes 5 to 7 then carry the packet count.
-                        if (tempData.Length > 7 && tempData[0] == readInfoCommand
-                                            && tempData[1] == readPointerBytes[0]
-                                            && tempData[2] == readPointerBytes[1]
-                                            && tempData[3] == readPointerBytes[2]
-                                            && tempData[4] == pktPacketSize[0])
+                        if (infoReply.Length > 7 && infoReply[0] == subCommand
+                                            && infoReply[1] == readPointerBytes[0]
+                                            && infoReply[2] == readPointerBytes[1]
+                                            && infoReply[3] == readPointerBytes[2]
+                                            && infoReply[4] == pktPacketSize[0])
                         {
-                            imageSize = Hdlc.BytesToInt32(tempData, 5, 3);
+                            packetCount = Hdlc.BytesToInt32(infoReply, 5, 3);
                             break;
                         }
 
                         // A single byte 2 means the clock has no image for this pointer. The loop
-                        // stops without retrying, and imageSize stays 0.
-                        if (tempData.Length == 1 && tempData[0] == 2)
+                        // stops without retrying, and packetCount stays 0.
+                        if (infoReply.Length == 1 && infoReply[0] == (byte)HdlcResults.NoData)
                         {
                             Logger.Log(TraceEventType.Verbose, "Getting Clock Record Image Error No Data for Requested Image Number =" + readPointer);
                             break;
@@ -545,54 +545,54 @@ namespace TorleTor
                 }
             }
 
-            byte[] tempData1;
+            byte[] packetReply;
             bool errorInRead = false;
-            bool lastPacket = true;
+            bool morePackets = true;
             var packetNo = new byte[3];
             cmd = new byte[8];
-            int HaveError = 0;
+            int errorCount = 0;
 
-            // imageSize is a packet count, so packets are numbered 0 to imageSize - 1. For
-            // example, imageSize 3 fetches packets 0, 1 and 2.
-            if (imageSize > 0) // read image packets
+            // Packets are numbered 0 to packetCount - 1. For
+            // example, packetCount 3 fetches packets 0, 1 and 2.
+            if (packetCount > 0) // read image packets
             {
-                while (lastPacket)
+                while (morePackets)
                 {
                     cmd[0] = 50;
-                    readInfoCommand = 68;
-                    cmd[1] = readInfoCommand;
+                    subCommand = 68;
+                    cmd[1] = subCommand;
                     Array.Copy(readPointerBytes, 0, cmd, 2, 3);
                     Array.Copy(packetNo, 0, cmd, 5, 3);
 
                     try
                     {
                         _connection.SendCommand(cmd);
-                        var result = _connection.GetResult(out tempData1);
+                        var result = _connection.GetResult(out packetReply);
 
                             // Each packet reply starts with 7 echo bytes: sub-command, pointer (3)
                             // and packet number (3). Up to 184 payload bytes follow, so a shorter
                             // reply is accepted as the payload.
-                            if (tempData1 != null
-                                && tempData1.Length >= 7
-                                && tempData1.Length - 7 <= ePacketSize
-                                && tempData1[0] == readInfoCommand
-                                && tempData1[1] == readPointerBytes[0]
-                                && tempData1[2] == readPointerBytes[1]
-                                && tempData1[3] == readPointerBytes[2]
-                                && tempData1[4] == packetNo[0]
-                                && tempData1[5] == packetNo[1]
-                                && tempData1[6] == packetNo[2])
+                            if (packetReply != null
+                                && packetReply.Length >= 7
+                                && packetReply.Length - 7 <= ePacketSize
+                                && packetReply[0] == subCommand
+                                && packetReply[1] == readPointerBytes[0]
+                                && packetReply[2] == readPointerBytes[1]
+                                && packetReply[3] == readPointerBytes[2]
+                                && packetReply[4] == packetNo[0]
+                                && packetReply[5] == packetNo[1]
+                                && packetReply[6] == packetNo[2])
                             {
                                 errorInRead = false;
                                 var packet = new byte[ePacketSize];
-                                Array.Copy(tempData1, 7, packet, 0, tempData1.Length - 7);
-                                data.Write(packet, 0, tempData1.Length - 7);
+                                Array.Copy(packetReply, 7, packet, 0, packetReply.Length - 7);
+                                data.Write(packet, 0, packetReply.Length - 7);
 
                                 int packetNoFromPacket = Hdlc.BytesToInt32(packetNo, 0, 3);
 
-                                if (packetNoFromPacket == imageSize - 1)
+                                if (packetNoFromPacket == packetCount - 1)
                                 {
-                                    lastPacket = false;
+                                    morePackets = false;
                                 }
                                 else
                                 {
@@ -616,16 +616,16 @@ namespace TorleTor
                         Thread.Sleep(500);
                         _connection.ClearInputBuffer(true);
                         Thread.Sleep(1000);
-                        HaveError++;
+                        errorCount++;
                         errorInRead = true;
-                        if (HaveError == _connection.RetryCount)
+                        if (errorCount == _connection.RetryCount)
                         {
                             break;
                         }
                     }
                 }
 
-                if (HaveError > 0)
+                if (errorCount > 0)
                 {
                     if (errorInRead)
                         Logger.Log(TraceEventType.Error, "Getting Clock Record Image Completed With Error");
@@ -907,7 +907,7 @@ namespace TorleTor
                 try
                 {
                     int readPointer;
-                    // HDLC takes the pointer cached by HdlcGetRecord1 plus the pending offset.
+                    // HDLC takes the pointer cached by HdlcGetRecord plus the pending offset.
                     // Other protocols ask the clock.
                     if (IsHdlcProtocol())
                         readPointer = _hdlcReadPointer + _hdlcReadPointerOffset;
