@@ -127,7 +127,7 @@ namespace TorleTor
                     Thread.Sleep(100);
                     try
                     {
-                        _hdlcReadPointer = GetReadPointer(); //READP-B
+                        _hdlcReadPointer = GetReadPointer();
                     }
                     catch (Exception callAgainException)
                     {
@@ -142,8 +142,7 @@ namespace TorleTor
 
             if ((_records.Count > 0) && (!useCtrlIAndC))
             {
-                byte[] foundRecord = _records[0];
-                record = ProccessRecordData(foundRecord);
+                record = ProccessRecordData(_records[0]);
 
             }
 
@@ -209,11 +208,11 @@ namespace TorleTor
 
             var command = new byte[7];
             command[0] = 0x22;
-            byte[] sa = Hdlc.Int32ToBytes(startAddress);
-            byte[] n = Hdlc.Int32ToBytes(count);
-            Array.Copy(sa, 0, command, 1, 3);
-            Array.Copy(n, 0, command, 4, 3);
-            var itemSend = new byte[HdlcRecordLen];
+            byte[] startAddressBytes = Hdlc.Int32ToBytes(startAddress);
+            byte[] countBytes = Hdlc.Int32ToBytes(count);
+            Array.Copy(startAddressBytes, 0, command, 1, 3);
+            Array.Copy(countBytes, 0, command, 4, 3);
+            var recordBytes = new byte[HdlcRecordLen];
             int i = 0;
       
 
@@ -242,15 +241,15 @@ namespace TorleTor
                     // badRecords, so the caller can report them.
                     while (j + HdlcRecordLen <= result.Length)
                     {
-                        Array.Copy(result, j, itemSend, 0, HdlcRecordLen);
+                        Array.Copy(result, j, recordBytes, 0, HdlcRecordLen);
                         i++;
                         ClockRecord r;
-                        if (TryParseHdlcRecord(itemSend, out r))
+                        if (TryParseHdlcRecord(recordBytes, out r))
                             records.Add(r);
                         else
                         {
                             
-                            badRecords.Add(Encoding.GetEncoding(1252).GetString(itemSend));
+                            badRecords.Add(Encoding.GetEncoding(1252).GetString(recordBytes));
                         }
                         j += HdlcRecordLen;
                     }
@@ -293,11 +292,11 @@ namespace TorleTor
 
             var command = new byte[7];
             command[0] = 0x22;
-            byte[] sa = Hdlc.Int32ToBytes(startAddress);
-            byte[] n = Hdlc.Int32ToBytes(count);
-            Array.Copy(sa, 0, command, 1, 3);
-            Array.Copy(n, 0, command, 4, 3);
-            var itemSend = new byte[HdlcRecordLen];
+            byte[] startAddressBytes = Hdlc.Int32ToBytes(startAddress);
+            byte[] countBytes = Hdlc.Int32ToBytes(count);
+            Array.Copy(startAddressBytes, 0, command, 1, 3);
+            Array.Copy(countBytes, 0, command, 4, 3);
+            var recordBytes = new byte[HdlcRecordLen];
             int i = 0;
 
 
@@ -323,15 +322,15 @@ namespace TorleTor
                     int j = 0;
                     while (j + HdlcRecordLen <= result.Length)
                     {
-                        Array.Copy(result, j, itemSend, 0, HdlcRecordLen);
+                        Array.Copy(result, j, recordBytes, 0, HdlcRecordLen);
                         i++;
                         ClockRecord r;
-                        if (TryParseHdlcRecord(itemSend, out r))
+                        if (TryParseHdlcRecord(recordBytes, out r))
                             records.Add(r);
                         else
                         {
 
-                            badRecords.Add(Encoding.GetEncoding(1252).GetString(itemSend));
+                            badRecords.Add(Encoding.GetEncoding(1252).GetString(recordBytes));
                         }
                         j += HdlcRecordLen;
                     }
@@ -372,8 +371,8 @@ namespace TorleTor
             if (!uint.TryParse(password, out intPass))
                 return false;
 
-            byte[] l = BitConverter.GetBytes(intPass);
-            Array.Copy(l, 0, cmd, 2, 4);
+            byte[] passwordBytes = BitConverter.GetBytes(intPass);
+            Array.Copy(passwordBytes, 0, cmd, 2, 4);
             byte[] result = _connection.SendCommandAndGetHdlcResult(cmd);
             result = SetRecivedPacketBasedOnDeviceModel(result);
             if ((result == null) || (result.Length == 0))
@@ -446,10 +445,10 @@ namespace TorleTor
                 // 58 59 5A 01 02 becomes 01 02.
                 if (packet[0] != 0x58 || packet[1] != 0x59 || packet[2] != 0x5A)
                     return packet;
-                var time = new byte[packet.Length - 3];
-                Array.Copy(packet, 3, time, 0, packet.Length - 3);
+                var payload = new byte[packet.Length - 3];
+                Array.Copy(packet, 3, payload, 0, packet.Length - 3);
                 Array.Resize(ref packet, packet.Length - 3);
-                Array.Copy(time, 0, packet, 0, time.Length);
+                Array.Copy(payload, 0, packet, 0, payload.Length);
                 return packet;
             }
             if (_deviceModel.ToUpper().Contains("ST_ELITE"))
@@ -469,10 +468,10 @@ namespace TorleTor
                     return packet;
                 if (packet[0] != 0x58 || packet[1] != 0x59 || packet[2] != 0x5A)
                     return packet;
-                var time = new byte[packet.Length - 3];
-                Array.Copy(packet, 3, time, 0, packet.Length - 3);
+                var payload = new byte[packet.Length - 3];
+                Array.Copy(packet, 3, payload, 0, packet.Length - 3);
                 Array.Resize(ref packet, packet.Length - 3);
-                Array.Copy(time, 0, packet, 0, time.Length);
+                Array.Copy(payload, 0, packet, 0, payload.Length);
                 return packet;
 
             }
@@ -482,10 +481,10 @@ namespace TorleTor
                 if (packet[0] != 0x58 || packet[1] != 0x59)
                     return packet;
 
-                var time = new byte[packet.Length - 2];
-                Array.Copy(packet, 2, time, 0, packet.Length - 2);
+                var payload = new byte[packet.Length - 2];
+                Array.Copy(packet, 2, payload, 0, packet.Length - 2);
                 Array.Resize(ref packet, packet.Length - 2);
-                Array.Copy(time, 0, packet, 0, time.Length);
+                Array.Copy(payload, 0, packet, 0, payload.Length);
                 return packet;
             }
 
@@ -580,8 +579,7 @@ namespace TorleTor
         private int ReadIntParameter(string parameter)
         {
             int value;
-            string s = ReadParameter(parameter);
-            Int32.TryParse(s, out value);
+            Int32.TryParse(ReadParameter(parameter), out value);
             return value;
         }
 
@@ -702,20 +700,20 @@ namespace TorleTor
         /// </summary>
         public bool SetStzPassword(uint oldPassWord, uint password)
         {
-            byte[] intPass = BitConverter.GetBytes(password);
-            System.Array.Resize(ref intPass, 14);
+            byte[] payload = BitConverter.GetBytes(password);
+            System.Array.Resize(ref payload, 14);
 
-            byte[] oldIntPass = BitConverter.GetBytes(oldPassWord);
-            Array.Copy(oldIntPass, 0, intPass, 10, 4);
+            byte[] oldPasswordBytes = BitConverter.GetBytes(oldPassWord);
+            Array.Copy(oldPasswordBytes, 0, payload, 10, 4);
 
-            intPass[4] = 0x00;
-            intPass[5] = 0x00;
-            intPass[6] = 0x00;
-            intPass[7] = 0x00;
-            intPass[8] = 0x00;
-            intPass[9] = 0x00;
+            payload[4] = 0x00;
+            payload[5] = 0x00;
+            payload[6] = 0x00;
+            payload[7] = 0x00;
+            payload[8] = 0x00;
+            payload[9] = 0x00;
 
-            return WriteHdlcParameter(HdlcParameters.SetupPassword, intPass);
+            return WriteHdlcParameter(HdlcParameters.SetupPassword, payload);
         }
 
         
@@ -938,9 +936,7 @@ namespace TorleTor
                 (result.Length == 0))
                 throw new InvalidRecordException(string.Empty);
 
-            var r = Encoding.GetEncoding(1252).GetString(result);
-
-            return r.ToString();
+            return Encoding.GetEncoding(1252).GetString(result);
         }
 
         /// <summary>
@@ -956,8 +952,7 @@ namespace TorleTor
 
         private bool SetHdlcPCCheckState(bool enable)
         {
-           bool result= WriteHdlcParameter(HdlcParameters.MatchOnServer, new[] { (byte)(enable ? 0x01 : 0x00) });
-             return result;
+           return WriteHdlcParameter(HdlcParameters.MatchOnServer, new[] { (byte)(enable ? 0x01 : 0x00) });
         }
 
         /// <summary>
@@ -993,13 +988,9 @@ namespace TorleTor
 
             if (bIsOldVersion)
             {
-                bool result = SetClockParameter(HdlcParameters.ClockReset, Convert.ToInt32(dailyPass), 4);
-                return result;
+                return SetClockParameter(HdlcParameters.ClockReset, Convert.ToInt32(dailyPass), 4);
             }
-            bool result2 = SetClockParameter(HdlcParameters.ClockReset, Convert.ToInt64(dailyPass), 8);
-
-
-            return result2;
+            return SetClockParameter(HdlcParameters.ClockReset, Convert.ToInt64(dailyPass), 8);
 
         }
 
@@ -1069,7 +1060,7 @@ namespace TorleTor
             var command = new byte[6];
             byte[] ItemType = Hdlc.Int64ToBytes(nItemType);
 
-            bool bIsSuccess = true;
+            bool withError = true;
             try
             {
                 command[0] = 0xB7;
@@ -1088,21 +1079,21 @@ namespace TorleTor
                     /*** try to send and get response of pic data ***/
                     if (_connection.SendCommand(command))
                     {
-                        bool? bPicGetStatus = GetHdlcImage(ref picdata, out bIsSuccess);
+                        bool? bPicGetStatus = GetHdlcImage(ref picdata, out withError);
                         if (bPicGetStatus != null)
                             return (bool)bPicGetStatus;
-                        else if (bIsSuccess == false)
+                        else if (withError == false)
                             break;
                     }
 
                     retries++;
                 }
 
-                Logger.Log(TraceEventType.Verbose, bIsSuccess ? "Getting Clock Log Files Completed With Error" : "Getting Clock Log Files Completed Successfully");
+                Logger.Log(TraceEventType.Verbose, withError ? "Getting Clock Log Files Completed With Error" : "Getting Clock Log Files Completed Successfully");
 
-                // The value returned is the inverse of bIsSuccess as last set by GetHdlcImage. Any
+                // The value returned is the inverse of withError as last set by GetHdlcImage. Any
                 // exception returns false.
-                return (!bIsSuccess);
+                return (!withError);
 
             }//end try
             catch (Exception)
@@ -1163,8 +1154,7 @@ namespace TorleTor
         {
             if (IsHdlcProtocol())
             {
-                int type = GetClockNumberParameter(HdlcParameters.NetworkType);
-                return (NetworkType)type;
+                return (NetworkType)GetClockNumberParameter(HdlcParameters.NetworkType);
             }
             else
                 throw new HardwareException("Unknown SoundMessages Type");
@@ -1203,8 +1193,7 @@ namespace TorleTor
     {
       if (IsHdlcProtocol())
       {
-        int type = GetClockNumberParameter(HdlcParameters.CardType);
-        return (CardType) type;
+        return (CardType)GetClockNumberParameter(HdlcParameters.CardType);
       }
       else
         throw new HardwareException("Unknown CardType Type");
@@ -1256,13 +1245,9 @@ namespace TorleTor
 
       if (bIsOldVersion)
       {
-        bool result = SetClockParameter(HdlcParameters.FirewallStatus, Convert.ToInt32(firewallParam), 4);
-        return result;
+        return SetClockParameter(HdlcParameters.FirewallStatus, Convert.ToInt32(firewallParam), 4);
       }
-      bool result2 = SetClockParameter(HdlcParameters.FirewallStatus, Convert.ToInt64(firewallParam), 8);
-
-
-      return result2;
+      return SetClockParameter(HdlcParameters.FirewallStatus, Convert.ToInt64(firewallParam), 8);
 
     }
 
@@ -1283,10 +1268,7 @@ namespace TorleTor
     if (!IsHdlcProtocol())
         throw new HardwareException(NotSupported);
 
-      bool result2 = SetClockSerialNumberParameter(HdlcParameters.DeviceSerialNumber, nDeviceSerialNo, 8);
-
-
-            return result2;
+      return SetClockSerialNumberParameter(HdlcParameters.DeviceSerialNumber, nDeviceSerialNo, 8);
 
     }
 
