@@ -32,62 +32,62 @@ namespace TorleTor
                 var isIoAllowedByte = BitConverter.GetBytes(employee.IsIoAllowed);
                 var managerPasswordByte = System.Text.Encoding.UTF8.GetBytes(string.IsNullOrEmpty(employee.ManagerPassword) ? string.Empty : employee.ManagerPassword);
                 var isIsRelayAllowedByte = BitConverter.GetBytes(employee.IsRelayAllowed);
-                var strTemp = new List<byte>();
-                strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(sectionNameByte.Length)));
-                strTemp.AddRange(sectionNameByte);
-                strTemp.AddRange(employeeNumberByte);
-                strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employeeNameByte.Length)));
-                strTemp.AddRange(employeeNameByte);
-                strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employeeFamilyByte.Length)));
-                strTemp.AddRange(employeeFamilyByte);
-                strTemp.Add(BitConverter.GetBytes(Convert.ToByte(employeeCardIdByte.Length))[0]);
-                strTemp.AddRange(employeeCardIdByte);
-                strTemp.AddRange(getIoImageByte);
-                strTemp.AddRange(managerByte);
-                strTemp.AddRange(isIoAllowedByte);
-                strTemp.Add(BitConverter.GetBytes(Convert.ToByte(managerPasswordByte.Length))[0]);
-                strTemp.AddRange(managerPasswordByte);
-                strTemp.AddRange(isIsRelayAllowedByte);
+                var payload = new List<byte>();
+                payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(sectionNameByte.Length)));
+                payload.AddRange(sectionNameByte);
+                payload.AddRange(employeeNumberByte);
+                payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employeeNameByte.Length)));
+                payload.AddRange(employeeNameByte);
+                payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employeeFamilyByte.Length)));
+                payload.AddRange(employeeFamilyByte);
+                payload.Add(BitConverter.GetBytes(Convert.ToByte(employeeCardIdByte.Length))[0]);
+                payload.AddRange(employeeCardIdByte);
+                payload.AddRange(getIoImageByte);
+                payload.AddRange(managerByte);
+                payload.AddRange(isIoAllowedByte);
+                payload.Add(BitConverter.GetBytes(Convert.ToByte(managerPasswordByte.Length))[0]);
+                payload.AddRange(managerPasswordByte);
+                payload.AddRange(isIsRelayAllowedByte);
                 //Adding Person Image Size and Data
                 if (employee.PersonalImage != null & moveEmployeeImage)
                 {
                     if (employee.PersonalImage.Length > 65535)
-                        strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
+                        payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
                     else
                     {
-                        strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employee.PersonalImage.Length)));
-                        strTemp.AddRange(employee.PersonalImage);
+                        payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employee.PersonalImage.Length)));
+                        payload.AddRange(employee.PersonalImage);
                     }
                 }
                 else
-                    strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
+                    payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
 
                 //Adding Personal Templates Number & Finger Templates
-                strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employee.Templates[0].Template1.Length)));
-                strTemp.Add(BitConverter.GetBytes(Convert.ToByte(employee.Templates.Count))[0]);
+                payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(employee.Templates[0].Template1.Length)));
+                payload.Add(BitConverter.GetBytes(Convert.ToByte(employee.Templates.Count))[0]);
                 foreach (var template in employee.Templates)
                 {
-                    strTemp.Add(BitConverter.GetBytes(Convert.ToByte(template.FingerIndex))[0]);
-                    strTemp.Add(BitConverter.GetBytes(Convert.ToByte(template.Quality))[0]);
-                    strTemp.AddRange(template.Template1);
-                    strTemp.AddRange(template.Template2);
+                    payload.Add(BitConverter.GetBytes(Convert.ToByte(template.FingerIndex))[0]);
+                    payload.Add(BitConverter.GetBytes(Convert.ToByte(template.Quality))[0]);
+                    payload.AddRange(template.Template1);
+                    payload.AddRange(template.Template2);
 
                     if (template.TemplateImage != null && moveFingerprintImage)
                     {
                         if (template.TemplateImage.Length > 65535)
-                            strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
+                            payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
                         else
                         {
-                            strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(template.TemplateImage.Length)));
-                            strTemp.AddRange(template.TemplateImage);   
+                            payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(template.TemplateImage.Length)));
+                            payload.AddRange(template.TemplateImage);   
                         }
                     }
                     else
-                        strTemp.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
+                        payload.AddRange(BitConverter.GetBytes(Convert.ToUInt16(0)));
                 }
-                var tempData = new byte[strTemp.Count + 1];
+                var tempData = new byte[payload.Count + 1];
                 tempData[0] = 100;
-                Array.Copy(strTemp.ToArray(), 0, tempData, 1, strTemp.Count);
+                Array.Copy(payload.ToArray(), 0, tempData, 1, payload.Count);
                 if (!_connection.Connected)
                     _connection.Connect();
                 _connection.ClearInputBuffer(false);
@@ -157,12 +157,10 @@ namespace TorleTor
         public ShineValidListStatusType GetShineValidListStatus()
         {
             var data = ReadHdlcParameter(HdlcParameters.Sensitivity);
-            if (Hdlc.BytesToInt32(data) < 3)
+            if (Hdlc.BytesToInt32(data) < (int)ShineValidListStatusType.Error)
             {
 
-                var status = (ShineValidListStatusType)Hdlc.BytesToInt32(data);
-
-                return status;
+                return (ShineValidListStatusType)Hdlc.BytesToInt32(data);
             }
             else
             {
@@ -230,15 +228,15 @@ namespace TorleTor
 
                 // INITIAL transaction:
                 // COMMAND(61) + TransId(2) + Pass(4) + PathSize(1) + filesize(1) + path + [\]Filename
-                byte[] packetСontent = Hdlc.Int64ToBytes(DailyPass);
+                byte[] dailyPassBytes = Hdlc.Int64ToBytes(DailyPass);
                 byte[] packet = new byte[9 + pathSize + filenameSize];
                 packet[0] = 61;
                 packet[1] = 0;
                 packet[2] = 0;
-                packet[3] = packetСontent[0];
-                packet[4] = packetСontent[1];
-                packet[5] = packetСontent[2];
-                packet[6] = packetСontent[3];
+                packet[3] = dailyPassBytes[0];
+                packet[4] = dailyPassBytes[1];
+                packet[5] = dailyPassBytes[2];
+                packet[6] = dailyPassBytes[3];
                 packet[7] = (byte)path.Length;
                 packet[8] = (byte)filename.Length;
                 var t = Hdlc.StringToBytes(pathOnDevice + fileNameOnDevice);
@@ -362,8 +360,8 @@ namespace TorleTor
                     throw new Exception("cannot create DailyPassword");
                 SendFileToShineDevice(dailyPass, @"\", "ValidList.bin", res);
                 System.Threading.Thread.Sleep(200);
-                var temp = GetFile(@"\", "ValidList.bin");
-                if (temp != null && temp.Length == res.Length)
+                var fileContent = GetFile(@"\", "ValidList.bin");
+                if (fileContent != null && fileContent.Length == res.Length)
                     return true;
                 else
                     throw new Exception("can not validate file on device");
@@ -461,8 +459,8 @@ namespace TorleTor
                     throw new Exception("cannot create DailyPassword");
                 SendFileToShineDevice(dailyPass, @"\", "ValidList.bin", res);
                 System.Threading.Thread.Sleep(200);
-                var temp = GetFile(@"\", "ValidList.bin");
-                if (temp != null && temp.Length == res.Length)
+                var fileContent = GetFile(@"\", "ValidList.bin");
+                if (fileContent != null && fileContent.Length == res.Length)
                     return true;
                 else
                     throw new Exception("can not validate file on device");
@@ -476,24 +474,23 @@ namespace TorleTor
 
         private List<string> GetItemsNotInList1(List<string> list1, List<string> list2)
         {
-            var lst3 = list2.Except(list1).ToList();
-            return lst3;
+            return list2.Except(list1).ToList();
         }
 
         private List<string> GetCurrentListString()
         {
             List<string> stringList = new List<string>();
-            var temp = GetFile(@"\", "ValidList.bin");
-            if (temp.Length > 5)
+            var fileContent = GetFile(@"\", "ValidList.bin");
+            if (fileContent.Length > 5)
             {
-                byte[] eightBytes = new byte[temp.Length - 5];
-                Array.Copy(temp, 5, eightBytes, 0, temp.Length - 5);
-                if (eightBytes.Length % 5 == 0)
+                byte[] cardBytes = new byte[fileContent.Length - 5];
+                Array.Copy(fileContent, 5, cardBytes, 0, fileContent.Length - 5);
+                if (cardBytes.Length % 5 == 0)
                 {
-                    for (int step = 0; step < eightBytes.Length; step += 5)
+                    for (int step = 0; step < cardBytes.Length; step += 5)
                     {
                         byte[] bytes = new byte[5];
-                        Array.Copy(eightBytes, step, bytes, 0, 5);
+                        Array.Copy(cardBytes, step, bytes, 0, 5);
                         stringList.Add(Hdlc.BytesToInt64(bytes).ToString());
                     }
                 }
@@ -511,12 +508,12 @@ namespace TorleTor
             try
             {
                 // COMMAND(58) + PathSize(1) + filenameSize(1) + path + [\]Filename
-                var temp = GetFile(@"\", "ValidList.bin");
+                var fileContent = GetFile(@"\", "ValidList.bin");
                 // اولین بایت همیشه 44 است و بر اساس پروتکل 5 بایت ابتدایی فایل است
-                if (temp != null && temp.Length > 5)
+                if (fileContent != null && fileContent.Length > 5)
                 {
-                    for (int i = 5; i < temp.Length; i += 5)
-                        res.Add((Hdlc.BytesToInt64(new byte[] { temp[i], temp[i + 1], temp[i + 2], temp[i + 3], temp[i + 4], 0, 0, 0 })).ToString());
+                    for (int i = 5; i < fileContent.Length; i += 5)
+                        res.Add((Hdlc.BytesToInt64(new byte[] { fileContent[i], fileContent[i + 1], fileContent[i + 2], fileContent[i + 3], fileContent[i + 4], 0, 0, 0 })).ToString());
                 }
                 return res;
             }
@@ -637,7 +634,7 @@ namespace TorleTor
 
         #endregion
 
-        #region コ.ル. Clock Public Messages Methods
+        #region Clock Public Messages Methods
 
         public string GetPublicMessage()
         {
@@ -652,8 +649,8 @@ namespace TorleTor
             {
                 message = message + Convert.ToChar(0x00);
                 // روی شاین جایی که ظرفیت حافظه پایین است بیشتر از این حجم برای پیام ایجاد خطا می کند
-                var i = Hdlc.StringToBytes(message);
-                if (i.Length > 100)
+                var messageBytes = Hdlc.StringToBytes(message);
+                if (messageBytes.Length > 100)
                     throw new System.IO.InvalidDataException("Message length is too long");
                 return SetClockStringParameter(HdlcParameters.PublicMessage, message);
             }
@@ -671,11 +668,11 @@ namespace TorleTor
             tempData[0] = 75;
             var id = Hdlc.Int64ToBytes(userId);
             Array.Copy(id, 0, tempData, 1, 5);
-            var message1 = Hdlc.StringToBytes(message);
+            var messageBytes = Hdlc.StringToBytes(message);
             // روی شاین جایی که ظرفیت حافظه پایین است بیشتر از این حجم برای پیام ایجاد خطا می کند
-            if (message1.Length > 100)
+            if (messageBytes.Length > 100)
                 throw new System.IO.InvalidDataException("Message length is too long");
-            Array.Copy(message1, 0, tempData, 6, message1.Length);
+            Array.Copy(messageBytes, 0, tempData, 6, messageBytes.Length);
 
             var res = _connection.SendCommandAndGetHdlcResult(tempData);
 
@@ -691,7 +688,7 @@ namespace TorleTor
 
         #endregion
 
-        #region コ.ル. Clock File Methods
+        #region Clock File Methods
 
 
         public byte[] GetFile(string directory, string fileName)
@@ -776,7 +773,7 @@ namespace TorleTor
             return GetFile("Records", fileName);
         }
         #endregion
-        #region コ.ル. Clock PcCheck Methods
+        #region Clock PcCheck Methods
 
         public bool InPcCheckMode { get; set; }
 
