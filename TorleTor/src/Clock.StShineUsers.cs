@@ -464,7 +464,7 @@ namespace TorleTor
                 // 121–124. Bytes 115–120 are not read.
                 employeeRecord.EmployeeId = Hdlc.BytesToInt64(CommandResult, 0 , 5);
 
-                int irstNull;
+                int firstNull;
                 try
                 {
                     byte[] arrCardId = new byte[10];
@@ -481,8 +481,7 @@ namespace TorleTor
                         employeeRecord.CardId = "0";
                     // The round trip through Int64 drops leading zeros, so "000123" becomes "123".
                     // Non-numeric text throws and falls back to "0".
-                    long tempCardID = Convert.ToInt64(employeeRecord.CardId);
-                    employeeRecord.CardId = tempCardID.ToString();
+                    employeeRecord.CardId = Convert.ToInt64(employeeRecord.CardId).ToString();
                 }
                 catch (Exception)
                 {
@@ -492,11 +491,11 @@ namespace TorleTor
                 employeeRecord.FirstName = Encoding.UTF8.GetString(CommandResult, 15, 40);
                 // Each name is cut at its first zero byte. A name field with no zero byte makes
                 // Substring throw, and the whole lookup then returns false.
-                irstNull = employeeRecord.FirstName.IndexOf((char)0);
-                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, irstNull);
+                firstNull = employeeRecord.FirstName.IndexOf((char)0);
+                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, firstNull);
                 employeeRecord.LastName = Encoding.UTF8.GetString(CommandResult, 55, 60);
-                irstNull = employeeRecord.LastName.IndexOf((char)0);
-                employeeRecord.LastName = employeeRecord.LastName.Substring(0, irstNull);
+                firstNull = employeeRecord.LastName.IndexOf((char)0);
+                employeeRecord.LastName = employeeRecord.LastName.Substring(0, firstNull);
                 // The section is not carried in the reply, so it is always reported as 0.
                 employeeRecord.SectionId = 0;
                 employeeRecord.GetIoImage = CommandResult[121] != 0;
@@ -651,13 +650,13 @@ namespace TorleTor
                     {
                         for (int j = 0; j <= (commandResult.Length - 5); j += 5)
                         {
-                            byte[] UidTimp = new byte[5];
-                            Array.Copy(commandResult, j, UidTimp, 0, 5);
-                            long Uid = Hdlc.BytesToInt64(UidTimp, 0, 4);
-                            int tempCount = Hdlc.BytesToInt32(UidTimp, 4, 1);
+                            byte[] entry = new byte[5];
+                            Array.Copy(commandResult, j, entry, 0, 5);
+                            long uid = Hdlc.BytesToInt64(entry, 0, 4);
+                            int templateCount = Hdlc.BytesToInt32(entry, 4, 1);
                             // A uid repeated across packets makes Add throw, and the whole call
                             // then returns false with a partly filled list.
-                            userIdList.Add(Uid, tempCount);
+                            userIdList.Add(uid, templateCount);
                         }
                     }
                 }
@@ -1090,13 +1089,13 @@ namespace TorleTor
             if (string.IsNullOrEmpty(ssidName))
                 throw new System.IO.InvalidDataException("Length of SSID name is zero");
 
-            byte[] FPMSetCommand = Hdlc.StringToBytes(ssidName);
+            byte[] ssidNameBytes = Hdlc.StringToBytes(ssidName);
 
             // The limit is checked on the encoded bytes, not on the string length.
-            if (FPMSetCommand.Length > 30)
+            if (ssidNameBytes.Length > 30)
                 throw new System.IO.InvalidDataException("Max Length of SSID name is 30 characters");
 
-            return WriteHdlcParameter(HdlcParameters.WifiSsidName, FPMSetCommand);
+            return WriteHdlcParameter(HdlcParameters.WifiSsidName, ssidNameBytes);
         }
 
         /// <summary>
@@ -1117,13 +1116,13 @@ namespace TorleTor
             if (string.IsNullOrEmpty(ssidPassword))
                 throw new System.IO.InvalidDataException("Length of SSID password is zero");
 
-            byte[] FPMSetCommand = Hdlc.StringToBytes(ssidPassword);
+            byte[] passwordBytes = Hdlc.StringToBytes(ssidPassword);
 
             // The check allows 33 bytes, while the message text says 30.
-            if (FPMSetCommand.Length > 33)
+            if (passwordBytes.Length > 33)
                 throw new System.IO.InvalidDataException("Max Length of SSID password is 30 characters");
 
-            return WriteHdlcParameter(HdlcParameters.WifiSsidPassword, FPMSetCommand);
+            return WriteHdlcParameter(HdlcParameters.WifiSsidPassword, passwordBytes);
         }
 
         /// <summary>
@@ -1142,13 +1141,13 @@ namespace TorleTor
             if (string.IsNullOrEmpty(ssidPassword))
                 throw new System.IO.InvalidDataException("Length of access point password is zero");
 
-            byte[] FPMSetCommand = Hdlc.StringToBytes(ssidPassword);
+            byte[] passwordBytes = Hdlc.StringToBytes(ssidPassword);
 
-            if (FPMSetCommand.Length > 33)
+            if (passwordBytes.Length > 33)
                 throw new System.IO.InvalidDataException("Max Length of access point password is 30 characters");
 
             // The access point password is written to the PowerManagement_W parameter.
-            return WriteHdlcParameter(HdlcParameters.PowerManagement_W, FPMSetCommand);
+            return WriteHdlcParameter(HdlcParameters.PowerManagement_W, passwordBytes);
         }
         /// <summary>
         /// Sets the wifi mac address
@@ -1275,7 +1274,7 @@ namespace TorleTor
                 tempFileStream.Dispose();
                 tempFileStream = null;
             }
-        }//END UpdateFirmware
+        }//END UpgradeDeviceByStream
         /// <summary>
         /// Updates the firmware from the given bytes.
         /// </summary>
@@ -1364,7 +1363,7 @@ namespace TorleTor
                 if (tempFileStream != null)
                     tempFileStream.Dispose();
             }
-        }//function updatefirmwarefromfile ends
+        }//function ProgramDeviceByStream ends
 
         /// <summary>
         /// Turns ON the Buzzer for spefied milliseconds.Pass parameter as 0xFFFF for continous beep.To turn off pass 0
