@@ -27,15 +27,15 @@ namespace TorleTor
             CalcImagePosition(lcdImageBytes, bitmapWidth, bitmapHeight, constX, constY, out Y, out X);
 
             // Position and size are each cast to a single byte, so values above 255 wrap silently.
-            byte[] XValue = { (byte)X, (byte)Y };
-            byte[] heightwidthValue = { (byte)bitmapWidth, (byte)bitmapHeight };
+            byte[] positionBytes = { (byte)X, (byte)Y };
+            byte[] sizeBytes = { (byte)bitmapWidth, (byte)bitmapHeight };
             // Packet layout is opcode 0x72, then X, Y, width, height, then the image bytes; the
             // buffer is that length plus 5.
-            var hdlcCommand = new byte[lcdImageBytes.Length + XValue.Length + heightwidthValue.Length + 1];
+            var hdlcCommand = new byte[lcdImageBytes.Length + positionBytes.Length + sizeBytes.Length + 1];
             hdlcCommand[0] = 0x72;
-            Array.Copy(XValue, 0, hdlcCommand, 1, XValue.Length);
-            Array.Copy(heightwidthValue, 0, hdlcCommand, XValue.Length + 1, heightwidthValue.Length);
-            Array.Copy(lcdImageBytes, 0, hdlcCommand, XValue.Length + heightwidthValue.Length + 1, lcdImageBytes.Length);
+            Array.Copy(positionBytes, 0, hdlcCommand, 1, positionBytes.Length);
+            Array.Copy(sizeBytes, 0, hdlcCommand, positionBytes.Length + 1, sizeBytes.Length);
+            Array.Copy(lcdImageBytes, 0, hdlcCommand, positionBytes.Length + sizeBytes.Length + 1, lcdImageBytes.Length);
 
             // Stale bytes are dropped first so an old reply is not read as the answer to this
             // command.
@@ -132,15 +132,15 @@ namespace TorleTor
             if (!IsHdlcProtocol() || value < 0 || value > 100)
                 throw new HardwareException(NotSupported);
 
-            byte[] resultBytes = Hdlc.Int32ToBytes(value);
-            var valueBytes = new byte[3];
-            valueBytes[0] = 0x65;
+            byte[] valueBytes = Hdlc.Int32ToBytes(value);
+            var command = new byte[3];
+            command[0] = 0x65;
             // Only the first two bytes of the converted value are sent after opcode 0x65; 0 to 100
             // fits in that space.
-            Array.Copy(resultBytes, 0, valueBytes, 1, 2);
+            Array.Copy(valueBytes, 0, command, 1, 2);
 
             _connection.ClearInputBuffer(false);
-            return _connection.SendCommand(valueBytes);
+            return _connection.SendCommand(command);
         }
 
         /// <summary>
@@ -157,9 +157,9 @@ namespace TorleTor
                     throw new HardwareException(NotSupported);
 
                 _connection.ClearInputBuffer(false);
-                var valueBytes = new byte[1];
-                valueBytes[0] = 0x66;
-                var resultBytes = _connection.SendCommandAndGetHdlcResult(valueBytes);
+                var command = new byte[1];
+                command[0] = 0x66;
+                var resultBytes = _connection.SendCommandAndGetHdlcResult(command);
 
                 if (resultBytes == null || resultBytes.Length == 0)
                     throw new InvalidRecordException(String.Empty);
@@ -182,13 +182,11 @@ namespace TorleTor
 
             HdlcParameters parameter = HdlcParameters.FaceDetectionLCD_Timeout;
 
-            byte[] resultBytes = Hdlc.Int32ToBytes(value);
-            // The full converted value is copied unchanged into the parameter payload.
-            var valuebytes = new byte[resultBytes.Length];
-            Array.Copy(resultBytes, 0, valuebytes, 0, resultBytes.Length);
+            // The full converted value is the parameter payload.
+            byte[] valueBytes = Hdlc.Int32ToBytes(value);
 
             _connection.ClearInputBuffer(false);
-            return WriteHdlcParameter(parameter, valuebytes);
+            return WriteHdlcParameter(parameter, valueBytes);
         }
 
         public bool SetFaceDetectionLCD_SetLEDStatus(int timeout, bool IsGreen = true)
@@ -197,15 +195,15 @@ namespace TorleTor
             if (!IsHdlcProtocol() || (timeout < 0 || timeout > 5000))
                 throw new HardwareException(NotSupported);
 
-            var isBytes = IsGreen ? new byte[] { 0x01 } : new byte[] { 0x00 };
-            byte[] resultBytes = Hdlc.Int32ToBytes(timeout);
+            var colorBytes = IsGreen ? new byte[] { 0x01 } : new byte[] { 0x00 };
+            byte[] timeoutBytes = Hdlc.Int32ToBytes(timeout);
 
             // Layout is opcode 0x67, a colour byte where 1 is green and 0 is not, then the first
             // two bytes of the timeout.
             var hdlcCommand = new byte[4];
             hdlcCommand[0] = 0x67;
-            Array.Copy(isBytes, 0, hdlcCommand, 1, 1);
-            Array.Copy(resultBytes, 0, hdlcCommand, 2, 2);
+            Array.Copy(colorBytes, 0, hdlcCommand, 1, 1);
+            Array.Copy(timeoutBytes, 0, hdlcCommand, 2, 2);
 
             _connection.ClearInputBuffer(false);
             return _connection.SendCommand(hdlcCommand);
