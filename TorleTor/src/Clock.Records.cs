@@ -242,8 +242,8 @@ namespace TorleTor
                 throw new HardwareException("Error in Setting User Read Pointer");
 
             _operationCanceled = false;
-            int i2 = 0;
-            while (i2 < count)
+            int handledCount = 0;
+            while (handledCount < count)
             {
                 _connection.ClearInputBuffer(false);
                 string record = _connection.SendCommandAndGetResult("U", "\r");
@@ -253,7 +253,7 @@ namespace TorleTor
                 try
                 {
                     ClockRecord item = ClockRecord.Parse(record, _lastReadDateTime, DateType);
-                    i2++;//Read OK
+                    handledCount++;//Read OK
                     badRecordRetryCount = 0;//Read OK
 
                     lsRecord.Add(item);
@@ -281,9 +281,9 @@ namespace TorleTor
                         if (badRecordRetryCount >= MaxBadRecordRetryCount || !storeBadRecord)
                         {
                             badRecordRetryCount = 0;
-                            i2++;//Read Bad
+                            handledCount++;//Read Bad
                             badRecords.Add(record);
-                            Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException: badRecordRetryCount >= MaxBadRecordRetryCount record:{0}  allEmtryReturnCount:{1}", i2, allEmtryReturnCount)
+                            Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException: badRecordRetryCount >= MaxBadRecordRetryCount record:{0}  allEmtryReturnCount:{1}", handledCount, allEmtryReturnCount)
                                                             + Environment.NewLine + e1.Message);
                         }
                         else
@@ -300,24 +300,24 @@ namespace TorleTor
                                 if (!setUserPointerOk)
                                 {
                                     badRecordRetryCount = 0;
-                                    i2++;//Read Bad
+                                    handledCount++;//Read Bad
                                     badRecords.Add(record);
                                 }
 
-                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress == startAddress + 1 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", i2, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
+                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress == startAddress + 1 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", handledCount, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
                                                                     + Environment.NewLine + e1.Message);
                             }
                             else if (clockAddress < 0)//شاید کلاک سری خاصی از پیامهای صوتی رو ندین. چون آدرس رکوردها منفی میشه و به مشکل میخوریم           واسه همین آدرس کلاک که منفی میشه همون بیاز که با بادیده گرفته میشه
                             {
                                 badRecordRetryCount = 0;
-                                i2++;//Read Bad
+                                handledCount++;//Read Bad
                                 badRecords.Add(record);
-                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress < 0 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", i2, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
+                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress < 0 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", handledCount, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
                                                                     + Environment.NewLine + e1.Message);
                             }
                             else
                             {
-                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException record:{0} allEmtryReturnCount:{1}  badRecordRetryCount:{2} setUserPointerOk:{3} clockAddress:{4} startAddress{5}", i2, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk, clockAddress, startAddress)
+                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException record:{0} allEmtryReturnCount:{1}  badRecordRetryCount:{2} setUserPointerOk:{3} clockAddress:{4} startAddress{5}", handledCount, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk, clockAddress, startAddress)
                                                                + Environment.NewLine + e1.Message);
                             }
                         }
@@ -325,9 +325,9 @@ namespace TorleTor
                     else//خطاهای دیگه ( مثل خطای فریم دیتای کوتاه تر از حد مجاز)
                     {
                         badRecordRetryCount = 0;
-                        i2++;//Read Bad
+                        handledCount++;//Read Bad
                         badRecords.Add(record);
-                        Logger.Log(TraceEventType.Error, string.Format("Clock::Dump Exception record:{0} badRecords.Count:{1} allEmtryReturnCount:{2}", i2, badRecords.Count, allEmtryReturnCount)
+                        Logger.Log(TraceEventType.Error, string.Format("Clock::Dump Exception record:{0} badRecords.Count:{1} allEmtryReturnCount:{2}", handledCount, badRecords.Count, allEmtryReturnCount)
                                                           + Environment.NewLine + e1.Message);
                     }
                 }
@@ -422,8 +422,8 @@ namespace TorleTor
 
                 allReadRecords += reverseReadCount;
                 _operationCanceled = false;
-                int i2 = 0;
-                while (i2 < reverseReadCount)
+                int handledCount = 0;
+                while (handledCount < reverseReadCount)
                 {
 
                     _connection.ClearInputBuffer(false);
@@ -436,7 +436,7 @@ namespace TorleTor
                     {
                         ClockRecord item = ClockRecord.Parse(record, _lastReadDateTime, DateType);
 
-                        i2++;//Read OK
+                        handledCount++;//Read OK
                         badRecordRetryCount = 0;//Read OK
                         if (item.DateTime >= fromDate && item.DateTime <= toDate)
                         {
@@ -473,9 +473,9 @@ namespace TorleTor
                             if (badRecordRetryCount >= MaxBadRecordRetryCount || !storeBadRecord)
                             {
                                 badRecordRetryCount = 0;
-                                i2++;//Read Bad
+                                handledCount++;//Read Bad
                                 badRecords.Add(record);
-                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException: badRecordRetryCount >= MaxBadRecordRetryCount record:{0}  allEmtryReturnCount:{1}", i2, allEmtryReturnCount)
+                                Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException: badRecordRetryCount >= MaxBadRecordRetryCount record:{0}  allEmtryReturnCount:{1}", handledCount, allEmtryReturnCount)
                                                                 + Environment.NewLine + e1.Message);
 
                             }
@@ -493,24 +493,24 @@ namespace TorleTor
                                     if (!setUserPointerOk)
                                     {
                                         badRecordRetryCount = 0;
-                                        i2++;//Read Bad
+                                        handledCount++;//Read Bad
                                         badRecords.Add(record);
                                     }
 
-                                    Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress == startAddress + 1 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", i2, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
+                                    Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress == startAddress + 1 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", handledCount, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
                                                                         + Environment.NewLine + e1.Message);
                                 }
                                 else if (clockAddress < 0)//شاید کلاک سری خاصی از پیامهای صوتی رو ندین. چون آدرس رکوردها منفی میشه و به مشکل میخوریم    واسه همین آدرس کلاک که منفی میشه همون بیاز که با بادیده گرفته میشه
                                 {
                                     badRecordRetryCount = 0;
-                                    i2++;//Read Bad
+                                    handledCount++;//Read Bad
                                     badRecords.Add(record);
-                                    Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress < 0 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", i2, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
+                                    Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException clockAddress < 0 record:{0} allEmtryReturnCount:{1} badRecordRetryCount:{2} setUserPointerOk:{3}", handledCount, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk)
                                                                         + Environment.NewLine + e1.Message);
                                 }
                                 else
                                 {
-                                    Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException record:{0} allEmtryReturnCount:{1}  badRecordRetryCount:{2} setUserPointerOk:{3} clockAddress:{4} startAddress{5}", i2, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk, clockAddress, startAddress)
+                                    Logger.Log(TraceEventType.Error, string.Format("Clock::Dump InvalidRecordException or InvalidDataInRecordException record:{0} allEmtryReturnCount:{1}  badRecordRetryCount:{2} setUserPointerOk:{3} clockAddress:{4} startAddress{5}", handledCount, allEmtryReturnCount, badRecordRetryCount, setUserPointerOk, clockAddress, startAddress)
                                                                     + Environment.NewLine + e1.Message);
                                 }
                             }
@@ -518,9 +518,9 @@ namespace TorleTor
                         else//خطاهای دیگه ( مثل خطای فریم دیتای کوتاه تر از حد مجاز)
                         {
                             badRecordRetryCount = 0;
-                            i2++;//Read Bad
+                            handledCount++;//Read Bad
                             badRecords.Add(record);
-                            Logger.Log(TraceEventType.Error, string.Format("Clock::Dump Exception record:{0} badRecords.Count:{1} allEmtryReturnCount:{2}", i2, badRecords.Count, allEmtryReturnCount)
+                            Logger.Log(TraceEventType.Error, string.Format("Clock::Dump Exception record:{0} badRecords.Count:{1} allEmtryReturnCount:{2}", handledCount, badRecords.Count, allEmtryReturnCount)
                                                               + Environment.NewLine + e1.Message);
                         }
                     }
