@@ -25,20 +25,20 @@ namespace TorleTor
                 }
                 catch { }
             }
-            bool statrted;
+            bool pointerSet;
 
 
-            statrted = false;
+            pointerSet = false;
             for (int retry = 0; retry < _connection.RetryCount; retry++)
             {
                 string str = _connection.SendCommandAndGetResult("AUR=" + startAddress.ToString(), "\r");
                 if (str.IndexOf("OK") >= 0)
                 {
-                    statrted = true;
+                    pointerSet = true;
                     break;
                 }
             }
-            if (!statrted)
+            if (!pointerSet)
                 throw new HardwareException("Error in Setting User Read Pointer");
             _operationCanceled = false;
             for (int recordNo = 0; recordNo < count; recordNo++)
@@ -283,8 +283,8 @@ namespace TorleTor
                         Sendnumber = 576;
                         break;
                 }
-                int i = GetBaudRate();
-                if (Sendnumber != 0 && baudrate != i)
+                int currentBaudRate = GetBaudRate();
+                if (Sendnumber != 0 && baudrate != currentBaudRate)
                 {
                     Result = (WriteParameter("WBDR" + Sendnumber.ToString()) == "BAUD OK");
 
@@ -301,7 +301,7 @@ namespace TorleTor
         #region Protocol Type
         public ProtocolType GetProtocolType()
         {
-            return (ProtocolType)((ReadParameter("RPTL") == "RS232") ? 0 : 1);
+            return ReadParameter("RPTL") == "RS232" ? ProtocolType.RS232 : ProtocolType.RS485;
         }
 
         public bool SetProtocolType(ProtocolType protocolType)
@@ -465,7 +465,7 @@ namespace TorleTor
             }
 
             string value = ReadParameter("RCAL");
-            return (DateType)((value == "SOLAR") ? 0 : 1);
+            return value == "SOLAR" ? DateType.Solar : DateType.Christian;
         }
 
         public bool SetCalendarType(DateType dateType)
@@ -477,7 +477,7 @@ namespace TorleTor
             }
             else
             {
-                string value = WriteParameter("WCAL" + (dateType == 0 ? "SO" : "CH"));
+                string value = WriteParameter("WCAL" + (dateType == DateType.Solar ? "SO" : "CH"));
                 return value == "CALENDAR OK";
             }
         }
@@ -1101,8 +1101,8 @@ namespace TorleTor
             {
                 if (reapetCheck < 0) reapetCheck = 0;
                 else if (reapetCheck > 30) reapetCheck = 30;
-                string valueSend = WriteParameter("WRCK" + reapetCheck.ToString().PadLeft(2, '0'));
-                return valueSend == "RPT OK";
+                string reply = WriteParameter("WRCK" + reapetCheck.ToString().PadLeft(2, '0'));
+                return reply == "RPT OK";
             }
         }
         #endregion
