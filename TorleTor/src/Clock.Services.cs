@@ -37,8 +37,8 @@ namespace TorleTor
         /// <returns>true: Success.</returns>
         public bool SetPrint1ReceiptState(bool enable)
         {
-            var success = WriteParameter("WP1F" + (enable ? "Y" : "N"));
-            return success == "PR1FISH OK";
+            var reply = WriteParameter("WP1F" + (enable ? "Y" : "N"));
+            return reply == "PR1FISH OK";
         }
 
         /// <summary>
@@ -377,8 +377,8 @@ namespace TorleTor
             readPointer = readPointer * 20 + 20000;
             var cmd = "RDML=" + readPointer.ToString().PadLeft(6, '0');
             var hasError = true;
-            var byteHigh = new ByteArray(0, 0, 0);
-            var byteLow = new ByteArray(0, 0, 0);
+            var packetNumber = new ByteArray(0, 0, 0);
+            var payloadLength = new ByteArray(0, 0, 0);
 
             for (int tryNo = 0; tryNo < _connection.RetryCount; tryNo++)
             {
@@ -397,22 +397,22 @@ namespace TorleTor
                     // and bytes 2-3 carry the payload length that follows.
                     if (resData != null && resData.Length == 512)
                     {
-                        byteHigh.LowByte = resData[0];
-                        byteHigh.HighByte = resData[1];
-                        byteLow.LowByte = resData[2];
-                        byteLow.HighByte = resData[3];
+                        packetNumber.LowByte = resData[0];
+                        packetNumber.HighByte = resData[1];
+                        payloadLength.LowByte = resData[2];
+                        payloadLength.HighByte = resData[3];
                         // Validity is checked against the payload length in bytes 2-3, and the
                         // payload is written to the stream before the check. So a bad packet's
                         // bytes still land in data until the next try drops them.
-                        var fileErr = !IsValidImagePacket(resData, byteLow.Int16Value);
-                        data.Write(resData, 4, byteLow.Int16Value);
-                        if (fileErr)
+                        var packetInvalid = !IsValidImagePacket(resData, payloadLength.Int16Value);
+                        data.Write(resData, 4, payloadLength.Int16Value);
+                        if (packetInvalid)
                         {
                             hasPacketError = true;
-                            Logger.Log(TraceEventType.Error, "Getting Clock Record Image Packet Error =" + byteHigh.Int16Value + Environment.NewLine +"Data="+Encoding.GetEncoding(1252).GetString(resData));
+                            Logger.Log(TraceEventType.Error, "Getting Clock Record Image Packet Error =" + packetNumber.Int16Value + Environment.NewLine +"Data="+Encoding.GetEncoding(1252).GetString(resData));
                         }
                         else
-                            Logger.Log(TraceEventType.Verbose, "Getting Clock Record Image Packet OK =" + byteHigh.Int16Value);
+                            Logger.Log(TraceEventType.Verbose, "Getting Clock Record Image Packet OK =" + packetNumber.Int16Value);
                     }
                     else
                     {
@@ -434,7 +434,7 @@ namespace TorleTor
                     // A short packet, with a payload length below MaxImagePacketSize, marks the
                     // last packet of the image. A full-size packet means more are expected, so the
                     // loop keeps reading.
-                    if (byteLow.Int16Value < MaxImagePacketSize)
+                    if (payloadLength.Int16Value < MaxImagePacketSize)
                         reading = false;
                 }
                 // A retry happens on a framing error or on a packet validity error. The return
@@ -470,20 +470,20 @@ namespace TorleTor
                     br.BaseStream.Position = 0;
                     var fileprogress = 0;
                     var pkNumber = 0;
-                    var hasError = false;
+                    var isLastPacket = false;
 
-                    while (!hasError)
+                    while (!isLastPacket)
                     {
                         var buffer = br.ReadBytes(256);
-                        // hasError here means "last packet", not a failure. It becomes true when
-                        // the chunk is short or when this chunk reaches the exact end of the file.
-                        // That second test covers files whose length is a multiple of 256, which
-                        // would otherwise send an empty trailing packet.
-                        hasError = (buffer.Length < 256 || fileprogress + buffer.Length == br.BaseStream.Length);
+                        // isLastPacket becomes true when the chunk is short or when this chunk
+                        // reaches the exact end of the file. That second test covers files whose
+                        // length is a multiple of 256, which would otherwise send an empty trailing
+                        // packet.
+                        isLastPacket = (buffer.Length < 256 || fileprogress + buffer.Length == br.BaseStream.Length);
                         // The final packet carries number 65535 instead of its sequence number.
                         // This tells the device the image is complete. Only the first two bytes of
                         // the number are sent.
-                        var packetNumber = hasError ? Hdlc.Int32ToBytes(65535) : Hdlc.Int32ToBytes(pkNumber);
+                        var packetNumber = isLastPacket ? Hdlc.Int32ToBytes(65535) : Hdlc.Int32ToBytes(pkNumber);
                         var reqData = new byte[buffer.Length + 3];
                         // Each firmware packet is laid out as one leading command byte, a 2-byte
                         // packet number, and then up to 256 data bytes.
@@ -491,7 +491,7 @@ namespace TorleTor
                         Array.Copy(packetNumber, 0, reqData, 1, 2);
                         Array.Copy(buffer, 0, reqData, 3, buffer.Length);
 
-                        var result = true;
+                        var notAcknowledged = true;
                         for (var i = 0; i < 3; i++)
                         {
                             var resData = _connection.SendCommandAndGetHdlcResult(reqData);
@@ -500,10 +500,10 @@ namespace TorleTor
                             // aborts with false.
                             if (resData[0] != packetNumber[0] || resData[1] != packetNumber[1])
                                 continue;
-                            result = false;
+                            notAcknowledged = false;
                             break;
                         }
-                        if (result)
+                        if (notAcknowledged)
                             return false;
 
                         Thread.Sleep(10);
@@ -640,8 +640,7 @@ namespace TorleTor
         {
             if (IsHdlcProtocol())
             {
-                var soundMessagesType = GetClockNumberParameter(HdlcParameters.SoundMessage);
-                return (SoundMessagesType)soundMessagesType;
+                return (SoundMessagesType)GetClockNumberParameter(HdlcParameters.SoundMessage);
             }
 
             throw new HardwareException("Unknown SoundMessages Type");
@@ -679,8 +678,7 @@ namespace TorleTor
         {
             if (IsHdlcProtocol())
             {
-                var logLevel = GetClockNumberParameter(HdlcParameters.LoggingLevel);
-                return (LoggingLevel)logLevel;
+                return (LoggingLevel)GetClockNumberParameter(HdlcParameters.LoggingLevel);
             }
 
             throw new HardwareException("Unknown LoggingLevel Type");
@@ -693,8 +691,7 @@ namespace TorleTor
         {
             if (IsHdlcProtocol())
             {
-                var cameraimageSize = GetClockNumberParameter(HdlcParameters.CameraImageSize);
-                return (CameraImageSize)cameraimageSize;
+                return (CameraImageSize)GetClockNumberParameter(HdlcParameters.CameraImageSize);
             }
 
             throw new HardwareException("Unknown CameraImageSize ");
@@ -765,8 +762,8 @@ namespace TorleTor
         public PCCheckRecord[] GetPCCheck()
         {
             List<PCCheckRecord> cards = null;
-            var t = _connection.ReadTimeout;
-            var di = _connection.WaitBeforeRead;
+            var readTimeout = _connection.ReadTimeout;
+            var waitBeforeRead = _connection.WaitBeforeRead;
             _connection.ReadTimeout = 100;
             _connection.WaitBeforeRead = 0;
 
@@ -775,8 +772,8 @@ namespace TorleTor
             // before any further device call.
             var resdata = _connection.LastReadData + _connection.GetResultWithoutDecoding();
             _connection.LastReadData = string.Empty;
-            _connection.ReadTimeout = t;
-            _connection.WaitBeforeRead = di;
+            _connection.ReadTimeout = readTimeout;
+            _connection.WaitBeforeRead = waitBeforeRead;
             // The device date and time are read when stale, because parsing the clock-in records
             // needs the clock's current date.
             if (!_isDateTimeRead || MustReadDateTime()) GetDateTime();
@@ -829,7 +826,7 @@ namespace TorleTor
             if (isOk)
             {
                 if (isReserve)
-                    allMessage = "OR" + (char)((byte)reserveCode) + allMessage;
+                    allMessage = "OR" + (char)reserveCode + allMessage;
                 else
                     allMessage = "OM" + allMessage;
             }
