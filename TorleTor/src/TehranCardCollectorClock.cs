@@ -38,9 +38,7 @@ namespace TorleTor
             // Delegates parsing of one punch line to ClockRecord.Parse, passing the last read time
             // and the clock's date type; the flag and zero arguments are fixed for this card clock
             // type.
-            ClockRecord record = ClockRecord.Parse(result, _lastReadDateTime, DateType, false, true, 0);
-
-            return record;
+            return ClockRecord.Parse(result, _lastReadDateTime, DateType, false, true, 0);
         }
     }
 }
