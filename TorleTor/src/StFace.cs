@@ -516,8 +516,7 @@ namespace TorleTor
 				}
 			}
 
-			var faceIdRecord = FaceIdRecord.Parse(_records[_currentRecordIndex]);
-			return faceIdRecord;
+			return FaceIdRecord.Parse(_records[_currentRecordIndex]);
 		}
 
 		#endregion
@@ -744,8 +743,7 @@ namespace TorleTor
 			{
 				// GetUserInfo returns null when its command returns false, so entries may be null.
 				// A device error throws and ends the whole list.
-				var stFaceUserInfo = GetUserInfo(id);
-				result.Add(stFaceUserInfo);
+				result.Add(GetUserInfo(id));
 			}
 			return result;
 		}
@@ -757,8 +755,7 @@ namespace TorleTor
 			stFaceUserInfoes = new List<StFaceUserInfo>();
 			foreach (var id in ids)
 			{
-				var stFaceUserInfo = GetUserInfo(id);
-				stFaceUserInfoes.Add(stFaceUserInfo);
+				stFaceUserInfoes.Add(GetUserInfo(id));
 			}
 			return true;
 		}
