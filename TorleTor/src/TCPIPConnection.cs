@@ -183,35 +183,35 @@ namespace TorleTor
         /// </summary>
         private bool CreateAndConnectSocket()
         {
-            NewPortData newData = GetFromActiveSocketsList(HostKey);
-            NewPortData listed = newData;
-            if (newData == null ||
-                !((Socket)newData.Port).Connected)
+            NewPortData portData = GetFromActiveSocketsList(HostKey);
+            NewPortData listed = portData;
+            if (portData == null ||
+                !((Socket)portData.Port).Connected)
             {
-                if (newData != null)
+                if (portData != null)
                     RemoveFromActiveSocketsList(HostKey);
-                newData = CreateNewSocket();
+                portData = CreateNewSocket();
             }
             else
             {
-                _socket = (Socket)newData.Port;
+                _socket = (Socket)portData.Port;
                 _socket.SendTimeout = WriteTimeout;
                 if (!IsSocketConnected())
                 {
                     RemoveFromActiveSocketsList(HostKey);
-                    newData = CreateNewSocket();
+                    portData = CreateNewSocket();
                 }
             }
-            ConnectionPortData = newData;
+            ConnectionPortData = portData;
             // Registers this instance on the entry. Disconnect closes the socket only when the
             // count of active connections on the entry falls back to zero.
             ConnectionPortData.AddActiveNewConnections(this);
-            SendCommandLock = newData.SendCommandLock;
-            GetResultLock = newData.GetResultLock;
-            SendCommandAndGetResultLock = newData.SendCommandAndGetResultLock;
-            SendCommandAndGetResultExtendedLock = newData.SendCommandAndGetResultExtendedLock;
-            Initialized = newData.Initialized;
-            return newData != listed;
+            SendCommandLock = portData.SendCommandLock;
+            GetResultLock = portData.GetResultLock;
+            SendCommandAndGetResultLock = portData.SendCommandAndGetResultLock;
+            SendCommandAndGetResultExtendedLock = portData.SendCommandAndGetResultExtendedLock;
+            Initialized = portData.Initialized;
+            return portData != listed;
         }
 
         /// <summary>
