@@ -144,10 +144,9 @@ namespace TorleTor
                 // try block.
                 _socket.BeginSend(buffer, 0, buffer.Length, SocketFlags.None, ar =>
                 {
-                    State so = (State)ar.AsyncState;
                     try
                     {
-                        int bytes = _socket.EndSend(ar);
+                        _socket.EndSend(ar);
                     }
                     catch (Exception sendEx)
                     {
