@@ -124,14 +124,14 @@ namespace TorleTor
                 string deviceInfo = string.Empty;
                 try
                 {
-                    Byte e = 0, f = 0;
+                    Byte major = 0, minor = 0;
 
                     int status = 0;
-                    status = _api.GetFirmwareVersion(255, ref e, ref f);
+                    status = _api.GetFirmwareVersion(255, ref major, ref minor);
                     if (status != MR6100Api.MR6100Api.SUCCESS_RETURN)
                         throw new Exception("اتصال به دستگاه، با خطا مواجه شده است");
 
-                    FirmwareVersion = string.Format(@"Ver: {0:d2}.{1:d2}", e, f);
+                    FirmwareVersion = string.Format(@"Ver: {0:d2}.{1:d2}", major, minor);
                     deviceInfo = "UHF LongRangeReader " + FirmwareVersion;
                 }
                 catch (Exception ex)
@@ -212,19 +212,19 @@ namespace TorleTor
                 return;
             try
             {
-                Byte f = 0;
+                Byte flag = 0;
 
                 this.tagCount = 0;
 
                 // A result other than success, e.g. ERR_SCMND_FAIL, is kept in _status, which the
                 // 3 s reconnect timer reads to decide whether to reconnect.
                 lock (this._apiLock)
-                    this._status = _api.EpcMultiTagIdentify(255, ref _tagData, ref tagCount, ref f);
+                    this._status = _api.EpcMultiTagIdentify(255, ref _tagData, ref tagCount, ref flag);
                 if (this._status == MR6100Api.MR6100Api.SUCCESS_RETURN)
                 {
                     string count = string.Empty;
                     String EPCId = String.Empty;
-                    String _UIC = String.Empty;
+                    String byteHex = String.Empty;
                     int i = 0, j;
                     while (i < this.tagCount)
                     {
@@ -237,8 +237,8 @@ namespace TorleTor
                         // Twelve bytes at two hex digits each give a 24-character EPC string.
                         for (j = 2; j < 14; j++)
                         {
-                            _UIC = String.Format(@"{0:X2}", _tagData[i, j]);
-                            EPCId = EPCId + _UIC;
+                            byteHex = String.Format(@"{0:X2}", _tagData[i, j]);
+                            EPCId = EPCId + byteHex;
                         }
                         // An all-zero row is treated as an empty slot and skipped.
                         if (EPCId == "000000000000000000000000")
