@@ -129,8 +129,7 @@ namespace TorleTor
         private static string GetLogoutResult(Connection connection)
         {
             // The logout reply is read as one raw byte without any frame stripping.
-            string tempResult = connection.GetResultWithoutDecoding(1);
-            return tempResult;
+            return connection.GetResultWithoutDecoding(1);
         }
 
         #endregion
@@ -155,8 +154,7 @@ namespace TorleTor
                 string command = LoginCommand + loginPassword;
                 SendCommand(connection, command);
 
-                var tempResult = GetResult(connection, 1);
-                if (tempResult == OkReply)
+                if (GetResult(connection, 1) == OkReply)
                     return true;
                 else
                     return false;
@@ -177,7 +175,7 @@ namespace TorleTor
         {
             SendCommand(connection, LogoutCommand);
 
-            var tempResult = GetLogoutResult(connection);
+            GetLogoutResult(connection);
         }
 
 
@@ -478,13 +476,13 @@ namespace TorleTor
         {
             // Reply fields are split on '/'; field 0 loses its first character and keeps the rest
             // as the MAC address.
-            var commaSeparatedValues = data.Split('/');
-            TibboDS tibboDS = new TibboDS(commaSeparatedValues[0].Substring(1, (commaSeparatedValues[0].Length - 1)));
-            tibboDS.DataPortNumber = int.Parse(commaSeparatedValues[1]);
+            var fields = data.Split('/');
+            TibboDS tibboDS = new TibboDS(fields[0].Substring(1, (fields[0].Length - 1)));
+            tibboDS.DataPortNumber = int.Parse(fields[1]);
 
             // Field 2 holds status flags at positions 1 to 4, and '*' or an unknown letter gives
             // the first state of each.
-            switch (commaSeparatedValues[2][1])
+            switch (fields[2][1])
             {
                 case '*':
                     tibboDS.ProgrammingMode = DSProgrammingMode.None;
@@ -503,7 +501,7 @@ namespace TorleTor
                     break;
             }
 
-            switch (commaSeparatedValues[2][2])
+            switch (fields[2][2])
             {
                 case '*':
                     tibboDS.ErrorStatus = DSErrorStatus.NoErrorsDetected;
@@ -519,7 +517,7 @@ namespace TorleTor
                     break;
             }
 
-            switch (commaSeparatedValues[2][3])
+            switch (fields[2][3])
             {
                 case '*':
                     tibboDS.IPAddressStatus = DSIPAddressStatus.NotObtainedYet;
@@ -535,7 +533,7 @@ namespace TorleTor
                     break;
             }
 
-            switch (commaSeparatedValues[2][4])
+            switch (fields[2][4])
             {
                 case '*':
                     tibboDS.DataConnectionStatus = DSDataConnectionStatus.Closed;
@@ -567,7 +565,7 @@ namespace TorleTor
             }
           
             // Field 3 holds the two buffer overflow flags at positions 0 and 1.
-            switch (commaSeparatedValues[3][0])
+            switch (fields[3][0])
             {
                 case '*':
                     tibboDS.EthernetToSerialBufferOverflowState = DSOverflowState.NoOverflow;
@@ -579,7 +577,7 @@ namespace TorleTor
                     tibboDS.EthernetToSerialBufferOverflowState = DSOverflowState.NoOverflow;
                     break;
             }
-            switch (commaSeparatedValues[3][1])
+            switch (fields[3][1])
             {
                 case '*':
                     tibboDS.SerialToEthernetBufferOverflowState = DSOverflowState.NoOverflow;
@@ -593,9 +591,9 @@ namespace TorleTor
             }
 
             // Fields 4 and 5 must exist; a shorter reply throws, which TryPars turns into false.
-            tibboDS.OwnerName = commaSeparatedValues[4];
+            tibboDS.OwnerName = fields[4];
 
-            tibboDS.DeviceName = commaSeparatedValues[5];
+            tibboDS.DeviceName = fields[5];
 
             return tibboDS;
         }
