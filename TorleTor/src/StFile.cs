@@ -266,22 +266,22 @@ namespace TorleTor
 			}
 
 			var isDateInvalid = false;
-			var isLunesolarCalendar = CultureInfo.CurrentCulture.Calendar.AlgorithmType == CalendarAlgorithmType.SolarCalendar;
+			var isSolarCalendar = CultureInfo.CurrentCulture.Calendar.AlgorithmType == CalendarAlgorithmType.SolarCalendar;
 			var recordDateTime = recordElement[(newModel ? 6 : 5)].Split(' ');
 
 			// Keeps only the first and last space-separated parts, so any extra token between date
 			// and time is dropped before the exact-format parsing below.
 			recordElement[(newModel ? 6 : 5)] = recordDateTime[0].Trim() + " " + recordDateTime[recordDateTime.Length - 1].Trim();
 
-			var result = 0;
-			// If the first four characters are not a number, result stays 0, which is below 2000
+			var year = 0;
+			// If the first four characters are not a number, year stays 0, which is below 2000
 			// and so still selects fa-IR when the calendar is solar.
-			int.TryParse(recordDateTime[0].Trim().Substring(0,4), out result);
+			int.TryParse(recordDateTime[0].Trim().Substring(0,4), out year);
 
 			// A year below 2000 under a solar current calendar is taken as a Persian year and
 			// parsed with fa-IR; otherwise en-US is used, so "1402/05/10 ..." becomes a Persian
 			// date and "2023/08/01 ..." a Gregorian one.
-			var cultureInfo = (isLunesolarCalendar && result < 2000) ? new CultureInfo("fa-IR") : new CultureInfo("en-US");
+			var cultureInfo = (isSolarCalendar && year < 2000) ? new CultureInfo("fa-IR") : new CultureInfo("en-US");
 
 			// The formats are tried in order and the first one that parses wins; the last fallback
 			// uses Convert.ToDateTime with the current culture and throws if that also fails.
@@ -462,20 +462,20 @@ namespace TorleTor
 
 			record.UserName = recordElement[3];
 
-			var inOutMode = recordElement[5].Trim().ToLower();
+			var verifyMode = recordElement[5].Trim().ToLower();
 			// Column 5 is matched by keyword in Persian or English, so one value can set face,
 			// fingerprint and card together.
-			if (inOutMode.Contains("چهره") || inOutMode.Contains("face"))
+			if (verifyMode.Contains("چهره") || verifyMode.Contains("face"))
 				record.FaceIdCheckmethodType = FaceIdCheckmethodType.Face;
 
-			if (inOutMode.Contains("انگشت") || inOutMode.Contains("fp"))
+			if (verifyMode.Contains("انگشت") || verifyMode.Contains("fp"))
 				record.FingerPrint = true;
 
-			if (inOutMode.Contains("کارت") || inOutMode.Contains("cd"))
+			if (verifyMode.Contains("کارت") || verifyMode.Contains("cd"))
 				record.Card = true;
 
-			var verifyMode = recordElement[6].Trim().ToLower();
-			switch (verifyMode)
+			var inOutMode = recordElement[6].Trim().ToLower();
+			switch (inOutMode)
 			{
 				case "dutyon":
 				case "ماموریت":
@@ -518,8 +518,7 @@ namespace TorleTor
 		/// </summary>
 		private int CountOccurrences(string mainString, string targetString)
 		{
-			var matchesCount = mainString.Count(sub => sub == targetString[0]);
-			return matchesCount;
+			return mainString.Count(sub => sub == targetString[0]);
 		}
 
 		/// <summary>
@@ -632,9 +631,8 @@ namespace TorleTor
 				{
 					pointerToArray = (is64bit) ? PrepareDumpFile_X64(pointer_to_byteArray, encDumpedDataByte.Length) : PrepareDumpFile_X32(pointer_to_byteArray, encDumpedDataByte.Length);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					string errorMessage = ex.Message;
 					if (!is64bit)
 						pointerToArray = PrepareDumpFile_X64(pointer_to_byteArray, encDumpedDataByte.Length);
 				}
@@ -656,9 +654,8 @@ namespace TorleTor
 					else
 						ReleaseMemory_X32(pointerToArray);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
-					string mmm = ex.Message;
 				}
 				Marshal.FreeHGlobal(pointer_to_byteArray);
 				pointer_to_byteArray = IntPtr.Zero;
@@ -779,9 +776,8 @@ namespace TorleTor
 						record.RecType1 = data[index].Substring(IsForR2 ? 20 : 14, 2);
 						record.RecType2 = data[index].Substring(IsForR2 ? 22 : 16, 2);
 					}
-					catch (Exception ex)
+					catch (Exception)
 					{
-						string error = ex.Message;
 						record.RecType1 = "00";
 						record.RecType2 = "00";
 					}
@@ -845,11 +841,11 @@ namespace TorleTor
 		/// A day of 0 is read as day 30 of the same month; only in month 1 does it move back to
 		/// month 12 of the previous year. Unless dateType is Christian, the fields are Persian.
 		/// </summary>
-		private DateTime SetRecordDateTime(bool IsForR2, int index, string[] lines, string year, DateType dateType)
+		private DateTime SetRecordDateTime(bool IsForR2, int index, string[] fields, string year, DateType dateType)
 		{
 			var iYear = Convert.ToInt32(year);
-			var iMonth = Convert.ToInt32(lines[index].Substring(IsForR2 ? 12 : 4, 2));
-			var iDay = Convert.ToInt32(lines[index].Substring(IsForR2 ? 14 : 6, 2));
+			var iMonth = Convert.ToInt32(fields[index].Substring(IsForR2 ? 12 : 4, 2));
+			var iDay = Convert.ToInt32(fields[index].Substring(IsForR2 ? 14 : 6, 2));
 			if (iDay == 0)
 			{
 				iDay = 30;
@@ -860,8 +856,8 @@ namespace TorleTor
 				}
 			}
 
-			var iHour = Convert.ToInt32(lines[index].Substring(IsForR2 ? 16 : 0, 2));
-			var iMinute = Convert.ToInt32(lines[index].Substring(IsForR2 ? 18 : 2, 2));
+			var iHour = Convert.ToInt32(fields[index].Substring(IsForR2 ? 16 : 0, 2));
+			var iMinute = Convert.ToInt32(fields[index].Substring(IsForR2 ? 18 : 2, 2));
 
 			if (dateType != DateType.Christian)
 				return new PersianCalendar().ToDateTime(iYear, iMonth, iDay, iHour, iMinute, 0, 0);
