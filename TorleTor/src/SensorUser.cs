@@ -229,16 +229,15 @@ namespace TorleTor
                 id[1] = userBytes[i + 1];
                 // The ID is a 16-bit little-endian value from bytes 0..1, with the upper bytes
                 // forced to zero, so it lies in the range 0..65535.
-                var number = BitConverter.ToInt32(id, 0);
+                var userId = BitConverter.ToInt32(id, 0);
                 // Byte 3 holds the template count; byte 2 is not read.
-                var tempByte = userBytes[i + 3];
-                var tempNum = Convert.ToInt32(tempByte);
-                var tempSubId = GetSubIds(new byte[] { userBytes[i + 4], userBytes[i + 5] });
+                var templateCount = Convert.ToInt32(userBytes[i + 3]);
+                var subIds = GetSubIds(new byte[] { userBytes[i + 4], userBytes[i + 5] });
                 var sensorUserZk = new SensorUserZk
                 {
-                    UserId = number,
-                    TemplateCount = tempNum,
-                    SubIds = tempSubId
+                    UserId = userId,
+                    TemplateCount = templateCount,
+                    SubIds = subIds
                 };
                 returnList.Add(sensorUserZk);
             }
@@ -257,20 +256,19 @@ namespace TorleTor
                 var id = new byte[4];
                 id[0] = userBytes[i];
                 id[1] = userBytes[i + 1];
-                var number = BitConverter.ToInt32(id, 0);
-                var tempByte = userBytes[i + 3];
-                var tempNum = Convert.ToInt32(tempByte);
-                var tempSubId = GetSubIds(new byte[] { userBytes[i + 4], userBytes[i + 5] });
-                var sensorUserZk = new SensorUser
+                var userId = BitConverter.ToInt32(id, 0);
+                var templateCount = Convert.ToInt32(userBytes[i + 3]);
+                var subIds = GetSubIds(new byte[] { userBytes[i + 4], userBytes[i + 5] });
+                var sensorUser = new SensorUser
                 {
-                    UserId = number,
-                    SubIds = tempSubId,
-                    TemplateCount = tempNum,
+                    UserId = userId,
+                    SubIds = subIds,
+                    TemplateCount = templateCount,
                     SensorType = ProtocolType.Zk
                 };
                 // Entries whose ID is 0 are left out here, unlike in GetUsers.
-                if (number != 0)
-                    returnList.Add(sensorUserZk);
+                if (userId != 0)
+                    returnList.Add(sensorUser);
             }
 
             return returnList;
