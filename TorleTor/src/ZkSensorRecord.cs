@@ -295,15 +295,13 @@ namespace TorleTor
         public static long ReverseAndConvertToDecimal(byte[] total, int index, int count)
         {
 
-            var userIdArray = new byte[count];
-            Array.Copy(total, index, userIdArray, 0, count);
-            var rev = new byte[userIdArray.Length];
+            var fieldBytes = new byte[count];
+            Array.Copy(total, index, fieldBytes, 0, count);
+            var reversed = new byte[fieldBytes.Length];
             var i = 0;
-            for (var j = userIdArray.Length - 1; j >= 0; j--)
-                rev[i++] = userIdArray[j];
-            var ii = ByteArrayToString(rev);
-            long x = Convert.ToInt64(ii, 16);
-            return x;
+            for (var j = fieldBytes.Length - 1; j >= 0; j--)
+                reversed[i++] = fieldBytes[j];
+            return Convert.ToInt64(ByteArrayToString(reversed), 16);
         }
 
         public static string ByteArrayToString(byte[] ba)
@@ -411,23 +409,23 @@ namespace TorleTor
             // pass. The input needs at least 13 bytes, or indexing throws.
             if (total[0] != 64 && total[12] != 10)
                 throw new InvalidRecordException(data);
-            var zkreturn = new ZkSensorRecordEx();
-            zkreturn.Command = total[1];
+            var record = new ZkSensorRecordEx();
+            record.Command = total[1];
             ushort num = (ushort)(total[2]);
             // The packet count comes from bytes 2..3, low byte first; for example, 05 01 gives
             // 261.
             num = (ushort)(num | (ushort)(total[3] << 8));
-            zkreturn.NumberOfDataPackets = num;
+            record.NumberOfDataPackets = num;
             num = (ushort)(total[4]);
             num = (ushort)(num | (ushort)(total[5] << 8));
-            zkreturn.Index = num;
+            record.Index = num;
             uint num2 = (uint)(total[6]);
-            num2 = (uint)((uint)num2 | (uint)((uint)total[7] << 8));
-            num2 = (uint)((uint)num2 | (uint)((uint)total[8] << 16));
-            num2 = (uint)((uint)num2 | (uint)((uint)total[9] << 24));
-            zkreturn.SizeOfDataBody = num2;
-            zkreturn.Flag = total[10];
-            return zkreturn;
+            num2 = num2 | ((uint)total[7] << 8);
+            num2 = num2 | ((uint)total[8] << 16);
+            num2 = num2 | ((uint)total[9] << 24);
+            record.SizeOfDataBody = num2;
+            record.Flag = total[10];
+            return record;
 
         }
         public static bool TryParse(string data, out ZkSensorRecordEx result)
