@@ -35,8 +35,7 @@ namespace TorleTor {
             //Send Command and Receive Result 
             string recResult = _connection.SendCommandAndGetResult(commandString, SensorPacketSize);
             //Parse Command Result 
-            SensorRecord recParse = SensorRecord.Parse(recResult);
-            return recParse;
+            return SensorRecord.Parse(recResult);
         }
         public override bool IsBusy() {
             //Command String 
@@ -201,8 +200,7 @@ namespace TorleTor {
                 _connection.ReadTimeout = orgReadTimeout;
                 throw;
             }
-            SensorRecord recParse = SensorRecord.Parse(recResult);
-            return recParse;
+            return SensorRecord.Parse(recResult);
         }
         public override SensorRecord Identify() {
             //Command String 
@@ -222,8 +220,7 @@ namespace TorleTor {
             string recResult = _connection.SendCommandAndGetResult(commandString, SensorPacketSize);
 
             //Parse Command Result 
-            SensorRecord recParse = SensorRecord.Parse(recResult);
-            return recParse;
+            return SensorRecord.Parse(recResult);
         }
         public override SensorRecord DeleteByID(int id) {
             string strUserID = FormatID(id);
@@ -233,8 +230,7 @@ namespace TorleTor {
             string recResult = _connection.SendCommandAndGetResult(commandString, SensorPacketSize);
 
             //Parse Command Result 
-            SensorRecord recParse = SensorRecord.Parse(recResult);
-            return recParse;
+            return SensorRecord.Parse(recResult);
         }
         public override SensorRecord DeleteTemplate(int id, int index) {
             string strUserID = FormatID(id);
@@ -244,8 +240,7 @@ namespace TorleTor {
             //Send Command and Receive Result 
             string recResult = _connection.SendCommandAndGetResult(commandString, SensorPacketSize);
             //Parse Command Result 
-            SensorRecord recParse = SensorRecord.Parse(recResult);
-            return recParse;
+            return SensorRecord.Parse(recResult);
         }
         /// <summary>
         /// The verify result's Size is used as the index of the matching template. Nothing is
@@ -254,8 +249,7 @@ namespace TorleTor {
         public override SensorRecord DeleteTemplate(int id, byte[] template) {
             SensorRecord result = VerifybyTemplate(id, template);
             if (result.ScanState == ScanState.Success) {
-                result = DeleteTemplate(id, result.Size);
-                return result;
+                return DeleteTemplate(id, result.Size);
             }
             return result;
         }
@@ -265,16 +259,14 @@ namespace TorleTor {
             //Send Command and Receive Result 
             string recResult = _connection.SendCommandAndGetResult(commandString, SensorPacketSize);
             //Parse Command Result 
-            SensorRecord recParse = SensorRecord.Parse(recResult);
-            return recParse;
+            return SensorRecord.Parse(recResult);
         }
         public override SensorRecord DeleteAllUsers() {
             //Command String 
             string commandString = "17000000000000000000";
             //Send Command and Receive Result 
             string recResult = _connection.SendCommandAndGetResult(commandString, SensorPacketSize);
-            SensorRecord recParse = SensorRecord.Parse(recResult);
-            return recParse;
+            return SensorRecord.Parse(recResult);
         }
         public override List<SensorUser> GetUserIDList(ProgressBar progressBar) {
             return GetUserIDsEx(progressBar);
@@ -416,26 +408,26 @@ namespace TorleTor {
         /// example, 100000 gives 57600 and value 0x34.
         /// </summary>
         public override bool SetBaudRate(int baudRate) {
-            int newBaudrateValue = 0x31;
-            if (baudRate >= 115200) {
-                baudRate = 115200;
-                newBaudrateValue = 0x35;
-            } else if (baudRate >= 57600) {
-                baudRate = 57600;
-                newBaudrateValue = 0x34;
-            } else if (baudRate >= 38400) {
-                baudRate = 38400;
-                newBaudrateValue = 0x33;
-            } else if (baudRate >= 19200) {
-                baudRate = 19200;
-                newBaudrateValue = 0x32;
+            int newBaudrateValue = (int)BaudRateParameter.Baud9600;
+            if (baudRate >= (int)BaudRate.Baud115200) {
+                baudRate = (int)BaudRate.Baud115200;
+                newBaudrateValue = (int)BaudRateParameter.Baud115200;
+            } else if (baudRate >= (int)BaudRate.Baud57600) {
+                baudRate = (int)BaudRate.Baud57600;
+                newBaudrateValue = (int)BaudRateParameter.Baud57600;
+            } else if (baudRate >= (int)BaudRate.Baud38400) {
+                baudRate = (int)BaudRate.Baud38400;
+                newBaudrateValue = (int)BaudRateParameter.Baud38400;
+            } else if (baudRate >= (int)BaudRate.Baud19200) {
+                baudRate = (int)BaudRate.Baud19200;
+                newBaudrateValue = (int)BaudRateParameter.Baud19200;
             } else {
-                baudRate = 9600;
-                newBaudrateValue = 0x31;
+                baudRate = (int)BaudRate.Baud9600;
+                newBaudrateValue = (int)BaudRateParameter.Baud9600;
             }
 
             // The rate is written and persisted before the reset.
-            bool isSaved = SaveParameter(113, newBaudrateValue);
+            bool isSaved = SaveParameter((int)ModuleParameter.Baudrate, newBaudrateValue);
             if (isSaved) {
                 // The reset reply is not read. The connection moves to the new rate first, and
                 // only then is the module polled.
@@ -461,14 +453,14 @@ namespace TorleTor {
         /// reply. Returns 0 when none answers.
         /// </summary>
         public override int FindBaudRate() {
-            int[] baudRates = { 57600, 9600, 115200, 38400, 19200 };
+            int[] baudRates = { (int)BaudRate.Baud57600, (int)BaudRate.Baud9600, (int)BaudRate.Baud115200, (int)BaudRate.Baud38400, (int)BaudRate.Baud19200 };
 
             for (int i = 0; i < baudRates.Length; i++) {
                 _connection.BaudRate = baudRates[i];
                 int j = 0;
                 while (true) {
                     try {
-                        bool a = IsBusy();
+                        IsBusy();
                         return baudRates[i];
                     } catch {
                         j++;
@@ -499,7 +491,7 @@ namespace TorleTor {
         /// without saving.
         /// </summary>
         public override bool SetRotateImageState(bool rotateImage) {
-            int newRotateImageStateValue = rotateImage ? 0x31 : 0x30;
+            int newRotateImageStateValue = (int)(rotateImage ? RotateImageMode.UpsideDownImage : RotateImageMode.UprightImage);
             return SaveParameter(119, newRotateImageStateValue);
         }
 
@@ -641,8 +633,7 @@ namespace TorleTor {
             templateIndex = templateIndex << 16;
             int data = templateIndex + maxPacketSize;
             List<byte[]> retVal = GetTemplatesEx(id, data, 1, progressBar);
-            byte[] r = retVal[0];
-            return r;
+            return retVal[0];
         }
 
         public override byte[] GetUserTemplate(int id, int templateIndex, int maxPacketSize) {
@@ -780,9 +771,9 @@ namespace TorleTor {
                         while (true) {
                             try {
                                 string recResult = _connection.GetResult(SensorPacketSize);
-                                ZkSensorRecordEx recrecParse = ZkSensorRecordEx.Parse(recResult);
+                                ZkSensorRecordEx packetHeader = ZkSensorRecordEx.Parse(recResult);
                                 if (IsFirstPacket && progressBar != null) {
-                                    progressBar.Maximum = (int)recrecParse.NumberOfDataPackets;
+                                    progressBar.Maximum = (int)packetHeader.NumberOfDataPackets;
                                     IsFirstPacket = false;
                                 }
                                 byte[] temp;
@@ -790,8 +781,8 @@ namespace TorleTor {
                                 // always ends in a negative acknowledgement.
                                 uint DataCheckSum = 2;
                                 uint RemoteDataCheckSum = 1;
-                                _connection.GetResult(out temp, (int)recrecParse.SizeOfDataBody);
-                                if (temp.Length == recrecParse.SizeOfDataBody) {
+                                _connection.GetResult(out temp, (int)packetHeader.SizeOfDataBody);
+                                if (temp.Length == packetHeader.SizeOfDataBody) {
                                     byte[] cs;
                                     _connection.GetResult(out cs, 4);
                                     if (cs.Length == 4) {
@@ -799,7 +790,7 @@ namespace TorleTor {
                                         // plain byte sum of the body, kept in a uint.
                                         RemoteDataCheckSum = cs[0] | ((uint)cs[1] << 8) | ((uint)cs[2] << 16) | ((uint)cs[3] << 24);
                                         DataCheckSum = 0;
-                                        for (int i = 0; i < recrecParse.SizeOfDataBody; i++)
+                                        for (int i = 0; i < packetHeader.SizeOfDataBody; i++)
                                             DataCheckSum += temp[i];
                                     }
                                 }
@@ -831,7 +822,7 @@ namespace TorleTor {
                                 packetCounter++;
                                 if (progressBar != null)
                                     progressBar.Value = packetCounter;
-                                if (packetCounter == recrecParse.NumberOfDataPackets) {
+                                if (packetCounter == packetHeader.NumberOfDataPackets) {
                                     break;
                                 }
                             } catch (Exception exc) {
@@ -1232,19 +1223,19 @@ namespace TorleTor {
                 int start = Environment.TickCount;
                 while (true) {
                     try {
-                        bool aa = IsBusy();
+                        IsBusy();
                         ret = true;
                         break;
                     } catch {
                     }
                     bool timeOut = false;
-                    int ellapsed = Environment.TickCount;
+                    int now = Environment.TickCount;
                     // Environment.TickCount wraps around, so elapsed time is measured across the
                     // wrap as well.
-                    if (ellapsed > start)
-                        timeOut = (ellapsed - start >= _connection.ReadTimeout);
-                    else if (ellapsed < start)
-                        timeOut = ((Int32.MaxValue - start) + ellapsed >= _connection.ReadTimeout);
+                    if (now > start)
+                        timeOut = (now - start >= _connection.ReadTimeout);
+                    else if (now < start)
+                        timeOut = ((Int32.MaxValue - start) + now >= _connection.ReadTimeout);
 
                     if (timeOut) {
                         break;
