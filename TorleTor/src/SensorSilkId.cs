@@ -49,7 +49,7 @@ namespace TorleTor
         {
             _connection = ConnectionFactory.CreateConnection(connection);
             // Serial links are forced to 57600. Other connection types keep their own settings.
-            if (_connection is SerialConnection) _connection.BaudRate = 57600;
+            if (_connection is SerialConnection) _connection.BaudRate = (int)BaudRate.Baud57600;
             _connection.Owner = this;
             _connection.ReadTimeout = connection.ReadTimeout;
             // Incomplete-read timeouts of 100 or less are replaced by 1.
@@ -147,30 +147,30 @@ namespace TorleTor
                     imageData = new byte[pixelCount + 29];
                     break;
             }
-            var b = new byte[4];
-            var strWidth = Format(bitmap.Width);
-            b = ConvertLittleEndianToDecimalByteArray(strWidth);
-            Array.Copy(b, 0, imageData, 0, 4);
-            strWidth = Format(bitmap.Height);
-            b = ConvertLittleEndianToDecimalByteArray(strWidth);
-            Array.Copy(b, 0, imageData, 4, 4);
-            strWidth = Format(0);
-            b = ConvertLittleEndianToDecimalByteArray(strWidth);
-            Array.Copy(b, 0, imageData, 8, 4);
-            strWidth = Format(0);
-            b = ConvertLittleEndianToDecimalByteArray(strWidth);
-            Array.Copy(b, 0, imageData, 12, 4);
+            var fieldBytes = new byte[4];
+            var field = Format(bitmap.Width);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(field);
+            Array.Copy(fieldBytes, 0, imageData, 0, 4);
+            field = Format(bitmap.Height);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(field);
+            Array.Copy(fieldBytes, 0, imageData, 4, 4);
+            field = Format(0);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(field);
+            Array.Copy(fieldBytes, 0, imageData, 8, 4);
+            field = Format(0);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(field);
+            Array.Copy(fieldBytes, 0, imageData, 12, 4);
             // Subtracting 48 turns the format's character code into its number, so a value of 48
             // is sent as 0.
-            strWidth = Format((int)imageFormat - 48);
-            b = ConvertLittleEndianToDecimalByteArray(strWidth);
-            Array.Copy(b, 0, imageData, 16, 4);
-            strWidth = Format(pixelCount);
-            b = ConvertLittleEndianToDecimalByteArray(strWidth);
-            Array.Copy(b, 0, imageData, 20, 4);
-            strWidth = Format(0);
-            b = ConvertLittleEndianToDecimalByteArray(strWidth);
-            Array.Copy(b, 0, imageData, 24, 4);
+            field = Format((int)imageFormat - 48);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(field);
+            Array.Copy(fieldBytes, 0, imageData, 16, 4);
+            field = Format(pixelCount);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(field);
+            Array.Copy(fieldBytes, 0, imageData, 20, 4);
+            field = Format(0);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(field);
+            Array.Copy(fieldBytes, 0, imageData, 24, 4);
             var index = headerLength;
 
             switch (imageFormat)
@@ -368,18 +368,18 @@ namespace TorleTor
         {
             // Resets module or restarts sensor
             int command = (int)CommandType.Restart;
-            string unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            string cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
 
             if (checkResult)
             {
                 // Without checkResult the restart is sent without waiting, since the reply is not
                 // read.
-                string receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+                string receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
                 ZkSensorRecord record = ZkSensorRecord.Parse(receivedText);
                 return record.ScanStateZk == ScanStateZk.Scan_Success;
             }
 
-            _connection.SendCommand(unit);
+            _connection.SendCommand(cmdString);
             return true;
         }
 
@@ -390,12 +390,12 @@ namespace TorleTor
             // ReadTimeout passes. The busy value itself is ignored; only the answer matters.
             for (int i = 0; i < _connection.RetryCount; i++)
             {
-                var dt = Environment.TickCount;
+                var start = Environment.TickCount;
                 while (true)
                 {
                     try
                     {
-                        bool res = IsBusy();
+                        IsBusy();
                         success = true;
                     }
                     catch (Exception)
@@ -404,10 +404,10 @@ namespace TorleTor
                         int current = Environment.TickCount;
                         // Environment.TickCount wraps, so the elapsed time is computed across the
                         // wrap.
-                        if (current > dt)
-                            TimedOut = (current - dt) >= _connection.ReadTimeout;
-                        else if (current < dt)
-                            TimedOut = (int.MaxValue - dt + current) >= _connection.ReadTimeout;
+                        if (current > start)
+                            TimedOut = (current - start) >= _connection.ReadTimeout;
+                        else if (current < start)
+                            TimedOut = (int.MaxValue - start + current) >= _connection.ReadTimeout;
 
                         if (TimedOut)
                             break;
@@ -461,11 +461,10 @@ namespace TorleTor
         public override SensorRecord CancelCommand()
         {
             var command = (int)CommandType.CancelCommand;
-            var unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            var cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
 
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
-            var record = SensorRecord.Parse(receivedText);
-            return record;
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
+            return SensorRecord.Parse(receivedText);
         }
 
         /// <summary>
@@ -478,9 +477,9 @@ namespace TorleTor
             // his finger on sensor.
 
             var command = (int)CommandType.DeleteByScan;
-            var unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            var cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
 
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(receivedText);
             return record.ConvertToSensorRecord();
         }
@@ -494,9 +493,9 @@ namespace TorleTor
         {
             // Delete fingerprint from sensor ABM memory.
             var command = (int)CommandType.DeleteByID;
-            var unit = Convert.ToString(command, 16) + FormatID(id) + FormatID(0) + FormatFlag(0);
+            var cmdString = Convert.ToString(command, 16) + FormatID(id) + FormatID(0) + FormatFlag(0);
 
-            _connection.SendCommand(unit);
+            _connection.SendCommand(cmdString);
 
             var receivedText = _connection.GetResult();
 
@@ -533,11 +532,10 @@ namespace TorleTor
         public SensorRecord DeleteAllUserTemplates(int userId)
         {
             // Delete all the fingerprints corresponing to Id from the device
-            var formatId = FormatID(userId);
             var command = (int)CommandType.DelAllUserTemplates;
-            var unit = Convert.ToString(command, 16) + FormatID(userId) + FormatID(0) + FormatFlag(0);
+            var cmdString = Convert.ToString(command, 16) + FormatID(userId) + FormatID(0) + FormatFlag(0);
 
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(receivedText);
             return record.ConvertToSensorRecord();
         }
@@ -865,7 +863,7 @@ namespace TorleTor
                 {
                     try
                     {
-                        var result = IsBusy();
+                        IsBusy();
                         return baudRates[index];
                     }
                     catch
@@ -941,8 +939,8 @@ namespace TorleTor
             Array.Resize(ref template, template.Length + 1);
             template[template.Length - 1] = DefaultUserInputTimeout;
 
-            string unit = "20" + formatedId + Format(template.Length - 1) + "00";
-            _connection.SendCommand(unit);
+            string cmdString = "20" + formatedId + Format(template.Length - 1) + "00";
+            _connection.SendCommand(cmdString);
             _connection.SendData(template);
 
             // Gets Result
@@ -1238,11 +1236,11 @@ namespace TorleTor
         public override SensorRecord Disable()
         {
             var command = (int)CommandType.Disable;
-            var unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-            var receivedText = _connection.SendCommandAndGetResult(unit);
+            var cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            var receivedText = _connection.SendCommandAndGetResult(cmdString);
             // One resend is made when the first reply is empty.
             if (string.IsNullOrEmpty(receivedText))
-                receivedText = _connection.SendCommandAndGetResult(unit);
+                receivedText = _connection.SendCommandAndGetResult(cmdString);
             return ZkSensorRecord.Parse(receivedText).ConvertToSensorRecord();
         }
 
@@ -1280,8 +1278,8 @@ namespace TorleTor
         public override SensorRecord Enable()
         {
             var command = (int)CommandType.Enable;
-            var unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            var cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             return ZkSensorRecord.Parse(receivedText).ConvertToSensorRecord();
         }
 
@@ -1295,14 +1293,14 @@ namespace TorleTor
             var command = (int)CommandType.GetModuleParameter;
             // The ID and value fields are sent as 16 zero hex characters, and the parameter number
             // goes in the flag byte.
-            var unit = Convert.ToString(command, 16) + "0000000000000000" + FormatFlag(id);
-            string receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            var cmdString = Convert.ToString(command, 16) + "0000000000000000" + FormatFlag(id);
+            string receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
 
             // One resend is made after 100 ms when no reply arrives.
             if (string.IsNullOrEmpty(receivedText))
             {
                 Thread.Sleep(100);
-                receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+                receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             }
 
             var record = ZkSensorRecord.Parse(receivedText);
@@ -1435,9 +1433,9 @@ namespace TorleTor
             // Format codes are stored as character codes 48, 50 and 51.
             switch (param)
             {
-                case 48: return ZkTemplateFormat.ZK;
-                case 50: return ZkTemplateFormat.Ansi378;
-                case 51: return ZkTemplateFormat.ISO19794_2;
+                case (int)ZkTemplateFormat.ZK: return ZkTemplateFormat.ZK;
+                case (int)ZkTemplateFormat.Ansi378: return ZkTemplateFormat.Ansi378;
+                case (int)ZkTemplateFormat.ISO19794_2: return ZkTemplateFormat.ISO19794_2;
                 default: return ZkTemplateFormat.Unkown;
             }
         }
@@ -1453,13 +1451,13 @@ namespace TorleTor
             switch (format)
             {
                 case ZkTemplateFormat.ZK:
-                    val = 48;
+                    val = (int)ZkTemplateFormat.ZK;
                     break;
                 case ZkTemplateFormat.Ansi378:
-                    val = 50;
+                    val = (int)ZkTemplateFormat.Ansi378;
                     break;
                 case ZkTemplateFormat.ISO19794_2:
-                    val = 51;
+                    val = (int)ZkTemplateFormat.ISO19794_2;
                     break;
                 default:
                     // An unsupported format is refused locally without sending anything.
@@ -1475,8 +1473,8 @@ namespace TorleTor
         public override ScanState SaveSystemParameters()
         {
             int command = (int)CommandType.SaveSystemParameter;
-            string unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-            string receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            string cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            string receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(receivedText);
             return record.ScanStateZk.ToScanState();
         }
@@ -1486,8 +1484,8 @@ namespace TorleTor
             var command = (int)CommandType.SetModuleParameter;
             // Only the low 16 bits of ID and value are sent, 4 hex characters each, little-endian.
             // For example, ID 110 becomes "6e00".
-            var unit = Convert.ToString(command, 16) + FormatID(id).Substring(0, 4) + Format(value).Substring(0, 4) + FormatID(0) + flag;
-            return ZkSensorRecord.Parse(_connection.SendCommandAndGetResult(unit, SensorPacketSize)).ScanStateZk;
+            var cmdString = Convert.ToString(command, 16) + FormatID(id).Substring(0, 4) + Format(value).Substring(0, 4) + FormatID(0) + flag;
+            return ZkSensorRecord.Parse(_connection.SendCommandAndGetResult(cmdString, SensorPacketSize)).ScanStateZk;
         }
 
         /// <summary>
@@ -1497,15 +1495,15 @@ namespace TorleTor
         public override bool IsBusy()
         {
             var command = (int)CommandType.IsBusy;
-            var unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + "00";
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            var cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + "00";
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(receivedText);
 
             // A non-success reply is retried once. Communication errors propagate, and callers
             // treat a throw as "no answer".
             if (record.ScanStateZk != ScanStateZk.Success)
             {
-                receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+                receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
                 record = ZkSensorRecord.Parse(receivedText);
             }
 
@@ -1563,7 +1561,7 @@ namespace TorleTor
             // The ID takes 6 hex characters: the low 16 bits little-endian in 4, then bits 16–23
             // in 2. For example, 70000 = 0x11170 gives (70000<<16)>>16 = 0x1170, which is "7011",
             // then "01".
-            string unit = Convert.ToString(command, 16)
+            string cmdString = Convert.ToString(command, 16)
                 + FormatID(
                     id < 65532 ?
                         id :
@@ -1573,7 +1571,7 @@ namespace TorleTor
                 + "0000000000" // Private data
                 + enrollMode;
 
-            _connection.SendCommand(unit);
+            _connection.SendCommand(cmdString);
 
 
             int repetitionCount = 50;
@@ -1601,8 +1599,7 @@ namespace TorleTor
             }
 
             zkSensorRecord.ScanStateZk = ScanStateZk.Time_Out;
-            SensorRecord resultRecord = zkSensorRecord.ConvertToSensorRecord();
-            return resultRecord;
+            return zkSensorRecord.ConvertToSensorRecord();
         }
 
 
@@ -1654,7 +1651,7 @@ namespace TorleTor
             }
 
             int command = (int)CommandType.EnrollByScan;
-            string unit = Convert.ToString(command, 16)
+            string cmdString = Convert.ToString(command, 16)
                 + FormatID(
                     id < 65532 ?
                         id :
@@ -1664,7 +1661,7 @@ namespace TorleTor
                 + "0000000000" // Private data
                 + enrollMode;
 
-            _connection.SendCommand(unit);
+            _connection.SendCommand(cmdString);
 
             int step = 1;
             // Invoke blocks until the UI thread has set the text, so this method must not run on a
@@ -1702,8 +1699,7 @@ namespace TorleTor
             }
 
             zkSensorRecord.ScanStateZk = ScanStateZk.Time_Out;
-            SensorRecord resultRecord = zkSensorRecord.ConvertToSensorRecord();
-            return resultRecord;
+            return zkSensorRecord.ConvertToSensorRecord();
         }
 
         /// <summary>
@@ -1719,13 +1715,13 @@ namespace TorleTor
             // The first command announces an 8-byte payload: the image length as 4 big-endian
             // bytes followed by their 4-byte checksum.
             int command = (int)CommandType.SetThreshold;
-            string unit = Convert.ToString(command, 16)
+            string cmdString = Convert.ToString(command, 16)
                 + FormatID(id).Substring(0, 4)
                 + "0000"
                 + FormatSize(8)
                 + format;
 
-            _connection.SendCommand(unit);
+            _connection.SendCommand(cmdString);
 
             // Prepares data with the length of the image
             byte[] length = BitConverter.GetBytes(imageData.Length);
@@ -1747,34 +1743,34 @@ namespace TorleTor
             var numberOfSegments = imageData.Length / maxPacketSize;
             if ((imageData.Length % maxPacketSize) != 0)
                 numberOfSegments++;
-            int remainedByteCount = 0;
+            int sentByteCount = 0;
             for (var dataIndex = 1; dataIndex <= numberOfSegments; dataIndex++)
             {
-                unit = Convert.ToString(command, 16)
+                cmdString = Convert.ToString(command, 16)
                     + FormatID(numberOfSegments).Substring(0, 4)
                     + FormatID(dataIndex).Substring(0, 4)
                     + FormatSize(maxPacketSize + 4)
                     + "00";
 
-                _connection.SendCommand(unit);
+                _connection.SendCommand(cmdString);
 
                 // Prepares data
                 byte[] data = new byte[maxPacketSize + 4];
 
                 // If the data is equal or larger than maxPacketSize, we are good, copy maxPacketSize
-                if (remainedByteCount + maxPacketSize <= imageData.Length)
+                if (sentByteCount + maxPacketSize <= imageData.Length)
                 {
-                    Array.Copy(imageData, remainedByteCount, data, 0, maxPacketSize);
+                    Array.Copy(imageData, sentByteCount, data, 0, maxPacketSize);
                     data = CalculateCheckSumAndAttachToArray(data);
                     _connection.SendData(data);
-                    remainedByteCount += maxPacketSize;
+                    sentByteCount += maxPacketSize;
                 }
                 else // Otherwise copy the remainder of the image data
                 {
-                    Array.Copy(imageData, remainedByteCount, data, 0, imageData.Length - remainedByteCount);
+                    Array.Copy(imageData, sentByteCount, data, 0, imageData.Length - sentByteCount);
                     data = CalculateCheckSumAndAttachToArray(data);
                     _connection.SendData(data);
-                    remainedByteCount = imageData.Length;
+                    sentByteCount = imageData.Length;
                 }
 
                 // Gets Result
@@ -1846,7 +1842,7 @@ namespace TorleTor
                 int command = 0x17;
                 // Here IDs up to 65535 are used directly; only larger values are folded into 16
                 // bits.
-                string unit = Convert.ToString(command, 16)
+                string cmdString = Convert.ToString(command, 16)
                     + FormatID(
                         id <= 65535 ?
                             id :
@@ -1859,18 +1855,18 @@ namespace TorleTor
 
                 // The template and its checksum are sent as uppercase hex text appended to the
                 // command, not as a separate data packet.
-                unit += BitConverter.ToString(data).Replace("-", "");
+                cmdString += BitConverter.ToString(data).Replace("-", "");
                 try
                 {
-                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate Send to device " + unit.Length.ToString());
-                    _connection.SendCommand(unit);
-                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate Sent to device complet " + unit.Length.ToString());
+                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate Send to device " + cmdString.Length.ToString());
+                    _connection.SendCommand(cmdString);
+                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate Sent to device complet " + cmdString.Length.ToString());
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate try Send to device " + unit.Length.ToString());
-                    _connection.SendCommand(unit);
-                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate try Sent to device complet " + unit.Length.ToString());
+                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate try Send to device " + cmdString.Length.ToString());
+                    _connection.SendCommand(cmdString);
+                    Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate try Sent to device complet " + cmdString.Length.ToString());
                 }
 
                 string receivedText = "";
@@ -1886,7 +1882,7 @@ namespace TorleTor
                         {
                             break;
                         }
-                        Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate try Get result " + unit.Length.ToString());
+                        Logger.Log(System.Diagnostics.TraceEventType.Information, "*-EnrollByTemplate try Get result " + cmdString.Length.ToString());
                     }
                 }
                 _connection.ReadTimeout = oldTimeOut;
@@ -1921,8 +1917,8 @@ namespace TorleTor
         public override SensorRecord Identify()
         {
             int command = (int)CommandType.Match1ToN;
-            string unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + "00";
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            string cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + "00";
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(receivedText);
             return record.ConvertToSensorRecord();
         }
@@ -1935,8 +1931,8 @@ namespace TorleTor
         public override SensorRecord Verify(int id)
         {
             int command = (int)CommandType.Match1To1;
-            string unit = Convert.ToString(command, 16) + FormatID(id) + FormatID(0) + "61";
-            ZkSensorRecord record = ZkSensorRecord.Parse(_connection.SendCommandAndGetResult(unit, SensorPacketSize));
+            string cmdString = Convert.ToString(command, 16) + FormatID(id) + FormatID(0) + "61";
+            ZkSensorRecord record = ZkSensorRecord.Parse(_connection.SendCommandAndGetResult(cmdString, SensorPacketSize));
             return record.ConvertToSensorRecord();
         }
 
@@ -1948,10 +1944,10 @@ namespace TorleTor
         {
             // Clear All Templates Which Stored In Flash
             int command = (int)CommandType.DelAllTemplates;
-            string unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            string cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             if (string.IsNullOrEmpty(receivedText))
-                receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+                receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(receivedText);
             return record.ConvertToSensorRecord();
         }
@@ -1966,8 +1962,8 @@ namespace TorleTor
         {
             //  Clear Special Template Which Stored In Flash
             int command = (int)CommandType.DelTemplate;
-            string unit = Convert.ToString(command, 16) + FormatID(id).Substring(0, 4) + FormatID(index).Substring(0, 4) + FormatID(0) + "77";
-            var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            string cmdString = Convert.ToString(command, 16) + FormatID(id).Substring(0, 4) + FormatID(index).Substring(0, 4) + FormatID(0) + "77";
+            var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(receivedText);
             return record.ConvertToSensorRecord();
         }
@@ -2080,13 +2076,11 @@ namespace TorleTor
         public override SensorRecord DeleteAllUsers()
         {
             const int command = (int)CommandType.DeleteAllUsers;
-            string unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-            string receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            string cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            string receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
 
             ZkSensorRecord zkSensorRecord = ZkSensorRecord.Parse(receivedText);
-            SensorRecord sensorRecord = zkSensorRecord.ConvertToSensorRecord();
-
-            return sensorRecord;
+            return zkSensorRecord.ConvertToSensorRecord();
         }
 
         #region Hidden
@@ -2098,8 +2092,8 @@ namespace TorleTor
         public override DateTime GetDateTime()
         {
             int command = (int)CommandType.GetDateTime;
-            string unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-            string receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+            string cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+            string receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
 
             ZkSensorRecord zkSensorRecord = ZkSensorRecord.Parse(receivedText);
             SensorRecord sensorRecord = zkSensorRecord.ConvertToSensorRecord();
@@ -2247,9 +2241,8 @@ namespace TorleTor
 
         private byte[] ScanImageEx(int maxPacketSize, ProgressBar progressBar)
         {
-            var result = SendCommandAndGetResultExtendedScanImage((int)CommandType.ScanImage,
+            return SendCommandAndGetResultExtendedScanImage((int)CommandType.ScanImage,
                 maxPacketSize, 0, progressBar, false, out int length, 1);
-            return result;
         }
 
         #endregion Hidden
@@ -2264,10 +2257,10 @@ namespace TorleTor
                 try
                 {
                     var command = 0xCC;
-                    var unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
-                    var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+                    var cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
+                    var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
                     var record = ZkSensorRecord.Parse(receivedText);
-                    var s = record.ConvertToSensorRecord();
+                    record.ConvertToSensorRecord();
                 }
                 catch (Exception ex)
                 {
@@ -2290,14 +2283,14 @@ namespace TorleTor
             if (retryCount == 0)
                 retryCount = RetryCount;
 
-            string unit = Convert.ToString(command, 16) + FormatID(maxPacketSize) + FormatID(0) + FormatFlag(0);
+            string cmdString = Convert.ToString(command, 16) + FormatID(maxPacketSize) + FormatID(0) + FormatFlag(0);
 
             if (string.IsNullOrEmpty(_firmwareVer)) Prepare();
             // For this firmware string the packet size goes in the second ID field instead of the
             // first. _firmwareVer is loaded on demand if Connect could not load it.
             if (_firmwareVer == "V947")
             {
-                unit = Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
+                cmdString = Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
             }
 
             int retryCountNumber = 0;
@@ -2313,7 +2306,7 @@ namespace TorleTor
             {
                 try
                 {
-                    var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+                    var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
 
                     var record = ZkSensorRecord.Parse(receivedText);
                     var length = record.Param;
@@ -2346,18 +2339,18 @@ namespace TorleTor
                             if (string.IsNullOrEmpty(receivedText))
                                 receivedText = _connection.GetResult(SensorPacketSize);
                             record = ZkSensorRecord.Parse(receivedText);
-                            int size = Convert.ToInt32(record.Param);
+                            int pageCount = Convert.ToInt32(record.Param);
 
                             if (firstPage && progressBar != null)
                             {
-                                progressBar.Maximum = size;
+                                progressBar.Maximum = pageCount;
                                 firstPage = false;
                             }
 
 
                             while (true)
                             {
-                                if (recNumber == size)
+                                if (recNumber == pageCount)
                                 {
                                     _connection.ClearInputBuffer();
                                     break;
@@ -2366,7 +2359,7 @@ namespace TorleTor
                                 oldReadInCompleteTimeOut = 0;
                                 int blockIndex = 0;
                                 int timeOutCounter = 0;
-                                string strSend;
+                                string packetAck;
                                 oData = new byte[record.ParamFirstHalf];
                                 while (blockIndex < record.ParamFirstHalf)
                                 {
@@ -2394,9 +2387,9 @@ namespace TorleTor
                                     page = new byte[oData.Length - 4];
                                     Array.Copy(oData, 0, page, 0, oData.Length - 4);
 
-                                    // d and d2 start unequal so a page whose checksum was never
-                                    // computed counts as a mismatch.
-                                    uint d = 1, d2 = 2;
+                                    // receivedSum and computedSum start unequal so a page whose
+                                    // checksum was never computed counts as a mismatch.
+                                    uint receivedSum = 1, computedSum = 2;
                                     var checkSum = new byte[4];
                                     Array.Copy(oData, oData.Length - 4, checkSum, 0, 4);
                                     if (checkSum.Length == 4)
@@ -2405,11 +2398,11 @@ namespace TorleTor
                                         // little-endian, and must equal the plain byte sum of the
                                         // rest. For example, a page of 01 02 03 ends in 06 00 00
                                         // 00.
-                                        d = (uint)checkSum[0] | (uint)checkSum[1] << 8 | (uint)checkSum[2] << 16
+                                        receivedSum = (uint)checkSum[0] | (uint)checkSum[1] << 8 | (uint)checkSum[2] << 16
                                             | (uint)checkSum[3] << 24;
-                                        d2 = 0;
+                                        computedSum = 0;
                                         for (int index = 0; index < page.Length; index++)
-                                            d2 += page[index];
+                                            computedSum += page[index];
                                     }
 
                                     recNumber += 1;
@@ -2419,16 +2412,16 @@ namespace TorleTor
 
                                     // The sensor gets "83" to accept a page and send the next one,
                                     // and "82" when the checksum failed or the caller cancelled.
-                                    if (d != d2 || _operationCanceled)
+                                    if (receivedSum != computedSum || _operationCanceled)
                                     {
-                                        strSend = "82";
+                                        packetAck = "82";
                                     }
                                     else
-                                        strSend = "83";
+                                        packetAck = "83";
                                 }
                                 else
                                 {
-                                    strSend = "82";
+                                    packetAck = "82";
                                 }
 
                                 if (_operationCanceled)
@@ -2438,8 +2431,8 @@ namespace TorleTor
                                 Array.Copy(page, 0, data, pos, page.Length);
                                 pos += page.Length;
 
-                                unit = Convert.ToString(command, 16) + FormatID(0).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0) + strSend;
-                                _connection.SendCommand(unit);
+                                cmdString = Convert.ToString(command, 16) + FormatID(0).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0) + packetAck;
+                                _connection.SendCommand(cmdString);
                                 Thread.Sleep(50);
 
 
@@ -2483,7 +2476,7 @@ namespace TorleTor
                                 // A rejected page is thrown up as InvalidRecordException. The
                                 // inner catch rethrows it, and the outer bare catch counts it as a
                                 // retry.
-                                if (strSend == "82")
+                                if (packetAck == "82")
                                 {
                                     MessageBox.Show("CRC Error");
                                     try
@@ -2546,7 +2539,7 @@ namespace TorleTor
 
             // A negative fingerIndex is sent as index 0 with flag 0. Any index of 0 or more is
             // sent as itself with flag 1.
-            string unit = Convert.ToString(command, 16) +
+            string cmdString = Convert.ToString(command, 16) +
                 FormatID(userId).Substring(0, 4) + FormatID(fingerIndex >= 0 ? fingerIndex : 0).Substring(0, 4) + FormatID(0)
                 + FormatFlag(fingerIndex < 0 ? 0 : 1);
 
@@ -2563,7 +2556,7 @@ namespace TorleTor
             {
                 try
                 {
-                    _connection.SendCommand(unit);
+                    _connection.SendCommand(cmdString);
                     // The first reply is retried twice, 500 ms apart, when nothing arrives.
                     var receivedText = _connection.GetResult(SensorPacketSize);
 
@@ -2616,16 +2609,16 @@ namespace TorleTor
                                 firstPage = false;
                             }
 
-                            int size = Convert.ToInt32(record.Param);
+                            int pageCount = Convert.ToInt32(record.Param);
                             int pageSize = Convert.ToInt32(record.Size);
 
-                            string strSend = "83";
+                            string packetAck = "83";
 
                             while (true)
                             {
                                 // The loop also stops when the buffer is full, so extra pages
                                 // cannot overflow temp.
-                                if ((recNumber >= size) || (pos >= temp.Length))
+                                if ((recNumber >= pageCount) || (pos >= temp.Length))
                                 {
                                     _connection.ClearInputBuffer(false);
                                     break;
@@ -2666,16 +2659,16 @@ namespace TorleTor
                                     page = new byte[oData.Length - 4];
                                     Array.Copy(oData, 0, page, 0, oData.Length - 4);
 
-                                    uint d = 1, d2 = 2;
+                                    uint receivedSum = 1, computedSum = 2;
                                     var checkSum = new byte[4];
                                     Array.Copy(oData, oData.Length - 4, checkSum, 0, 4);
                                     if (checkSum.Length == 4)
                                     {
-                                        d = (uint)checkSum[0] | (uint)checkSum[1] << 8 | (uint)checkSum[2] << 16
+                                        receivedSum = (uint)checkSum[0] | (uint)checkSum[1] << 8 | (uint)checkSum[2] << 16
                                             | (uint)checkSum[3] << 24;
-                                        d2 = 0;
+                                        computedSum = 0;
                                         for (int index = 0; index < page.Length; index++)
-                                            d2 += page[index];
+                                            computedSum += page[index];
                                     }
 
                                     recNumber += 1;
@@ -2683,16 +2676,16 @@ namespace TorleTor
                                     if (progressBar != null)
                                         progressBar.Value = recNumber;
 
-                                    if (d != d2 || _operationCanceled)
+                                    if (receivedSum != computedSum || _operationCanceled)
                                     {
-                                        strSend = "82";
+                                        packetAck = "82";
                                     }
                                     else
-                                        strSend = "83";
+                                        packetAck = "83";
                                 }
                                 else
                                 {
-                                    strSend = "82";
+                                    packetAck = "82";
                                 }
 
                                 if (_operationCanceled)
@@ -2700,7 +2693,7 @@ namespace TorleTor
 
                                 // Only pages that passed the checksum are copied, so pos counts
                                 // verified bytes only.
-                                if (strSend != "82")
+                                if (packetAck != "82")
                                 {
                                     Array.Copy(page, 0, temp, pos, page.Length);
                                     pos += page.Length;
@@ -2712,11 +2705,11 @@ namespace TorleTor
 
                                 // After the last page the acknowledgement is sent without waiting
                                 // for any reply.
-                                if (recNumber < size)
+                                if (recNumber < pageCount)
                                 {
-                                    unit = Convert.ToString(command, 16) + FormatID(1).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0)
-                                        + strSend;
-                                    _connection.SendCommand(unit);
+                                    cmdString = Convert.ToString(command, 16) + FormatID(1).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0)
+                                        + packetAck;
+                                    _connection.SendCommand(cmdString);
                                     receivedText = _connection.GetResult(out byte[] oData1, SensorPacketSize);
 
                                     if (string.IsNullOrEmpty(receivedText))
@@ -2751,12 +2744,12 @@ namespace TorleTor
                                 }
                                 else
                                 {
-                                    unit = Convert.ToString(command, 16) + FormatID(1).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0)
-                                        + strSend;
-                                    _connection.SendCommand(unit);
+                                    cmdString = Convert.ToString(command, 16) + FormatID(1).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0)
+                                        + packetAck;
+                                    _connection.SendCommand(cmdString);
                                 }
 
-                                if (strSend == "82")
+                                if (packetAck == "82")
                                 {
                                     MessageBox.Show("CRC Error");
                                     throw new InvalidRecordException(string.Empty);
@@ -2829,7 +2822,7 @@ namespace TorleTor
             if (retryCount == 0)
                 retryCount = RetryCount;
 
-            string unit = Convert.ToString(command, 16) + FormatID(maxPacketSize) + FormatID(0) + FormatFlag(0);
+            string cmdString = Convert.ToString(command, 16) + FormatID(maxPacketSize) + FormatID(0) + FormatFlag(0);
 
             int retryCountNumber = 0;
             bool firstPage = true;
@@ -2842,7 +2835,7 @@ namespace TorleTor
             {
                 try
                 {
-                    var receivedText = _connection.SendCommandAndGetResult(unit, SensorPacketSize);
+                    var receivedText = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
                     var record = ZkSensorRecord.Parse(receivedText);
                     if (record.ScanStateZk == ScanStateZk.Success)
                     {
@@ -2867,11 +2860,11 @@ namespace TorleTor
                             // Get the byte array size info
                             receivedText = _connection.GetResult(out oData);
                             record = ZkSensorRecord.Parse(receivedText);
-                            int size = Convert.ToInt32(record.Param);
+                            int pageCount = Convert.ToInt32(record.Param);
 
                             if (firstPage && progressBar != null)
                             {
-                                progressBar.Maximum = size;
+                                progressBar.Maximum = pageCount;
                                 firstPage = false;
                             }
 
@@ -2888,7 +2881,7 @@ namespace TorleTor
                                 _connection.GetResult(out oData, SensorPacketSize);
                                 _connection.GetResult(out oData);
 
-                                string strSend;
+                                string packetAck;
 
                                 // Pages are accepted on length alone here. The trailing four
                                 // checksum bytes are stripped and not compared.
@@ -2897,15 +2890,15 @@ namespace TorleTor
                                     Array.Resize(ref b, b.Length + oData.Length - 4);
                                     Array.Copy(oData, 0, b, b.Length - (oData.Length - 4), oData.Length - 4);
 
-                                    uint d = 1, d2 = 2;
+                                    uint receivedSum = 1, computedSum = 2;
                                     var checkSum = new byte[4];
                                     Array.Copy(oData, oData.Length - 4, checkSum, 0, 4);
 
-                                    strSend = "83";
+                                    packetAck = "83";
                                 }
                                 else
                                 {
-                                    strSend = "82";
+                                    packetAck = "82";
                                 }
 
 
@@ -2917,18 +2910,18 @@ namespace TorleTor
                                 pos += b.Length;
                                 b = new byte[] { };
 
-                                if (recNumber == size)
+                                if (recNumber == pageCount)
                                 {
-                                    unit = Convert.ToString(command, 16) + FormatID(0).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0) + "61";
-                                    _connection.SendCommand(unit);
+                                    cmdString = Convert.ToString(command, 16) + FormatID(0).Substring(0, 4) + FormatID(0).Substring(0, 4) + FormatID(0) + "61";
+                                    _connection.SendCommand(cmdString);
 
                                     break;
                                 }
-                                else if (strSend == "82")
+                                else if (packetAck == "82")
                                     throw new InvalidRecordException(string.Empty);
 
-                                unit = Convert.ToString(command, 16) + FormatID(size).Substring(0, 4) + FormatID(recNumber).Substring(0, 4) + FormatID(0) + strSend;
-                                _connection.SendCommand(unit);
+                                cmdString = Convert.ToString(command, 16) + FormatID(pageCount).Substring(0, 4) + FormatID(recNumber).Substring(0, 4) + FormatID(0) + packetAck;
+                                _connection.SendCommand(cmdString);
                             }
                         }
                         catch (InvalidRecordException)
@@ -3040,12 +3033,12 @@ namespace TorleTor
         private byte[] CalculateCheckSumAndAttachToArray(byte[] inputArray)
         {
             // Calculate check sum and attach to end of array
-            var num = 0;
+            var checksum = 0;
             for (int i = 0; i < inputArray.Length; i++)
-                num += inputArray[i];
-            byte[] data = BitConverter.GetBytes(num);
+                checksum += inputArray[i];
+            byte[] checksumBytes = BitConverter.GetBytes(checksum);
             Array.Resize(ref inputArray, inputArray.Length + 4);
-            Array.Copy(data, 0, inputArray, inputArray.Length - 4, 4);
+            Array.Copy(checksumBytes, 0, inputArray, inputArray.Length - 4, 4);
             return inputArray;
         }
 
@@ -3066,7 +3059,6 @@ namespace TorleTor
             int dataBlockSize = 512;
             int dataSize = dataBlockSize - 4;
             string receivedText = _connection.SendCommandAndGetResult(strSend, SensorPacketSize);
-            var tcp = _connection as TCPIPConnection;
             var sensorRecord = ZkSensorRecord.Parse(receivedText);
 
             // Is Send Command Successful?
@@ -3126,8 +3118,8 @@ namespace TorleTor
 
 
                         // Send to machine
-                        string unit = "72" + FormatID(packetNumber).Substring(0, 4) + FormatID(totalPacket).Substring(0, 4) + FormatID(dataBlockSize) + "00";
-                        _connection.SendCommand(unit);
+                        string cmdString = "72" + FormatID(packetNumber).Substring(0, 4) + FormatID(totalPacket).Substring(0, 4) + FormatID(dataBlockSize) + "00";
+                        _connection.SendCommand(cmdString);
                         _connection.SendData(CalculateCheckSumAndAttachToArray(result));
 
                         sensorRecord = null;
