@@ -239,8 +239,8 @@ namespace TorleTor
                                     firstTime = false;
                                 }
 
-                                int fpkpcount = Convert.ToInt32(record.Param);
-                                int fpkpsize = Convert.ToInt32(record.Size);
+                                int packetCount = Convert.ToInt32(record.Param);
+                                int packetSize = Convert.ToInt32(record.Size);
 
                                 // The 32 bytes read here are skipped and never copied into the
                                 // image.
@@ -248,8 +248,8 @@ namespace TorleTor
 
                                 var endFlag = "83";
 
-                                cmdString = Convert.ToString(command, 16) + this.FormatID(fpkpcount).Substring(0, 4) +
-                                            this.FormatID(index).Substring(0, 4) + this.FormatID(fpkpsize) + endFlag;
+                                cmdString = Convert.ToString(command, 16) + this.FormatID(packetCount).Substring(0, 4) +
+                                            this.FormatID(index).Substring(0, 4) + this.FormatID(packetSize) + endFlag;
 
                                 this._connection.SendCommand(cmdString);
 
@@ -259,23 +259,23 @@ namespace TorleTor
 
                                 while (true)
                                 {
-                                    // The loop ends after fpkpcount - 1 packets. The one at index
-                                    // fpkpcount - 2 is read without a length, because it may be
+                                    // The loop ends after packetCount - 1 packets. The one at index
+                                    // packetCount - 2 is read without a length, because it may be
                                     // shorter than a full 4096 + 13 + 4 bytes.
-                                    if (index > fpkpcount - 2)
+                                    if (index > packetCount - 2)
                                         break;
 
-                                    if (index == fpkpcount - 2)
+                                    if (index == packetCount - 2)
                                         this._connection.GetResult(out cmdResult);
                                     else
-                                        this._connection.GetResult(out cmdResult, (int)maxPacketSize + SensorPacketSize + 4);
+                                        this._connection.GetResult(out cmdResult, maxPacketSize + SensorPacketSize + 4);
 
                                     if (cmdResult.Length != 0)
                                     {
                                         // A 58-byte reply well before the end (more than ten
                                         // packets left) is treated as an error frame rather than
                                         // image data.
-                                        if (cmdResult.Length == 58 && index < fpkpcount - 10)
+                                        if (cmdResult.Length == 58 && index < packetCount - 10)
                                             throw new InvalidRecordException(string.Empty);
 
                                         // A packet may be preceded by one or two 13-byte status
@@ -310,7 +310,7 @@ namespace TorleTor
                                     if (progressBar != null)
                                         progressBar.Value = index;
 
-                                    cmdString = Convert.ToString(command, 16) + this.FormatID(fpkpcount).Substring(0, 4) +
+                                    cmdString = Convert.ToString(command, 16) + this.FormatID(packetCount).Substring(0, 4) +
                                         this.FormatID(++index).Substring(0, 4) + this.FormatID(maxPacketSize) + endFlag;
 
                                     this._connection.SendCommand(cmdString);
@@ -421,8 +421,8 @@ namespace TorleTor
                                     firstTime = false;
                                 }
 
-                                int fpkpcount = Convert.ToInt32(record.Param);
-                                int fpkpsize = Convert.ToInt32(record.Size);
+                                int packetCount = Convert.ToInt32(record.Param);
+                                int packetSize = Convert.ToInt32(record.Size);
 
                                 var endFlag = "83";
 
@@ -432,7 +432,7 @@ namespace TorleTor
                                 while (true)
                                 {
                                     index++;
-                                    if (index > fpkpcount) break;
+                                    if (index > packetCount) break;
 
                                     if (cmdResult.Length != 0)
                                     {
@@ -452,8 +452,8 @@ namespace TorleTor
 
                                     // The index sent is index - 1 because index was already
                                     // advanced for the packet just stored.
-                                    cmdString = Convert.ToString(command, 16) + this.FormatID(fpkpcount).Substring(0, 4) +
-                                        this.FormatID(index - 1).Substring(0, 4) + this.FormatID(fpkpsize) + endFlag;
+                                    cmdString = Convert.ToString(command, 16) + this.FormatID(packetCount).Substring(0, 4) +
+                                        this.FormatID(index - 1).Substring(0, 4) + this.FormatID(packetSize) + endFlag;
 
                                     this._connection.SendCommand(cmdString);
                                     result = this._connection.GetResult(out cmdResult);
@@ -551,7 +551,7 @@ namespace TorleTor
                                     firstTime = false;
                                 }
 
-                                int fpkpcount = Convert.ToInt32(record.Param);
+                                int packetCount = Convert.ToInt32(record.Param);
 
                                 var endFlag = "83";
 
@@ -560,14 +560,14 @@ namespace TorleTor
 
                                 while (true)
                                 {
-                                    if (index == fpkpcount) break;
+                                    if (index == packetCount) break;
 
                                     if (cmdResult.Length != 0)
                                     {
                                         int indexbase = 0;
                                         if (cmdResult[0] == 0x70 && cmdResult[12] == 0x0A)
                                             indexbase++;
-                                        if (cmdResult[13] == 0x70 && cmdResult[25] == 0x0A)
+                                        if (cmdResult[SensorPacketSize] == 0x70 && cmdResult[25] == 0x0A)
                                             indexbase++;
 
                                         Array.Resize<byte>(ref templateDataTemp, cmdResult.Length - (indexbase * SensorPacketSize));
@@ -585,7 +585,7 @@ namespace TorleTor
                                     if (progressBar != null)
                                         progressBar.Value = index;
 
-                                    cmdString = Convert.ToString(command, 16) + this.FormatID(fpkpcount).Substring(0, 4) +
+                                    cmdString = Convert.ToString(command, 16) + this.FormatID(packetCount).Substring(0, 4) +
                                         this.FormatID(++index).Substring(0, 4) + this.FormatID(maxPacketSize) + endFlag;
 
                                     this._connection.SendCommand(cmdString);
@@ -688,8 +688,8 @@ namespace TorleTor
                                     firstTime = false;
                                 }
 
-                                int fpkpcount = Convert.ToInt32(record.Param);
-                                int fpkpsize = Convert.ToInt32(record.Size);
+                                int packetCount = Convert.ToInt32(record.Param);
+                                int packetSize = Convert.ToInt32(record.Size);
 
                                 var endFlag = "83";
 
@@ -698,7 +698,7 @@ namespace TorleTor
 
                                 while (true)
                                 {
-                                    if (index == fpkpcount) break;
+                                    if (index == packetCount) break;
 
                                     if (cmdResult.Length != 0)
                                     {
@@ -735,10 +735,10 @@ namespace TorleTor
                                     // packets with 4096. Index is advanced only after the request
                                     // string is built.
                                     if (index == 0)
-                                        commandString = Convert.ToString(command, 16) + this.FormatID(fpkpcount).Substring(0, 4) +
-                                            this.FormatID(index).Substring(0, 4) + this.FormatID(fpkpsize) + endFlag;
+                                        commandString = Convert.ToString(command, 16) + this.FormatID(packetCount).Substring(0, 4) +
+                                            this.FormatID(index).Substring(0, 4) + this.FormatID(packetSize) + endFlag;
                                     else
-                                        commandString = Convert.ToString(command, 16) + this.FormatID(fpkpcount).Substring(0, 4)
+                                        commandString = Convert.ToString(command, 16) + this.FormatID(packetCount).Substring(0, 4)
                                             + this.FormatID(index).Substring(0, 4) + this.FormatID(maxPacketSize) + endFlag;
 
                                     index++;
@@ -858,7 +858,7 @@ namespace TorleTor
                                 else
                                     templateData = new byte[record.Size];
 
-                                int fpkpcount = Convert.ToInt32(record.Param);
+                                int packetCount = Convert.ToInt32(record.Param);
 
                                 var endFlag = "83";
 
@@ -868,7 +868,7 @@ namespace TorleTor
                                 while (true)
                                 {
                                     index++;
-                                    if (index > fpkpcount) break;
+                                    if (index > packetCount) break;
 
                                     result = this._connection.GetResult(out cmdResult);
 
@@ -877,7 +877,7 @@ namespace TorleTor
                                         Array.Resize<byte>(ref templateDataTemp, cmdResult.Length - 4);
                                         Array.Copy(cmdResult, 0, templateDataTemp, 0, cmdResult.Length - 4);
 
-                                        if (templateDataTemp.Length == (int)maxPacketSize)
+                                        if (templateDataTemp.Length == maxPacketSize)
                                         {
                                             var chkdata = new byte[4];
                                             Array.Copy(templateDataTemp, templateDataTemp.Length - 4, chkdata, 0, 4);
@@ -889,7 +889,7 @@ namespace TorleTor
                                                 chksum = (((uint)chkdata[0]) | ((uint)chkdata[1] << 8) | ((uint)chkdata[2] << 16) | ((uint)chkdata[3] << 24));
                                                 f = 0;
 
-                                                for (int j = 0; j < (int)maxPacketSize; j++)
+                                                for (int j = 0; j < maxPacketSize; j++)
                                                     f += templateDataTemp[j];
                                             }
                                         }
@@ -905,7 +905,7 @@ namespace TorleTor
                                     if (progressBar != null)
                                         progressBar.Value = index;
 
-                                    cmdString = Convert.ToString(command, 16) + this.FormatID(fpkpcount).Substring(0, 4) +
+                                    cmdString = Convert.ToString(command, 16) + this.FormatID(packetCount).Substring(0, 4) +
                                         this.FormatID(index).Substring(0, 4) + this.FormatID(maxPacketSize) + endFlag;
 
                                     // The acknowledgement for each packet is read and discarded
@@ -972,7 +972,7 @@ namespace TorleTor
             {
                 try
                 {
-                    var result = this._connection.SendCommandAndGetResult(cmdString, 1677);
+                    var result = this._connection.SendCommandAndGetResult(cmdString, SensorPacketSize + TemplateSize);
                     var record = ZkSensorRecord.ParseJustForReadTemplate(result);
 
                     if (record.ScanStateZk == ScanStateZk.Success)
@@ -1000,7 +1000,7 @@ namespace TorleTor
                                     cmdString = command +
                                         "0008" + FormatIndex(i) + FormatFlag(flag);
 
-                                    string returnStr = this._connection.SendCommandAndGetResult(cmdString, 1677);
+                                    string returnStr = this._connection.SendCommandAndGetResult(cmdString, SensorPacketSize + TemplateSize);
 
                                     template = ZkSensorRecord.ParseTemplate(returnStr);
                                     sensorTemplates.Add(template);
@@ -1087,8 +1087,7 @@ namespace TorleTor
                     // Convert.ToInt32 throws OverflowException if the 4 bytes exceed int.MaxValue.
                     sensorUser.UserId = Convert.ToInt32(longValue);
 
-                    var subID = data[i + 4];
-                    sensorUser.SubID = subID;
+                    sensorUser.SubID = data[i + 4];
 
                     userIDs.Add(sensorUser);
                 }
@@ -1181,13 +1180,13 @@ namespace TorleTor
             int ExModePacketSize;
             List<byte[]> sensorTemplates = new List<byte[]>();
 
-            string cmdString = Convert.ToString(0x89, 16) + FormatID(id) +
+            string cmdString = Convert.ToString((int)CommandType.GetTemplateEx, 16) + FormatID(id) +
                 FormatID(4096).Substring(0, 4) + FormatID(fingerIndex).Substring(0, 4) + FormatFlag(flag);
 
-            var i = this.SendCommandAndGetResultExtended(0x89, cmdString, ExCommandPacketSize, 1,
+            var template = this.SendCommandAndGetResultExtended((byte)CommandType.GetTemplateEx, cmdString, ExCommandPacketSize, 1,
                 null, false, out ExModePacketSize);
 
-            sensorTemplates.Add(i);
+            sensorTemplates.Add(template);
 
             return sensorTemplates;
         }
@@ -1235,7 +1234,7 @@ namespace TorleTor
         {
             int ExModePacketSize;
 
-            return this.SendCommandAndGetResultExtendedGetImage((byte)0x83, maxPacketSize, 0, progressBar, false, out ExModePacketSize, 0);
+            return this.SendCommandAndGetResultExtendedGetImage((byte)CommandType.ScanImage, maxPacketSize, 0, progressBar, false, out ExModePacketSize, 0);
         }
 
         private byte[] GetImageEx(int maxPacketSize)
@@ -1278,49 +1277,49 @@ namespace TorleTor
         /// </summary>
         private byte[] ConvertToImageData(Bitmap bitmap, ImageFormat imageFormat)
         {
-            int size = bitmap.Width * bitmap.Height;
-            byte[] size2;
+            int pixelCount = bitmap.Width * bitmap.Height;
+            byte[] imageData;
             switch (imageFormat)
             {
                 case ImageFormat.Binary:
-                    size2 = new byte[size / 8 + 30];
+                    imageData = new byte[pixelCount / 8 + 30];
                     break;
                 case ImageFormat.Gray:
-                    size2 = new byte[size + 29];
+                    imageData = new byte[pixelCount + 29];
                     break;
                 case ImageFormat.Gray4Bit:
-                    size2 = new byte[size / 2 + 29];
+                    imageData = new byte[pixelCount / 2 + 29];
                     break;
                 default:
-                    size2 = new byte[size + 29];
+                    imageData = new byte[pixelCount + 29];
                     break;
             }
-            byte[] decimalByteArray = new byte[4];
+            byte[] fieldBytes = new byte[4];
             string input = this.Format(bitmap.Width);
-            decimalByteArray = ConvertLittleEndianToDecimalByteArray(input);
-            Array.Copy(decimalByteArray, 0, size2, 0, 4);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(input);
+            Array.Copy(fieldBytes, 0, imageData, 0, 4);
             input = this.Format(bitmap.Height);
-            decimalByteArray = ConvertLittleEndianToDecimalByteArray(input);
-            Array.Copy(decimalByteArray, 0, size2, 4, 4);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(input);
+            Array.Copy(fieldBytes, 0, imageData, 4, 4);
             input = this.Format(0);
-            decimalByteArray = ConvertLittleEndianToDecimalByteArray(input);
-            Array.Copy(decimalByteArray, 0, size2, 8, 4);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(input);
+            Array.Copy(fieldBytes, 0, imageData, 8, 4);
             input = this.Format(0);
-            decimalByteArray = ConvertLittleEndianToDecimalByteArray(input);
-            Array.Copy(decimalByteArray, 0, size2, 0xc, 4);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(input);
+            Array.Copy(fieldBytes, 0, imageData, 0xc, 4);
             // The format field carries the ImageFormat value minus 0x30, so a format whose value
             // is 0x31 is sent as 1.
             input = this.Format((int)imageFormat - 48);
-            decimalByteArray = ConvertLittleEndianToDecimalByteArray(input);
-            Array.Copy(decimalByteArray, 0, size2, 0x10, 4);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(input);
+            Array.Copy(fieldBytes, 0, imageData, 0x10, 4);
             // This header field holds the pixel count (width * height), not the byte count of the
             // data.
-            input = this.Format(size);
-            decimalByteArray = ConvertLittleEndianToDecimalByteArray(input);
-            Array.Copy(decimalByteArray, 0, size2, 20, 4);
+            input = this.Format(pixelCount);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(input);
+            Array.Copy(fieldBytes, 0, imageData, 20, 4);
             input = this.Format(0);
-            decimalByteArray = ConvertLittleEndianToDecimalByteArray(input);
-            Array.Copy(decimalByteArray, 0, size2, 0x18, 4);
+            fieldBytes = ConvertLittleEndianToDecimalByteArray(input);
+            Array.Copy(fieldBytes, 0, imageData, 0x18, 4);
 
             int index = 28;
             switch (imageFormat)
@@ -1335,16 +1334,16 @@ namespace TorleTor
                         // the last full group of eight are not encoded.
                         for (int j = 0; j + 8 <= bitmap.Width; j += 8)
                         {
-                            byte num4 = 0;
+                            byte packed = 0;
                             for (int k = 0; k < 8; k++)
                             {
-                                num4 = (byte)(num4 << 1);
+                                packed = (byte)(packed << 1);
                                 if (bitmap.GetPixel(j + k, i) == System.Drawing.Color.Black)
                                 {
-                                    num4 = (byte)(num4 | 1);
+                                    packed = (byte)(packed | 1);
                                 }
                             }
-                            size2[index] = num4;
+                            imageData[index] = packed;
                             index++;
                         }
                     }
@@ -1358,7 +1357,7 @@ namespace TorleTor
                         {
                             // Only the blue channel is taken as the gray level, so the input
                             // bitmap is expected to be grayscale.
-                            size2[index] = bitmap.GetPixel(j, i).B;
+                            imageData[index] = bitmap.GetPixel(j, i).B;
                             index++;
                         }
                     }
@@ -1368,16 +1367,16 @@ namespace TorleTor
 
                     for (int i = 0; i < bitmap.Height; i++)
                     {
-                        int num3 = 0;
+                        int x = 0;
                         // Two neighbouring pixels share one byte: the left pixel's top nibble goes
                         // high and the right pixel's top nibble goes low. For example, blue values
                         // 0xA7 and 0x3F give 0xA3.
                         for (int j = 0; j < bitmap.Width / 2; j++)
                         {
-                            byte num4 = (byte)(bitmap.GetPixel(num3, i).B & 240);
-                            num4 = (byte)(num4 | (byte)((bitmap.GetPixel(num3 + 1, i).B & 240) >> 4));
-                            size2[index] = num4;
-                            num3 += 2;
+                            byte packed = (byte)(bitmap.GetPixel(x, i).B & 240);
+                            packed = (byte)(packed | (byte)((bitmap.GetPixel(x + 1, i).B & 240) >> 4));
+                            imageData[index] = packed;
+                            x += 2;
                             index++;
                         }
                     }
@@ -1385,8 +1384,8 @@ namespace TorleTor
             }
             // The terminator overwrites the final byte whatever the format wrote there.
             // EnrollByImage sends length - 1 so the terminator is not counted.
-            size2[size2.Length - 1] = 0x0A;
-            return size2;
+            imageData[imageData.Length - 1] = 0x0A;
+            return imageData;
         }
 
         private string FormatIndex(int input)
@@ -1542,7 +1541,7 @@ namespace TorleTor
         {
             // The value goes in the middle field and the parameter number in the flag field, for
             // example 113 for the baud rate.
-            var cmdString = Convert.ToString(0x11, 16) + "00000000" + this.Format(value) + FormatFlag(id);
+            var cmdString = Convert.ToString((int)CommandType.SetModuleParameter, 16) + "00000000" + this.Format(value) + FormatFlag(id);
 
             var result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             var record = ZkSensorRecord.Parse(result);
@@ -1556,7 +1555,7 @@ namespace TorleTor
         /// </summary>
         protected override int ReadParameter(int id)
         {
-            int commandCode = 19;
+            int commandCode = (int)CommandType.GetModuleParameter;
 
             var cmdString = Convert.ToString(commandCode, 16) + FormatID(0) + FormatID(0) + FormatFlag(id);
 
@@ -1599,7 +1598,7 @@ namespace TorleTor
                 {
                     try
                     {
-                        bool result = this.IsBusy();
+                        this.IsBusy();
                         res = true;
                         break;
                     }
@@ -1607,22 +1606,22 @@ namespace TorleTor
                     {
                     }
 
-                    bool flag2 = false;
+                    bool timedOut = false;
                     int ticks = Environment.TickCount;
                     // Environment.TickCount wraps to a negative value after int.MaxValue ms. The
                     // second branch measures elapsed time across that wrap so the loop does not
                     // stop early or wait forever.
                     if (ticks > start)
                     {
-                        flag2 = (ticks - start) >= this._connection.ReadTimeout;
+                        timedOut = (ticks - start) >= this._connection.ReadTimeout;
                     }
                     else if (ticks < start)
                     {
-                        flag2 = (((2147483647 - start) + ticks) >= this._connection.ReadTimeout);
+                        timedOut = (((int.MaxValue - start) + ticks) >= this._connection.ReadTimeout);
                     }
 
 
-                    if (flag2)
+                    if (timedOut)
                     {
                         break;
                     }
@@ -1700,7 +1699,7 @@ namespace TorleTor
 
         public override SensorRecord CancelCommand()
         {
-            var commandCode = 120;
+            var commandCode = (int)CommandType.CancelCommand;
 
             var cmdString = Convert.ToString(commandCode, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
 
@@ -1711,7 +1710,7 @@ namespace TorleTor
 
         public override bool IsBusy()
         {
-            byte commandCode = 20;
+            byte commandCode = (byte)CommandType.IsBusy;
 
             var cmdString = Convert.ToString(commandCode, 16) + FormatID(0) + FormatID(0) + "00";
 
@@ -1769,7 +1768,7 @@ namespace TorleTor
             }
 
 
-            int commandCode = 21;
+            int commandCode = (int)CommandType.EnrollByScan;
 
             var userId = FormatID(id);
 
@@ -1898,14 +1897,12 @@ namespace TorleTor
 
             var record = ZkSensorRecord.Parse(result);
 
-            var res = record.ConvertToSensorRecord();
-
-            return res;
+            return record.ConvertToSensorRecord();
         }
 
         public override SensorRecord Identify()
         {
-            int commandCode = 33;
+            int commandCode = (int)CommandType.Match1ToN;
 
             var cmdString = Convert.ToString(commandCode, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
 
@@ -1914,9 +1911,7 @@ namespace TorleTor
             var result = SendCommandAndGetResultWithUserInputTimeout(cmdString, SensorPacketSize);
 
             var record = ZkSensorRecord.Parse(result);
-            var res = record.ConvertToSensorRecord();
-
-            return res;
+            return record.ConvertToSensorRecord();
         }
 
         public override SensorRecord Verify(int id)
@@ -1957,7 +1952,7 @@ namespace TorleTor
         public override SensorRecord DeleteTemplate(int id, int index)
         {
             const string cmdZkTrail = "77";
-            const int deleteTempCmd = 38;
+            const int deleteTempCmd = (int)CommandType.DelTemplate;
 
             var cmdString = Convert.ToString(deleteTempCmd, 16) +
                 this.FormatID(id) + this.FormatID(index) + cmdZkTrail;
@@ -1985,7 +1980,7 @@ namespace TorleTor
 
         public override SensorRecord DeleteAllTemplates()
         {
-            const int commandCode = 39;
+            const int commandCode = (int)CommandType.DelAllTemplates;
             var cmdString = Convert.ToString(commandCode, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
             var result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             return ZkSensorRecord.Parse(result).ConvertToSensorRecord();
@@ -1993,7 +1988,7 @@ namespace TorleTor
 
         public override SensorRecord DeleteAllUsers()
         {
-            const int commandCode = 245;
+            const int commandCode = (int)CommandType.DeleteAllUsers;
             var cmdString = Convert.ToString(commandCode, 16) + FormatID(0) + FormatID(0) + FormatFlag(0);
             var result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             return ZkSensorRecord.Parse(result).ConvertToSensorRecord();
@@ -2001,7 +1996,7 @@ namespace TorleTor
 
         public ZkSensorRecord DeleteDb()
         {
-            const int commandCode = 248;
+            const int commandCode = (int)CommandType.DeleteTemplateDB;
             var cmdString = Convert.ToString(commandCode, 16) + this.FormatID(0) + this.FormatID(0) + this.FormatFlag(0);
             var result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
             return ZkSensorRecord.Parse(result);
@@ -2068,7 +2063,7 @@ namespace TorleTor
             if (string.IsNullOrEmpty(result))
                 result = _connection.SendCommandAndGetResult(cmdString, SensorPacketSize);
 
-            var increaseparaRet = ZkSensorRecord.Parse(result);
+            ZkSensorRecord.Parse(result);
 
             _connection.GetResult(out var userData);
 
@@ -2229,15 +2224,15 @@ namespace TorleTor
         /// </summary>
         private byte[] CalculateCheckSumAndAttachToArray(byte[] inputArray)
         {
-            var length = (uint)0;
+            var checksum = (uint)0;
 
             for (var i = 0; i < inputArray.Length; i++)
-                length = (uint)(length + inputArray[i]);
+                checksum += inputArray[i];
 
-            var data = BitConverter.GetBytes(length);
+            var checksumBytes = BitConverter.GetBytes(checksum);
 
             Array.Resize<byte>(ref inputArray, inputArray.Length + 4);
-            Array.Copy(data, 0, inputArray, inputArray.Length - 4, 4);
+            Array.Copy(checksumBytes, 0, inputArray, inputArray.Length - 4, 4);
 
             return inputArray;
         }
@@ -2278,38 +2273,38 @@ namespace TorleTor
         /// </summary>
         public override bool SetBaudRate(int baudRate)
         {
-            byte commandFlag = 49;
+            byte commandFlag = (int)BaudRateParameter.Baud9600;
 
-            if (baudRate >= 115200)
+            if (baudRate >= (int)BaudRate.Baud115200)
             {
-                baudRate = 115200;
-                commandFlag = 53;
+                baudRate = (int)BaudRate.Baud115200;
+                commandFlag = (int)BaudRateParameter.Baud115200;
             }
-            else if (baudRate >= 57600)
+            else if (baudRate >= (int)BaudRate.Baud57600)
             {
-                baudRate = 57600;
-                commandFlag = 52;
+                baudRate = (int)BaudRate.Baud57600;
+                commandFlag = (int)BaudRateParameter.Baud57600;
             }
-            else if (baudRate >= 38400)
+            else if (baudRate >= (int)BaudRate.Baud38400)
             {
-                baudRate = 38400;
-                commandFlag = 51;
+                baudRate = (int)BaudRate.Baud38400;
+                commandFlag = (int)BaudRateParameter.Baud38400;
             }
-            else if (baudRate >= 19200)
+            else if (baudRate >= (int)BaudRate.Baud19200)
             {
-                baudRate = 19200;
-                commandFlag = 50;
+                baudRate = (int)BaudRate.Baud19200;
+                commandFlag = (int)BaudRateParameter.Baud19200;
             }
             else
             {
-                baudRate = 9600;
-                commandFlag = 49;
+                baudRate = (int)BaudRate.Baud9600;
+                commandFlag = (int)BaudRateParameter.Baud9600;
             }
 
             // The order matters. The new rate is committed first. The module is then reset without
             // waiting for a reply, because the reply would come at the new rate. Only then is the
             // port switched and the module polled until it answers.
-            if (SaveParameter(113, commandFlag))
+            if (SaveParameter((int)ModuleParameter.Baudrate, commandFlag))
             {
                 ResetModule(false);
                 this._connection.BaudRate = baudRate;
@@ -2323,26 +2318,26 @@ namespace TorleTor
         public int GetBaudRate()
         {
             int baudRate = 0;
-            switch (ReadParameter(113))
+            switch (ReadParameter((int)ModuleParameter.Baudrate))
             {
-                case 49:
-                    baudRate = 9600;
+                case (int)BaudRateParameter.Baud9600:
+                    baudRate = (int)BaudRate.Baud9600;
                     break;
 
-                case 50:
-                    baudRate = 19200;
+                case (int)BaudRateParameter.Baud19200:
+                    baudRate = (int)BaudRate.Baud19200;
                     break;
 
-                case 51:
-                    baudRate = 38400;
+                case (int)BaudRateParameter.Baud38400:
+                    baudRate = (int)BaudRate.Baud38400;
                     break;
 
-                case 52:
-                    baudRate = 57600;
+                case (int)BaudRateParameter.Baud57600:
+                    baudRate = (int)BaudRate.Baud57600;
                     break;
 
-                case 53:
-                    baudRate = 115200;
+                case (int)BaudRateParameter.Baud115200:
+                    baudRate = (int)BaudRate.Baud115200;
                     break;
 
                 default:
@@ -2368,7 +2363,7 @@ namespace TorleTor
         /// </summary>
         public override int FindBaudRate()
         {
-            int[] baudRateArray = new int[] { 57600, 9600, 115200, 38400, 19200 };
+            int[] baudRateArray = new int[] { (int)BaudRate.Baud57600, (int)BaudRate.Baud9600, (int)BaudRate.Baud115200, (int)BaudRate.Baud38400, (int)BaudRate.Baud19200 };
 
             for (int i = 0; i < baudRateArray.Length; i++)
             {
@@ -2378,7 +2373,7 @@ namespace TorleTor
                 {
                     try
                     {
-                        bool result = IsBusy();
+                        IsBusy();
                         return baudRateArray[i];
                     }
                     catch
@@ -2445,9 +2440,7 @@ namespace TorleTor
 
             var record = ZkSensorRecord.Parse(result);
 
-            var res = record.ConvertToSensorRecord();
-
-            return res;
+            return record.ConvertToSensorRecord();
         }
 
         public override bool SetFreeScanState(bool enable)
