@@ -243,6 +243,15 @@ namespace Tests
             Assert.Equal(new long[] { 116, 117, 118 }, range.Select(r => r.ID).OrderBy(id => id));
             range = textClock.Dump(19, Start.AddDays(-1), Start.AddDays(2), out bad);
             Assert.Equal(new long[] { 100, 101, 102 }, range.Select(r => r.ID).OrderBy(id => id));
+
+            // A cancel from the caller's form during the first block (addresses 1-18) ends the dump: address 0 is not read.
+            using (var timer = new System.Windows.Forms.Timer { Interval = 1 })
+            {
+                timer.Tick += (sender, e) => { timer.Stop(); textClock.CancelOperation(); };
+                timer.Start();
+                range = textClock.Dump(19, Start.AddDays(-1), Start.AddDays(30), out bad);
+            }
+            Assert.DoesNotContain(100L, range.Select(r => r.ID));
         }
 
         // Settings written and read back over HDLC, raw data commands, and the text protocol's settings.

@@ -383,7 +383,8 @@ namespace TorleTor
             // User pointer to first element
             int allReadRecords = 0;
             userPointer = userPointer - 1;
-            while (!stopReadingRecords && allReadRecords < capacity)
+            _operationCanceled = false;
+            while (!stopReadingRecords && !_operationCanceled && allReadRecords < capacity)
             {
                 int reverseReadCount;
                 if (userPointer - 17 >= 0)
@@ -421,7 +422,6 @@ namespace TorleTor
                     throw new HardwareException("Error in Setting User Read Pointer");
 
                 allReadRecords += reverseReadCount;
-                _operationCanceled = false;
                 int handledCount = 0;
                 while (handledCount < reverseReadCount)
                 {
