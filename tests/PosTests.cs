@@ -90,8 +90,9 @@ namespace Tests
             Assert.Equal(0x9A2B3C4D, record.ID);
         }
 
-        // The GPS card logger over a serial line: tag and delay set and read back, cards logged while started (not the tag), records read
-        // 6 a call with the pointer moved on, nothing once all are read; a delay over 255 s is refused.
+        // The GPS card logger over a serial line: tag and delay set and read back (a tag whose low part passes 65535 is
+        // refused), cards logged while started (not the tag), records read 6 a call with the pointer moved on, nothing once
+        // all are read; a delay over 255 s is refused.
         [Fact]
         public void GpsLoggerOverSerial()
         {
@@ -100,6 +101,7 @@ namespace Tests
                 var gps = new GPS(logger.OpenSerial().PortNumber);
                 Assert.True(gps.SetTag(12300045));
                 Assert.Equal(12300045, gps.ReadTag());
+                Assert.Throws<Exception>(() => gps.SetTag(12399999));
                 Assert.True(gps.StartGPS());
                 for (var card = 1; card <= 8; card++)
                     logger.ReadCard(card);

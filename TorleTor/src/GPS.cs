@@ -146,11 +146,11 @@ namespace TorleTor
         /// <param name="tag">Maximum number of valid value is 25565535.</param>
         public bool SetTag(int tag)
         {
-            if (tag > 25565535)
+            if (tag > 25565535 || tag % 100000 > 65535)
                 throw new Exception("حداکثر شماره کارت مجاز 25565535 می باشد");
             // The number is split as decimal text, not as binary: the first 3 decimal digits go in
-            // the high part and the last 5 in the low part, so the low part is at most 99999
-            // (0x1869F).
+            // the high part and the last 5 in the low part, so each part must fit its 2 or 4 hex
+            // digits (at most 255 and 65535).
             string tagStr = tag.ToString().PadLeft(8, '0');
 
             string newTagHigh = Convert.ToString(Convert.ToInt32(tagStr.Substring(0, 3)), 16).ToUpper();
