@@ -2894,6 +2894,7 @@ namespace TorleTor
                                     var checkSum = new byte[4];
                                     Array.Copy(oData, oData.Length - 4, checkSum, 0, 4);
 
+                                    recNumber += 1;
                                     packetAck = "83";
                                 }
                                 else

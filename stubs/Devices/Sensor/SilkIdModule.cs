@@ -97,8 +97,8 @@ namespace Devices.Sensor
                     break;
                 case 0x83:
                     if ((template = Scan(link, f)) == null) break;
-                    // Size and (as the index of the last page) 0; then, apart, one page: two headers, the image, its sum.
-                    link.Send(link.Packet(f.Command, (uint)Image.Length, 0, Success), link.Packet(f.Command, 0, 0, Success));
+                    // Size and the page count (1); then, apart, the page: two headers, the image, its sum.
+                    link.Send(link.Packet(f.Command, (uint)Image.Length, 0, Success), link.Packet(f.Command, 1, 0, Success));
                     Thread.Sleep(Gap);
                     link.Send(link.Packet(f.Command, (uint)Image.Length + 4, 0, Success), link.Packet(f.Command, 0, 0, Success), WithSum(Image));
                     link.ReadFrame();
