@@ -168,7 +168,8 @@ namespace Tests
         }
 
         // A file of each of the 12 kinds, written here, gives its records; Solar ST-Pro dates are converted; lines that
-        // are no record are skipped; deleted-log sections (after StFace's and the E512's markers) give their records.
+        // are no record (blank ones too) are skipped; deleted-log sections (after StFace's and the E512's markers) give
+        // their records.
         [Fact]
         public void RecordFilesOfEachKindAreImported()
         {
@@ -199,7 +200,7 @@ namespace Tests
                 AssertRecord(elite, 99, may1, IOType.Exit);
                 Assert.Equal(FaceIdCheckmethodType.FingerPrint, elite.FaceIdCheckmethodType);
 
-                var face122 = Import(file, FileRecordType.StFace122, DateType.Christian, "No\tDevice\tID\tName",
+                var face122 = Import(file, FileRecordType.StFace122, DateType.Christian, "No\tDevice\tID\tName", "",
                                      "1\t1\t۱۲۳\tAli\t-\tface fp\tgoin\t-\t-\t۲۰۲۴-۰۵-۰۱ ۰۸:۳۰:۰۰",
                                      " Start Delete Record.BufferCount = 1", "2024/05/01 08:40  Buffer Records: (124_2024-05-01 08:35:00) , ");
                 Assert.Equal(2, face122.Count);
@@ -208,7 +209,7 @@ namespace Tests
                 AssertRecord(face122[1], 124, may1.AddMinutes(5), IOType.None);
 
                 var e500 = Import(file, FileRecordType.EClock_E500, DateType.Christian, "No\tDevice\tID\tName", "1\t1\t200\tSara\t3\t5\t2024/05/01 08:30:00",
-                                  "2\t1\t201\tReza\t1073741824\t2024-05-01 08:30:00");
+                                  "", "2\t1\t201\tReza\t1073741824\t2024-05-01 08:30:00");
                 AssertRecord(e500[0], 200, may1, IOType.Exit);
                 Assert.True(e500[0].Card);
                 Assert.Equal(FaceIdCheckmethodType.Face, ((FaceIdRecord)e500[1]).FaceIdCheckmethodType);

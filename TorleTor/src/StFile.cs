@@ -79,12 +79,12 @@ namespace TorleTor
 
 		/// <summary>
 		/// The return value is always false; callers get their results only through records. The
-		/// reader stays open for the whole parse and is closed after it.
+		/// reader stays open for the whole parse and is closed after it, also when a line throws.
 		/// </summary>
 		private bool TryParseStringToRecord(FileRecordType fileRecordType, string filePath, out List<ClockRecord> records, DateType dateType)
 		{
 			records = new List<ClockRecord>();
-			StreamReader sr = new StreamReader(filePath);
+			using StreamReader sr = new StreamReader(filePath);
 
 			switch (fileRecordType)
 			{
@@ -223,6 +223,8 @@ namespace TorleTor
 		private bool TryParseFileRecordStEClock_E500(string[] recordElement, out FaceIdRecord record)
 		{
 			record = new FaceIdRecord();
+			if (recordElement.Length < 6)
+				return false;
 
 			long ID;
 			if (long.TryParse(recordElement[2], out ID))
@@ -453,6 +455,8 @@ namespace TorleTor
 		private bool TryParseFileRecordStFace122(string[] recordElement, out FaceIdRecord record)
 		{
 			record = new FaceIdRecord();
+			if (recordElement.Length < 10)
+				return false;
 
 			long ID;
 			if (long.TryParse(recordElement[2], out ID))
