@@ -24,6 +24,10 @@ namespace Tests
             Assert.Equal("srv2", b.DataSource);
             Assert.Equal("sa", b.UserID);
             Assert.Equal("secret", b.Password);
+
+            // A connection string that the switch cannot read (not SqlClient's) is not switched, and the caller is told.
+            using (var ctx = new DbContext(new System.Data.Odbc.OdbcConnection("Driver={SQL Server};Server=srv1;Database=Old"), true))
+                Assert.ThrowsAny<System.ArgumentException>(() => ctx.ChangeDatabeConnection("NewDb"));
         }
 
         [Fact]

@@ -8,8 +8,8 @@ namespace EFConnectionTools
     {
         public static void ChangeDatabeConnection(this DbContext context,string initialCatalog = "", string dataSource = "", string userId = "", string password = "",bool integratedSecury = true)
         {
-            // Every exception is caught and discarded, so a failed switch leaves the connection
-            // string unchanged and the caller is not told.
+            // A failed switch leaves the connection string unchanged and its exception goes on to
+            // the caller.
             try
             {
                 EntityConnectionStringBuilder entityBuilder = new EntityConnectionStringBuilder();
@@ -51,7 +51,7 @@ namespace EFConnectionTools
             }
             catch
             {
-
+                throw;
             }
         }
     }
