@@ -130,8 +130,8 @@ public class FaceId : Device
             string base64String = FaceIdUtilities.ExtractTokenData(result, "photo");
             byte[] byteArray = Convert.FromBase64String(base64String);
             System.IO.MemoryStream ms = new System.IO.MemoryStream(byteArray);
+            // The bitmap reads its stream for as long as it lives, so the stream is left open.
             Bitmap bm = new Bitmap(ms);
-            ms.Close();
             
             return bm;
         }

@@ -310,8 +310,8 @@ namespace TorleTor
 			// Invalid base64 in the photo token throws FormatException to the caller.
 			var photoData = Convert.FromBase64String(FaceIdUtilities.ExtractTokenData(getSecurityPictureResult, "photo"));
 			var stream = new MemoryStream(photoData);
+			// The bitmap reads its stream for as long as it lives, so the stream is left open.
 			var targetBitmap = new Bitmap(stream);
-			stream.Close();
 			return targetBitmap;
 		}
 
