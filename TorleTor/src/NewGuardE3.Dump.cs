@@ -1147,13 +1147,12 @@ namespace TorleTor
                     last = new byte[_recievedBytesStorage.Length - 1 - startDelimiterIndexes[1]];
                     Array.Copy(_recievedBytesStorage, startDelimiterIndexes[1] + 1, last, 0, last.Length);
                 }
-                // The rebuilt buffer is sized to keep the leading bytes in first but never copies
-                // them in, so their positions become zeros. Indexes taken from the old buffer are
-                // reused for the later pairs.
+                // The rebuilt buffer keeps the leading bytes in first and the bytes after the frame.
                 _recievedBytesStorage = new byte[0];
                 if (first.Length != 0)
                 {
                     Array.Resize(ref _recievedBytesStorage, first.Length);
+                    Array.Copy(first, 0, _recievedBytesStorage, 0, first.Length);
                 }
                 if (last.Length != 0)
                 {
@@ -1161,10 +1160,12 @@ namespace TorleTor
                     Array.Resize(ref _recievedBytesStorage, count + last.Length);
                     Array.Copy(last, 0, _recievedBytesStorage, count, last.Length);
                 }
-                // Each pair of delimiter indexes is consumed together. An odd leftover delimiter
-                // waits for more data.
+                // Each pair of delimiter indexes is consumed together, and the rest are moved onto
+                // the shortened buffer. An odd leftover delimiter waits for more data.
                 startDelimiterIndexes.RemoveAt(0);
                 startDelimiterIndexes.RemoveAt(0);
+                for (int i = 0; i < startDelimiterIndexes.Count; i++)
+                    startDelimiterIndexes[i] -= recievedData.Length;
             }
         }
 

@@ -736,7 +736,7 @@ namespace TorleTor
                     _recieveDataList.Add(buffer);
                     _recievebyteFlag = false;
 
-                    RemoveCompletedPacketFromReceivedBytesStorage(sevenEIndexes);
+                    RemoveCompletedPacketFromReceivedBytesStorage(sevenEIndexes.GetRange(i, 2));
 
                     i += 2;
                     if (i < sevenEIndexes.Count)

@@ -1105,9 +1105,9 @@ namespace TorleTor
                             if (receivedData.Count > 0)
                             {
                                 byte[] response = receivedData.ToArray();
-                                // Any non-empty reply that is not exactly 6 bytes throws at once,
-                                // even if more bytes are still on the way. The catch below
-                                // swallows that exception, so the method returns 0.
+                                // A reply shorter than 6 bytes waits for the rest. A longer one
+                                // throws, and the catch below swallows that exception, so the
+                                // method returns 0.
                                 if ( receivedData != null && receivedData.Count == 6)
                                 {
                                     // The whole 6-byte frame is CRC-checked, and the first 4 bytes
@@ -1125,7 +1125,7 @@ namespace TorleTor
                                         }
                                         return Hdlc.BytesToInt32(recievedSerialByte);
                                     }
-                                } else throw new InvalidDataInRecordException($"GetRecieverSerial() -> invalid packet : {Encoding.GetEncoding(1252).GetString(response)}");
+                                } else if (receivedData.Count > 6) throw new InvalidDataInRecordException($"GetRecieverSerial() -> invalid packet : {Encoding.GetEncoding(1252).GetString(response)}");
                             }
                         }
                         Thread.Sleep(50);
