@@ -216,7 +216,6 @@ namespace TorleTor
 				default:
 					break;
 			}
-			sr.Close();
 			return false;
 		}
 
