@@ -66,6 +66,11 @@ namespace Tests
 
             Assert.False(clock.SendFileToShineDevice(12345, @"\", "ValidList.bin", new byte[] { 0x44, 0x55, 0x66, 0x77, 0x88 }));
             Assert.Equal((61 + 1) * 5, device.Files[@"\ValidList.bin"].Length);
+            // A refused upload fails even where the file left on the device has the length of the new list.
+            var current = clock.ReadShineValidCards();
+            device.On(61, data => new byte[] { 1 });
+            Assert.ThrowsAny<Exception>(() => clock.SendShineValidCards(current));
+            Assert.ThrowsAny<Exception>(() => clock.SendShineValidCards(new List<string> { "1000" }, true));
         }
 
         // A whole person with photo, templates and their images; its section; the rules that refuse one.

@@ -22,7 +22,8 @@ namespace Tests
         }
 
         // PC check over HDLC: the clock pushes a record and a template, the PC answers; a record that came before the
-        // keep-alive is not dropped; an answer by ID connects first.
+        // keep-alive is not dropped; a wait for a record or a template that does not come gives up; an answer by ID
+        // connects first.
         [Fact]
         public void PcCheckOverHdlc()
         {
@@ -50,6 +51,10 @@ namespace Tests
             Assert.Equal(template, clock.GetPcCheckTemplate());
             device.PushPcCheckTemplate(new byte[100], 3);
             Assert.Null(clock.GetPcCheckTemplate());
+            clock.PcCheckRecordWaitForRefresh = 1;
+            var noTemplate = System.Threading.Tasks.Task.Run(() => clock.GetPcCheckTemplate());
+            Assert.True(noTemplate.Wait(TimeSpan.FromMinutes(2)));
+            Assert.Null(noTemplate.Result);
             clock.Disconnect();
             Assert.True(clock.SendPcCheckAnswerByID(4711));
             Assert.Equal(new[] { "NotAuthorized", "NotAuthorized Not today", "ID 4711" }, device.PcCheckAnswers);

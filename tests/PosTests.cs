@@ -191,7 +191,11 @@ namespace Tests
                 AssertRecord(shine, 55, may1, IOType.Enter);
                 Assert.Equal(new[] { true, false, true, false }, new[] { shine.FingerPrint, shine.Card, shine.IsLeaveOfAbsence, shine.IsMission });
                 AssertRecord(Assert.Single(Import(file, FileRecordType.StVision, DateType.Solar, "B00000066X083002103140300002")), 66, ordibehesht10, IOType.Exit);
-                AssertRecord(Assert.Single(Import(file, FileRecordType.StPro, DateType.Solar, "A00000077X083002103030000002")), 77, ordibehesht10, IOType.Exit);
+                // A type digit below 4 is a card; day 0 is the last day of the month before.
+                var pro = Import(file, FileRecordType.StPro, DateType.Solar, "A00000077X083002103030000102", "A00000078X083002003030000102");
+                AssertRecord(pro[0], 77, ordibehesht10, IOType.Exit);
+                Assert.Equal(new[] { false, true, true }, new[] { pro[0].FingerPrint, pro[0].Card, pro[0].IsLeaveOfAbsence });
+                AssertRecord(pro[1], 78, new DateTime(2024, 4, 19, 8, 30, 0), IOType.Exit);
                 var r2 = Assert.Single(Import(file, FileRecordType.StProR2, DateType.Christian, "000000008824050108300501"));
                 AssertRecord(r2, 88, may1, IOType.Enter);
                 Assert.True(r2.FingerPrint && r2.IsLeaveOfAbsence && !r2.IsMission);

@@ -358,10 +358,10 @@ namespace TorleTor
                 uint dailyPass = GetCurrentPass(serial);
                 if (dailyPass == 0)
                     throw new Exception("cannot create DailyPassword");
-                SendFileToShineDevice(dailyPass, @"\", "ValidList.bin", res);
+                var sent = SendFileToShineDevice(dailyPass, @"\", "ValidList.bin", res);
                 System.Threading.Thread.Sleep(200);
                 var fileContent = GetFile(@"\", "ValidList.bin");
-                if (fileContent != null && fileContent.Length == res.Length)
+                if (sent && fileContent != null && fileContent.Length == res.Length)
                     return true;
                 else
                     throw new Exception("can not validate file on device");
@@ -457,10 +457,10 @@ namespace TorleTor
                 }
                 if (dailyPass == 0)
                     throw new Exception("cannot create DailyPassword");
-                SendFileToShineDevice(dailyPass, @"\", "ValidList.bin", res);
+                var sent = SendFileToShineDevice(dailyPass, @"\", "ValidList.bin", res);
                 System.Threading.Thread.Sleep(200);
                 var fileContent = GetFile(@"\", "ValidList.bin");
-                if (fileContent != null && fileContent.Length == res.Length)
+                if (sent && fileContent != null && fileContent.Length == res.Length)
                     return true;
                 else
                     throw new Exception("can not validate file on device");
@@ -819,6 +819,8 @@ namespace TorleTor
             if (!IsHdlcProtocol())
                 throw new HardwareException(NotSupported);
             byte[] rp;
+            // Gives up as GetPcCheckRecord does, after PcCheckRecordWaitForRefresh waits in vain (0: waits on).
+            var pcCheckRecordWaitForRefreshCounter = PcCheckRecordWaitForRefresh;
             while (true)
             {
                 if (!_connection.Connected)
@@ -827,6 +829,8 @@ namespace TorleTor
                 var packet = _connection.GetHdlcPacketWithNewReadTimeout(out rp, 5000);
                 if ((rp == null || rp.Length == 0) || packet == null)
                 {
+                    if (pcCheckRecordWaitForRefreshCounter > 0 && --pcCheckRecordWaitForRefreshCounter == 0)
+                        return null;
                     Thread.Sleep(500);
                     continue;
                 }

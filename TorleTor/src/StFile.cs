@@ -275,9 +275,11 @@ namespace TorleTor
 			recordElement[(newModel ? 6 : 5)] = recordDateTime[0].Trim() + " " + recordDateTime[recordDateTime.Length - 1].Trim();
 
 			var year = 0;
-			// If the first four characters are not a number, year stays 0, which is below 2000
-			// and so still selects fa-IR when the calendar is solar.
+			// If the first four characters are not a number, the last four are read, where a
+			// day-first date keeps its year. If neither is a number, year stays 0, which is below
+			// 2000 and so still selects fa-IR when the calendar is solar.
 			int.TryParse(recordDateTime[0].Trim().Substring(0,4), out year);
+			if (year == 0) int.TryParse(recordDateTime[0].Trim().Substring(recordDateTime[0].Trim().Length - 4), out year);
 
 			// A year below 2000 under a solar current calendar is taken as a Persian year and
 			// parsed with fa-IR; otherwise en-US is used, so "1402/05/10 ..." becomes a Persian
@@ -792,11 +794,10 @@ namespace TorleTor
 						else
 							record.AbsenceType = Convert.ToByte(record.RecType1.Trim().Substring(0, 1));
 
-						// The type digit is written in binary; the flags are set only when it has
-						// at least three bits, so a value below 4 leaves fingerprint, card and
-						// absence flags unset.
+						// The type digit is written in binary, padded to three bits, so a value below
+						// 4 is a card record.
 						int types = int.Parse(IsForR2 ? record.RecType1.Trim() : record.RecType1.Trim().Substring(1, 1));
-						var bits = Convert.ToString(types, 2).ToCharArray();
+						var bits = Convert.ToString(types, 2).PadLeft(3, '0').ToCharArray();
 
 						if (bits.Length >= 3) //we should check that the array have at least 3 bits 
 						{
@@ -841,8 +842,8 @@ namespace TorleTor
 		}
 
 		/// <summary>
-		/// A day of 0 is read as day 30 of the same month; only in month 1 does it move back to
-		/// month 12 of the previous year. Unless dateType is Christian, the fields are Persian.
+		/// A day of 0 is read as the last day of the month before; in month 1 that is month 12 of
+		/// the previous year. Unless dateType is Christian, the fields are Persian.
 		/// </summary>
 		private DateTime SetRecordDateTime(bool IsForR2, int index, string[] fields, string year, DateType dateType)
 		{
@@ -851,12 +852,14 @@ namespace TorleTor
 			var iDay = Convert.ToInt32(fields[index].Substring(IsForR2 ? 14 : 6, 2));
 			if (iDay == 0)
 			{
-				iDay = 30;
 				if (iMonth == 1)
 				{
 					iYear -= 1;
 					iMonth = 12;
 				}
+				else
+					iMonth -= 1;
+				iDay = dateType != DateType.Christian ? new PersianCalendar().GetDaysInMonth(iYear, iMonth) : DateTime.DaysInMonth(iYear, iMonth);
 			}
 
 			var iHour = Convert.ToInt32(fields[index].Substring(IsForR2 ? 16 : 0, 2));
