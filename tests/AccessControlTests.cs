@@ -50,8 +50,8 @@ namespace Tests
             return DateTime.MinValue.AddHours(hour).AddMinutes(minute);
         }
 
-        // Over a serial line: a key with its window written and read back, one by ID alone, passwords (an unknown key
-        // refused), a deleted slot read back empty, all keys deleted.
+        // Over a serial line: a key with its window written and read back, one by ID alone (a refused one throws), passwords
+        // (an unknown key refused), a deleted slot read back empty, all keys deleted.
         [Fact]
         public void AccessControlKeys()
         {
@@ -59,6 +59,7 @@ namespace Tests
             var control = new AccessControl(Serial(device), 12);
             var slot = control.WriteKey(new AccessControlKey(4321, 3, 5, 11, 20, 8, 30, 17, 0, DayOfWeekPersian.Sunday, DayOfWeekPersian.Tuesday));
             Assert.Equal(1, control.WriteKey(555));
+            Assert.Throws<UnknownError>(() => control.WriteKey(123456789));
             var key = control.ReadKey(slot);
             var year = DateTime.Now.Year;
             Assert.Equal(new object[] { 4321, new DateTime(year, 3, 5), new DateTime(year, 11, 20), new DateTime(year, 1, 1, 8, 30, 0), new DateTime(year, 1, 1, 17, 0, 0), DayOfWeekPersian.Sunday, DayOfWeekPersian.Tuesday },

@@ -59,11 +59,19 @@ namespace Tests
             Assert.False(terminal.Connected);
         }
 
+        // Disposing a connection closes its socket.
         [Fact]
         public void HdlcCommandOverTcp()
         {
             using (var device = EchoDevice())
-                SendHdlcCommand(device, ConnectionFactory.CreateTCPIPConnection("127.0.0.1", device.ListenTcp(), 0, 5000, 2000));
+            {
+                var port = device.ListenTcp();
+                SendHdlcCommand(device, ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000));
+                var connection = ConnectionFactory.CreateTCPIPConnection("127.0.0.1", port, 0, 5000, 2000);
+                connection.Connect();
+                connection.Dispose();
+                Assert.False(connection.Connected);
+            }
         }
 
         [Fact]

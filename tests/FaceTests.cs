@@ -204,6 +204,7 @@ namespace Tests
                 Assert.Throws<HardwareException>(() => StFace(terminal).GetUserInfo(12));
             }
             Assert.False(new FaceId(new TCPIPConnection("127.0.0.1", 1, 3000, 3000)).TestConnection(false, false));
+            Assert.Throws<HardwareException>(() => new FaceId(new TCPIPConnection("127.0.0.1", 1, 3000, 3000)).SetDateTime(Day));
             int closedPort;
             using (var terminal = new FaceTerminal())
                 closedPort = terminal.ListenTcp();

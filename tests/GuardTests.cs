@@ -199,7 +199,8 @@ namespace Tests
                 Assert.False(guard.Connected);
             }
         }
-        // The gate board opens a gate, sounds its buzzer (volumes 1 to 10 only) and reports its status.
+        // The gate board opens a gate (its number and seconds one byte each), sounds its buzzer (volumes 1 to 10 only) and
+        // reports its status.
         [Fact]
         public void GateBoardOpensGateBuzzesAndReports()
         {
@@ -208,12 +209,12 @@ namespace Tests
             {
                 Assert.True(client.PrepareBoard());
                 Assert.True(client.GetBoardStatus());
-                var reply = client.RunCommandAndGetResult(NewGuardE3Tcp.CommandType.OpenGate, 12, 5);
+                var reply = client.RunCommandAndGetResult(NewGuardE3Tcp.CommandType.OpenGate, 12, 120);
                 Assert.Equal(new byte[] { 0x02, 5, 1, 0 }, reply.Take(4));
-                Assert.Equal(Tuple.Create(12, 5), board.OpenedGates.Single());
-                Assert.True(client.TriggerBuzzerTone(3));
+                Assert.Equal(Tuple.Create(12, 120), board.OpenedGates.Single());
+                Assert.True(client.TriggerBuzzerTone(10));
                 Assert.False(client.TriggerBuzzerTone(11));
-                NetworkTests.WaitFor(() => board.BuzzerVolumes.Contains(3));
+                NetworkTests.WaitFor(() => board.BuzzerVolumes.Contains(10));
                 Assert.Single(board.BuzzerVolumes);
                 client.Disconnect();
                 Assert.True(client.PrepareBoard());

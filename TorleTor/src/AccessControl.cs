@@ -121,8 +121,11 @@ namespace TorleTor
 
             int returnedKeyNo = -1;
 
-            // The reply is parsed without a digit check, so a non-numeric reply throws
+            // A one-character reply is an error code, which CheckIsValidRecord throws for, as in
+            // ReadKey. The rest is parsed without a digit check, so a non-numeric reply throws
             // FormatException here.
+            if (reply != null && reply.Length == 1)
+                CheckIsValidRecord(reply);
             if (!string.IsNullOrEmpty(reply))
                 returnedKeyNo = Convert.ToInt32(reply);
 
@@ -134,6 +137,9 @@ namespace TorleTor
             string reply = this._connection.SendCommandAndGetResult
                 ("A" + id.ToString("00000000") + "000000000?????????", 8);
             int returnedKeyNo = -1;
+
+            if (reply != null && reply.Length == 1)
+                CheckIsValidRecord(reply);
 
             if (!string.IsNullOrEmpty(reply) && IsNumber(reply))
                 returnedKeyNo = Convert.ToInt32(reply);

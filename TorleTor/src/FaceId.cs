@@ -177,7 +177,8 @@ public class FaceId : Device
     public override void SetDateTime(DateTime DateTime)
     {
 		string result;
-		SendCommandAndGetResult("SetDeviceInfo(time=\"" + DateTime.ToString("yyyy-MM-dd HH:mm:ss") + "\")", out result);
+		if (!SendCommandAndGetResult("SetDeviceInfo(time=\"" + DateTime.ToString("yyyy-MM-dd HH:mm:ss") + "\")", out result))
+			throw new HardwareException("Set DataTime Error" + result);
     }
 
     /// <summary>

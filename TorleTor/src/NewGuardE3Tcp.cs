@@ -280,7 +280,7 @@ namespace TorleTor
                     string commandHighByte = string.Empty;
                     string commandLowByte = string.Empty;
 
-                    string commandTypeParameter = volume.ToString("00");
+                    string commandTypeParameter = volume.ToString("X2");
 
                     var commandType = CommandType.BuzzerTone;
                     string commandTypeString = ((int)commandType).ToString("00");
@@ -341,7 +341,7 @@ namespace TorleTor
                     string commandHighByte = string.Empty;
                     string commandLowByte = string.Empty;
 
-                    string commandTypeParameter = volume.ToString("00");
+                    string commandTypeParameter = volume.ToString("X2");
 
                     var commandType = CommandType.BuzzerTone;
                     string commandTypeString = ((int)commandType).ToString("00");
@@ -437,11 +437,9 @@ namespace TorleTor
                     // Prepare command string and byte buffer
                     string commandTypeString = ((int)commandType).ToString("00");
                     string commandLengthString = GetCommandLenght(commandType);
-                    // Parameters are written in decimal but parsed as hex, so gate 12 and timeout
-                    // 5 give "1205", which becomes bytes 0x12 0x05. A value above 99 gives three
-                    // digits and an odd-length string, so StringToByteArray returns an empty array
-                    // and the CRC covers nothing.
-                    string commandStringBuffer = $"{commandTypeString}{commandLengthString}{gateNumber.ToString("00")}{timeoutSecond.ToString("00")}";
+                    // Parameters are written as two hex digits each, so gate 12 and timeout 5 give
+                    // "0C05", which becomes bytes 0x0C 0x05.
+                    string commandStringBuffer = $"{commandTypeString}{commandLengthString}{gateNumber.ToString("X2")}{timeoutSecond.ToString("X2")}";
 
                     byte[] commandByteBuffer = StringToByteArray(commandStringBuffer);
 

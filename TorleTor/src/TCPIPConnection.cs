@@ -543,8 +543,7 @@ namespace TorleTor
                 {
                     try
                     {
-                        ds.Connect(IP);
-                        connectionOk = true;
+                        connectionOk = ds.Connect(IP);
                     }
                     catch
                     {
@@ -598,6 +597,7 @@ namespace TorleTor
 
         public override void Dispose()
         {
+            Disconnect();
         }
 
         private static string GetDevInfoItem(IList<string> items, string itemName)

@@ -1,5 +1,5 @@
 // Stand-in of the gate board that NewGuardE3Tcp drives over TCP: requests 02 | type | length | parameters | CRC-16/MODBUS
-// of type..parameters (low first) | 03, numbers written as decimal digits read as hex (gate 12 is 0x12). It opens gates
+// of type..parameters (low first) | 03, numbers one byte each (gate 12 is 0x0C). It opens gates
 // (type 5: gate, seconds) and sounds its buzzer (type 7: volume, no answer); the status request, an HDLC frame (7E ... 7E),
 // and OpenGate are answered 02 | type | 01 | 00 (done) | CRC | 03.
 using System;
@@ -58,7 +58,7 @@ namespace Devices.GateBoard
             var length = request.Length - 6;
             if (length < 0 || request[request.Length - 1] != 0x03 || HdlcDevice.Crc(request.Skip(1).ToArray(), length + 2) != (request[length + 3] | request[length + 4] << 8))
                 return;
-            Func<int, int> number = i => (request[i] >> 4) * 10 + (request[i] & 0xF);
+            Func<int, int> number = i => request[i];
             if (request[1] == OpenGate && length == 2)
             {
                 lock (_openedGates)
