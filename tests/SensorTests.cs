@@ -420,6 +420,9 @@ namespace Tests
                     Assert.Equal(3, sensor.GetEnrolledFingerprintTemplatesCount());
                 }
                 Assert.Equal(new[] { 1, 2, 7 }, new[] { 5, 6, 8 }.Select(id => (int)module.Users[id][0][0]));
+                // An id above 16 bits whose bit 15 is set.
+                Assert.Equal(ScanState.Success, sensor.EnrollByTemplate(0x18006, Template(4), EnrollOptions.Add_New).ScanState);
+                Assert.Equal(4, module.Users[0x18006][0][0]);
                 using (var prompt = new System.Windows.Forms.Label())
                 {
                     prompt.CreateControl();
@@ -472,6 +475,7 @@ namespace Tests
                 var sensor = SilkId(module);
                 ListsUsersAndCounts(sensor);
                 Assert.Equal(new[] { 1, 2 }, sensor.ReadUser(300, out var data).SubIds);
+                Assert.Equal(0, sensor.GetUserTemplatesCount(999));
                 Assert.Equal(2, sensor.ReadUserCount());
                 Assert.Equal(new[] { "5:1", "300:2" }, sensor.GetUserIDList().Select(u => u.UserId + ":" + u.TemplateCount));
             }

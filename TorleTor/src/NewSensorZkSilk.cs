@@ -1490,7 +1490,7 @@ namespace TorleTor
             int command = 21;
             // IDs of 65532 and above are split. The low 16 bits go in the ID field and bits 16–23
             // go in the following byte. For example, 0x012345 sends "4523" then "01".
-            string cmd = Convert.ToString(command, 16) + FormatID(id < 65532 ? id : (id << 16) >> 16).Substring(0, 4) + FormatID(id >> 16).Substring(0, 2) + "0000000000" + flag;
+            string cmd = Convert.ToString(command, 16) + FormatID(id < 65532 ? id : id & 0xFFFF).Substring(0, 4) + FormatID(id >> 16).Substring(0, 2) + "0000000000" + flag;
             ZkSensorRecord zk = ZkSensorRecord.Parse(this._connection.SendCommandAndGetResult(cmd, true, 1, new byte[] { (byte)command }, 1, 40, 100, true));
             // A successful enroll answers with up to three records: the immediate reply plus one
             // or two follow-up scan results. Each later read happens only if the previous one

@@ -675,8 +675,8 @@ namespace TorleTor
         public override int GetUserTemplatesCount(int id)
         {
             var user = ReadUser(id, out var dat);
-            // ReadUser returns null for an unknown user, so this throws for such an ID.
-            return user.SubIds.Count;
+            // ReadUser returns null for an unknown user, which has no templates.
+            return user?.SubIds.Count ?? 0;
         }
 
         /// <summary>
@@ -1559,13 +1559,13 @@ namespace TorleTor
 
             int command = (int)CommandType.EnrollByScan;
             // The ID takes 6 hex characters: the low 16 bits little-endian in 4, then bits 16–23
-            // in 2. For example, 70000 = 0x11170 gives (70000<<16)>>16 = 0x1170, which is "7011",
+            // in 2. For example, 70000 = 0x11170 gives 70000 & 0xFFFF = 0x1170, which is "7011",
             // then "01".
             string cmdString = Convert.ToString(command, 16)
                 + FormatID(
                     id < 65532 ?
                         id :
-                        ((id << 16) >> 16))
+                        (id & 0xFFFF))
                 .Substring(0, 4)
                 + FormatID(id >> 16).Substring(0, 2)
                 + "0000000000" // Private data
@@ -1655,7 +1655,7 @@ namespace TorleTor
                 + FormatID(
                     id < 65532 ?
                         id :
-                        ((id << 16) >> 16))
+                        (id & 0xFFFF))
                 .Substring(0, 4)
                 + FormatID(id >> 16).Substring(0, 2)
                 + "0000000000" // Private data
@@ -1846,7 +1846,7 @@ namespace TorleTor
                     + FormatID(
                         id <= 65535 ?
                             id :
-                            ((id << 16) >> 16))
+                            (id & 0xFFFF))
                     .Substring(0, 4)
                     + FormatID(id >> 16).Substring(0, 2)
                     + "00"
