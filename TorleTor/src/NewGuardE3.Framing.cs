@@ -599,9 +599,9 @@ namespace TorleTor
                 if (_recievedBytesStorage[i + 1] == 0x7d && (
                     _recievedBytesStorage[i + 2] == 0x5e || _recievedBytesStorage[i + 2] == 0x5d))
             {
+                offset++;
                 if (_recievedBytesStorage[i + 2] == 0x5e) return 0x7e;
                 if (_recievedBytesStorage[i + 2] == 0x5d) return 0x7d;
-                    offset++;
             }
             else
             {
@@ -655,9 +655,9 @@ namespace TorleTor
         private bool IsPacketSizeValid(int i, int dataSize)
         {
             // For example, a data size of 16 needs 6 + 16 + 2 + 1 = 25 bytes. The check is against
-            // the whole buffer, not the part after i.
+            // the part of the buffer from i on.
             var packetSize = 6 /*Packet Header*/ + dataSize + 2 /*Packet Crc*/ + 1 /*Packet Tail*/;
-            return packetSize <= _recievedBytesStorage.Length;
+            return i + packetSize <= _recievedBytesStorage.Length;
         }
 
         private void LogBadPacketDataSize()
@@ -800,13 +800,13 @@ namespace TorleTor
                                 if (IsPacketSizeValid(i, dataSize))
                                 {
                                     var buffer = HdlcPacket.HdlcToBytes(bytesArray, i, bytesArray.Length - i);
-                                    // A frame that fails its CRC clears the buffer, but the scan
-                                    // continues with the flags already collected.
+                                    // A frame that fails its CRC clears the buffer and stops the
+                                    // scan.
                                     if (!HdlcPacket.GetPacketCrcIsValid(buffer))
                                     {
                                         LogBadPacketCrc();
                                         ClearReceivedBytesStorage();
-                                        continue;
+                                        return;
                                     }
                                 }
                                 else
@@ -887,7 +887,7 @@ namespace TorleTor
                                     {
                                         LogBadPacketCrc();
                                         ClearReceivedBytesStorage();
-                                        continue;
+                                        return;
                                     }
                                 }
                                 else
